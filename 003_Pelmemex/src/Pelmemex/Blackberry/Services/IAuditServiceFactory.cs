@@ -1,0 +1,9 @@
+namespace Pelmemex.Blackberry.Services;
+
+/// <summary>
+/// Makes an AuditService.
+/// </summary>
+public interface IAuditServiceFactory
+{
+    AuditService Create();
+}

@@ -1,0 +1,9 @@
+using OfficeOpenXml;
+using PrilaLix.Export;
+
+namespace PrilaLix.Export
+{
+    public static partial class ExportXLSData
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace AuthenticationLibrary.Providers
+{
+    internal class ADAuthLib
+    {
+        public ADAuthLib()
+        {
+        }
+    }
+}
