@@ -272,7 +272,8 @@ public static class LorlemexCSVValidator
 
             var expectedFileSize = fileAndInfo.Value.SizeBytes;
 
-            var baseFileName = Path.GetFileName(nameAndPath);
+            // Exported paths may come from Windows, so both separators end the folder part.
+            var baseFileName = Path.GetFileName(nameAndPath.Replace('\\', '/'));
 
             //check if the file is at the path
             if (!File.Exists(nameAndPath))
@@ -284,9 +285,8 @@ public static class LorlemexCSVValidator
 
                 if (localDirectory != null)
                 {
-                    // Fallback looks for the bare file name next to the entry assembly, joined
-                    // with a backslash.
-                    var localFilePath = localDirectory + "\\" + baseFileName;
+                    // Fallback looks for the bare file name next to the entry assembly.
+                    var localFilePath = Path.Combine(localDirectory, baseFileName);
 
                     if (File.Exists(localFilePath))
                     {
