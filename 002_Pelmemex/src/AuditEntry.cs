@@ -1,6 +1,8 @@
 using System;
 using System.ComponentModel.DataAnnotations;
 
+namespace Pelmemex.Blackberry.Services
+{
 /// <summary>
 /// Class containing all of the possible information about an event (saved, loaded, ect).
 /// </summary>
@@ -85,6 +87,7 @@ public class AuditEntry
     /// </summary>
     public int? SaveVersion { get; set; } = null;
 }
+}
 
 /// <summary>
 /// The numbers are explicit and may be persisted with entries, so existing values should not be
@@ -126,4 +129,9 @@ public enum AuditEntryEventType
     Security = 20,
     UserEdited = 21,
     PanelEdited = 22,
+    System = 23,
+    Normalization = 24,
+    NormalizationFailed = 25,
+    Archive = 26,
+    ApplicationCategory = 27,
 }

@@ -1,13 +1,10 @@
 using Pelmemex.Blackberry.BusinessLogic;
 using Pelmemex.Blackberry.Helpers;
 using Pelmemex.Blackberry.Interfaces;
-using Pelmemex.Blackberry.Models;
 using Pelmemex.Blackberry.Services;
 using Pelmemex.Blackberry.ViewModels;
 using Microsoft.AspNetCore.Mvc;
-using PrilaLix.DataAccess;
 using PrilaLix.Logger;
-using static Pelmemex.Blackberry.BusinessLogic.PlateBiomarkUtils;
 
 namespace Pelmemex.Blackberry.Controllers
 {

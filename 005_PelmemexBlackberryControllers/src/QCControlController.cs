@@ -1,10 +1,8 @@
 using Pelmemex.Blackberry.BusinessLogic;
 using Pelmemex.Blackberry.Interfaces;
-using Pelmemex.Blackberry.Models;
 using Pelmemex.Blackberry.Services;
 using Pelmemex.Blackberry.ViewModels;
 using Microsoft.AspNetCore.Mvc;
-using PrilaLix.DataAccess;
 using PrilaLix.Logger;
 
 namespace Pelmemex.Blackberry.Controllers

@@ -1,11 +1,9 @@
 using Pelmemex.Blackberry.BusinessLogic;
 using Pelmemex.Blackberry.Helpers;
 using Pelmemex.Blackberry.Interfaces;
-using Pelmemex.Blackberry.Models;
 using Pelmemex.Blackberry.Services;
 using Pelmemex.Blackberry.ViewModels;
 using Microsoft.AspNetCore.Mvc;
-using PrilaLix.DataAccess;
 using PrilaLix.Import;
 using PrilaLix.Logger;
 using static Pelmemex.Blackberry.BusinessLogic.PlateUtils;

@@ -35,6 +35,7 @@ namespace Pelmemex.Blackberry.Controllers
 
         public sealed class LicenseCheckRequestDto
         {
+            [FromHeader]
             public string Purpose { get; set; }
         }
 

@@ -100,7 +100,7 @@ namespace Pelmemex.Blackberry.Controllers
             {
                 throw new ArgumentException("No study opened");
             }
-            var cpVM = StudyTranslator.GetStudyVMFromLorlemex(userData.CurrentProject, userData.CurrentArchive);
+            var cpVM = StudyTranslator.GetStudyVMFromOlink(userData.CurrentProject, userData.CurrentArchive);
             return Ok(cpVM.StudyName);
         }
 
@@ -126,7 +126,7 @@ namespace Pelmemex.Blackberry.Controllers
             }
             lock (userData)
             {
-                return Ok(StudyTranslator.GetEventVMsFromLorlemex(userData.CurrentProject));
+                return Ok(StudyTranslator.GetEventVMsFromOlink(userData.CurrentProject));
             }
         }
 
@@ -142,7 +142,7 @@ namespace Pelmemex.Blackberry.Controllers
             }
             lock (userData)
             {
-                return Ok(StudyTranslator.GetStudyVMFromLorlemex(userData.CurrentProject, userData.CurrentArchive));
+                return Ok(StudyTranslator.GetStudyVMFromOlink(userData.CurrentProject, userData.CurrentArchive));
             }
         }
 

@@ -67,6 +67,16 @@ namespace PrilaLix
 
         public bool Hidden { get; set; }
         public bool InternalControl { get; set; }
+        /// <summary>
+        /// Roles of the internal controls, from the AssayType of assays made by Create, else from
+        /// the control's name: "Inc Ctrl" (incubation, on-target), "Amp"/"PCR" (amplification,
+        /// PCR-target), "Det Ctrl" (detection) and "Ext Ctrl" (extension).
+        /// </summary>
+        public bool OntargetIC => Type == AssayType.IncubationControl || IsControlNamed("inc");
+        public bool PCRTargetIC => Type == AssayType.AmplificationControl || IsControlNamed("amp") || IsControlNamed("pcr");
+        public bool DetectionIC => IsControlNamed("det");
+        public bool ExtensionControl => Type == AssayType.ExtensionControl || IsControlNamed("ext");
+        private bool IsControlNamed(string prefix) => InternalControl && (Name ?? ShortName ?? "").TrimStart().ToLower().StartsWith(prefix);
         public double MaxLOD { get { return _maxLoD; }  set { _maxLoD = value; } }
         public double QuantifiedULOQ { get; set; }
         public double QuantifiedLLOQ { get; set; }

@@ -139,6 +139,16 @@ namespace PrilaLix
         Unknown
     }
 
+    /// <summary>
+    /// Where a plate stands after its normalization check: Errored while PlateErrored is set,
+    /// else Done.
+    /// </summary>
+    public enum PlateStateType
+    {
+        Errored,
+        Done
+    }
+
     public enum PrintItems
     {
         Space,

@@ -428,9 +428,6 @@ namespace PrilaLix
 
       Regex regex = new Regex("\\b[ ,\\.\\-:;]*");
 
-      System.Drawing.StringFormat mystringformat = new System.Drawing.StringFormat();
-      mystringformat.Trimming = System.Drawing.StringTrimming.Word;
-
       XStringFormat format = new XStringFormat();
       format.LineAlignment = XLineAlignment.Near;
 
@@ -533,6 +530,31 @@ namespace PrilaLix
       yTop2 += 30 - lineHeight;
 
       return yTop2;
+    }
+
+    /// <summary>
+    /// Draws an image item (a System.Drawing.Image) at the left margin, shrunk to the page width
+    /// when wider, with the same scale as the page-break check in ToPDF, and removes the item.
+    /// The return value is the y for the next item.
+    /// </summary>
+    private double DrawImage(XGraphics g, double yTop, XRect pageBounds, PrintItem printItem) {
+      Image i = (Image)printItem.Data;
+      var scale = i.Width / pageBounds.Width;
+
+      if (scale < 1) {
+        scale = 1;
+      }
+
+      using (var ms = new MemoryStream()) {
+        i.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+        ms.Position = 0;
+        XImage image = XImage.FromStream(() => ms);
+        g.DrawImage(image, pageBounds.Left, yTop, i.Width / scale, i.Height / scale);
+        image.Dispose();
+      }
+
+      printItems.RemoveAt(0);
+      return yTop + i.Height / scale;
     }
 
     /// <summary>
@@ -1199,8 +1221,8 @@ namespace PrilaLix
         FileInfo fi = new FileInfo(Assembly.GetExecutingAssembly().Location);
         // A Lab_Logo.png next to the assembly takes priority over CustomLogoPath. The logo is
         // drawn bottom right, inset by the cover margins.
-        if (new FileInfo(fi.DirectoryName + "\\Lab_Logo.png").Exists) {
-          XImage logo = XImage.FromFile(fi.DirectoryName + "\\Lab_Logo.png");
+        if (new FileInfo(Path.Combine(fi.DirectoryName, "Lab_Logo.png")).Exists) {
+          XImage logo = XImage.FromFile(Path.Combine(fi.DirectoryName, "Lab_Logo.png"));
           logo.Interpolate = false;
           g.DrawImage(logo, page.Width.Point - logo.PointWidth - pageBounds.Left, page.Height.Point - logo.PointHeight - pageBounds.Top);
           logo.Dispose();

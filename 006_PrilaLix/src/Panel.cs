@@ -205,7 +205,7 @@ namespace PrilaLix
             ChangeAssayDisplayName1ToN(Assays);
             // The size guess uses the total count, including controls. For example, 24 assays give
             // Focus, 25 to 48 give Target48, and 49 or more give Target96.
-            if (PanelType == PanelType.Undefined)
+            if (PanelType == PanelType.None)
             {
                 if (Assays.Count <= 24)
                 {

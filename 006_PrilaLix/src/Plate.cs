@@ -52,6 +52,11 @@ namespace PrilaLix
 
 		public string PlateError { get; set; }
 
+		/// <summary>
+		/// Done unless the normalization check left the plate errored; only Done plates are exported.
+		/// </summary>
+		public PlateStateType State => PlateErrored ? PlateStateType.Errored : PlateStateType.Done;
+
 		public string AssayType { get; set; }
 
 		public string RunUser { get; set; }

@@ -29,9 +29,13 @@ namespace PrilaLix
             this.Data = obj;
         }
 
-        public PrintItem(string header, PrintItems type, object obj, string tableHead) : this(header, type, obj)
+        /// <summary>
+        /// Every parameter is optional, so callers may name only what they give: content becomes
+        /// Data and subHeader the TableHeader.
+        /// </summary>
+        public PrintItem(string header = null, PrintItems type = default, object content = null, string subHeader = null) : this(header, type, content)
         {
-            this.TableHeader = tableHead;
+            this.TableHeader = subHeader;
         }
 
         public void AsBold()

@@ -1774,14 +1774,14 @@ namespace PrilaLix
 
             foreach (var item in list)
             {
-                if (item.NormalizationMethod == normalizationMethod || dt == DisplayType.Ct)
+                if (item.NormalizationMethod == normalizationMethod || dt == DisplayType.CtValue)
                 {
                     return item;
                 }
             }
 
             RunMetrics retVal = new RunMetrics();
-            if (dt != DisplayType.Ct)
+            if (dt != DisplayType.CtValue)
             {
                 retVal.NormalizationMethod = normalizationMethod;
             }
@@ -2837,7 +2837,7 @@ namespace PrilaLix
                     PlatePosition pos;
                     string sampleName = components[i];
                     string fSampleName = sampleName;
-                    if (plateLayout == PlateLayout.Standard)
+                    if (plateLayout == PlateLayout.LeftRight)
                     {
                         int chipPosition = (chipPos - 1) % 12;
                         int chipPosition120 = (chipPos - 1) / 12;
@@ -2904,7 +2904,7 @@ namespace PrilaLix
                         for (int i = 2; i < 194; i++)
                         {
                             var bogus = components[i];
-                            if (plateLayout == PlateLayout.Standard)
+                            if (plateLayout == PlateLayout.LeftRight)
                             {
                                 plate = (i - 2) % 12 < 6 ? plate1 : plate2;
                             }
@@ -3026,7 +3026,7 @@ namespace PrilaLix
                     PlatePosition pos;
 
                     short chipPos = short.Parse(chipPos96Count[i]);
-                    if (plateLayout == PlateLayout.Standard)
+                    if (plateLayout == PlateLayout.LeftRight)
                     {
                         int chipPosition = (chipPos - 1) % 12;
                         int chipPosition120 = (chipPos - 1) / 12;
@@ -3063,7 +3063,7 @@ namespace PrilaLix
                     {
                         PlatePosition pos;
                         short chipPos = short.Parse(chipPos96Count[i]);
-                        if (plateLayout == PlateLayout.Standard)
+                        if (plateLayout == PlateLayout.LeftRight)
                         {
                             int chipPosition = (chipPos - 1) % 12;
                             int chipPosition120 = (chipPos - 1) / 12;

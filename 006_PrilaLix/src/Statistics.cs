@@ -115,9 +115,9 @@ namespace PrilaLix
 				}
 				foreach (Plate p in plates)
 				{
-					// Plates with NonNorm normalisation are skipped in NPX mode but still used for
+					// Plates with normalisation None are skipped in NPX mode but still used for
 					// Ct values.
-					if (p.NormalisationMethod != NormalisationMethod.NonNorm || displayType == DisplayType.CtValue)
+					if (p.NormalisationMethod != NormalisationMethod.None || displayType == DisplayType.CtValue)
 					{
 						foreach (Sample s in p.Samples.Values.Where(sample => sample.Type == SampleType.Sample && !sample.Failed && !sample.Flagged))
 						{
@@ -148,7 +148,7 @@ namespace PrilaLix
 				}
 				foreach (Plate p in plates)
 				{
-					if (p.NormalisationMethod != NormalisationMethod.NonNorm || displayType == DisplayType.CtValue)
+					if (p.NormalisationMethod != NormalisationMethod.None || displayType == DisplayType.CtValue)
 					{
 						foreach (Sample s in p.Samples.Values.Where(sample => sample.Type == SampleType.Sample && !sample.Failed && !sample.Flagged))
 						{

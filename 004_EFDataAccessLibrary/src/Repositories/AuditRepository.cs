@@ -54,7 +54,7 @@ public class AuditRepository
     }
 
     /// <summary>
-    /// A null filter means no filtering and no paging. The filter's search strings are escaped in
+    /// A null filter means no filtering and no paging. The filter's search strings are escaped (and its dates made UTC) in
     /// place, so the caller's object is changed.
     /// </summary>
     public AuditEntries GetAuditEntriesDb(Filters filter)
@@ -65,6 +65,9 @@ public class AuditRepository
         }
 
         EscapeFilterSearchStrings(ref filter);
+        // Npgsql writes only UTC DateTimes to timestamptz columns: a date without a zone counts as UTC.
+        filter.StartDate = ToUtc(filter.StartDate);
+        filter.EndDate = ToUtc(filter.EndDate);
 
         List<AuditEntryEventType> types = new();
         // Unknown or null event type names are skipped silently; if none parse, event type does
@@ -145,7 +148,7 @@ public class AuditRepository
     {
         var studyID = IdConverter.ToShortId(studyGuid.ToString());
         // The latest save is picked by TimeStamp plus TimeDiffOffset, not by TimeStamp alone.
-        var audit = _context.Audits.Where(aud => aud.StudyId.Equals(studyID) && aud.EntryType == AuditEntryEventType.RunSaved && aud.SaveVersion != null)
+        var audit = _context.Audits.Where(aud => aud.StudyId.Equals(studyID) && aud.EntryType == AuditEntryEventType.Save && aud.SaveVersion != null)
             .OrderByDescending(r => r.TimeStamp + r.TimeDiffOffset)
             .FirstOrDefault();
 
@@ -218,6 +221,13 @@ public class AuditRepository
             searchPattern = searchPattern.Replace(c.ToString(), $"\\{c}");
         }
         return searchPattern;
+    }
+
+    private static DateTime? ToUtc(DateTime? date)
+    {
+        if (date == null || date.Value.Kind == DateTimeKind.Utc)
+            return date;
+        return date.Value.Kind == DateTimeKind.Local ? date.Value.ToUniversalTime() : DateTime.SpecifyKind(date.Value, DateTimeKind.Utc);
     }
 
     private static void EscapeFilterSearchStrings(ref Filters filter)

@@ -1,5 +1,4 @@
 using EFDataAccessLibrary.Models;
-using Pelmemex.Blackberry.OpAuth.Active;
 using Microsoft.AspNetCore.Identity;
 using System;
 using System.Collections.Generic;
@@ -13,7 +12,7 @@ namespace EFDataAccessLibrary.Repositories
     /// </summary>
     public interface IUserRepository
     {
-        P11User GetUserById(int userId);
+        P11User GetUserById(string userId);
         bool AddToPasswordHistory(Password pass);
         void SetResetRequired(P11User user, bool resetRequired);
         void SetLatestPasswordChange(P11User user, DateTime now);

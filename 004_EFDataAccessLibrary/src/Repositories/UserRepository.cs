@@ -1,5 +1,4 @@
 using EFDataAccessLibrary.Contexts;
-using EFDataAccessLibrary.DataAccess;
 using EFDataAccessLibrary.Models;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
@@ -22,7 +21,7 @@ namespace EFDataAccessLibrary.Repositories
         /// <summary>
         /// Find checks entities already tracked by the context before it queries the database.
         /// </summary>
-        public P11User? GetUserById(int userId)
+        public P11User? GetUserById(string userId)
         {
             return _context.Users.Find(userId);
         }

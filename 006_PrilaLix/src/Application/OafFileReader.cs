@@ -279,12 +279,13 @@ namespace PrilaLix.Application
                     var key = br.ReadString();
                     var type2 = (CustomValue)br.ReadInt32();
 
-                    // Float is never handled on read, although the writer can emit it, so a float
-                    // custom value makes the load fail.
                     switch (type2)
                     {
                         case CustomValue.Double:
                             customValues[key] = br.ReadDouble();
+                            break;
+                        case CustomValue.Float:
+                            customValues[key] = br.ReadSingle();
                             break;
                         case CustomValue.Int:
                             customValues[key] = br.ReadInt32();

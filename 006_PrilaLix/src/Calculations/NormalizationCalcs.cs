@@ -168,7 +168,7 @@ namespace PrilaLix.Calculations
             {
                 // ToList copies the entries so the loop does not run over the live dictionary
                 // while values are cleared.
-                sample.Datapoints.ToList().ForEach(dataPoint => dataPoint.Value.ClearCalculatedValues());
+                sample.Datapoints.ToList().ForEach(dataPoint => DataPoint.ClearCalculatedValues(dataPoint.Value));
             }
         }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
-using PrilaLix.Utility;
 
 namespace PrilaLix.DataModel
 {

@@ -32,7 +32,6 @@ namespace PrilaLix.Export
         /// <param name="selectSamples"></param>
         public static DataTable ExportSampleManifest(this Project project, string path, IEnumerable<Plate> selectedPlates, IEnumerable<Sample> selectSamples)
         {
-            ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
             DataTable dt = new DataTable("Manifest");
             dt.Columns.Add(new DataColumn("PlateID"));
             dt.Columns.Add(new DataColumn("WellID"));
@@ -113,7 +112,6 @@ namespace PrilaLix.Export
 
         public static void ExportSamplePlateManifests(this Project project, string path, List<string> plateNames)
         {
-            ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
             DataTable dt = new DataTable("Manifest");
             dt.Columns.Add(new DataColumn("PlateID"));
             dt.Columns.Add(new DataColumn("WellID"));

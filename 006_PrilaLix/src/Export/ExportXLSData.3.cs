@@ -31,9 +31,6 @@ namespace PrilaLix.Export
         public static void ExportLongFormat(this Project project, ExportDataConfig data, String filename, ExportOptions exportOptions,
             IEnumerable<Plate> validExportPlates)
         {
-            // EPPlus refuses to open or create a package until a licence context is set, so this
-            // must run before the ExcelPackage below is constructed.
-            ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
 
             
                 FileStream sw = null;
@@ -162,7 +159,7 @@ namespace PrilaLix.Export
                     {
                         fileinfo = new FileInfo(filename);
                         pck = new ExcelPackage(fileinfo);
-                        if (displayType == DisplayType.Ct)
+                        if (displayType == DisplayType.CtValue)
                         {
                             ws = pck.Workbook.Worksheets.Add("Ct Data");
                         }
@@ -180,14 +177,14 @@ namespace PrilaLix.Export
                     }
                     tw?.Write($"SampleID{separator}Index{separator}LorlemexID{separator}UniProt{separator}Assay{separator}");
 
-                    if (displayType != DisplayType.Ct)
+                    if (displayType != DisplayType.CtValue)
                     {
                         tw?.Write("MissingFreq" + separator);
                     }
 
                     tw?.Write($"Panel{separator}Panel_Version{separator}PlateID{separator}");
 
-                    if (displayType != DisplayType.Ct)
+                    if (displayType != DisplayType.CtValue)
                     {
                         tw?.Write("QC_Warning" + separator);
 
@@ -209,7 +206,7 @@ namespace PrilaLix.Export
                         tw?.Write("PlateLOD" + separator);
                     }
 
-                    if (displayType == DisplayType.Ct)
+                    if (displayType == DisplayType.CtValue)
                     {
                         tw?.Write("Ct");
                     }
@@ -229,7 +226,7 @@ namespace PrilaLix.Export
                         tw?.Write($"LLOQ{separator}ULOQ{separator}Quantified{separator}Unit");
                     }
 
-                    if (displayType != DisplayType.Ct)
+                    if (displayType != DisplayType.CtValue)
                     {
                         tw?.Write(separator + "Normalization");
 
@@ -250,21 +247,21 @@ namespace PrilaLix.Export
                         ws.Cells[row, temp++].Value = "LorlemexID"; //Lorlemex ID
                         ws.Cells[row, temp++].Value = "UniProt"; //UniProt ID
                         ws.Cells[row, temp++].Value = "Assay";   //Assay(shortname)
-                        if (displayType != DisplayType.Ct)
+                        if (displayType != DisplayType.CtValue)
                         {
                             ws.Cells[row, temp++].Value = "MissingFreq";
                         }
                         ws.Cells[row, temp++].Value = "Panel";
                         ws.Cells[row, temp++].Value = "Panel_Version";
                         ws.Cells[row, temp++].Value = "PlateID";
-                        if (displayType != DisplayType.Ct)
+                        if (displayType != DisplayType.CtValue)
                         {
                             ws.Cells[row, temp++].Value = "QC_Warning";
                             if (validExportPlates.FirstOrDefault().Panel.PanelType == PanelType.Focus && !exportOptions.EnforceInsightsColumns)
                             {
                                 ws.Cells[row, temp++].Value = "Assay_Warning";
                             }
-                            if (displayType != DisplayType.Ct)
+                            if (displayType != DisplayType.CtValue)
                             {
                                 if (project.Plates[0].Panel.PanelType == PanelType.Target96)
                                 {
@@ -275,7 +272,7 @@ namespace PrilaLix.Export
                             }
                         }
 
-                        if (displayType == DisplayType.Ct)
+                        if (displayType == DisplayType.CtValue)
                         {
                             ws.Cells[row, temp++].Value = "Ct";
                         }
@@ -294,7 +291,7 @@ namespace PrilaLix.Export
                             ws.Cells[row, temp++].Value = "NPX";
                         }
 
-                        if (displayType != DisplayType.Ct)
+                        if (displayType != DisplayType.CtValue)
                         {
                             ws.Cells[row, temp++].Value = "Normalization";
                             if (exportOptions.ExportQCDeviation)
@@ -404,7 +401,7 @@ namespace PrilaLix.Export
                                 tw.Write(
                                     $"{sample.Name}{separator}{sample.PlatePosition.Position}{separator}{dp.Assay.LorlemexID}{separator}{StringToCSVCell(dp.Assay.UniprotID, separator)}{separator}{dp.Assay.ShortName}{separator}");
 
-                                if (displayType != DisplayType.Ct)
+                                if (displayType != DisplayType.CtValue)
                                 {
                                     // With ExportPercentages a frequency of 0.25 is written as
                                     // "25%"; otherwise it is written as "0.25000".
@@ -418,7 +415,7 @@ namespace PrilaLix.Export
                                     tw.Write($"{sample.Plate.Panel.Name}{separator}v.{sample.Plate.Panel.Version}{separator}{QS(separator, sample.Plate.Name)}{separator}");
                                 }
 
-                                if (displayType != DisplayType.Ct)
+                                if (displayType != DisplayType.CtValue)
                                 {
                                     tw.Write(qc + separator);
                                     if (sample.Plate.Panel.PanelType == PanelType.Focus && !exportOptions.EnforceInsightsColumns)
@@ -499,7 +496,7 @@ namespace PrilaLix.Export
                                     tw.Write(number.ToString("0.00000", number_format_info) ?? "");
                                 }
 
-                                if (displayType != DisplayType.Ct)
+                                if (displayType != DisplayType.CtValue)
                                 {
                                     tw.Write(separator + desc);
                                     if (exportOptions.ExportQCDeviation)
@@ -541,7 +538,7 @@ namespace PrilaLix.Export
                                 ws.Cells[row, temp++].Value = dp.Assay.ShortName; //assay
                                 
 
-                                if (displayType != DisplayType.Ct)
+                                if (displayType != DisplayType.CtValue)
                                 {
                                     ws.Cells[row, temp].Value = missingFrequency[dp.Assay];
                                     // The using block disposes only the range object; the cell
@@ -560,7 +557,7 @@ namespace PrilaLix.Export
                                 ws.Cells[row, temp++].Value = $"v.{sample.Plate.Panel.Version}";
                                 ws.Cells[row, temp++].Value = sample.Plate.Name;
 
-                                if (displayType != DisplayType.Ct)
+                                if (displayType != DisplayType.CtValue)
                                 {
                                     ws.Cells[row, temp++].Value = project.IgnoreQc ? "N/A" : (sample.Flagged || sample.Failed) ? "Warning" : "Pass";
                                     if (sample.Plate.Panel.PanelType == PanelType.Focus && !exportOptions.EnforceInsightsColumns)
@@ -639,11 +636,11 @@ namespace PrilaLix.Export
                                         // does not try to parse them.
                                         r.Style.Numberformat.Format = value.IsRealNumber() ? "0.00000" : "@";
                                         if ((dp.Flagged || sample.Flagged ||
-                                            dp.AssayFlagged) && displayType != DisplayType.Ct)
+                                            dp.AssayFlagged) && displayType != DisplayType.CtValue)
                                         {
                                             r.Style.Font.Color.SetColor(Color.Red);
                                         }
-                                        else if (dp.LODStatus().HasFlag(LODStatus.BelowLOD) && displayType != DisplayType.Ct)
+                                        else if (dp.LODStatus().HasFlag(LODStatus.BelowLOD) && displayType != DisplayType.CtValue)
                                         {
                                             // A Quantified value that is both below LOD and at or
                                             // above the max LOD gets the light blue fill, taking
@@ -669,7 +666,7 @@ namespace PrilaLix.Export
                                     }
                                 }
 
-                                if (displayType != DisplayType.Ct)
+                                if (displayType != DisplayType.CtValue)
                                 {
                                     ws.Cells[row, temp++].Value = desc;
                                     if (exportOptions.ExportQCDeviation)
@@ -724,8 +721,9 @@ namespace PrilaLix.Export
                     if (ws != null)
                     {
                         // AutoFitColumns with a minimum width of 0 sizes every column to its
-                        // content; on large sheets this can be slow.
-                        ws.Cells.AutoFitColumns(0);
+                        // content; on large sheets this can be slow. It measures text with GDI+; where
+                        // libgdiplus is missing the columns keep their default width.
+                        try { ws.Cells.AutoFitColumns(0); } catch (TypeInitializationException) { }
                         pck.Workbook.Properties.Title = "NPX Data";
                         pck.Workbook.Properties.Author = project.User.UserName;
                         pck.Workbook.Properties.Company = "Lorlemex Proteomics";

@@ -9,9 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using PrilaLix.DataModel;
-using PrilaLix.Utils;
 using OfficeOpenXml;
-using PrilaLix.DataLayer;
 using OfficeOpenXml.Style;
 
 namespace PrilaLix.Export
@@ -27,7 +25,6 @@ namespace PrilaLix.Export
         public static void ExportSelectedFormat(this Project project, ExportDataConfig data, string filename, ExportOptions exportOptions)
         {
             //loads plates
-            ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
             // Only plates in the Done state are exported. A non-empty plate selection in the
             // config replaces the project's plates, and the same Done filter is applied to it.
             IEnumerable<Plate> plates = project.Plates.Where(q => q.State == PlateStateType.Done);
@@ -128,11 +125,11 @@ namespace PrilaLix.Export
                         var selectedSamples = new List<Sample>();
                         if (exportOptions.ExportControlsCalibrators)
                         {
-                            selectedSamples.AddRange(pl.GetSortedSamples(project.SortSamplesByRow).Where(q => q.Type == SampleType.Control || q.Type == SampleType.StdCurve || q.Type == SampleType.NegCtrl));
+                            selectedSamples.AddRange(pl.GetSortedSamples(project.SortSamplesByRow).Where(q => q.Type == SampleType.Control || q.Type == SampleType.Calibrator || q.Type == SampleType.NegCtrl));
                         }
                         if (exportOptions.ExportControlSamples)
                         {
-                            selectedSamples.AddRange(pl.GetSortedSamples(project.SortSamplesByRow).Where(q => q.Type == SampleType.Qc));
+                            selectedSamples.AddRange(pl.GetSortedSamples(project.SortSamplesByRow).Where(q => q.Type == SampleType.QC));
                         }
                         if (exportOptions.ExportSamples)
                         {
@@ -213,11 +210,11 @@ namespace PrilaLix.Export
                         var selectedSamples = new List<Sample>();
                         if (exportOptions.ExportControlsCalibrators)
                         {
-                            selectedSamples.AddRange(pl.GetSortedSamples(project.SortSamplesByRow).Where(q => q.Type == SampleType.Control || q.Type == SampleType.StdCurve || q.Type == SampleType.NegCtrl));
+                            selectedSamples.AddRange(pl.GetSortedSamples(project.SortSamplesByRow).Where(q => q.Type == SampleType.Control || q.Type == SampleType.Calibrator || q.Type == SampleType.NegCtrl));
                         }
                         if (exportOptions.ExportControlSamples)
                         {
-                            selectedSamples.AddRange(pl.GetSortedSamples(project.SortSamplesByRow).Where(q => q.Type == SampleType.Qc));
+                            selectedSamples.AddRange(pl.GetSortedSamples(project.SortSamplesByRow).Where(q => q.Type == SampleType.QC));
                         }
                         if (exportOptions.ExportSamples)
                         {
@@ -1338,9 +1335,9 @@ namespace PrilaLix.Export
                                             {
                                                 if (plate.Samples.Values.Any(q => q.Type == SampleType.Sample))
                                                 {
-                                                    // Indexing by ShortName throws if a sample lacks a
+                                                    // Looking up by ShortName throws if a sample lacks a
                                                     // datapoint for this assay.
-                                                    var dataPoints = plate.Samples.Values.Where(q => q.Type == SampleType.Sample).Select(q => q.Datapoints[assay.ShortName]);
+                                                    var dataPoints = plate.Samples.Values.Where(q => q.Type == SampleType.Sample).Select(q => q.Datapoints.Values.First(dp => dp.Assay.ShortName == assay.ShortName));
                                                     bool fail = dataPoints.Where(q => q.Failed).Any();
                                                     bool warning = dataPoints.Where(q => !q.Failed && q.Flagged).Any();
                                                     var cellstring = fail ? "Fail" : (warning ? "Warning" : "Pass");
@@ -1783,7 +1780,9 @@ namespace PrilaLix.Export
 
                 if (worksheet != null)
                 {
-                    worksheet.Cells.AutoFitColumns(0);
+                    // AutoFitColumns measures text with GDI+; where libgdiplus is missing the
+                    // columns keep their default width.
+                    try { worksheet.Cells.AutoFitColumns(0); } catch (TypeInitializationException) { }
                     package.Workbook.Properties.Title = "NPX Data";
                     package.Workbook.Properties.Author = project.User.UserName;
                     package.Workbook.Properties.Company = "Lorlemex Proteomics";

@@ -136,7 +136,7 @@ namespace PrilaLix.Export {
 
                 // The CSV leaves out the MissingFreq header for NPX display, while the sheet
                 // header always includes it.
-                if (displayType != DisplayType.NPX && sw != null) {
+                if (displayType != DisplayType.NPXValue && sw != null) {
                     sw.Write($"MissingFreq{sep}");
                 }
 
@@ -527,8 +527,9 @@ namespace PrilaLix.Export {
                 sw?.Close();
                 sw?.Dispose();
                 if (quantifiedWorksheet != null) {
-                    // Column widths are fitted after all rows are written, with no minimum width.
-                    quantifiedWorksheet?.Cells.AutoFitColumns(0d);
+                    // Column widths are fitted after all rows are written, with no minimum width. The
+                    // fitting measures text with GDI+; where libgdiplus is missing the widths stay default.
+                    try { quantifiedWorksheet?.Cells.AutoFitColumns(0d); } catch (TypeInitializationException) { }
                     xlsxFileCreator.Workbook.Properties.Title = "Npx Data";
                     xlsxFileCreator.Workbook.Properties.Author = project.User.UserName;
                     xlsxFileCreator.Workbook.Properties.Company = "Lorlemex Proteomics";

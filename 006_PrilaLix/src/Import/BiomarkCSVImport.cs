@@ -684,11 +684,10 @@ protected void ReadExperimentInformationTable(string line, StreamReader sr, char
                             dd.IFCInlet = AssayInlet;
                             dd.IFCInletIndex = assayPlateMapping.SourcePlates[0].IFCInlets.IndexOf(dd.IFCInlet);
                             // This throws when the inlet is not on the first source plate, because
-                            // IndexOf gives -1. The well and well name use the inlet minus one,
-                            // whereas the chip order uses the found index.
+                            // IndexOf gives -1. Chip order, well and well name all use the found index.
                             dd.IFCChamberOrder = assayPlateMapping.SourcePlates[0].IFCInletChipOrder[dd.IFCInletIndex];  //IFCInlet-1
-                            dd.SourcePlateWell = assayPlateMapping.SourcePlates[0].Wells[dd.IFCInlet - 1];
-                            dd.SourcePlateWellName = assayPlateMapping.SourcePlates[0].WellNames[dd.IFCInlet - 1];
+                            dd.SourcePlateWell = assayPlateMapping.SourcePlates[0].Wells[dd.IFCInletIndex];
+                            dd.SourcePlateWellName = assayPlateMapping.SourcePlates[0].WellNames[dd.IFCInletIndex];
                     }
 
                     Detectors.Add(dd);
@@ -811,10 +810,8 @@ protected void ReadExperimentInformationTable(string line, StreamReader sr, char
                             sd.IFCInletIndex = samplePlateMapping.SourcePlates[0].IFCInlets.IndexOf(sd.IFCInlet);
                             if (sd.IFCInletIndex != -1)
                             {
-                                // The chip order is taken by inlet minus one, while the well and
-                                // well name use the found index. So the chip order list must run
-                                // in inlet order.
-                                sd.IFCChamberOrder = samplePlateMapping.SourcePlates[0].IFCInletChipOrder[SampleInlet - 1];
+                                // Chip order, well and well name all use the found index.
+                                sd.IFCChamberOrder = samplePlateMapping.SourcePlates[0].IFCInletChipOrder[sd.IFCInletIndex];
                                 sd.SourcePlateWell = samplePlateMapping.SourcePlates[0].Wells[sd.IFCInletIndex];
                                 sd.SourcePlateWellName = samplePlateMapping.SourcePlates[0].WellNames[sd.IFCInletIndex];
 

@@ -79,7 +79,6 @@ namespace PrilaLix.Import
 		public static T ReadFromExcel<T>(string path, bool hasHeader = true)
 		{
 			FileStream fileStream;
-			ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
 
 			using (var package = new ExcelPackage())
 			{

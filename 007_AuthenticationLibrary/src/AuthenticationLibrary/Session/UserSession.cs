@@ -10,7 +10,7 @@ namespace AuthenticationLibrary.Session
 
         public UserSession()
         {
-            Status = Status.LOGGED_OUT;
+            Status = Status.NotAuthenticated;
         }
 
 
@@ -19,7 +19,7 @@ namespace AuthenticationLibrary.Session
         /// </summary>
         public void LogOut()
         {
-            Status = Status.LOGGED_OUT;
+            Status = Status.NotAuthenticated;
             CurrentUser = null;
         }
 
@@ -30,7 +30,7 @@ namespace AuthenticationLibrary.Session
         public void LogIn(IP11User user)
         {
             CurrentUser = user;
-            Status = Status.LOGGED_IN;
+            Status = Status.Authenticated;
         }
     }
 }

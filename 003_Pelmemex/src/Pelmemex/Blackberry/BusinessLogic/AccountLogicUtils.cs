@@ -253,7 +253,7 @@ public static class AccountLogicUtils
 			return new AccountLogicUtils.ChangePasswordResponseDto {IsSuccessfulChange = false, Errors = new List<string> {"A new password is required"}};
 		}
 
-		var recentPassMessages = validator.CheckRecentPasswords(user.UserName!, PasswordUtils.GeneratePasswordHash(user, changePassword.NewPassword!));
+		var recentPassMessages = validator.CheckRecentPasswords(user.Email!, PasswordUtils.GeneratePasswordHash(user, changePassword.NewPassword!));
 
 		if (recentPassMessages != null)
 		{

@@ -63,7 +63,7 @@ public static class AdminLogicUtils
         }
         
         var result = repo.GetUsers();
-        retVal.ReturnValue = result.Select(x => new UserWithRole(x.Item1, x.Item2.ToString())).ToList();
+        retVal.ReturnValue = result.Select(x => new UserWithRole(x.Item1, x.Item2?.ToString() ?? "")).ToList();
         return retVal;
     }
 
@@ -475,7 +475,7 @@ public static class AdminLogicUtils
         if (repo == null 
          || auditService == null 
          || session.CurrentUser == null 
-         || session.Status != Status.AUTHORIZED)
+         || session.Status != Status.Authenticated)
         {
             return "Admin service unavailable due to missing dependencies. Check that the database is available.";
         }
@@ -495,7 +495,7 @@ public static class AdminLogicUtils
             {
                 UserEmail       = currentUser.Email,
                 FullName        = currentUser.GetFullName(),
-                EntryType       = AuditEntryEventType.USER_INFORMATION_EDITED,
+                EntryType       = AuditEntryEventType.UserEdited,
                 ChangedProperty = propertyName,
                 OldValue        = oldValue,
                 NewValue        = newValue,

@@ -88,11 +88,11 @@ namespace Pelmemex.Blackberry.BusinessLogic
 
 			PDFGenerator.Initialize();
 			var documentReportContent = new List<PrintItem>();
-			if (_studyData.CurrentProject.PanelType == PanelType.FocusNGS || _studyData.CurrentProject.PanelType == PanelType.Flex || _studyData.CurrentProject.PanelType == PanelType.ImmunoOncology)
+			if (_studyData.CurrentProject.PanelType == PanelType.Target48 || _studyData.CurrentProject.PanelType == PanelType.Flex || _studyData.CurrentProject.PanelType == PanelType.FlexFootprint)
 			{
 				documentReportContent = CertificateOfAnalysis.CreateCertificateOfAnalysis48AndFlex(_studyData.CurrentProject, selectedPanels, "Study", "Olink NPX Signature");
 			}
-			else if (_studyData.CurrentProject.Plates.First().Panel.PanelType == PanelType.Biomarker)
+			else if (_studyData.CurrentProject.Plates.First().Panel.PanelType == PanelType.Focus)
 			{
 				documentReportContent = CertificateOfAnalysis.CreateCertificateOfAnalysisCustom(_studyData.CurrentProject, selectedPanels, "Study", "Olink NPX Signature");
 			}
@@ -142,7 +142,7 @@ namespace Pelmemex.Blackberry.BusinessLogic
 			var runs = _studyData.CurrentProject.Plates.Where(x => x.QCFailed == false && x.PlateErrored == false).ToList();
 			if (selectedPanels!= null && selectedPanels.Any())
 			{
-				runs = _studyData.CurrentProject.Plates.Where(x => selectedPanels.Contains(x.Panel.GUID)).ToList();
+				runs = runs.Where(x => selectedPanels.Contains(x.Panel.GUID)).ToList();
 			}
 			foreach (var run in runs)
 			{

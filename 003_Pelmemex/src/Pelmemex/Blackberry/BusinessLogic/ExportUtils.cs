@@ -113,11 +113,11 @@ namespace Pelmemex.Blackberry.BusinessLogic
                 exportDataConfig.UserName = studyData.OlinkUser.UserName;
 
                 if (fd.DisplayType == "CtValue")
-                    exportDataConfig.DisplayType = PrilaLix.DisplayType.CT;
+                    exportDataConfig.DisplayType = PrilaLix.DisplayType.CtValue;
                 else if (fd.DisplayType == "Quantified")
-                    exportDataConfig.DisplayType = PrilaLix.DisplayType.Concentration;
+                    exportDataConfig.DisplayType = PrilaLix.DisplayType.Quantified;
                 else
-                    exportDataConfig.DisplayType = PrilaLix.DisplayType.NPX;
+                    exportDataConfig.DisplayType = PrilaLix.DisplayType.NPXValue;
 
                 if (fd.RunGUIDs != null && fd.RunGUIDs.Any())
                 {
@@ -134,8 +134,8 @@ namespace Pelmemex.Blackberry.BusinessLogic
 
                 ExportOptions exportOptions = new ExportOptions
                 {
-                    ExportFormat = fd.ExportFileType == 0 ? ExportFormat.Excel : ExportFormat.Text,
-                    ExportLayout = fd.ExportFormat == 0 ? ExportLayout.WideFormat : ExportLayout.LongFormat,
+                    ExportFormat = fd.ExportFileType == 0 ? ExportFormat.Excel : ExportFormat.CSV,
+                    ExportLayout = fd.ExportFormat == 0 ? ExportLayout.Wide : ExportLayout.Long,
                     ExportSamples = fd.ExportSamples,
                     ExportControlSamples = fd.ExportSampleControls,
                     ExportControlAssays = fd.ExportControlAssays,
@@ -260,7 +260,7 @@ namespace Pelmemex.Blackberry.BusinessLogic
             return new ReturnClassFileData
             {
                 FileData = File.ReadAllBytes(options.FilePath),
-                FileType = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet"
+                FileType = "application/pdf"
             };
         }
 
@@ -321,7 +321,7 @@ namespace Pelmemex.Blackberry.BusinessLogic
                         }
                     }
                     System.IO.Directory.CreateDirectory(pathToReportFolder);
-                    pathToSingleFile = pathToReportFolder + filename;
+                    pathToSingleFile = Path.Combine(pathToReportFolder, filename);
                     fd.FilePath = pathToSingleFile;
                 }
                 else
@@ -355,7 +355,7 @@ namespace Pelmemex.Blackberry.BusinessLogic
         {
             var pathToReportFolder = fd.FilePath.Replace(filename, "") +
                                      System.IO.Path.GetFileNameWithoutExtension(filename) + "_" +
-                                     DateTime.Now.ToString("yyyyMMddTHHmmss") + "\\";
+                                     DateTime.Now.ToString("yyyyMMddTHHmmss") + Path.DirectorySeparatorChar;
             return pathToReportFolder;
         }
 

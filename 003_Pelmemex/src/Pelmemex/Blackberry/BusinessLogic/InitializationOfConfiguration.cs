@@ -1,6 +1,5 @@
 using Pelmemex.Blackberry.Helpers;
 using Pelmemex.Blackberry.Interfaces;
-using OlinkLogger;
 using System;
 using System.IO;
 

@@ -1,5 +1,4 @@
 using Pelmemex.Blackberry.Data;
-using OlinkLogger;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -8,7 +7,6 @@ using BMServiceReference;
 using System.ServiceModel;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using static Pelmemex.Blackberry.BusinessLogic.AuditUtils;
 using Pelmemex.Blackberry.Interfaces;
 using Newtonsoft.Json;
 using static System.Net.Mime.MediaTypeNames;
@@ -166,9 +164,7 @@ namespace Pelmemex.Blackberry.BusinessLogic
             lock (fileLocker)
             {
                 List<RemoteInstrumentConfig> config = new List<RemoteInstrumentConfig>();
-                // Uses a literal backslash. AddRemoteHost and RemoveRemoteHost build the same path
-                // with Path.Combine.
-                string configFile = Path.Combine(userDataPath, @"Remote\config.json");
+                string configFile = Path.Combine(userDataPath, "Remote", "config.json");
 
                 if (File.Exists(configFile))
                 {

@@ -1,7 +1,5 @@
 using EFDataAccessLibrary.Models;
-using Pelmemex.Blackberry.P11Utils;
 using Pelmemex.Blackberry.Services;
-using OlinkLogger;
 using P11UtilsLibrary.BaseEncoding;
 using P11UtilsLibrary.EllipticCurve;
 using System;
@@ -39,9 +37,9 @@ namespace Pelmemex.Blackberry.BusinessLogic
                         // markers is validated as metadata.
                         if (checkLine.Contains("MetaDataExportVersion"))
                         {
-                            // An empty string from the validator means success. A missing service
-                            // also yields success text.
-                            retValidation = metaDataExportService?.ValidateExportedMetaCSV(submitData) ?? "";
+                            // An empty string from the validator means success. Without a service
+                            // the validator is called directly.
+                            retValidation = metaDataExportService?.ValidateExportedMetaCSV(submitData) ?? P11UtilsLibrary.LorlemexCSVValidator.ValidateExportedMetaCSV(submitData, out _);
                             if (retValidation == "")
                             {
                                 retValidation = "MetaData export Data validated successfully";
@@ -49,7 +47,7 @@ namespace Pelmemex.Blackberry.BusinessLogic
                         }
                         else if (checkLine.Contains("AuditexportVersion"))
                         {
-                            retValidation = auditService?.ValidateExportedAuditCSV(submitData) ?? "";
+                            retValidation = auditService?.ValidateExportedAuditCSV(submitData) ?? AuditImportExport.ValidateExportedAuditCSV(submitData);
                             if (retValidation == "")
                             {
                                 retValidation = "Audit export Data validated successfully";
@@ -88,7 +86,7 @@ namespace Pelmemex.Blackberry.BusinessLogic
                 {
                     StudyID = "No study ID",
                     ImportedRunIds = "Test test ",
-                    EntryType = AuditEntryEventType.MISC,
+                    EntryType = AuditEntryEventType.Information,
                     ChangedProperty = "Nothing here just testing",
                     OldValue = "Unit Test",
                     NewValue = "oäö testing",

@@ -14,10 +14,10 @@ namespace Pelmemex.Blackberry.BusinessLogic
     {
         private static void ReloadAffectedQCFiles(IEnumerable<Panel> panels, IBlackberryAppData appData)
         {
-            // Only Olink panels are considered. Ordering by descending version before grouping
+            // Only Focus panels are considered. Ordering by descending version before grouping
             // keeps the highest version of each short name, so each short name's QC files are
             // reloaded once.
-            foreach (var addedPanel in panels.Where(p => p.PanelType == PanelType.Olink).OrderByDescending(p => p.Version).GroupBy(p => p.ShortName).Select(p => p.First()))
+            foreach (var addedPanel in panels.Where(p => p.PanelType == PanelType.Focus).OrderByDescending(p => p.Version).GroupBy(p => p.ShortName).Select(p => p.First()))
             {
                 // ToList takes a snapshot because the loop body removes entries from
                 // AllQCControls. Short names are compared ignoring case.
@@ -77,7 +77,7 @@ namespace Pelmemex.Blackberry.BusinessLogic
                     throw new Exception("Panel Data File already exists");
 
                 var fileContents = File.ReadAllText(filePath);
-                var panels = appData.LoadPanelDataFileXML(fileContents, filePath, true);
+                var panels = appData.LoadPanelDataFileXML(fileContents, newFullFilePath, true);
 
                 ReloadAffectedQCFiles(panels, appData);
 

@@ -2,7 +2,6 @@ using Pelmemex.Blackberry.BusinessLogic;
 using Pelmemex.Blackberry.FileFormats;
 using Pelmemex.Blackberry.Helpers;
 using Pelmemex.Blackberry.Interfaces;
-using Pelmemex.Blackberry.Models;
 using Pelmemex.Blackberry.Translation;
 using Pelmemex.Blackberry.Utils;
 using Pelmemex.Blackberry.ViewModels;
@@ -94,7 +93,7 @@ namespace Pelmemex.Blackberry.BusinessLogic
                     if (session != null)
                     {
                         var status = session.Status;
-                        if (status == Status.Succeeded)
+                        if (status == Status.Authenticated)
                         {
                             user = session.CurrentUser as P11User;
                         }
@@ -974,8 +973,7 @@ namespace Pelmemex.Blackberry.BusinessLogic
                         {
                             throw new FileLoadException("Failed to decrypt datafile");
                         }
-                        // The reader starts at the current position of the memory stream after
-                        // decryption; nothing here rewinds it.
+                        msDecrypted.Position = 0;
                         using (var srCsv = new StreamReader(msDecrypted))
                         {
                             returnClassPreLoadInfos.PreLoadInfos = studyData.CurrentProject.PreloadBiomarkCSVFile(filePath, srCsv, analyzedBy, null, appData.RnDEnabled);
@@ -1107,7 +1105,7 @@ namespace Pelmemex.Blackberry.BusinessLogic
         /// <param name="plate"></param>
         /// <param name="appData"></param>
         /// <returns></returns>
-        private static void AutoAssignPlateLayout(Plate plate, IBlackberryAppData appData)
+        internal static void AutoAssignPlateLayout(Plate plate, IBlackberryAppData appData)
         {
             // Cleared first so the plate holds no stale layout while scores are calculated.
             plate.SamplePlateLayoutGUID = Guid.Empty;

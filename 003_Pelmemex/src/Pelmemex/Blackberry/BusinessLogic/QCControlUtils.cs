@@ -5,7 +5,6 @@ using System.Linq;
 using Pelmemex.Blackberry.Data;
 using Pelmemex.Blackberry.Helpers;
 using Pelmemex.Blackberry.Interfaces;
-using Pelmemex.Blackberry.Resources;
 using Pelmemex.Blackberry.Translation;
 using Pelmemex.Blackberry.ViewModels;
 using PrilaLix;
@@ -35,16 +34,25 @@ namespace Pelmemex.Blackberry.BusinessLogic
                     throw new BBInputException("Qc Controle file already exists");
                 }
 
-                var contents = QCSampleHelper.LoadQCControlFile(appData as BlackberryApplicationData, filePath);               
+                // The lot is loaded from its copy in Datafiles, so the loaded QC control keeps
+                // that path; the copy is removed again when the load fails.
+                File.Copy(filePath, destFile);
+                string contents;
+                try
+                {
+                    contents = QCSampleHelper.LoadQCControlFile(appData as BlackberryApplicationData, destFile);
+                }
+                catch
+                {
+                    File.Delete(destFile);
+                    throw;
+                }
 
                 if (contents.Length > 0)
                 {
+                    File.Delete(destFile);
                     throw new FileLoadException("Failed to load Focus QC Control Sample file: " + filePath + ". "
                                                 + contents);
-                }
-                else
-                {
-                    File.Copy(filePath, destFile);
                 }
             }
         }

@@ -76,6 +76,7 @@ namespace Pelmemex.Blackberry.BusinessLogic
                     {
                         throw new FileLoadException("Failed to decrypt datafile");
                     }
+                    memStream.Position = 0;
                     using (var sr = new StreamReader(memStream))
                     {
                         plates = _parameters.Project.ImportBiomarkCSVDataFile(sr, _parameters);

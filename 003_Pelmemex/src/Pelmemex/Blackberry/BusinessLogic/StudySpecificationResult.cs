@@ -36,7 +36,7 @@ namespace Pelmemex.Blackberry.BusinessLogic
                 case ".csv":
                     return new CsvImportSpecification(_project, _userSession);
                 case ".csvx":
-                    return new CsvImportSpecification(_project, _userSession);
+                    return new CsvxImportSpecification(_project, _userSession);
                 case ".zip":
                     return new ZipImportSpecification(_project, _userSession);
                 case ".q100":

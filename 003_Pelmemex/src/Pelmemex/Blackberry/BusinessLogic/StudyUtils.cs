@@ -25,7 +25,7 @@ namespace Pelmemex.Blackberry.BusinessLogic
         {
             return new AppData(() =>
             {
-                return appData.UserSession.Status == AuthenticationLibrary.Session.Status.Active;
+                return appData.UserSession.Status == AuthenticationLibrary.Session.Status.Authenticated;
             },
                 appData.AllPanels,
                 appData.AllQCControls,
@@ -43,15 +43,15 @@ namespace Pelmemex.Blackberry.BusinessLogic
         {
             if (validNormMethods.Count < 1)
             {
-                if (panelType == PanelType.normalized || panelType == PanelType.inflammation ||
-                    panelType == PanelType.mouse_exploratory || panelType == PanelType.target_96)
+                if (panelType == PanelType.Target96)
                 {
-                    validNormMethods.Add(NormalisationMethod.on_target.ToString());
+                    validNormMethods.Add(NormalisationMethod.IPCNormalised.ToString());
+                    validNormMethods.Add(NormalisationMethod.SampleIntensityNormalized.ToString());
                 }
-                else if (panelType == PanelType.GeneExp)
+                else if (panelType == PanelType.Target48 || panelType == PanelType.Flex ||
+                    panelType == PanelType.FlexFootprint || panelType == PanelType.Focus)
                 {
-                    validNormMethods.Add(NormalisationMethod.none.ToString());
-                    validNormMethods.Add(NormalisationMethod.quantile_smoothing.ToString());
+                    validNormMethods.Add(NormalisationMethod.CalibratorNormalized.ToString());
                 }
             }
         }
@@ -327,7 +327,7 @@ namespace Pelmemex.Blackberry.BusinessLogic
                 throw new ArgumentException("No study opened");
             }
 
-            CommonUtils.UpdateString<StudyFile>(studyData.CurrentProject, studyData.OlinkUser, studyData.CurrentArchive, "Study file", nameof(StudyFile.FilePath), studyVM.FilePath, auditHelper: auditHelper);
+            CommonUtils.UpdateString<StudyFile>(studyData.CurrentProject, studyData.OlinkUser, studyData.CurrentArchive, "Study file", nameof(StudyFile.FilePath), studyVM.FilePath, null, auditHelper);
             CommonUtils.UpdateString<Project>(studyData.CurrentProject, studyData.OlinkUser, studyData.CurrentProject, "Study", nameof(Project.Name), studyVM.StudyName, nameof(studyData.CurrentProject.Name), auditHelper);
             CommonUtils.UpdateString<Project>(studyData.CurrentProject, studyData.OlinkUser, studyData.CurrentProject, "Study", nameof(Project.SampleType), studyVM.SampleType, "Sample Type", auditHelper);
             CommonUtils.UpdateString<Project>(studyData.CurrentProject, studyData.OlinkUser, studyData.CurrentProject, "Study", nameof(Project.Comment), studyVM.Comments, "Internal Notes", auditHelper);
@@ -1274,11 +1274,11 @@ namespace Pelmemex.Blackberry.BusinessLogic
 
         /// <summary>
         /// The name holds the save version and the current file time, so successive saves produce
-        /// distinct temp names.
+        /// distinct temp names; the temp file lies beside the study file it replaces.
         /// </summary>
         private static string GenerateTempFilePathForP11(string filePath, int version)
         {
-            return $"{Path.GetFileNameWithoutExtension(filePath)}_SaveVersion_{version}_{DateTime.Now.ToFileTime()}.npx";
+            return Path.Combine(Path.GetDirectoryName(filePath) ?? "", $"{Path.GetFileNameWithoutExtension(filePath)}_SaveVersion_{version}_{DateTime.Now.ToFileTime()}.npx");
         }
 
         /// <summary>
@@ -1286,7 +1286,7 @@ namespace Pelmemex.Blackberry.BusinessLogic
         /// </summary>
         private static string GenerateTempFilePath(string filePath)
         {
-            return $"{Path.GetFileNameWithoutExtension(filePath)}_{DateTime.Now.ToFileTime()}.npx";
+            return Path.Combine(Path.GetDirectoryName(filePath) ?? "", $"{Path.GetFileNameWithoutExtension(filePath)}_{DateTime.Now.ToFileTime()}.npx");
         }
 
         #endregion

@@ -103,7 +103,7 @@ public static class TemplateUtils
                 Guid = Guid.NewGuid(),
                 Name = "New",
                 WellPlate = 96,
-                PanelType = PanelType.MULTIPLEX_4,
+                PanelType = PanelType.Target96,
                 SystemTemplate = false
             };
 

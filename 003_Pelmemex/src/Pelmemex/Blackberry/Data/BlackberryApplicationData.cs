@@ -96,10 +96,10 @@ namespace Pelmemex.Blackberry.Data
         /// </summary>
         void AddIFCMappingForSubPanelType(List<IFCMapping> mappings, PanelType mainPanelType, PanelType subPanelType)
         {
-            if (RnDEnabled && mainPanelType == PanelType.FlexMain)
+            if (RnDEnabled && mainPanelType == PanelType.Flex)
             {
                 // The deep copy is needed because the lambda below mutates PanelType and Name;
-                // without it the original FlexMain mappings would be renamed too.
+                // without it the original Flex mappings would be renamed too.
                 IList<IFCMapping> copy = Common.CreateDeepCopyNoAttr<IList<IFCMapping>>(mappings.Where(x => x.PanelType == mainPanelType).ToList());
                 _systemPlateMappings.AddRange(copy.Select(c =>
                 {
@@ -136,7 +136,7 @@ namespace Pelmemex.Blackberry.Data
 
             // Runs only after every mapping is added, so a duplicate throw above skips footprint
             // creation entirely.
-            AddIFCMappingForSubPanelType(mappings, PanelType.FlexMain, PanelType.FlexFootprint); // add Flex footprint if RnD
+            AddIFCMappingForSubPanelType(mappings, PanelType.Flex, PanelType.FlexFootprint); // add Flex footprint if RnD
         }
 
         public void AddBlackberryQCControl(IQCControl qCControl)
@@ -165,7 +165,7 @@ namespace Pelmemex.Blackberry.Data
                     ChecksForTarget96Panel(xmlPanel);
                     break;
                 case PanelType.FlexFootprint:
-                case PanelType.FlexMain:
+                case PanelType.Flex:
                     ChecksForFlexPanel(xmlPanel);
                     break;
             }
@@ -266,11 +266,11 @@ namespace Pelmemex.Blackberry.Data
                 // if no datafile node then assume it is a single file datafile element
                 foreach (XmlNode versionNode in xmlDoc.DocumentElement.SelectNodes("datafile"))
                 {
-                    // Only under RnD, a FlexMain panel also gets a footprint copy, loaded before
+                    // Only under RnD, a Flex panel also gets a footprint copy, loaded before
                     // the main panel itself.
                     if(xmlDoc.DocumentElement.SelectNodes("paneltype")[0] != null
                         && Enum.TryParse(xmlDoc.DocumentElement.SelectNodes("paneltype")[0].InnerText, true, out PanelType paneltype)
-                        && paneltype == PanelType.FlexMain && RnDEnabled) // re-create Flex footprint
+                        && paneltype == PanelType.Flex && RnDEnabled) // re-create Flex footprint
                     {
                         var footprintNode = CopyNodeAndChangeToPanelType(xmlDoc.DocumentElement, PanelType.FlexFootprint);
                         // Suffixing both the name and the sn attribute keeps the footprint from
@@ -333,7 +333,7 @@ namespace Pelmemex.Blackberry.Data
             // replace old names with the new names
             foreach (var template in data)
             {
-                if (template.PanelType == PanelType.Target48 || template.PanelType == PanelType.FlexMain)
+                if (template.PanelType == PanelType.Target48 || template.PanelType == PanelType.Flex)
                 {
                     foreach (var well in template.SampleWells)
                     {

@@ -19,9 +19,6 @@ namespace Pelmemex.Blackberry.Data
             QCControlPanelInfo result = new QCControlPanelInfo();
             using (FileStream stream = File.OpenRead(filepath))
             {
-                // EPPlus requires a license context to be set before a package is opened.
-                ExcelPackage.LicenseContext = OfficeOpenXml.LicenseContext.NonCommercial;
-
                 var package = new ExcelPackage(stream);
                 ExcelWorksheet webWorksheet = package.Workbook.Worksheets.First();
 

@@ -124,7 +124,7 @@ namespace Pelmemex.Blackberry.Data
 
             if (panelTtype == PanelType.None)
             {
-                throw new OlinkException("None Product/(panletype) is provided", OlinkExceptionType.InvalidArgument);
+                throw new LorlemexException("None Product/(panletype) is provided", LorlemexExceptionType.NoValidPanelTypeIsProvided);
             }
 
             CurrentArchive = new StudyFile

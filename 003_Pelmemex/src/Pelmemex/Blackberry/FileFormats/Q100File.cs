@@ -191,6 +191,7 @@ namespace Pelmemex.Blackberry.FileFormats
                     {
                         throw new FileLoadException("Failed to decrypte data file");
                     }
+                    decryptedStream.Position = 0;
                     return decryptedStream;
                 }
             }

@@ -110,7 +110,7 @@ namespace Pelmemex.Blackberry.FileFormats
             {
                 using (ZipArchive archive = ZipFile.Open(this.FilePath, ZipArchiveMode.Read))
                 {
-                    return archive.Entries.Where(x => Path.GetExtension(x.FullName).ToLower() == ".zip" || Path.GetExtension(x.FullName).ToLower() == ".q100").Select(x => x.FullName);
+                    return archive.Entries.Where(x => Path.GetExtension(x.FullName).ToLower() == ".zip" || Path.GetExtension(x.FullName).ToLower() == ".q100").Select(x => x.FullName).ToList();
                 }
             }
         }

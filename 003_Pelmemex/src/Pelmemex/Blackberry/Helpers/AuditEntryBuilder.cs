@@ -1,4 +1,3 @@
-using Pelmemex.Blackberry.DataModel;
 using Pelmemex.Blackberry.Interfaces;
 using Pelmemex.Blackberry.Services;
 using System;

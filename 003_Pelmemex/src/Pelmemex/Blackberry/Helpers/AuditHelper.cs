@@ -132,7 +132,7 @@ namespace Pelmemex.Blackberry.Helpers
             AuditEntry entry = new AuditEntry();
             entry.StudyID = project.GUID.ToString("D");
             entry.StudyName = project.Name;
-            entry.EntryType = AuditEntryEventType.New;
+            entry.EntryType = AuditEntryEventType.Create;
             entry.Description = "Study created";
             return new AuditEntryBuilder(entry, _auditService);
         }
@@ -177,7 +177,7 @@ namespace Pelmemex.Blackberry.Helpers
             if (currentUser != null)
             {
                 // "Unknown user" is used only when Email is null. An empty Email is kept as is.
-                _auditService?.P11LogAuditData(new AuditEntry(AuditEntryEventType.RegisterUser, (currentUser.Email ?? "Unknown user") + " registered user " + userEmail, currentUser.Email, currentUser.GetFullName()));
+                _auditService?.P11LogAuditData(new AuditEntry(AuditEntryEventType.UserEdited, (currentUser.Email ?? "Unknown user") + " registered user " + userEmail, currentUser.Email, currentUser.GetFullName()));
             }
         }
         /// <summary>
@@ -187,7 +187,7 @@ namespace Pelmemex.Blackberry.Helpers
         /// </summary>
         public AuditEntryBuilder LogUserNotFoundLoginFailed(string userAuthEmail, string computerName)
         {
-            var entry = new AuditEntry(AuditEntryEventType.LoginFailure,
+            var entry = new AuditEntry(AuditEntryEventType.LoginFailed,
                     "Login failed, wrong username (" + userAuthEmail + ") or password, on host " + computerName,
                     "", "");
 
@@ -199,40 +199,40 @@ namespace Pelmemex.Blackberry.Helpers
         /// </summary>
         public AuditEntryBuilder LogUserLoginFailed(IP11User user, String description)
         {
-            var entry = new AuditEntry(AuditEntryEventType.LoginFailure, description, user.Email, user.GetFullName());
+            var entry = new AuditEntry(AuditEntryEventType.LoginFailed, description, user.Email, user.GetFullName());
             return new AuditEntryBuilder(entry, _auditService); ;
         }
         /// <summary>
-        /// Locked-out attempts share the LoginFailure type with wrong-password attempts and differ
+        /// Locked-out attempts share the LoginFailed type with wrong-password attempts and differ
         /// only in text.
         /// </summary>
         public AuditEntryBuilder LogUserLoginLocked(IP11User user, string computerName)
         {
-            var entry = new AuditEntry(AuditEntryEventType.LoginFailure, "Login failed, user " + user.Email + " is locked out, on host " + computerName,
+            var entry = new AuditEntry(AuditEntryEventType.LoginFailed, "Login failed, user " + user.Email + " is locked out, on host " + computerName,
                     user.Email, user.GetFullName());
             return new AuditEntryBuilder(entry, _auditService);
         }
         /// <summary>
-        /// All three success variants use LoginSuccess. Only the description distinguishes them, so
+        /// All three success variants use Login. Only the description distinguishes them, so
         /// choose the method by the text it records.
         /// </summary>
         public AuditEntryBuilder LogUserLoginSuccess(IP11User user, string computerName)
         {
-            var entry = new AuditEntry(AuditEntryEventType.LoginSuccess,
+            var entry = new AuditEntry(AuditEntryEventType.Login,
                     "Successful login for user " + user.Email + ", user is required to reset password, on host " + computerName,
                     user.Email, user.GetFullName());
             return new AuditEntryBuilder(entry, _auditService);
         }
         public AuditEntryBuilder LogUserLoginSuccessRestPass(IP11User user, string computerName)
         {
-            var entry = new AuditEntry(AuditEntryEventType.LoginSuccess,
+            var entry = new AuditEntry(AuditEntryEventType.Login,
                     "Successful login for user " + user.Email + ", password is too old, user is required to reset password, on host " + computerName,
                     user.Email, user.GetFullName());
             return new AuditEntryBuilder(entry, _auditService);
         }
         public AuditEntryBuilder LogUserLoginSuccessWithEmail(IP11User user, string computerName)
         {
-            var entry = new AuditEntry(AuditEntryEventType.LoginSuccess,
+            var entry = new AuditEntry(AuditEntryEventType.Login,
                     "Successful login for user " + user.Email + " on host " + computerName,
                     user.Email, user.GetFullName());
             return new AuditEntryBuilder(entry, _auditService);
@@ -244,7 +244,7 @@ namespace Pelmemex.Blackberry.Helpers
         {
             // Arguments are passed in the order GetFullName(), then "", to the constructor's third
             // and fourth parameters.
-            var entry = new AuditEntry(AuditEntryEventType.UpdateUser, "User " + user.Email + " changed password",
+            var entry = new AuditEntry(AuditEntryEventType.UserEdited, "User " + user.Email + " changed password",
                     user.GetFullName(), "");
             return new AuditEntryBuilder(entry, _auditService);
         }
@@ -253,14 +253,14 @@ namespace Pelmemex.Blackberry.Helpers
             // currentUser?.Email yields null for a null currentUser, and string concatenation
             // turns that into empty text, so the line starts with " reset password". user must not
             // be null. The constructor receives empty strings for its third and fourth arguments.
-            var entry = new AuditEntry(AuditEntryEventType.UpdateUser, currentUser?.Email + " reset password for user " + user.Email,
+            var entry = new AuditEntry(AuditEntryEventType.UserEdited, currentUser?.Email + " reset password for user " + user.Email,
                     "", "");
             return new AuditEntryBuilder(entry, _auditService);
         }
         public AuditEntryBuilder LogUserEdited(IP11User currentUser, IP11User user)
         {
             // currentUser must not be null here; only its Email is null-guarded.
-            var entry = new AuditEntry(AuditEntryEventType.RegisterUser, (currentUser.Email ?? "Unknown user") + " registered user " + user.Email,
+            var entry = new AuditEntry(AuditEntryEventType.UserEdited, (currentUser.Email ?? "Unknown user") + " registered user " + user.Email,
                     currentUser.Email, currentUser.GetFullName());
             return new AuditEntryBuilder(entry, _auditService);
         }
@@ -273,7 +273,7 @@ namespace Pelmemex.Blackberry.Helpers
             entry.StudyID = project.GUID.ToString("D");
             entry.StudyName = project.Name;
             entry.ImportedRunIds = project.ImportedRunIds;
-            entry.EntryType = AuditEntryEventType.ApproveReport;
+            entry.EntryType = AuditEntryEventType.Approve;
             // This fixed property name marks QC review approval, independent of the plate.
             entry.ChangedProperty = "QCReviewComplete";
             entry.Description = "Approved QC review for plate " + plate.Name;
@@ -305,7 +305,7 @@ namespace Pelmemex.Blackberry.Helpers
             entry.StudyID = project.GUID.ToString("D");
             entry.StudyName = project.Name;
             entry.ImportedRunIds = project.ImportedRunIds;
-            entry.EntryType = AuditEntryEventType.UpdateString;
+            entry.EntryType = AuditEntryEventType.Modify;
             entry.ChangedProperty = "Plate Normalization";
             // OldValue is read from the plate itself, so this must be called before the plate's
             // normalisation method is changed, or the old and new values will match.
@@ -339,9 +339,9 @@ namespace Pelmemex.Blackberry.Helpers
             entry.StudyID = project.GUID.ToString("D");
             entry.StudyName = project.Name;
             entry.ImportedRunIds = project.ImportedRunIds;
-            entry.EntryType = AuditEntryEventType.RemovedPlate;
+            entry.EntryType = AuditEntryEventType.Delete;
             entry.ChangedProperty = "Removed plate";
-            // RemovedPlate with ChangedProperty "Removed plate" separates this from manifest
+            // Delete with ChangedProperty "Removed plate" separates this from manifest
             // removal, which shares the type.
             entry.Description = "Removed plate " + plateName + " - " + reason;
             return new AuditEntryBuilder(entry, _auditService);
@@ -355,9 +355,9 @@ namespace Pelmemex.Blackberry.Helpers
             entry.StudyID = project.GUID.ToString("D");
             entry.StudyName = project.Name;
             entry.ImportedRunIds = project.ImportedRunIds;
-            entry.EntryType = AuditEntryEventType.RemovedPlate;
+            entry.EntryType = AuditEntryEventType.Delete;
             entry.ChangedProperty = "Remove sample plate manifest";
-            // This shares the RemovedPlate type with LogRemovedPlate; ChangedProperty tells them
+            // This shares the Delete type with LogRemovedPlate; ChangedProperty tells them
             // apart.
             entry.Description = "Remove sample plate manifest " + plate + " : " + reason;
             return new AuditEntryBuilder(entry, _auditService);
@@ -371,7 +371,7 @@ namespace Pelmemex.Blackberry.Helpers
             entry.StudyID = project.GUID.ToString("D");
             entry.StudyName = project.Name;
             entry.ImportedRunIds = project.ImportedRunIds;
-            entry.EntryType = AuditEntryEventType.UpdateString;
+            entry.EntryType = AuditEntryEventType.Modify;
             entry.OldValue = oldName;
             // The new name is read from the project, so call this after the rename has been
             // applied, passing the name it had before.
@@ -405,7 +405,7 @@ namespace Pelmemex.Blackberry.Helpers
             entry.StudyID = project.GUID.ToString("D");
             entry.StudyName = project.Name;
             entry.ImportedRunIds = project.ImportedRunIds;
-            entry.EntryType = AuditEntryEventType.ChangePanelFile;
+            entry.EntryType = AuditEntryEventType.PanelEdited;
             entry.OldValue = oldPlatePanel;
             entry.NewValue = newPanel;
             // plateName appears only in the description. OldValue and NewValue hold the panel
@@ -448,7 +448,7 @@ namespace Pelmemex.Blackberry.Helpers
             entry.StudyID = project.GUID.ToString("D");
             entry.StudyName = project.Name;
             entry.ImportedRunIds = project.ImportedRunIds;
-            entry.EntryType = AuditEntryEventType.UpdateString;
+            entry.EntryType = AuditEntryEventType.Modify;
             entry.ChangedProperty = "Changed plate manifest";
             // Old value is always recorded as empty; the earlier manifest is not looked up.
             entry.OldValue = "";
@@ -466,7 +466,7 @@ namespace Pelmemex.Blackberry.Helpers
             entry.StudyID = project.GUID.ToString("D");
             entry.StudyName = project.Name;
             entry.ImportedRunIds = project.ImportedRunIds;
-            entry.EntryType = AuditEntryEventType.UpdateString;
+            entry.EntryType = AuditEntryEventType.Modify;
             entry.ChangedProperty = "Sample type";
             // The old type is read from the sample, so call this before assigning newType.
             // sample.Type and sample.Plate must not be null.
@@ -484,7 +484,7 @@ namespace Pelmemex.Blackberry.Helpers
             entry.StudyID = project.GUID.ToString("D");
             entry.StudyName = project.Name;
             entry.ImportedRunIds = project.ImportedRunIds;
-            entry.EntryType = AuditEntryEventType.UserFailDatapoint;
+            entry.EntryType = AuditEntryEventType.Failed;
             entry.ChangedProperty = sample.Plate.Name;
             // The assay name is taken from dp.Assay.ShortName, so dp and its Assay must not be
             // null.
@@ -561,7 +561,7 @@ namespace Pelmemex.Blackberry.Helpers
             entry.StudyID = project.GUID.ToString("D");
             entry.StudyName = project.Name;
             entry.ImportedRunIds = project.ImportedRunIds;
-            entry.EntryType = AuditEntryEventType.UserFailDatapoint;
+            entry.EntryType = AuditEntryEventType.Failed;
             entry.ChangedProperty = sample.Plate.Name;
             entry.Description = $"Marked sample {sample.Name} ({sample.Plate.Name}), assay {assayShortName} as user failed. Reason: {reason}";
             return new AuditEntryBuilder(entry, _auditService);
@@ -575,7 +575,7 @@ namespace Pelmemex.Blackberry.Helpers
             entry.StudyID = project.GUID.ToString("D");
             entry.StudyName = project.Name;
             entry.ImportedRunIds = project.ImportedRunIds;
-            entry.EntryType = AuditEntryEventType.UserSetDatapointValid;
+            entry.EntryType = AuditEntryEventType.Valid;
             entry.ChangedProperty = sample.Plate.Name;
             entry.Description = $"Marked datapoint for sample {sample.Name} ({sample.Plate.Name}), assay {assayShortName} as user valid. Reason: {reason}";
             return new AuditEntryBuilder(entry, _auditService);
@@ -592,7 +592,7 @@ namespace Pelmemex.Blackberry.Helpers
             entry.StudyID = project.GUID.ToString("D");
             entry.StudyName = project.Name;
             entry.ImportedRunIds = project.ImportedRunIds;
-            entry.EntryType = AuditEntryEventType.UserFailDatapoint;
+            entry.EntryType = AuditEntryEventType.Failed;
             entry.ChangedProperty = sample.Plate.Name;
             entry.Description = $"Marked sample {sample.Name} ({sample.Plate.Name}), assay {assayShortName} as user failed. Reason: {reason}";
             return new AuditEntryBuilder(entry, _auditService);
@@ -606,7 +606,7 @@ namespace Pelmemex.Blackberry.Helpers
             entry.StudyID = project.GUID.ToString("D");
             entry.StudyName = project.Name;
             entry.ImportedRunIds = project.ImportedRunIds;
-            entry.EntryType = AuditEntryEventType.UserSetDatapointValid;
+            entry.EntryType = AuditEntryEventType.Valid;
             entry.ChangedProperty = sample.Plate.Name;
             entry.Description = $"Marked datapoint for sample {sample.Name} ({sample.Plate.Name}), assay {assayShortName} as user valid. Reason: {reason}";
             return new AuditEntryBuilder(entry, _auditService);
@@ -623,7 +623,7 @@ namespace Pelmemex.Blackberry.Helpers
             entry.StudyID = project.GUID.ToString("D");
             entry.StudyName = project.Name;
             entry.ImportedRunIds = project.ImportedRunIds;
-            entry.EntryType = AuditEntryEventType.UserFailDatapoint;
+            entry.EntryType = AuditEntryEventType.Failed;
             entry.ChangedProperty = modifiedAssayName;
             entry.Description = "Marked all datapoints for assay " + modifiedAssayName + " as user failed. Reason: " + reason;
             return new AuditEntryBuilder(entry, _auditService);
@@ -637,7 +637,7 @@ namespace Pelmemex.Blackberry.Helpers
             entry.StudyID = project.GUID.ToString("D");
             entry.StudyName = project.Name;
             entry.ImportedRunIds = project.ImportedRunIds;
-            entry.EntryType = AuditEntryEventType.UserSetDatapointValid;
+            entry.EntryType = AuditEntryEventType.Valid;
             entry.ChangedProperty = modifiedAssayName;
             entry.Description = "Marked all datapoints for assay " + modifiedAssayName + " as user valid. Reason: " + reason;
             return new AuditEntryBuilder(entry, _auditService);
@@ -652,7 +652,7 @@ namespace Pelmemex.Blackberry.Helpers
             entry.StudyID = project.GUID.ToString("D");
             entry.StudyName = project.Name;
             entry.ImportedRunIds = project.ImportedRunIds;
-            entry.EntryType = AuditEntryEventType.QCExclude;
+            entry.EntryType = AuditEntryEventType.Exclude;
             // Include and exclude entries key on the sample name rather than the plate name used
             // by the fail and valid entries.
             entry.ChangedProperty = sample.Name;
@@ -668,7 +668,7 @@ namespace Pelmemex.Blackberry.Helpers
             entry.StudyID = project.GUID.ToString("D");
             entry.StudyName = project.Name;
             entry.ImportedRunIds = project.ImportedRunIds;
-            entry.EntryType = AuditEntryEventType.QCInclude;
+            entry.EntryType = AuditEntryEventType.Include;
             entry.ChangedProperty = sample.Name;
             entry.Description = $"Marked sample {sample.Name} ({sample.Plate.Name}) as included to QC";
             return new AuditEntryBuilder(entry, _auditService);
@@ -683,7 +683,7 @@ namespace Pelmemex.Blackberry.Helpers
             entry.StudyID = project.GUID.ToString("D");
             entry.StudyName = project.Name;
             entry.ImportedRunIds = project.ImportedRunIds;
-            entry.EntryType = AuditEntryEventType.UpdateString;
+            entry.EntryType = AuditEntryEventType.Modify;
             entry.ChangedProperty = "Sample name";
             entry.OldValue = originalName;
             entry.NewValue = sampleOriginalName;
@@ -700,7 +700,7 @@ namespace Pelmemex.Blackberry.Helpers
             entry.StudyID = project.GUID.ToString("D");
             entry.StudyName = project.Name;
             entry.ImportedRunIds = project.ImportedRunIds;
-            entry.EntryType = AuditEntryEventType.UpdateString;
+            entry.EntryType = AuditEntryEventType.Modify;
             entry.ChangedProperty = "Sample type";
             entry.OldValue = oldValue;
             entry.NewValue = newValue;
@@ -717,7 +717,7 @@ namespace Pelmemex.Blackberry.Helpers
             entry.StudyID = project.GUID.ToString("D");
             entry.StudyName = project.Name;
             entry.ImportedRunIds = project.ImportedRunIds;
-            entry.EntryType = AuditEntryEventType.UpdateString;
+            entry.EntryType = AuditEntryEventType.Modify;
             entry.ChangedProperty = "Sample control template";
             // The previous template is not recorded; OldValue is always empty.
             entry.OldValue = "";
@@ -733,7 +733,7 @@ namespace Pelmemex.Blackberry.Helpers
             entry.StudyID = project.GUID.ToString("D");
             entry.StudyName = project.Name;
             entry.ImportedRunIds = project.ImportedRunIds;
-            entry.EntryType = AuditEntryEventType.UserFailDatapoint;
+            entry.EntryType = AuditEntryEventType.Failed;
             entry.ChangedProperty = sample.Plate.Name;
             entry.Description = $"Marked sample {sample.Name} ({sample.Plate.Name}) as user failed. Reason: {reason}";
             return new AuditEntryBuilder(entry, _auditService); ;
@@ -746,7 +746,7 @@ namespace Pelmemex.Blackberry.Helpers
             entry.StudyID = project.GUID.ToString("D");
             entry.StudyName = project.Name;
             entry.ImportedRunIds = project.ImportedRunIds;
-            entry.EntryType = AuditEntryEventType.UserSetDatapointValid;
+            entry.EntryType = AuditEntryEventType.Valid;
             entry.ChangedProperty = sample.Plate.Name;
             entry.Description = $"Marked sample {sample.Name} ({sample.Plate.Name}) as user valid. Reason: {reason}";
             return new AuditEntryBuilder(entry, _auditService); ;
@@ -765,7 +765,7 @@ namespace Pelmemex.Blackberry.Helpers
             entry.StudyID = project.GUID.ToString("D");
             entry.StudyName = project.Name;
             entry.ImportedRunIds = project.ImportedRunIds;
-            entry.EntryType = AuditEntryEventType.UserSetDatapointValid;
+            entry.EntryType = AuditEntryEventType.Valid;
             entry.ChangedProperty = plateName;
             entry.Description = "Marked plate " + plateName + " as user valid. Reason: " + reason;
             return new AuditEntryBuilder(entry, _auditService);
@@ -778,7 +778,7 @@ namespace Pelmemex.Blackberry.Helpers
             entry.StudyID = project.GUID.ToString("D");
             entry.StudyName = project.Name;
             entry.ImportedRunIds = project.ImportedRunIds;
-            entry.EntryType = AuditEntryEventType.UserFailDatapoint;
+            entry.EntryType = AuditEntryEventType.Failed;
             entry.ChangedProperty = plateName;
             entry.Description = "Marked plate " + plateName + " as user failed. Reason: " + reason;
             return new AuditEntryBuilder(entry, _auditService);
@@ -795,7 +795,7 @@ namespace Pelmemex.Blackberry.Helpers
             entry.StudyID = project.GUID.ToString("D");
             entry.StudyName = project.Name;
             entry.ImportedRunIds = project.ImportedRunIds;
-            entry.EntryType = AuditEntryEventType.UpdateString;
+            entry.EntryType = AuditEntryEventType.Modify;
             entry.ChangedProperty = changedProperty;
             entry.OldValue = oldValue;
             entry.NewValue = newValue;
@@ -885,32 +885,32 @@ namespace Pelmemex.Blackberry.Helpers
         public AuditEntryBuilder LogSetDatapointAsFailed(Project project, Sample sample, DataPoint dp, string reason)
         {
             // Shares the helper with LogSetDatapointAsValid; only the event type differs.
-            return LogDatapointFailed(project, sample, dp, reason, AuditEntryEventType.UserFailDatapoint);
+            return LogDatapointFailed(project, sample, dp, reason, AuditEntryEventType.Failed);
 
         }
         public AuditEntryBuilder LogSetDatapointAsValid(Project project, Sample sample, DataPoint dp, string reason)
         {
-            return LogDatapointFailed(project, sample, dp, reason, AuditEntryEventType.UserSetDatapointValid);
+            return LogDatapointFailed(project, sample, dp, reason, AuditEntryEventType.Valid);
         }
         public AuditEntryBuilder LogSetSampleAsFailed(Project project, Sample sample, string reason)
         {
             // The sample-level entry has no assay in the text.
-            return LogSampleFailed(project, sample, reason, AuditEntryEventType.UserFailDatapoint);
+            return LogSampleFailed(project, sample, reason, AuditEntryEventType.Failed);
         }
         public AuditEntryBuilder LogSetSampleAsValid(Project project, Sample sample, string reason)
         {
-            return LogSampleFailed(project, sample, reason, AuditEntryEventType.UserSetDatapointValid);
+            return LogSampleFailed(project, sample, reason, AuditEntryEventType.Valid);
         }
 
 
         public AuditEntryBuilder LogSetPlateAsFailed(Project project, Plate plate, string reason)
         {
             // The plate-level entry routes through LogPlateFailed with the fail event type.
-            return LogPlateFailed(project, plate, reason, AuditEntryEventType.UserFailDatapoint);
+            return LogPlateFailed(project, plate, reason, AuditEntryEventType.Failed);
         }
         public AuditEntryBuilder LogSetPlateAsValid(Project project, Plate plate, string reason)
         {
-            return LogPlateFailed(project, plate, reason, AuditEntryEventType.UserSetDatapointValid);
+            return LogPlateFailed(project, plate, reason, AuditEntryEventType.Valid);
         }
     }
 }

@@ -20,9 +20,7 @@ namespace Pelmemex.Blackberry.Helpers
         /// </summary>
         public static void SetIfActivateOctaveMenue(IBlackberryAppData applicationData, string configFolder, bool user)
         {
-            // The path is joined with a literal backslash rather than Path.Combine, so it assumes
-            // Windows separators and a folder given without a trailing separator.
-            string currentProfileConfigFilePath = configFolder + @"\" + OctaveConfigFile;
+            string currentProfileConfigFilePath = Path.Combine(configFolder, OctaveConfigFile);
 
             // Reset first so that the flag is false whenever the file is missing, cannot be read
             // or does not match. A value from an earlier call never survives.
@@ -66,14 +64,14 @@ namespace Pelmemex.Blackberry.Helpers
             // cannot be exported.
             if (studyData.CurrentProject.SelectedQCControls.Count == 0)
             {
-                throw new OlinkException("Could not export data: \n No Octave Sample Control file exists", OlinkExceptionType.OctaveControlLotNotLoaded1);
+                throw new LorlemexException("Could not export data: \n No Octave Sample Control file exists", LorlemexExceptionType.MissingSampleControlfile);
             }
 
             // Every control-lot lookup below is keyed by a single panel short name, so a project
             // whose plates come from more than one panel is rejected up front.
             if (HasMultiplePanels(studyData.CurrentProject))
             {
-                throw new OlinkException("Could not export data: \n Multiple panels not allowed for Octave", OlinkExceptionType.OctaveMultiplePanels);
+                throw new LorlemexException("Could not export data: \n Multiple panels not allowed for Octave", LorlemexExceptionType.MultiplePanelsNotAllowed);
             }
 
             // When no target path is given, a random name is generated in the temporary data
@@ -92,8 +90,6 @@ namespace Pelmemex.Blackberry.Helpers
                 // not a workbook.
                 options.FilePath += ".xlsx";
             }
-
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
 
             // The current culture's list separator acts as the field delimiter. For example, it is
             // ',' for English cultures and ';' for many European cultures, where ',' is the
@@ -174,7 +170,7 @@ namespace Pelmemex.Blackberry.Helpers
 
                                 writer.Write($"{sample.Name}" + csvList);
                                 writer.Write($"{sample.PlatePosition.Position}{csvList}");
-                                writer.Write($"{assay.OlinkID}" + csvList);
+                                writer.Write($"{assay.LorlemexID}" + csvList);
                                 writer.Write($"{assay.UniprotID}" + csvList);
                                 writer.Write($"{assay.ShortName}" + csvList);
                                 writer.Write($"{missingFrequency[assay].ToString("0.00000", numberFormatInfo)}");
@@ -239,20 +235,20 @@ namespace Pelmemex.Blackberry.Helpers
                                 var lodSwitch = false;
 
                                 // Outside the quantification range, the quantified value depends
-                                // on the display option. With npx it is kept as is. With ppq it is
+                                // on the display option. With ActualValue it is kept as is. With LOD it is
                                 // replaced by the 4PL value at the assay's max LOD, and the
-                                // replacement flag is set. With concentration it is blanked.
+                                // replacement flag is set. With NaN it is blanked.
                                 if (datapoint.NpxValue < datapoint.Assay.LLOQ || datapoint.NpxValue > datapoint.Assay.ULOQ)
                                 {
                                     switch (studyData.CurrentProject.DataDisplayOption)
                                     {
-                                        case DataDisplayOption.npx:
+                                        case DataDisplayOption.ActualValue:
                                             break;
-                                        case DataDisplayOption.ppq:
+                                        case DataDisplayOption.LOD:
                                             result = DataPoint.Calculate4PL(datapoint.Assay.MaxLOD, datapoint.Assay).ToString("0.00000", numberFormatInfo);
                                             lodSwitch = true;
                                             break;
-                                        case DataDisplayOption.concentration:
+                                        case DataDisplayOption.NaN:
                                             result = "";
                                             break;
                                     }
@@ -296,7 +292,7 @@ namespace Pelmemex.Blackberry.Helpers
                                     // The expected value for a control sample is the lot mean for
                                     // this control type and assay. It throws if the lot has no
                                     // entry for them.
-                                    writer.Write($"{studyData.CurrentProject.SelectedQCControls[panel].ControlSampleQCs[sample.Type][assay.OlinkID].Mean.ToString("0.00000", numberFormatInfo)}");
+                                    writer.Write($"{studyData.CurrentProject.SelectedQCControls[panel].ControlSampleQCs[sample.Type][assay.LorlemexID].Mean.ToString("0.00000", numberFormatInfo)}");
                                     writer.Write(csvList);
                                 }
                                 else
@@ -389,12 +385,12 @@ namespace Pelmemex.Blackberry.Helpers
             // after the table setup.
             if (project != null && project.SelectedQCControls.Count == 0)
             {
-                throw new OlinkException("Could not print report: \n No Octave Sample Control file exists", OlinkExceptionType.OctaveControlLotNotLoaded1);
+                throw new LorlemexException("Could not print report: \n No Octave Sample Control file exists", LorlemexExceptionType.MissingSampleControlfile);
             }
 
             if (project != null && HasMultiplePanels(project))
             {
-                throw new OlinkException("Could not export data: \n Multiple panels not allowed for Octave", OlinkExceptionType.OctaveMultiplePanels);
+                throw new LorlemexException("Could not export data: \n Multiple panels not allowed for Octave", LorlemexExceptionType.MultiplePanelsNotAllowed);
             }
 
             Dictionary<Panel, List<Plate>> dictionary = new Dictionary<Panel, List<Plate>>();
@@ -522,9 +518,9 @@ namespace Pelmemex.Blackberry.Helpers
                                    where smpl.Type == SampleType.Sample
                                    select smpl).ToList();
                     // Every plate must have been normalized before a report can be produced.
-                    if (plate.NormalisationMethod == NormalisationMethod.none)
+                    if (plate.NormalisationMethod == NormalisationMethod.None)
                     {
-                        throw new OlinkException("Could not print report: \n Some runs have not been analyzed yet. Perform NPX calculation before continuing.", OlinkExceptionType.OctaveNormalizeMethodMissing);
+                        throw new LorlemexException("Could not print report: \n Some runs have not been analyzed yet. Perform NPX calculation before continuing.", LorlemexExceptionType.ExportError);
                     }
 
                     // Only the first plate's normalization method is recorded for the panel.
@@ -650,7 +646,7 @@ namespace Pelmemex.Blackberry.Helpers
                                                 select smpl);
                         }
 
-                        var cv = sampleList.AssayCV(cvAssay, true);
+                        var cv = Statistics.AssayCV(sampleList, cvAssay, true);
                         if (!double.IsNaN(cv))
                         {
                             controlSampleCVs[cvAssay].Add(cv);
@@ -768,9 +764,9 @@ namespace Pelmemex.Blackberry.Helpers
                     var intraCVDistributions = new List<List<int>>();
                     var panelPlates = dictionary[panel];
                     // These run-metric values are overwritten for each assay below, so they only
-                    // matter in that Last throws when no matching median metric exists.
-                    var interCV = project.RunMetrics[panel][DisplayType.Median].Last(rm => rm.NormalizationMethod == panelPlates[0].NormalisationMethod.GetDisplayName()).InterCV;
-                    var intraCV = project.RunMetrics[panel][DisplayType.Median].Last(rm => rm.NormalizationMethod == panelPlates[0].NormalisationMethod.GetDisplayName()).IntraCV;
+                    // matter in that Last throws when no matching quantified metric exists.
+                    var interCV = project.RunMetrics[panel][DisplayType.Quantified].Last(rm => rm.NormalizationMethod == panelPlates[0].NormalisationMethod.GetDisplayName()).InterCV;
+                    var intraCV = project.RunMetrics[panel][DisplayType.Quantified].Last(rm => rm.NormalizationMethod == panelPlates[0].NormalisationMethod.GetDisplayName()).IntraCV;
 
                     foreach (var assay in panel.Assays.Where(ass => !ass.InternalControl))
                     {
@@ -783,7 +779,7 @@ namespace Pelmemex.Blackberry.Helpers
                         {
                             if (plate.Samples.Values.Count((Sample smpl) => smpl.Type == controlSample) > 0)
                             {
-                                controlCVs.Add(plate.Samples.Values.Where((Sample smpl) => smpl.Type == controlSample).ToList().AssayCV(assay, true));
+                                controlCVs.Add(Statistics.AssayCV(plate.Samples.Values.Where((Sample smpl) => smpl.Type == controlSample).ToList(), assay, true));
                             }
                         }
 
@@ -823,11 +819,11 @@ namespace Pelmemex.Blackberry.Helpers
                     // missing-controls problem.
                     try
                     {
-                        intraCVDistribution = plate.AssayCV.ToList().IntraCVDistribution();
+                        intraCVDistribution = Statistics.IntraCVDistribution(plate.AssayCV.ToList());
                     }
                     catch (Exception)
                     {
-                        throw new OlinkException("Could not print report: \nNo AssayCV Check that Controls are specified in the plate layout.", OlinkExceptionType.OctaveNoAssayCVs);
+                        throw new LorlemexException("Could not print report: \nNo AssayCV Check that Controls are specified in the plate layout.", LorlemexExceptionType.ControlMissingError);
                     }
 
                     // A new list is created per plate, so each plate adds exactly one column of
@@ -980,8 +976,8 @@ namespace Pelmemex.Blackberry.Helpers
                             // A control fails accuracy when its value relative to the lot mean
                             // deviates by more than the threshold. For example, 0.88 gives |1 −
                             // 0.88| = 0.12, which fails against a threshold of 0.1.
-                            var ratio = controlSample.DataPointForAssay(assay).QuantifiedValue / project.SelectedQCControls[controlSamples].ControlSampleQCs[controlSample.Type][assay.OlinkID].Mean;
-                            if (Math.Abs(1.0 - ratio) > project.SelectedQCControls[controlSamples].ControlSampleQCs[controlSample.Type][assay.OlinkID].AccuracyThreshold)
+                            var ratio = controlSample.DataPointForAssay(assay).QuantifiedValue / project.SelectedQCControls[controlSamples].ControlSampleQCs[controlSample.Type][assay.LorlemexID].Mean;
+                            if (Math.Abs(1.0 - ratio) > project.SelectedQCControls[controlSamples].ControlSampleQCs[controlSample.Type][assay.LorlemexID].AccuracyThreshold)
                             {
                                 failedAccuracyCount++;
                             }
@@ -1075,7 +1071,7 @@ namespace Pelmemex.Blackberry.Helpers
                         project.Reviewer
                     }
                 };
-                report.Add(new PrintItem(null, PrintItems.TextPairsTable, keyValuePairs));
+                report.Add(new PrintItem(null, PrintItems.KeyValue, keyValuePairs.ToList()));
                 var tableProject = new List<List<string>>();
                 row = new List<string>
                 {
@@ -1097,13 +1093,13 @@ namespace Pelmemex.Blackberry.Helpers
                     "Normalization Method"
                 };
                 tableProject.Add(row);
-                report.Add(new PrintItem("1. PROJECT INFORMATION", PrintItems.Table3, tableProject));
+                report.Add(new PrintItem("1. PROJECT INFORMATION", PrintItems.Table, tableProject));
                 // The comment section number moves up to 1.1 when there is no sample type section.
                 var prevSectionNumber = "1.2";
                 if (!string.IsNullOrEmpty(project.SampleType))
                 {
                     string sampleTypeText = project.SampleType;
-                    report.Add(new PrintItem("1.1 Sample type", PrintItems.Text, sampleTypeText));
+                    report.Add(new PrintItem("1.1 Sample type", PrintItems.Line, sampleTypeText));
                 }
                 else
                 {
@@ -1113,7 +1109,7 @@ namespace Pelmemex.Blackberry.Helpers
                 if (!string.IsNullOrEmpty(project.ReportComment))
                 {
                     var commentText = project.ReportComment;
-                    report.Add(new PrintItem(prevSectionNumber + " Project specific comments", PrintItems.Text, commentText));
+                    report.Add(new PrintItem(prevSectionNumber + " Project specific comments", PrintItems.Line, commentText));
                 }
 
                 row = tableProject[0];
@@ -1128,40 +1124,40 @@ namespace Pelmemex.Blackberry.Helpers
                 row.Add(normalizationMethod[panel.Name]);
                 // The header items are added after the project table. The order of report entries
                 // is the order they are printed.
-                report.Add(new PrintItem(null, PrintItems.Spacing25, "Batch Report Northwind Bioscience"));
-                report.Add(new PrintItem(null, PrintItems.TextCentered, project.User.UserName));
+                report.Add(new PrintItem(null, PrintItems.Title, "Batch Report Northwind Bioscience"));
+                report.Add(new PrintItem(null, PrintItems.UserInfo, project.User.UserName));
                 var reportText = "Three internal controls are added to each sample, the Incubation control, the Extension control and the Detection control. The Extension control is used for the normalization of each sample but is not used as a quality control measure. The Incubation control and the Detection control are used to monitor the quality of assay performance, as well as the quality of individual samples. Four external controls are to be included in triplicates in each run, the Sample controls (samples representing the intended use population). These samples are used to monitor assay performance.";
                 report.Add(new PrintItem("2. QUALITY CONTROL"));
-                report.Add(new PrintItem(null, PrintItems.Text, reportText));
+                report.Add(new PrintItem(null, PrintItems.Line, reportText));
                 var qcSteps = new List<KeyValuePair<string, string>>
                 {
                     new KeyValuePair<string, string>("1.", "Each sample plate is evaluated on the standard deviation of the internal controls. This should be \nbelow 0.2 NPX for samples and Sample controls, and 0.5 NPX for Negative control and \ncalibators. Only data from sample plate that pass this quality control will be reported."),
                     new KeyValuePair<string, string>("2.", "The quality of each sample and Sample control is assessed by evaluating the deviation from the \nmedian value of the controls for each individual sample and Sample control. Samples and Sample \ncontrols that deviate less than 0.3 NPX from the median pass the quality control.")
                 };
-                report.Add(new PrintItem(null, PrintItems.Text, "Quality control of run and samples:"));
-                report.Add(new PrintItem(null, PrintItems.KeyPairValueList, qcSteps));
-                report.Add(new PrintItem(null, PrintItems.Spacing));
-                report.Add(new PrintItem(null, PrintItems.Text, "Quality control of assays:"));
+                report.Add(new PrintItem(null, PrintItems.Line, "Quality control of run and samples:"));
+                report.Add(new PrintItem(null, PrintItems.KeyValue, qcSteps));
+                report.Add(new PrintItem(null, PrintItems.Space));
+                report.Add(new PrintItem(null, PrintItems.Line, "Quality control of assays:"));
                 qcSteps = new List<KeyValuePair<string, string>>
                 {
                     new KeyValuePair<string, string>("1.", "The accuracy of the calculated concentration mean for the Sample controls for each assay is evaluated and\nmust fall within acceptance criteria specified in the Control sample data file."),
                     new KeyValuePair<string, string>("2.", "The precision of the control sample is evaluated and must be below set thresholds. Thresholds are specified\nin separate Control sample data file.")
                 };
-                report.Add(new PrintItem(null, PrintItems.KeyPairValueList, qcSteps));
-                report.Add(new PrintItem(null, PrintItems.Spacing));
+                report.Add(new PrintItem(null, PrintItems.KeyValue, qcSteps));
+                report.Add(new PrintItem(null, PrintItems.Space));
                 qcSteps = new List<KeyValuePair<string, string>>
                 {
                     new KeyValuePair<string, string>("1.", "Samples that did not pass the QC are indicated in columns named \"QC Warning\". \nData points from samples that do not pass QC should be treated with caution."),
                     new KeyValuePair<string, string>("2.", "Assays that did not pass the QC are indicated in columns named \"Assay Warning\". \nData points from samples that do not pass QC should be treated with caution.")
                 };
-                report.Add(new PrintItem(null, PrintItems.Text, "Data from all samples is included in the data output file."));
-                report.Add(new PrintItem(null, PrintItems.KeyPairValueList, qcSteps));
-                report.Add(new PrintItem(null, PrintItems.Spacing));
+                report.Add(new PrintItem(null, PrintItems.Line, "Data from all samples is included in the data output file."));
+                report.Add(new PrintItem(null, PrintItems.KeyValue, qcSteps));
+                report.Add(new PrintItem(null, PrintItems.Space));
                 report.Add(new PrintItem("2.1 Summary of Quality Control of samples"));
                 plateIndex = 0;
                 foreach (var plate in plates)
                 {
-                    report.Add(new PrintItem($"2.1.{plateIndex + 1} {plate.Name}", PrintItems.Table3, sampleQcTables[plateIndex]));
+                    report.Add(new PrintItem($"2.1.{plateIndex + 1} {plate.Name}", PrintItems.Table, sampleQcTables[plateIndex]));
                     plateIndex++;
                 }
 
@@ -1169,31 +1165,31 @@ namespace Pelmemex.Blackberry.Helpers
                 plateIndex = 0;
                 foreach (var plate in plates)
                 {
-                    report.Add(new PrintItem($"2.2.{plateIndex + 1} {plate.Name}", PrintItems.Table3, assayQcTables[plateIndex]));
+                    report.Add(new PrintItem($"2.2.{plateIndex + 1} {plate.Name}", PrintItems.Table, assayQcTables[plateIndex]));
                     plateIndex++;
                 }
 
                 reportText = "Intra and inter CVs are based on the Sample control included on each plate. Calculations are made using the calculated concentration values in pg/mL. Average %CV for all assays on a panel is presented in section 2.3.1 The number of assays with CVs within defined intervals are presented in sections 2.3.2 and 2.3.3.";
-                report.Add(new PrintItem("2.3 Intra- and Inter-Assay Coefficient of Variance (%CV)", PrintItems.Text, reportText));
+                report.Add(new PrintItem("2.3 Intra- and Inter-Assay Coefficient of Variance (%CV)", PrintItems.Line, reportText));
                 plateIndex = 0;
                 report.Add(new PrintItem("2.3.1 Average %CV"));
                 foreach (var plate in plates)
                 {
-                    report.Add(new PrintItem($"2.3.1.{plateIndex + 1} {plate.Name}", PrintItems.Table3, averageCvTables[plateIndex]));
+                    report.Add(new PrintItem($"2.3.1.{plateIndex + 1} {plate.Name}", PrintItems.Table, averageCvTables[plateIndex]));
                     plateIndex++;
                 }
 
                 plateIndex = 0;
                 report.Add(new PrintItem("2.3.2 Intra-Assay %CV Distribution"));
-                report.Add(new PrintItem(null, PrintItems.Table3, table21intra));
-                report.Add(new PrintItem("2.3.3 Inter-Assay %CV Distribution", PrintItems.Table3, table21inter));
-                report.Add(new PrintItem("3. 4PL PARAMETERS", PrintItems.Table3, table25));
-                report.Add(new PrintItem("4. PROTEIN QUANTIFICATION AND DETECTION RESULTS", PrintItems.NewPage));
+                report.Add(new PrintItem(null, PrintItems.Table, table21intra));
+                report.Add(new PrintItem("2.3.3 Inter-Assay %CV Distribution", PrintItems.Table, table21inter));
+                report.Add(new PrintItem("3. 4PL PARAMETERS", PrintItems.Table, table25));
+                report.Add(new PrintItem("4. PROTEIN QUANTIFICATION AND DETECTION RESULTS", PrintItems.PageBreak));
                 report.Add(new PrintItem("4.1 Number of samples detected within LOQ"));
                 plateIndex = 0;
                 foreach (var plate in plates)
                 {
-                    report.Add(new PrintItem($"4.1.{plateIndex + 1} {plate.Name}", PrintItems.Table3, quantifiedTables[plateIndex]));
+                    report.Add(new PrintItem($"4.1.{plateIndex + 1} {plate.Name}", PrintItems.Table, quantifiedTables[plateIndex]));
                     plateIndex++;
                 }
 
@@ -1201,22 +1197,22 @@ namespace Pelmemex.Blackberry.Helpers
                 plateIndex = 0;
                 foreach (var plate in plates)
                 {
-                    report.Add(new PrintItem($"4.2.{plateIndex + 1} {plate.Name}", PrintItems.Table3, detectedTables[plateIndex]));
+                    report.Add(new PrintItem($"4.2.{plateIndex + 1} {plate.Name}", PrintItems.Table, detectedTables[plateIndex]));
                     plateIndex++;
                 }
 
                 reportText = "Data is presented as concentration in pg/mL and as normalized protein expression (NPX). A four parameter logistic (4PL) curve is generated for the standard curve in the validation process of the product development. The 4PL-curve is used to calculate the concentration corresponding to the measured NPX values. Limit of detection (LOD) is defined as three standard deviations above average for the negative control.";
                 report.Add(new PrintItem("4.3 Data output"));
-                report.Add(new PrintItem(null, PrintItems.Text, reportText));
-                report.Add(new PrintItem(null, PrintItems.Text, "The data values are presented in a separate data file."));
+                report.Add(new PrintItem(null, PrintItems.Line, reportText));
+                report.Add(new PrintItem(null, PrintItems.Line, "The data values are presented in a separate data file."));
                 // Count > 1 means at least one entry beyond the row label.
                 if (table23values[0].Count > 1)
                 {
-                    report.Add(new PrintItem("5. SAMPLES THAT DID NOT PASS QC", PrintItems.Table3, table23values));
+                    report.Add(new PrintItem("5. SAMPLES THAT DID NOT PASS QC", PrintItems.Table, table23values));
                 }
                 else
                 {
-                    report.Add(new PrintItem("5. SAMPLES THAT DID NOT PASS QC", PrintItems.Text, "-"));
+                    report.Add(new PrintItem("5. SAMPLES THAT DID NOT PASS QC", PrintItems.Line, "-"));
                 }
 
                 if (missingSampleTable[0].Count > 1 || lostAssayTable[0].Count > 1 || lostDataPointTable[0].Count > 1)
@@ -1224,29 +1220,29 @@ namespace Pelmemex.Blackberry.Helpers
                     report.Add(new PrintItem("6. Observed deviations"));
                     if (missingSampleTable[0].Count > 1)
                     {
-                        report.Add(new PrintItem(null, PrintItems.Table3, missingSampleTable));
+                        report.Add(new PrintItem(null, PrintItems.Table, missingSampleTable));
                     }
 
                     if (lostAssayTable[0].Count > 1)
                     {
-                        report.Add(new PrintItem(null, PrintItems.Table3, lostAssayTable));
+                        report.Add(new PrintItem(null, PrintItems.Table, lostAssayTable));
                     }
 
                     if (lostDataPointTable[0].Count > 1)
                     {
-                        report.Add(new PrintItem(null, PrintItems.Table3, lostDataPointTable));
+                        report.Add(new PrintItem(null, PrintItems.Table, lostDataPointTable));
                     }
                 }
                 else
                 {
-                    report.Add(new PrintItem(null, PrintItems.Text, "-"));
+                    report.Add(new PrintItem(null, PrintItems.Line, "-"));
                 }
             }
             catch (Exception ex)
             {
                 // Domain exceptions pass through unchanged. Anything else is rewrapped with the
                 // report prefix, but the original stack trace is dropped.
-                if (ex is OlinkException)
+                if (ex is LorlemexException)
                 {
                     throw;
                 }

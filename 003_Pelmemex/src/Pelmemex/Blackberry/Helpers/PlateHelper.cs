@@ -106,7 +106,7 @@ namespace Pelmemex.Blackberry.Helpers
                     // gets checked. For example, 0.92 gives 0.08, which is not marked against a
                     // threshold of 0.10, while 1.15 gives 0.15, which is marked. Any comparison
                     // with NaN is false, so a NaN value is never marked.
-                    if (Math.Abs(1 - Value) > thresholds[SampleControl][assay.OlinkID].AccuracyThreshold)
+                    if (Math.Abs(1 - Value) > thresholds[SampleControl][assay.LorlemexID].AccuracyThreshold)
                     {
                         ControlResultItem.MarkResult = true;
                     }
@@ -160,7 +160,7 @@ namespace Pelmemex.Blackberry.Helpers
                     // NaN value also fails the comparison below, so it counts as a pass.
                     ControlResultItem.Result = $"{Value:0%}";
 
-                    if (Math.Abs(1 - Value) > thresholds[SampleType.Control1][assay.OlinkID].AccuracyThreshold)
+                    if (Math.Abs(1 - Value) > thresholds[SampleType.Control1][assay.LorlemexID].AccuracyThreshold)
                     {
                         ControlResultItem.MarkResult = true;
                         NrOfResultItemsFailed++;
@@ -233,7 +233,7 @@ namespace Pelmemex.Blackberry.Helpers
                         }
                         // Precision is a spread where lower is better, so only values above the
                         // threshold are marked. For example, 0.12 against 0.10 is marked.
-                        if (Value > thresholds[controlSample][assay.OlinkID].PrecisionThreshold)
+                        if (Value > thresholds[controlSample][assay.LorlemexID].PrecisionThreshold)
                         {
                             ControlResultItem.MarkResult = true;
                         }
@@ -252,7 +252,7 @@ namespace Pelmemex.Blackberry.Helpers
                 if (!controlSampleMissing)
                 {
                     QCConrow = new QCControlRow();
-                    ControlRow.Index = index++;
+                    QCConrow.Index = index++;
                     QCConrow.TypeOfValueText = "";
                     QCConrow.Sample = "Average";
                     PrecConControlResltItemList = new();
@@ -279,7 +279,7 @@ namespace Pelmemex.Blackberry.Helpers
 
                         ControlResultItem.Result = $"{Value:0%}";
 
-                        if (Value > thresholds[SampleType.Control1][assay.OlinkID].PrecisionThreshold)
+                        if (Value > thresholds[SampleType.Control1][assay.LorlemexID].PrecisionThreshold)
                         {
                             ControlResultItem.MarkResult = true;
                             NrOfResultItemsFailed++;
@@ -318,7 +318,7 @@ namespace Pelmemex.Blackberry.Helpers
                 #region CalibratorSectionCalibrator
 
                 QCControlRow CalControlRow = new QCControlRow();
-                ControlRow.Index = index++;
+                CalControlRow.Index = index++;
 
                 // The calibrators are handled in the fixed order A, B, C.
                 List<ISampleType> CalibTypes = new() { SampleType.CalibratorA, SampleType.CalibratorB, SampleType.CalibratorC };
@@ -406,7 +406,7 @@ namespace Pelmemex.Blackberry.Helpers
 
                     ControlResultItem.Result = $"{Value:0%}";
 
-                    if (Math.Abs(1 - Value) > thresholds[SampleType.Control1][assay.OlinkID].AccuracyThreshold)
+                    if (Math.Abs(1 - Value) > thresholds[SampleType.Control1][assay.LorlemexID].AccuracyThreshold)
                     {
                         ControlResultItem.MarkResult = true;
                         NrOfResultItemsFailed++;
@@ -446,7 +446,7 @@ namespace Pelmemex.Blackberry.Helpers
                     }
 
                     QCControlRow CalPrecisionRow = new QCControlRow();
-                    ControlRow.Index = index++;
+                    CalPrecisionRow.Index = index++;
                     CalPrecisionRow.TypeOfValueText = "Precision";
                     CalPrecisionRow.Sample = sample.Name;
                     CalPrecisionRow.Run = plate.Name;
@@ -486,7 +486,7 @@ namespace Pelmemex.Blackberry.Helpers
                 }
 
                 QCConrow = new QCControlRow();
-                ControlRow.Index = index++;
+                QCConrow.Index = index++;
                 QCConrow.TypeOfValueText = "";
                 QCConrow.Sample = "Average";
                 List<QCControlResultItem> AvgPrecCalibControlResltItemList = new();
@@ -514,7 +514,7 @@ namespace Pelmemex.Blackberry.Helpers
 
                     ControlResultItem.Result = $"{Value:0%}";
 
-                    if (Value > thresholds[SampleType.Control1][assay.OlinkID].PrecisionThreshold)
+                    if (Value > thresholds[SampleType.Control1][assay.LorlemexID].PrecisionThreshold)
                     {
                         ControlResultItem.MarkResult = true;
                         NrOfResultItemsFailed++;

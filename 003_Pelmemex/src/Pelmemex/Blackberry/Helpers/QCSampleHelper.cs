@@ -25,7 +25,7 @@ namespace Pelmemex.Blackberry.Helpers
             }
 
             var relevantPanel = applicationData.UserPanels.Where(
-                    x => x.PanelType == PanelType.FocusCustom
+                    x => x.PanelType == PanelType.Focus
                          && x.ShortName.ToUpper().Equals(fileSupportsPanel.PanelShortName.ToUpper()))
                 .GroupBy(p => p.ShortName).Select(g => g.First()).FirstOrDefault();
 
@@ -64,7 +64,6 @@ namespace Pelmemex.Blackberry.Helpers
 
             using (var fileStream = System.IO.File.OpenRead(filePath))
             {
-                OfficeOpenXml.ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
                 worksheet = new OfficeOpenXml.ExcelPackage(fileStream).Workbook.Worksheets.First();
 
                 panelName = worksheet.GetValue<string>(1, 2);
@@ -98,7 +97,7 @@ namespace Pelmemex.Blackberry.Helpers
                            IsValid = validString,
                            IsValidated = validated,
                            ValidationText = sb.ToString(),
-                           FileName = filePath.Substring(filePath.LastIndexOf("\\") + 1),
+                           FileName = System.IO.Path.GetFileName(filePath),
                            PanelFileName = panel == null ? "No panel" : $"{panel.SourceFileName}.xml",
                            DatafileVersion = datafileVersion,
                            Name = qCControlName,
@@ -173,7 +172,7 @@ namespace Pelmemex.Blackberry.Helpers
                 var usedIndexWithMissingId = new List<int>();
                 for (int j = 0; j < panel.Assays.Count; j++)
                 {
-                    string olinkId = panel.Assays[j].OlinkID;
+                    string olinkId = panel.Assays[j].LorlemexID;
 
                     if (olinkId == "")
                     {

@@ -11,7 +11,7 @@ namespace Pelmemex.Blackberry.Helpers
     public static void SetRndStatus(IBlackberryAppData applicationData, string configFolder, bool user)
     {
         // Specific file to check for RnD mode
-        string rndCfgFile = (configFolder + "\\" + RndConfigFile);
+        string rndCfgFile = Path.Combine(configFolder, RndConfigFile);
         applicationData.RnDEnabled = false;
         if (File.Exists(rndCfgFile))
         {

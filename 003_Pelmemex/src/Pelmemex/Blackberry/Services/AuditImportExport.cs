@@ -1,6 +1,5 @@
 using EFDataAccessLibrary.Models;
 using P11UtilsLibrary.BaseEncoding;
-using P11UtilsLibrary.Extensions;
 using P11UtilsLibrary.Time;
 using Pelmemex.Blackberry.Services.Internal;
 using System.Data;
@@ -85,9 +84,9 @@ public static class AuditImportExport
         var signatureExportSha256 = signingService.Sign(encryptedHashchain);
 
         exportHeaderSb.Append("\"AuditexportVersion\";\"1\"\r\n");
-        exportHeaderSb.Append("\"OlinkTrustedPublicKey\";\"" + signingService.OlinkPublicKey + "\"\r\n");
+        exportHeaderSb.Append("\"LorlemexTrustedPublicKey\";\"" + signingService.OlinkPublicKey + "\"\r\n");
         exportHeaderSb.Append("\"CustomerPublicKey\";\"" + signingService.VerifyingPublicKey + "\"\r\n");
-        exportHeaderSb.Append("\"OlinkApprovalSignature\";\"" + signingService.ApprovalSignature + "\"\r\n");
+        exportHeaderSb.Append("\"LorlemexApprovalSignature\";\"" + signingService.ApprovalSignature + "\"\r\n");
         exportHeaderSb.Append("\"UnsignedBigEndianByteOrderEncoding\";\"true\"\r\n");
         exportHeaderSb.Append("\"Base58Encoding\";\"true\"\r\n");
 
@@ -118,6 +117,6 @@ public static class AuditImportExport
 
     public static string ValidateExportedAuditCSV(string input)
     {
-      return P11UtilsLibrary.OlinkCSVValidator.ValidateExportedAuditCSV(input);
+      return P11UtilsLibrary.LorlemexCSVValidator.ValidateExportedAuditCSV(input);
     }
 }

@@ -415,13 +415,13 @@ namespace Pelmemex.Blackberry.Services
         private void Prepare(ref AuditEntry entry)
         {
             // Only an empty string triggers the lookup, not null, and the values are filled only
-            // while a user session is OK.
+            // while the user session is authenticated.
             if (entry.UserEmail == "" || entry.FullName == "")
             {
                 //Get the user email and name if they are empty. If one is not empty then don't attempt to get the other.
                 //The only time a field will be empty is if the code called to add an audit entry was called before a user was logged in.
                 //Create user from the command line does this.
-                if (_userSession.Status == Status.OK && _userSession.CurrentUser != null)
+                if (_userSession.Status == Status.Authenticated && _userSession.CurrentUser != null)
                 {
                     entry.UserEmail = _userSession.CurrentUser.Email;
                     entry.FullName = _userSession.CurrentUser.GetFullName();

@@ -32,7 +32,7 @@ public sealed class AuthenticationService
             IsSuperadminConfigMode = userRepo.GetNumSuperadmins() < 2;
             IsSuperadminSetupDone = userRepo.GetNumSuperadmins() >= 2;
 
-            if (userSession.Status == Status.OK)
+            if (userSession.Status == Status.Authenticated)
             {
                 AuthenticatedUser = userSession.CurrentUser as P11User;
             }
@@ -46,9 +46,9 @@ public sealed class AuthenticationService
         }
         else
         {
-            // Without a user repository the session is cleared and marked External.
+            // Without a user repository the session is cleared and marked not authenticated.
             userSession.CurrentUser = null;
-            userSession.Status = Status.External;
+            userSession.Status = Status.NotAuthenticated;
         }
     }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Pelmemex.Blackberry.ViewModels;
-using Pelmemex.Blackberry.Models;
 using PrilaLix;
 using ChipRunVM = Pelmemex.Blackberry.ViewModels.ChipRunVM;
 

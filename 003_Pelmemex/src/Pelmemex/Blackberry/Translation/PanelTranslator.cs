@@ -142,7 +142,7 @@ namespace Pelmemex.Blackberry.Translation
             this Assay assay)
         {
             AssayVM response = new AssayVM();
-            response.OlinkId = assay.OlinkID;
+            response.LorlemexId = assay.LorlemexID;
             response.ShortName = assay.ShortName;
             response.DisplayName = assay.ToString();
             response.Name = assay.Name;

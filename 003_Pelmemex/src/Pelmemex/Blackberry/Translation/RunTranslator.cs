@@ -176,13 +176,13 @@ namespace Pelmemex.Blackberry.Translation
                 PlateWarning = plate.GetPlateWarning()
             };
 
-            // A signal summary is only built for fluorescence projects, and only when the plate
+            // A signal summary is only built for FlexFootprint projects, and only when the plate
             // has one.
-            if (project.PanelType == PanelType.Fluorescence && plate.Signal != null) ret.Signal = GetSignalVMFromOlink(plate);
+            if (project.PanelType == PanelType.FlexFootprint && plate.Signal != null) ret.Signal = GetSignalVMFromOlink(plate);
 
-            // QC control rows are only filled for custom panels. Selected controls are looked up
+            // QC control rows are only filled for Focus panels. Selected controls are looked up
             // by the upper-cased panel short name.
-            if (plate.Panel.PanelType == PanelType.Custom)
+            if (plate.Panel.PanelType == PanelType.Focus)
             {
                 ret.QcControlRows = PlateHelper.FocusQCContolDataForTable(plate, project);
 

@@ -11,7 +11,6 @@ using EFDataAccessLibrary;
 
 namespace Pelmemex.Blackberry.Utils
 {
-    using DataModelAndInterfaces.Constants;
     using PrilaLix;
     using PrilaLix.Calculations;
     using System.Reflection;

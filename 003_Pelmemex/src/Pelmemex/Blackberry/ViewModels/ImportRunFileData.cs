@@ -1,4 +1,3 @@
-using Pelmemex.Blackberry.Interfaces.ViewModels;
 using System;
 
 namespace Pelmemex.Blackberry.ViewModels

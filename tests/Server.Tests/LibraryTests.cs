@@ -1,0 +1,129 @@
+using System.Text;
+using OfficeOpenXml;
+using PrilaLix;
+using PrilaLix.Calculations;
+using PrilaLix.Export;
+using PrilaLix.Import;
+using PrilaLix.Interface;
+using PrilaLix.NPXSig.Data;
+using Xunit;
+
+namespace Server.Tests;
+
+/// <summary>
+/// Rules of the analysis library (006 PrilaLix) that the run import, normalization and export
+/// jobs rest on, driven with a tiny instrument "Chip Run Info" heatmap export
+/// (Data/Library/tiny_run.csv: 4 samples x 3 assays, one FAM-MGB probe).
+/// </summary>
+public class LibraryTests
+{
+    private static readonly string RunCsv = Path.Combine(AppContext.BaseDirectory, "Data", "Library", "tiny_run.csv");
+
+    private sealed class ImportParameters : IStudyImportParameters
+    {
+        public RunInfo RunInfo { get; set; }
+        public Panel SelectedPanel { get; set; }
+        public IFCMapping AssayPlateMapping { get; set; }
+        public IFCMapping SamplePlateMapping { get; set; }
+    }
+
+    /// <summary>One source plate listing the given inlets; inlet at list index i goes to well i+1 and chip order 10*(i+1).</summary>
+    private static IFCMapping Mapping(params int[] inlets) => new IFCMapping
+    {
+        SourcePlates = new List<IFCMapping.IFCMappingPlate>
+        {
+            new IFCMapping.IFCMappingPlate
+            {
+                IFCInlets = inlets.ToList(),
+                Wells = inlets.Select((_, i) => i + 1).ToList(),
+                WellNames = inlets.Select((_, i) => $"A{i + 1}").ToList(),
+                IFCInletChipOrder = inlets.Select((_, i) => 10 * (i + 1)).ToList(),
+            }
+        }
+    };
+
+    private static (Project project, Plate plate) ImportTinyRun()
+    {
+        var panel = new Panel("Tiny", new[] { "IL6", "TNF", "Ext Ctrl" }) { PanelType = PanelType.Target96 };
+        var project = new Project(new User("tester"), new[] { panel }, PanelType.Target96);
+        using var sr = new StreamReader(RunCsv, Encoding.Latin1);
+        var plates = project.ImportBiomarkCSVDataFile(sr, new ImportParameters
+        {
+            RunInfo = new RunInfo("tiny_run.csv", null, null, false, false),
+            SelectedPanel = panel,
+            AssayPlateMapping = Mapping(1, 2, 3),
+            // The sample plate lists inlet 2 before inlet 1.
+            SamplePlateMapping = Mapping(2, 1, 3, 4),
+        });
+        var plate = plates.Single();
+        project.Plates.Add(plate);
+        return (project, plate);
+    }
+
+    [Fact]
+    public void ImportReadsChipRunInfoSamplesAndCtValuesThroughTheInletMapping()
+    {
+        var (_, plate) = ImportTinyRun();
+
+        Assert.Equal("1362000001", plate.ChipBarcode);
+        Assert.Equal("TinyPlate", plate.Name);
+        Assert.Equal(new[] { "IPC 1", "IPC 2", "Neg Ctrl", "Sample A" }, plate.Samples.Keys.OrderBy(k => k).ToArray());
+        Assert.Equal(SampleType.IPC, plate.Samples["IPC 1"].Type);
+        Assert.Equal(SampleType.NegCtrl, plate.Samples["Neg Ctrl"].Type);
+        Assert.Equal(SampleType.Sample, plate.Samples["Sample A"].Type);
+
+        // Inlet 1 is at index 1 of the sample plate: chip order 20, not the 10 at inlet-1.
+        Assert.Equal(20, plate.Samples["IPC 1"].IFCChamberIndex);
+        Assert.Equal(10, plate.Samples["IPC 2"].IFCChamberIndex);
+
+        var sampleA = plate.Samples["Sample A"];
+        Assert.Equal(new[] { 18d, 24d, 16d }, sampleA.Datapoints.Values.Select(dp => dp.CtValue).ToArray());
+        Assert.All(sampleA.Datapoints.Values, dp => Assert.False(dp.Failed));
+    }
+
+    [Fact]
+    public void IpcNormalizationGivesNpxFromExtensionAndIpcMedian()
+    {
+        var (project, plate) = ImportTinyRun();
+        plate.NormalisationMethod = NormalisationMethod.IPCNormalised;
+        project.IgnoreQc = true;
+
+        project.NormalizePlates(project.Plates);
+
+        Assert.Equal(PlateStateType.Done, plate.State);
+        // Sample A, IL6: (18 - 16) - median(20 - 15, 21 - 15) = -3.5, NPX = 0 - (-3.5).
+        // TNF: (24 - 16) - median(22 - 15, 23 - 15) = 0.5, NPX = -0.5.
+        var npx = plate.Samples["Sample A"].Datapoints.Values.Select(dp => dp.NpxValue).ToArray();
+        Assert.Equal(3.5, npx[0], 5);
+        Assert.Equal(-0.5, npx[1], 5);
+    }
+
+    [Fact]
+    public void XlsxExportOpensWithTheNpxOfEachSample()
+    {
+        var (project, plate) = ImportTinyRun();
+        plate.NormalisationMethod = NormalisationMethod.IPCNormalised;
+        project.IgnoreQc = true;
+        project.NormalizePlates(project.Plates);
+        var file = Path.Combine(Path.GetTempPath(), $"lib-export-{Guid.NewGuid():N}.xlsx");
+        try
+        {
+            project.ExportSelectedFormat(new ExportDataConfig(), file, new ExportOptions
+            {
+                ExportFormat = ExportFormat.Excel, ExportLayout = ExportLayout.Wide, ExportSamples = true,
+                ExportAssays = true, Separator = ";", DecimalSeparator = ".",
+            });
+
+            using var package = new ExcelPackage(new FileInfo(file));
+            var sheet = package.Workbook.Worksheets.First();
+            var cells = sheet.Cells[sheet.Dimension.Address].Select(c => c.Text).ToList();
+            Assert.Contains("Sample A", cells);
+            Assert.Contains("IL6", cells);
+            Assert.Contains("3.50000", cells.Select(t => t.Replace(',', '.')));
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
+}
