@@ -51,7 +51,7 @@ services.AddControllers(options => options.SuppressImplicitRequiredAttributeForN
 // One user session, one study database and one application data set per server.
 services.AddSingleton<IUserSession, UserSession>();
 services.AddSingleton<IBlackberryDatabase, BlackberryUserDatabase>();
-services.AddSingleton<IStudyService, StudyService>();
+services.AddSingleton<IStudyService>(sp => (BlackberryUserDatabase)sp.GetRequiredService<IBlackberryDatabase>());
 services.AddSingleton<IBlackberryAppData, BlackberryApplicationData>();
 services.AddSingleton<OLoggerBase>(sp => new OLoggerConfiguration()
     .MinLoggingLevel(OLogLevel.Information)
@@ -152,10 +152,3 @@ app.Run();
 
 public partial class Program { }
 
-/// <summary>
-/// Tells the account logic whether any user has a study open (login waits until it is closed).
-/// </summary>
-sealed class StudyService(IBlackberryDatabase database) : IStudyService
-{
-    public bool IsAnyStudyOpen() => database.IsAnyStudyOpen();
-}

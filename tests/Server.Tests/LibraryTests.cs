@@ -45,7 +45,9 @@ public class LibraryTests
     private static (Project project, Plate plate) ImportTinyRun()
     {
         var panel = new Panel("Tiny", new[] { "IL6", "TNF", "Ext Ctrl" }) { PanelType = PanelType.Target96 };
-        var project = new Project(new User("tester"), new[] { panel }, PanelType.Target96);
+        var appData = new AppData(() => false, new[] { panel }, new List<IQCControl>(), new List<PlateSampleTemplate>(),
+            new List<IFCMapping>(), new List<IFCMapping>(), false);
+        var project = new Project(new User("tester"), appData, PanelType.Target96);
         using var sr = new StreamReader(RunCsv, Encoding.Latin1);
         var plates = project.ImportBiomarkCSVDataFile(sr, new ImportParameters
         {
@@ -86,9 +88,10 @@ public class LibraryTests
     {
         var (project, plate) = ImportTinyRun();
         plate.NormalisationMethod = NormalisationMethod.IPCNormalised;
+        // The tiny panel has no incubation and detection controls, which the plate QC needs.
         project.IgnoreQc = true;
 
-        project.NormalizePlates(project.Plates);
+        project.RedoAllNormalization();
 
         Assert.Equal(PlateStateType.Done, plate.State);
         // Sample A, IL6: (18 - 16) - median(20 - 15, 21 - 15) = -3.5, NPX = 0 - (-3.5).
@@ -104,7 +107,7 @@ public class LibraryTests
         var (project, plate) = ImportTinyRun();
         plate.NormalisationMethod = NormalisationMethod.IPCNormalised;
         project.IgnoreQc = true;
-        project.NormalizePlates(project.Plates);
+        project.RedoAllNormalization();
         var file = Path.Combine(Path.GetTempPath(), $"lib-export-{Guid.NewGuid():N}.xlsx");
         try
         {

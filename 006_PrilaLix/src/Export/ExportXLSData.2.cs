@@ -2174,7 +2174,8 @@ namespace PrilaLix.Export
                 if (sheet != null)
                 {
                     // AutoFitColumns with a minimum width of 0 sizes each column to its content. It
-                    // measures text with GDI+; where libgdiplus is missing the columns keep their default width.
+                    // measures text with GDI+; where libgdiplus is missing the columns keep their
+                    // default width.
                     try { sheet.Cells.AutoFitColumns(0); } catch (TypeInitializationException) { }
 
                     excelPackage.Workbook.Properties.Title = "NPX Data";

@@ -528,7 +528,8 @@ namespace PrilaLix.Export {
                 sw?.Dispose();
                 if (quantifiedWorksheet != null) {
                     // Column widths are fitted after all rows are written, with no minimum width. The
-                    // fitting measures text with GDI+; where libgdiplus is missing the widths stay default.
+                    // fitting measures text with GDI+; where libgdiplus is missing the widths stay
+                    // default.
                     try { quantifiedWorksheet?.Cells.AutoFitColumns(0d); } catch (TypeInitializationException) { }
                     xlsxFileCreator.Workbook.Properties.Title = "Npx Data";
                     xlsxFileCreator.Workbook.Properties.Author = project.User.UserName;

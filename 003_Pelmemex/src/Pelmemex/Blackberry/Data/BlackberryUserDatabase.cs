@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace Pelmemex.Blackberry.Data
 {
-    public class BlackberryUserDatabase : IBlackberryDatabase
+    public class BlackberryUserDatabase : IBlackberryDatabase, DataModelAndInterfaces.ModelAndInterfaces.IStudyService
     {
         readonly Dictionary<string, IStudyData> userStudyData = new Dictionary<string, IStudyData>();
         readonly object locker = new object();
