@@ -78,6 +78,9 @@ namespace Pelmemex.Blackberry.BusinessLogic
 
                 var fileContents = File.ReadAllText(filePath);
                 var panels = appData.LoadPanelDataFileXML(fileContents, newFullFilePath, true);
+                // An XML without a panel definition loads nothing: it is refused, not copied.
+                if (!panels.Any())
+                    throw new BBInputException("The file holds no panel definition");
 
                 ReloadAffectedQCFiles(panels, appData);
 
