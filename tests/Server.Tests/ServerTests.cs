@@ -1,0 +1,102 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using Microsoft.Extensions.DependencyInjection;
+using PrilaLix.Logger;
+using Xunit;
+
+namespace Server.Tests;
+
+/// <summary>
+/// The Server controller's jobs (api/app) through the running program, and the licence refusals:
+/// no key is made and nothing passes the check, so every licence added here is refused.
+/// </summary>
+public class ServerTests : IClassFixture<ProgramFactory>
+{
+    private readonly ProgramFactory factory;
+
+    public ServerTests(ProgramFactory factory) => this.factory = factory;
+
+    private static async Task<string> Text(HttpResponseMessage response)
+    {
+        string text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, text);
+        return text;
+    }
+
+    [Fact]
+    public async Task AppAnswersItsSettings()
+    {
+        var client = factory.ClientFor("server-user");
+        Assert.Equal("true", await Text(await client.GetAsync("api/app/Ping")));
+        Assert.Matches(@"^\d+\.\d+\.\d+\.\d+$", await Text(await client.GetAsync("api/app/ServerVersion")));
+        // Octave and RnD stay off without their activation codes.
+        Assert.Equal("false", await Text(await client.GetAsync("api/app/SupportsOctave")));
+        Assert.Equal("false", await Text(await client.GetAsync("api/app/SupportsRnD")));
+        Assert.Equal("10", await Text(await client.GetAsync("api/app/MaxPlatesToShowInHeatmap")));
+
+        // FlushLog writes what the logger holds to the log file in the user data folder (entries reach its buffer from a task).
+        factory.Services.GetRequiredService<OLoggerBase>().Log(OLogLevel.Warning, "flush-log test entry");
+        string logs = Path.Combine(factory.UserDataFolder, "Logs");
+        for (int i = 0; i < 50 && !(Directory.Exists(logs) && Directory.GetFiles(logs).Any(f => File.ReadAllText(f).Contains("flush-log test entry"))); i++)
+        {
+            await Task.Delay(100);
+            Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("api/app/FlushLog", null)).StatusCode);
+        }
+        Assert.Contains(Directory.GetFiles(logs), f => File.ReadAllText(f).Contains("flush-log test entry"));
+    }
+
+    [Fact]
+    public async Task UploadedFileDownloadsAgain()
+    {
+        var client = factory.ClientFor("server-user");
+        byte[] content = "Chip Run Info,upload test\r\n"u8.ToArray();
+        var form = new MultipartFormDataContent { { new ByteArrayContent(content), "file", "run.csv" } };
+        var uploaded = JsonNode.Parse(await Text(await client.PostAsync("api/app/UploadFile", form)));
+        string path = (string)uploaded["path"];
+        Assert.EndsWith("-run.csv", (string)uploaded["fileName"]);
+
+        var download = await client.PostAsJsonAsync("api/app/Downloadfile", new { filePath = path, fileContent = "text/csv" });
+        Assert.Equal(content, await download.Content.ReadAsByteArrayAsync());
+        Assert.Equal("text/csv", download.Content.Headers.ContentType.MediaType);
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("api/app/Downloadfile", new { filePath = path + ".missing", fileContent = "text/csv" })).StatusCode);
+        File.Delete(path);
+    }
+
+    [Fact]
+    public async Task LicencesThatDoNotValidateAreRefusedAndNotStored()
+    {
+        var client = factory.ClientFor("server-user");
+        Assert.Equal("[]", await Text(await client.GetAsync("api/app/Licenses")));
+
+        // Malformed (not ten capitals or digits), well formed but invalid, and without an instrument name.
+        Assert.Equal("false", await Text(await client.PostAsJsonAsync("api/app/Licenses", new { licenseKey = "abc-123", instrumentName = "BMK-1" })));
+        Assert.Equal("false", await Text(await client.PostAsJsonAsync("api/app/Licenses", new { licenseKey = "ABCDE12345", instrumentName = "BMK-1" })));
+        var noName = await client.PostAsJsonAsync("api/app/Licenses", new { licenseKey = "ABCDE12345" });
+        Assert.Contains("License Key and Instrument Name are required", await noName.Content.ReadAsStringAsync());
+
+        Assert.Equal("[]", await Text(await client.GetAsync("api/app/Licenses")));
+        Assert.False(File.Exists(Path.Combine(factory.UserDataFolder, "Config", "licenses.cfg")));
+
+        var purpose = new HttpRequestMessage(HttpMethod.Get, "api/app/HasActiveLicense");
+        purpose.Headers.Add("Purpose", "Data integrity");
+        Assert.Equal("false", await Text(await client.SendAsync(purpose)));
+        var noPurpose = await client.GetAsync("api/app/HasActiveLicense");
+        Assert.Contains("License purpose is required", await noPurpose.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task StartupFailuresReportAnUnreadableLicenceFileOnce()
+    {
+        Assert.Equal("[]", await Text(await factory.ClientFor("server-user").GetAsync("api/app/StartupFailures")));
+
+        // A program whose licence file cannot be read reports it at the first call only.
+        using var broken = new ProgramFactory();
+        Directory.CreateDirectory(Path.Combine(broken.UserDataFolder, "Config"));
+        File.WriteAllText(Path.Combine(broken.UserDataFolder, "Config", "licenses.cfg"), "not a licence file");
+        var client = broken.ClientFor("server-user");
+        var failures = JsonNode.Parse(await Text(await client.GetAsync("api/app/StartupFailures"))).AsArray();
+        Assert.Equal("Could not read the license configuration file", (string)Assert.Single(failures)["description"]);
+        Assert.Equal("[]", await Text(await client.GetAsync("api/app/StartupFailures")));
+    }
+}
