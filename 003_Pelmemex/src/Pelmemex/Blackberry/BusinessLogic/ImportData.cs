@@ -113,6 +113,8 @@ namespace Pelmemex.Blackberry.BusinessLogic
                     plate.ReviewComments = fd.RunNotes;
                 }
 
+                // A new plate is normalized with the study's default method.
+                plate.NormalisationMethod = project.DefaultNormalizationMethod;
                 project.Plates.Add(plate);
 
                 var layoutGuid = i == 0 ? fd.SamplePlate1LayoutGuid : fd.SamplePlate2LayoutGuid;

@@ -792,9 +792,8 @@ namespace Pelmemex.Blackberry.BusinessLogic
                 }
 
                 // validate config folder (this will only be used to locate the config file!)
-                var configFolderPath = Path.Combine(AppContext.BaseDirectory, "Config");
-                // The folder is resolved relative to the application base directory, not the
-                // working directory.
+                // The config folder is the system data folder the server was started with.
+                var configFolderPath = Controllers.DefaultController.SystemDataFolder;
                 if (!Directory.Exists(configFolderPath))
                 {
                     throw new DirectoryNotFoundException("Could not locate data folder: " + configFolderPath);
@@ -1085,9 +1084,8 @@ namespace Pelmemex.Blackberry.BusinessLogic
                     continue;
                 }
                 // A sample with no well, or a well with a different type, disqualifies the whole
-                // template. Types are compared by their string form because the sample and well
-                // type members may be different types.
-                if (well == null || sample.Type.ToString() != well.SampleType.ToString())
+                // template. The sample's type name is compared with the type name the well holds.
+                if (well == null || sample.Type.TypeName != well.SampleType)
                 {
                     return -1;
                 }

@@ -125,7 +125,7 @@ namespace Pelmemex.Blackberry.Translation
                     {
                         SampleGuid = sample.GUID,
                         SampleName = sample.Name,
-                        SampleType = sample.Type.ToString(),
+                        SampleType = sample.Type.TypeName,
                         RunName = plate.Name,
                         RunGuid = plate.GUID,
                         PlateName = plate.SamplePlateManifestName,
