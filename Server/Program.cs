@@ -69,7 +69,15 @@ services.AddSingleton<IConfigStore<DatabaseConfig>>(sp => ConfigEncryptedFileSto
 // The database (users, audit, integrity): EFContext sets its connection string itself, and only
 // while an active "Data integrity" licence is stored.
 services.AddDbContext<EFContext>(options => options.UseNpgsql());
-services.AddIdentityCore<P11User>()
+services.AddIdentityCore<P11User>(options =>
+    {
+        // Length and character types follow the password policy in the database
+        // (PasswordRequirementValidator); EFContext sets RequiredUniqueChars from it.
+        options.Password.RequireDigit = false;
+        options.Password.RequireLowercase = false;
+        options.Password.RequireUppercase = false;
+        options.Password.RequireNonAlphanumeric = false;
+    })
     .AddRoles<IdentityRole>()
     .AddEntityFrameworkStores<EFContext>()
     .AddDefaultTokenProviders();
@@ -137,6 +145,7 @@ app.UseExceptionHandler(errorApp => errorApp.Run(async context =>
     bool databaseError = false;
     for (Exception e = error; e != null; e = e.InnerException)
     {
+        databaseError |= e.TargetSite?.DeclaringType == typeof(AuditServiceFactory); // no audit trail without the database
         databaseError |= e is System.Data.Common.DbException || (e.Source?.StartsWith("Npgsql") ?? false) || (e.Source?.StartsWith("Microsoft.EntityFrameworkCore") ?? false);
     }
     bool unavailable = databaseError && !context.RequestServices.GetRequiredService<EFContext>().IsOperational;

@@ -65,6 +65,11 @@ namespace Pelmemex.Blackberry.Controllers
         public ActionResult<bool> ConnectionPassword([FromBody] ConnectionPasswordRequestDto req)
         {
             var ret = DatabaseUtils.ConnectionPassword(req, _efContext.IsOperational, IsAuthorized, _dbConfigStore);
+            if (!string.IsNullOrEmpty(ret.Problem) && !_efContext.IsOperational)
+            {
+                // No operational database (no active "Data integrity" licence or no connection).
+                return Problem(ret.Problem, statusCode: 503);
+            }
             return string.IsNullOrEmpty(ret.Problem) ? Ok(ret.Result) : FromProblem(ret.Problem, ret.StatusCode);
         }
 
@@ -82,6 +87,11 @@ namespace Pelmemex.Blackberry.Controllers
         [HttpPost]
         public async Task<ActionResult<string>> AutoInstallLocalDb([FromBody] EmergencyDbConfigRequestDto req)
         {
+            if (!OperatingSystem.IsWindows())
+            {
+                // The installer is a Windows program (elevated with "runas").
+                return Problem("The local database installer runs only on Windows: install PostgreSQL and set the connection string.", statusCode: 501);
+            }
             var ret = await DatabaseUtils.AutoInstallLocalDb(req, HasPassword, _dbConfigStore, _efContext);
             return string.IsNullOrEmpty(ret.Problem) ? Ok(ret.Message) : FromProblem(ret.Problem, ret.StatusCode);
         }

@@ -448,7 +448,7 @@ public static class AccountLogicUtils
 		await userManager.AddToRoleAsync(user, userForRegistration.Role);
 		if (session.CurrentUser != null)
 		{
-			auditHelper.LogUserEdited(session.CurrentUser, user);
+			auditHelper.LogUserEdited(session.CurrentUser, user).Execute();
 		}
 		
 		returnFunction.statusCode = 201;
