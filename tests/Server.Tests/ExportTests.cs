@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.Net;
-using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
 using OfficeOpenXml;
@@ -19,38 +18,19 @@ namespace Server.Tests;
 /// </summary>
 public class ExportTests(ProgramFactory factory) : IClassFixture<ProgramFactory>
 {
-    private static readonly string RunFolder = Path.Combine(AppContext.BaseDirectory, "Data", "Run");
     private const int Samples = 12, Assays = 24;
-
-    private static async Task<HttpResponseMessage> Send(HttpClient client, string path, object body, HttpStatusCode expected = HttpStatusCode.OK)
-    {
-        var response = await client.PostAsJsonAsync("api/" + path, body);
-        Assert.True(response.StatusCode == expected, $"{path}: {(int)response.StatusCode} {await response.Content.ReadAsStringAsync()}");
-        return response;
-    }
-
-    private static async Task<JsonNode> Json(HttpClient client, string path, object body)
-        => JsonNode.Parse(await (await Send(client, path, body)).Content.ReadAsStringAsync());
 
     /// <summary>A new study named name with the run imported, for the user token.</summary>
     private async Task<HttpClient> StudyWithRun(string token, string name)
     {
         var client = factory.ClientFor(token);
-        await Send(client, "study/NewStudy", new { StudyName = name, PanelType = (int)PanelType.Focus });
-        var run = Path.Combine(RunFolder, "run.csv");
-        var preload = await Json(client, "run/PreloadRunDatafile", new { FilePath = run });
-        await Send(client, "study/ImportDataFile", new
-        {
-            FilePath = run,
-            PanelGUID = (string)preload[0]["panelGUID"],
-            SamplePlateIFCMappingGuid = "0b6f1e2a-5c1d-4a57-9b8e-000000000001",
-            AssayPlateIFCMappingGuid = "0b6f1e2a-5c1d-4a57-9b8e-000000000002"
-        });
+        await client.NewStudy(name);
+        await client.ImportRun(Path.Combine(StudyApi.DataFolder, "run.csv"));
         return client;
     }
 
     private static Task<HttpResponseMessage> ExportData(HttpClient client, string displayType, int layout, int fileType)
-        => Send(client, "export/ExportData", new
+        => client.ApiSend("export/ExportData", new
         {
             DisplayType = displayType,
             ExportFormat = layout,     // 0 wide, 1 long
@@ -115,7 +95,7 @@ public class ExportTests(ProgramFactory factory) : IClassFixture<ProgramFactory>
     {
         var client = await StudyWithRun("export-pdf", "ReportStudyK");
 
-        var response = await Send(client, "export/ExportAnalysisReport", new { });
+        var response = await client.ApiSend("export/ExportAnalysisReport", new { });
         Assert.Equal("application/pdf", response.Content.Headers.ContentType?.MediaType);
         var pdf = await response.Content.ReadAsByteArrayAsync();
         Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(pdf, 0, 4));
@@ -133,15 +113,15 @@ public class ExportTests(ProgramFactory factory) : IClassFixture<ProgramFactory>
     public async Task ManifestRoundTripsThroughTheManifestImport()
     {
         var client = await StudyWithRun("export-manifest", "ManifestStudy");
-        await Send(client, "study/ImportSampleManifestFile", new { FilePath = Path.Combine(RunFolder, "PlateA.csv") });
+        await client.ApiPost("study/ImportSampleManifestFile", new { FilePath = Path.Combine(StudyApi.DataFolder, "PlateA.csv") });
 
-        var response = await Send(client, "export/ExportManifest", new { });
+        var response = await client.ApiSend("export/ExportManifest", new { });
         var file = Path.Combine(Directory.CreateTempSubdirectory("export-manifest-").FullName, "manifest.xlsx");
         File.WriteAllBytes(file, await response.Content.ReadAsByteArrayAsync());
 
         var other = factory.ClientFor("export-manifest-2");
-        await Send(other, "study/NewStudy", new { StudyName = "Reimport", PanelType = (int)PanelType.Focus });
-        await Send(other, "study/ImportSampleManifestFile", new { FilePath = file });
+        await other.NewStudy("Reimport");
+        await other.ApiPost("study/ImportSampleManifestFile", new { FilePath = file });
 
         static List<string> Wells(JsonNode manifests) => manifests.AsArray()
             .SelectMany(p => p["sampleDefinitions"].AsArray().Select(s => $"{p["plateID"]}/{s["well"]}/{s["sampleID"]}")).ToList();
@@ -156,9 +136,9 @@ public class ExportTests(ProgramFactory factory) : IClassFixture<ProgramFactory>
     public async Task OctaveExportIsOffInTheProgramAndItsLogicWritesOneRowPerSampleAndAssay()
     {
         var client = await StudyWithRun("export-octave", "OctaveStudy");
-        var refused = await Send(client, "export/ExportOctaveData", new { }, HttpStatusCode.Forbidden);
+        var refused = await client.ApiSend("export/ExportOctaveData", new { }, HttpStatusCode.Forbidden);
         Assert.Contains("Octave is not enabled", await refused.Content.ReadAsStringAsync());
-        await Send(client, "export/ExportOctaveReport", new { }, HttpStatusCode.Forbidden);
+        await client.ApiSend("export/ExportOctaveReport", new { }, HttpStatusCode.Forbidden);
 
         // Behind the switch: the logic itself, with a sample control lot selected for the panel.
         var studyData = factory.Services.GetRequiredService<IBlackberryDatabase>().GetUserStudyData("export-octave");

@@ -60,45 +60,32 @@ public class PanelTests : IClassFixture<ProgramFactory>
         return path;
     }
 
-    private static async Task<JsonArray> GetArray(HttpClient client, string url)
-    {
-        var response = await client.GetAsync(url);
-        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
-        return JsonNode.Parse(await response.Content.ReadAsStringAsync()) as JsonArray ?? new JsonArray();
-    }
-
-    private static async Task Post(HttpClient client, string url, object body)
-    {
-        var response = await client.PostAsJsonAsync(url, body);
-        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
-    }
-
-    private static JsonNode Find(JsonArray items, string key, string value) =>
-        items.FirstOrDefault(x => (string)x![key] == value);
+    private static JsonNode Find(JsonNode items, string key, string value) =>
+        items.AsArray().FirstOrDefault(x => (string)x![key] == value);
 
     [Fact]
     public async Task ImportedPanelIsListedCanBeSelectedAndIsRemoved()
     {
         var client = factory.ClientFor("panel-user");
-        await Post(client, "api/panel/ImportPanelDatafile", new { filePath = WritePanel("TST") });
+        await client.ApiPost("panel/ImportPanelDatafile", new { filePath = WritePanel("TST") });
 
-        var panel = Find(await GetArray(client, "api/panel/GetAllPanelInfos"), "shortName", "TST");
+        var panel = Find(await client.ApiGet("panel/GetAllPanelInfos"), "shortName", "TST");
         Assert.NotNull(panel);
         Assert.False((bool)panel["systemPanel"]);
         Assert.True(File.Exists(Path.Combine(factory.UserDataFolder, "Datafiles", "tst_panel.xml")));
 
         // A new Focus study offers the panel; it can be looked up and selected.
-        await Post(client, "api/study/NewStudy", new { studyName = "Panels", panelType = PrilaLix.PanelType.Focus });
+        await client.ApiPost("study/NewStudy", new { studyName = "Panels", panelType = PrilaLix.PanelType.Focus });
         string guid = (string)panel["guid"];
         var studyPanel = JsonNode.Parse(await client.GetStringAsync($"api/panel/GetStudyPanel?guid={guid}"));
         Assert.Equal("TST Panel", (string)studyPanel["name"]);
         Assert.Equal(24, studyPanel["assays"].AsArray().Count);
-        await Post(client, "api/panel/SelectPanel", new { guid });
-        await GetArray(client, "api/panel/GetSelectedPanels");
-        await GetArray(client, "api/panel/GetStudyPanels");
+        await client.ApiPost("panel/SelectPanel", new { guid });
+        await client.ApiGet("panel/GetSelectedPanels");
+        await client.ApiGet("panel/GetStudyPanels");
 
-        await Post(client, "api/panel/RemovePanelDatafile", new { filePath = "tst_panel" });
-        Assert.Null(Find(await GetArray(client, "api/panel/GetAllPanelInfos"), "shortName", "TST"));
+        await client.ApiPost("panel/RemovePanelDatafile", new { filePath = "tst_panel" });
+        Assert.Null(Find(await client.ApiGet("panel/GetAllPanelInfos"), "shortName", "TST"));
         Assert.False(File.Exists(Path.Combine(factory.UserDataFolder, "Datafiles", "tst_panel.xml")));
     }
 
@@ -120,25 +107,25 @@ public class PanelTests : IClassFixture<ProgramFactory>
     public async Task ImportedQcLotIsValidForItsPanelAndIsRemovedByName()
     {
         var client = factory.ClientFor("qc-user");
-        await Post(client, "api/panel/ImportPanelDatafile", new { filePath = WritePanel("QCP") });
-        await Post(client, "api/qccontrol/ImportQCControlDatafile", new { filePath = WriteQcLot("qcp_lot.xlsx", "QCP") });
+        await client.ApiPost("panel/ImportPanelDatafile", new { filePath = WritePanel("QCP") });
+        await client.ApiPost("qccontrol/ImportQCControlDatafile", new { filePath = WriteQcLot("qcp_lot.xlsx", "QCP") });
 
-        var lot = Find(await GetArray(client, "api/qccontrol/GetValidQCControlInfos"), "fileName", "qcp_lot.xlsx");
+        var lot = Find(await client.ApiGet("qccontrol/GetValidQCControlInfos"), "fileName", "qcp_lot.xlsx");
         Assert.NotNull(lot);
         Assert.Equal("QCP", (string)lot["panelShortName"]);
         Assert.Equal("qcp_panel.xml", (string)lot["panelFileName"]);
-        Assert.NotNull(Find(await GetArray(client, "api/qccontrol/GetQCControlInfos"), "fileName", "qcp_lot.xlsx"));
+        Assert.NotNull(Find(await client.ApiGet("qccontrol/GetQCControlInfos"), "fileName", "qcp_lot.xlsx"));
 
         // A study made now carries the lot.
-        await Post(client, "api/study/NewStudy", new { studyName = "QC", panelType = PrilaLix.PanelType.Focus });
-        Assert.NotNull(Find(await GetArray(client, "api/qccontrol/GetStudyQCControls"), "fileName", "qcp_lot.xlsx"));
+        await client.ApiPost("study/NewStudy", new { studyName = "QC", panelType = PrilaLix.PanelType.Focus });
+        Assert.NotNull(Find(await client.ApiGet("qccontrol/GetStudyQCControls"), "fileName", "qcp_lot.xlsx"));
         var studyLot = JsonNode.Parse(await client.GetStringAsync($"api/qccontrol/GetStudyQCControl?guid={(string)lot["guid"]}"));
         Assert.Equal("QCP", (string)studyLot["panelShortName"]);
 
-        await Post(client, "api/qccontrol/RemoveQCControlDatafile", new { filePath = "qcp_lot.xlsx" });
-        Assert.Null(Find(await GetArray(client, "api/qccontrol/GetQCControlInfos"), "fileName", "qcp_lot.xlsx"));
+        await client.ApiPost("qccontrol/RemoveQCControlDatafile", new { filePath = "qcp_lot.xlsx" });
+        Assert.Null(Find(await client.ApiGet("qccontrol/GetQCControlInfos"), "fileName", "qcp_lot.xlsx"));
         Assert.False(File.Exists(Path.Combine(factory.UserDataFolder, "Datafiles", "qcp_lot.xlsx")));
-        await Post(client, "api/panel/RemovePanelDatafile", new { filePath = "qcp_panel" });
+        await client.ApiPost("panel/RemovePanelDatafile", new { filePath = "qcp_panel" });
     }
 
     [Fact]
@@ -149,7 +136,7 @@ public class PanelTests : IClassFixture<ProgramFactory>
         var response = await client.PostAsJsonAsync("api/qccontrol/ImportQCControlDatafile", new { filePath = WriteQcLot("plain.xlsx", "QCP", rightLayout: false) });
 
         Assert.False(response.IsSuccessStatusCode);
-        Assert.Null(Find(await GetArray(client, "api/qccontrol/GetQCControlInfos"), "fileName", "plain.xlsx"));
+        Assert.Null(Find(await client.ApiGet("qccontrol/GetQCControlInfos"), "fileName", "plain.xlsx"));
         Assert.False(File.Exists(Path.Combine(factory.UserDataFolder, "Datafiles", "plain.xlsx")));
     }
 }

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
 using PrilaLix.Logger;
 using Xunit;
@@ -17,23 +16,16 @@ public class ServerTests : IClassFixture<ProgramFactory>
 
     public ServerTests(ProgramFactory factory) => this.factory = factory;
 
-    private static async Task<string> Text(HttpResponseMessage response)
-    {
-        string text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, text);
-        return text;
-    }
-
     [Fact]
     public async Task AppAnswersItsSettings()
     {
         var client = factory.ClientFor("server-user");
-        Assert.Equal("true", await Text(await client.GetAsync("api/app/Ping")));
-        Assert.Matches(@"^\d+\.\d+\.\d+\.\d+$", await Text(await client.GetAsync("api/app/ServerVersion")));
+        Assert.Equal("true", await (await client.GetAsync("api/app/Ping")).ApiText());
+        Assert.Matches(@"^\d+\.\d+\.\d+\.\d+$", await (await client.GetAsync("api/app/ServerVersion")).ApiText());
         // Octave and RnD stay off without their activation codes.
-        Assert.Equal("false", await Text(await client.GetAsync("api/app/SupportsOctave")));
-        Assert.Equal("false", await Text(await client.GetAsync("api/app/SupportsRnD")));
-        Assert.Equal("10", await Text(await client.GetAsync("api/app/MaxPlatesToShowInHeatmap")));
+        Assert.Equal("false", await (await client.GetAsync("api/app/SupportsOctave")).ApiText());
+        Assert.Equal("false", await (await client.GetAsync("api/app/SupportsRnD")).ApiText());
+        Assert.Equal("10", await (await client.GetAsync("api/app/MaxPlatesToShowInHeatmap")).ApiText());
 
         // FlushLog writes what the logger holds to the log file in the user data folder (entries reach its buffer from a task).
         factory.Services.GetRequiredService<OLoggerBase>().Log(OLogLevel.Warning, "flush-log test entry");
@@ -52,7 +44,7 @@ public class ServerTests : IClassFixture<ProgramFactory>
         var client = factory.ClientFor("server-user");
         byte[] content = "Chip Run Info,upload test\r\n"u8.ToArray();
         var form = new MultipartFormDataContent { { new ByteArrayContent(content), "file", "run.csv" } };
-        var uploaded = JsonNode.Parse(await Text(await client.PostAsync("api/app/UploadFile", form)));
+        var uploaded = await (await client.PostAsync("api/app/UploadFile", form)).ApiJson();
         string path = (string)uploaded["path"];
         Assert.EndsWith("-run.csv", (string)uploaded["fileName"]);
 
@@ -67,20 +59,20 @@ public class ServerTests : IClassFixture<ProgramFactory>
     public async Task LicencesThatDoNotValidateAreRefusedAndNotStored()
     {
         var client = factory.ClientFor("server-user");
-        Assert.Equal("[]", await Text(await client.GetAsync("api/app/Licenses")));
+        Assert.Equal("[]", await (await client.GetAsync("api/app/Licenses")).ApiText());
 
         // Malformed (not ten capitals or digits), well formed but invalid, and without an instrument name.
-        Assert.Equal("false", await Text(await client.PostAsJsonAsync("api/app/Licenses", new { licenseKey = "abc-123", instrumentName = "BMK-1" })));
-        Assert.Equal("false", await Text(await client.PostAsJsonAsync("api/app/Licenses", new { licenseKey = "ABCDE12345", instrumentName = "BMK-1" })));
+        Assert.Equal("false", await (await client.PostAsJsonAsync("api/app/Licenses", new { licenseKey = "abc-123", instrumentName = "BMK-1" })).ApiText());
+        Assert.Equal("false", await (await client.PostAsJsonAsync("api/app/Licenses", new { licenseKey = "ABCDE12345", instrumentName = "BMK-1" })).ApiText());
         var noName = await client.PostAsJsonAsync("api/app/Licenses", new { licenseKey = "ABCDE12345" });
         Assert.Contains("License Key and Instrument Name are required", await noName.Content.ReadAsStringAsync());
 
-        Assert.Equal("[]", await Text(await client.GetAsync("api/app/Licenses")));
+        Assert.Equal("[]", await (await client.GetAsync("api/app/Licenses")).ApiText());
         Assert.False(File.Exists(Path.Combine(factory.UserDataFolder, "Config", "licenses.cfg")));
 
         var purpose = new HttpRequestMessage(HttpMethod.Get, "api/app/HasActiveLicense");
         purpose.Headers.Add("Purpose", "Data integrity");
-        Assert.Equal("false", await Text(await client.SendAsync(purpose)));
+        Assert.Equal("false", await (await client.SendAsync(purpose)).ApiText());
         var noPurpose = await client.GetAsync("api/app/HasActiveLicense");
         Assert.Contains("License purpose is required", await noPurpose.Content.ReadAsStringAsync());
     }
@@ -88,15 +80,15 @@ public class ServerTests : IClassFixture<ProgramFactory>
     [Fact]
     public async Task StartupFailuresReportAnUnreadableLicenceFileOnce()
     {
-        Assert.Equal("[]", await Text(await factory.ClientFor("server-user").GetAsync("api/app/StartupFailures")));
+        Assert.Equal("[]", await (await factory.ClientFor("server-user").GetAsync("api/app/StartupFailures")).ApiText());
 
         // A program whose licence file cannot be read reports it at the first call only.
         using var broken = new ProgramFactory();
         Directory.CreateDirectory(Path.Combine(broken.UserDataFolder, "Config"));
         File.WriteAllText(Path.Combine(broken.UserDataFolder, "Config", "licenses.cfg"), "not a licence file");
         var client = broken.ClientFor("server-user");
-        var failures = JsonNode.Parse(await Text(await client.GetAsync("api/app/StartupFailures"))).AsArray();
+        var failures = (await (await client.GetAsync("api/app/StartupFailures")).ApiJson()).AsArray();
         Assert.Equal("Could not read the license configuration file", (string)Assert.Single(failures)["description"]);
-        Assert.Equal("[]", await Text(await client.GetAsync("api/app/StartupFailures")));
+        Assert.Equal("[]", await (await client.GetAsync("api/app/StartupFailures")).ApiText());
     }
 }

@@ -13,35 +13,27 @@ public class SettingsTests : IClassFixture<ProgramFactory>
 
     public SettingsTests(ProgramFactory factory) => this.factory = factory;
 
-    private static async Task<JsonNode> Send(HttpClient client, string url, object body = null)
-    {
-        var response = body == null ? await client.GetAsync(url) : await client.PostAsJsonAsync(url, body);
-        string text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, text);
-        return text.Length == 0 ? null : JsonNode.Parse(text);
-    }
-
     private static bool Listed(JsonNode templates, string name) => templates.AsArray().Any(t => (string)t["name"] == name);
 
     [Fact]
     public async Task SavedTemplateIsListedExportedAndDeleted()
     {
         var client = factory.ClientFor("template-user");
-        var template = await Send(client, "api/template/NewSampleTemplate", new { });
+        var template = await client.ApiPost("template/NewSampleTemplate", new { });
         Assert.Equal(96, template["sampleWells"].AsArray().Count);
         template["name"] = "Saved template";
         template["sampleWells"][0]["sampleType"] = "Control";
 
-        var saved = await Send(client, "api/template/SaveSampleTemplate", template);
+        var saved = await client.ApiPost("template/SaveSampleTemplate", template);
         Assert.Equal("Control", (string)saved["sampleWells"][0]["sampleType"]);
-        Assert.True(Listed(await Send(client, "api/template/GetSampleTemplates"), "Saved template"));
+        Assert.True(Listed(await client.ApiGet("template/GetSampleTemplates"), "Saved template"));
         Assert.Contains("Saved template", File.ReadAllText(Path.Combine(factory.UserDataFolder, "SampleTemplates", "sampletemplates.json")));
         // The export file is written as the template file is (Newtonsoft, member names as declared).
         var exported = JsonNode.Parse(await (await client.PostAsJsonAsync("api/template/ExportSampleTemplates", new { })).Content.ReadAsStringAsync());
         Assert.Contains(exported.AsArray(), t => (string)t["Name"] == "Saved template");
 
-        await Send(client, "api/template/DeleteSampleTemplate", saved);
-        Assert.False(Listed(await Send(client, "api/template/GetSampleTemplates"), "Saved template"));
+        await client.ApiPost("template/DeleteSampleTemplate", saved);
+        Assert.False(Listed(await client.ApiGet("template/GetSampleTemplates"), "Saved template"));
         Assert.DoesNotContain("Saved template", File.ReadAllText(Path.Combine(factory.UserDataFolder, "SampleTemplates", "sampletemplates.json")));
     }
 
@@ -49,17 +41,17 @@ public class SettingsTests : IClassFixture<ProgramFactory>
     public async Task TemplateFileImportsAndSystemTemplatesAreServed()
     {
         var client = factory.ClientFor("template-user");
-        var template = await Send(client, "api/template/NewSampleTemplate", new { });
+        var template = await client.ApiPost("template/NewSampleTemplate", new { });
         template["name"] = "Imported template";
         string file = Path.Combine(Directory.CreateTempSubdirectory("template-tests-").FullName, "templates.json");
         File.WriteAllText(file, new JsonArray(template).ToJsonString());
 
-        await Send(client, "api/template/ImportSampleTemplateFile", new { filePath = file });
-        Assert.True(Listed(await Send(client, "api/template/GetSampleTemplates"), "Imported template"));
-        await Send(client, "api/template/DeleteSampleTemplate", template);
+        await client.ApiPost("template/ImportSampleTemplateFile", new { filePath = file });
+        Assert.True(Listed(await client.ApiGet("template/GetSampleTemplates"), "Imported template"));
+        await client.ApiPost("template/DeleteSampleTemplate", template);
 
-        Assert.NotEmpty((await Send(client, "api/template/GetSampleIFCMappings")).AsArray());
-        Assert.NotEmpty((await Send(client, "api/template/GetAssayIFCMappings")).AsArray());
+        Assert.NotEmpty((await client.ApiGet("template/GetSampleIFCMappings")).AsArray());
+        Assert.NotEmpty((await client.ApiGet("template/GetAssayIFCMappings")).AsArray());
         var manifest = await client.PostAsJsonAsync("api/template/SaveSampleTemplateFile", new { });
         Assert.True(manifest.IsSuccessStatusCode);
         Assert.Equal("PK", System.Text.Encoding.ASCII.GetString((await manifest.Content.ReadAsByteArrayAsync())[..2]));
@@ -82,16 +74,16 @@ public class SettingsTests : IClassFixture<ProgramFactory>
 
         foreach (var (save, get, body) in settings)
         {
-            await Send(client, $"api/user/{save}", body);
-            var read = await Send(client, $"api/user/{get}");
+            await client.ApiPost($"user/{save}", body);
+            var read = await client.ApiGet($"user/{get}");
             var (sent, back) = body is JsonArray ? (body[0].AsObject(), read[0].AsObject()) : (body.AsObject(), read.AsObject());
             foreach (var (key, value) in sent)
                 Assert.True(JsonNode.DeepEquals(value, back[key]), $"{get}: {key} is {back[key]}, saved {value}");
         }
 
-        await Send(client, "api/user/SetUserCertificateName", new { labName = "Lab One" });
-        await Send(client, "api/user/SetUserCertificateLogo", new { logoFilePath = logo });
-        var certificate = await Send(client, "api/user/GetUserCertificateConfig");
+        await client.ApiPost("user/SetUserCertificateName", new { labName = "Lab One" });
+        await client.ApiPost("user/SetUserCertificateLogo", new { logoFilePath = logo });
+        var certificate = await client.ApiGet("user/GetUserCertificateConfig");
         Assert.Equal("Lab One", (string)certificate["labName"]);
         Assert.Equal(Path.Combine(factory.UserDataFolder, "Settings", "lab_logo.png"), (string)certificate["logoFilePath"]);
         Assert.True(File.Exists((string)certificate["logoFilePath"]));
