@@ -45,7 +45,7 @@ static string SystemDataFolder(IConfiguration config, string contentRoot)
     return Directory.Exists(besideProgram) ? besideProgram : Path.Combine(contentRoot, folder);
 }
 
-// DTO strings may be left out, as in the original build (nullable reference types off).
+// DTO strings may be left out (nullable reference types off).
 services.AddControllers(options => options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true);
 
 // One user session, one study database and one application data set per server.
@@ -137,21 +137,15 @@ appData.MaxPlatesToShowInHeatmap = settings.GetValue("MaxPlatesToShowInHeatmap",
 InitializationOfConfiguration.LoadConfigurationFiles(appData, systemDataFolder, false);
 InitializationOfConfiguration.LoadConfigurationFiles(appData, userDataFolder, true);
 
-// An unhandled exception answers a problem with its message; one from the database while the
-// context is not operational (no active "Data integrity" licence, or no connection) answers 503.
+// The start and each unhandled exception go to the program's log; the exception answers a
+// problem with its message.
+OLoggerBase logger = app.Services.GetRequiredService<OLoggerBase>();
+app.Lifetime.ApplicationStarted.Register(() => logger.Log(OLogLevel.Information, "Server started"));
 app.UseExceptionHandler(errorApp => errorApp.Run(async context =>
 {
-    Exception error = context.Features.Get<IExceptionHandlerFeature>()?.Error;
-    bool databaseError = false;
-    for (Exception e = error; e != null; e = e.InnerException)
-    {
-        databaseError |= e.TargetSite?.DeclaringType == typeof(AuditServiceFactory); // no audit trail without the database
-        databaseError |= e is System.Data.Common.DbException || (e.Source?.StartsWith("Npgsql") ?? false) || (e.Source?.StartsWith("Microsoft.EntityFrameworkCore") ?? false);
-    }
-    bool unavailable = databaseError && !context.RequestServices.GetRequiredService<EFContext>().IsOperational;
-    await Results.Problem(
-        detail: unavailable ? "Service unavailable: the database is not in use (it needs an active \"Data integrity\" licence and a working connection)." : error?.Message,
-        statusCode: unavailable ? StatusCodes.Status503ServiceUnavailable : StatusCodes.Status500InternalServerError).ExecuteAsync(context);
+    IExceptionHandlerPathFeature failure = context.Features.Get<IExceptionHandlerPathFeature>();
+    logger.Log(OLogLevel.Error, $"Request {failure?.Path} failed", failure?.Error);
+    await Results.Problem(detail: failure?.Error?.Message).ExecuteAsync(context);
 }));
 app.UseAuthentication();
 app.UseAuthorization();

@@ -54,7 +54,7 @@ namespace Pelmemex.Blackberry.Controllers
             }
             if (_controller == null)
             {
-                return Task.FromResult<IActionResult>(Problem(unavailable, statusCode: 503));
+                return Task.FromResult<IActionResult>(Problem(unavailable));
             }
             return _controller.LogIn(userForAuth);
         }
@@ -67,7 +67,7 @@ namespace Pelmemex.Blackberry.Controllers
         {
             if(_controller == null)
             {
-                return Task.FromResult<IActionResult>(Problem(unavailable, statusCode: 503));
+                return Task.FromResult<IActionResult>(Problem(unavailable));
             }
             return _controller.ChangePassword(changePassword);
         }
@@ -77,7 +77,7 @@ namespace Pelmemex.Blackberry.Controllers
         {
             if (_controller == null)
             {
-                return Task.FromResult<IActionResult>(Problem(unavailable, statusCode: 503));
+                return Task.FromResult<IActionResult>(Problem(unavailable));
             }
             return _controller.ResetPassword(resetPassword);
         }
@@ -90,7 +90,7 @@ namespace Pelmemex.Blackberry.Controllers
         {
             if (_controller == null)
             {
-                return Task.FromResult<IActionResult>(Problem(unavailable, statusCode: 503));
+                return Task.FromResult<IActionResult>(Problem(unavailable));
             }
             return _controller.Register(userForRegistration);
         }
@@ -101,14 +101,14 @@ namespace Pelmemex.Blackberry.Controllers
             {
                 return _controller.LogOut();
             }
-            return Problem(unavailable, statusCode: 503);
+            return Problem(unavailable);
         }
         [HttpGet]
         public IActionResult GetAllowedUsernameCharacters()
         {
             if (_controller == null)
             {
-                return Problem(unavailable, statusCode: 503);
+                return Problem(unavailable);
             }
             return _controller.GetAllowedUsernameCharacters();
         }
@@ -117,7 +117,7 @@ namespace Pelmemex.Blackberry.Controllers
         {
             if (_controller == null)
             {
-                return Task.FromResult<IActionResult>(Problem(unavailable, statusCode: 503));
+                return Task.FromResult<IActionResult>(Problem(unavailable));
             }
             return _controller.CanRegisterRole(role);
         }
@@ -126,7 +126,7 @@ namespace Pelmemex.Blackberry.Controllers
         {
             if (_controller == null)
             {
-                return Problem(unavailable, statusCode: 503);
+                return Problem(unavailable);
             }
             return _controller.IsSuperadminSetupDone();
         }

@@ -37,7 +37,7 @@ namespace Pelmemex.Blackberry.Controllers
         {
             if (_controller == null)
             {
-                return Problem(unavailable, statusCode: 503);
+                return Problem(unavailable);
             }
             return _controller.GetUsers();
         }
@@ -57,7 +57,7 @@ namespace Pelmemex.Blackberry.Controllers
         {
             if (_controller == null)
             {
-                return Task.FromResult<IActionResult>(Problem(unavailable, statusCode: 503));
+                return Task.FromResult<IActionResult>(Problem(unavailable));
             }
 
             return _controller.UpdateUser(updatedUser);
@@ -69,7 +69,7 @@ namespace Pelmemex.Blackberry.Controllers
         {
             if (_controller == null)
             {
-                return Problem(unavailable, statusCode: 503);
+                return Problem(unavailable);
             }
             return _controller.GetRoles();
         }
@@ -84,7 +84,7 @@ namespace Pelmemex.Blackberry.Controllers
         {
             if (_controller == null)
             {
-                return Problem(unavailable, statusCode: 503);
+                return Problem(unavailable);
             }
             return _controller.CanEditUserInfo(email);
         }
@@ -94,7 +94,7 @@ namespace Pelmemex.Blackberry.Controllers
         {
             if (_controller == null)
             {
-                return Problem(unavailable, statusCode: 503);
+                return Problem(unavailable);
             }
             return _controller.CanResetPassword(email);
         }
@@ -104,7 +104,7 @@ namespace Pelmemex.Blackberry.Controllers
         {
             if (_controller == null)
             {
-                return Problem(unavailable, statusCode: 503);
+                return Problem(unavailable);
             }
             return _controller.CanDisableUser(email);
         }
@@ -114,7 +114,7 @@ namespace Pelmemex.Blackberry.Controllers
         {
             if (_controller == null)
             {
-                return Problem(unavailable, statusCode: 503);
+                return Problem(unavailable);
             }
             return _controller.CanSetRole(email, role);
         }

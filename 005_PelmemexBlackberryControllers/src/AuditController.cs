@@ -35,7 +35,7 @@ namespace Pelmemex.Blackberry.Controllers
         {
             if (_controller == null)
             {
-                return Problem(unavailable, statusCode: 503);
+                return Problem(unavailable);
             }
             return _controller.GetAudit(filters);
         }
@@ -45,7 +45,7 @@ namespace Pelmemex.Blackberry.Controllers
         {
             if (_controller == null)
             {
-                return Problem(unavailable, statusCode: 503);
+                return Problem(unavailable);
             }
             return _controller.GetCurrentStudyId(userToken);
         }
@@ -55,7 +55,7 @@ namespace Pelmemex.Blackberry.Controllers
         {
             if (_controller == null)
             {
-                return Problem(unavailable, statusCode: 503);
+                return Problem(unavailable);
             }
             return _controller.EventTypes();
         }
@@ -65,7 +65,7 @@ namespace Pelmemex.Blackberry.Controllers
         {
             if (_controller == null)
             {
-                return Task.FromResult<IActionResult>(Problem(unavailable, statusCode: 503));
+                return Task.FromResult<IActionResult>(Problem(unavailable));
             }
             return _controller.ExportToFile(body);
         }

@@ -35,7 +35,7 @@ namespace Pelmemex.Blackberry.Controllers
         {
             if (_repo == null)
             {
-                return Problem(unavailable, statusCode: 503);
+                return Problem(unavailable);
             }
             return Ok(ConfigurationLogicUtils.GetConfig(_repo));
         }
@@ -46,7 +46,7 @@ namespace Pelmemex.Blackberry.Controllers
         {
             if (_repo == null || _auditService == null)
             {
-                return Problem(unavailable, statusCode: 503);
+                return Problem(unavailable);
             }
             var problem = ConfigurationLogicUtils.SetConfig(config, _repo, _auditService);
             return string.IsNullOrEmpty(problem) ? Ok() : Problem(problem, statusCode: 400);

@@ -3,7 +3,6 @@ using Pelmemex.Blackberry.BusinessLogic;
 using Pelmemex.Blackberry.ConfigStore;
 using Pelmemex.Blackberry.Data;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.EntityFrameworkCore;
 using static Pelmemex.Blackberry.BusinessLogic.DatabaseUtils;
 
 namespace Pelmemex.Blackberry.Controllers
@@ -65,21 +64,12 @@ namespace Pelmemex.Blackberry.Controllers
         public ActionResult<bool> ConnectionPassword([FromBody] ConnectionPasswordRequestDto req)
         {
             var ret = DatabaseUtils.ConnectionPassword(req, _efContext.IsOperational, IsAuthorized, _dbConfigStore);
-            if (!string.IsNullOrEmpty(ret.Problem) && !_efContext.IsOperational)
-            {
-                // No operational database (no active "Data integrity" licence or no connection).
-                return Problem(ret.Problem, statusCode: 503);
-            }
             return string.IsNullOrEmpty(ret.Problem) ? Ok(ret.Result) : FromProblem(ret.Problem, ret.StatusCode);
         }
 
         [HttpPost]
         public async Task<ActionResult<bool>> UpdateDatabase([FromBody] EmergencyDbConfigRequestDto req)
         {
-            if (string.IsNullOrEmpty(_efContext.Database.GetConnectionString()))
-            {
-                return Problem("Service unavailable: no database connection is in use (it needs an active \"Data integrity\" licence and a connection string).", statusCode: 503);
-            }
             var ret = await DatabaseUtils.UpdateDatabase(req, HasPassword, _dbConfigStore, _efContext);
             return string.IsNullOrEmpty(ret.Problem) ? Ok(ret.Result) : FromProblem(ret.Problem, ret.StatusCode);
         }
@@ -87,11 +77,6 @@ namespace Pelmemex.Blackberry.Controllers
         [HttpPost]
         public async Task<ActionResult<string>> AutoInstallLocalDb([FromBody] EmergencyDbConfigRequestDto req)
         {
-            if (!OperatingSystem.IsWindows())
-            {
-                // The installer is a Windows program (elevated with "runas").
-                return Problem("The local database installer runs only on Windows: install PostgreSQL and set the connection string.", statusCode: 501);
-            }
             var ret = await DatabaseUtils.AutoInstallLocalDb(req, HasPassword, _dbConfigStore, _efContext);
             return string.IsNullOrEmpty(ret.Problem) ? Ok(ret.Message) : FromProblem(ret.Problem, ret.StatusCode);
         }

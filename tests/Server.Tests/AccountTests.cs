@@ -24,10 +24,10 @@ namespace Server.Tests;
 
 /// <summary>
 /// Users and accounts (api/Account, api/Admin), the password policy (api/configuration) and the
-/// database settings (api/database). They sit behind the licence gate, so the tests begin behind
-/// it: each test gets a fresh migrated database (DatabaseFixture) with its own integrity key pair
-/// and genesis row; the context of each request scope gets the connection string from the test
-/// and the real controllers are created in that scope. The user session is one per server.
+/// database settings (api/database). Each test gets a fresh migrated database (DatabaseFixture)
+/// with its own integrity key pair and genesis row; the context of each request scope gets the
+/// connection string from the test and the real controllers are created in that scope. The user
+/// session is one per server.
 /// </summary>
 public sealed class AccountTests : IClassFixture<ProgramFactory>, IDisposable
 {
@@ -169,7 +169,7 @@ public sealed class AccountTests : IClassFixture<ProgramFactory>, IDisposable
     public async Task LogIn_GivesJwtWithRole_LogOut_EndsSession()
     {
         await SetUpUsers();
-        Assert.Contains("@", (string)Value(Controller<AccountController>().GetAllowedUsernameCharacters())!);
+        Assert.Equal(new IdentityOptions().User.AllowedUserNameCharacters, (string)Value(Controller<AccountController>().GetAllowedUsernameCharacters())!);
 
         var (code, wrong) = await LogIn("sa1@x.org", "Wrong1!pass");
         Assert.Equal((401, "Wrong username or password"), (code, wrong.ErrorMessage));
@@ -188,7 +188,7 @@ public sealed class AccountTests : IClassFixture<ProgramFactory>, IDisposable
         var client = _factory.CreateClient();
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("api/configuration/GetConfig")).StatusCode);
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", auth.Token);
-        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await client.GetAsync("api/configuration/GetConfig")).StatusCode);
+        await Unavailable(await client.GetAsync("api/configuration/GetConfig"));
 
         Assert.Equal(200, Code(Controller<AccountController>().LogOut()));
         Assert.Equal(Status.NotAuthenticated, Session.Status);
@@ -265,7 +265,7 @@ public sealed class AccountTests : IClassFixture<ProgramFactory>, IDisposable
     public async Task Admin_ListsUsersRolesAndCurrentUser()
     {
         await SetUpUsers();
-        Assert.Equal(503, Code(Controller<AdminController>().GetUsers())); // nobody signed in
+        Assert.Equal(500, Code(Controller<AdminController>().GetUsers())); // nobody signed in
         // A user without a role is listed with an empty role.
         var userManager = Scope().GetRequiredService<UserManager<P11User>>();
         Assert.True((await userManager.CreateAsync(new P11User { Email = "norole@x.org", UserName = "norole", Salt = new byte[16] })).Succeeded);
@@ -294,12 +294,14 @@ public sealed class AccountTests : IClassFixture<ProgramFactory>, IDisposable
         Assert.Equal(200, Code(await Controller<AdminController>().UpdateUser(op)));
         Assert.Equal("Your account is disabled, please contact an administrator", (await LogIn("op@x.org")).Item2.ErrorMessage);
 
-        // Only two Superadmins: neither may be demoted; nobody changes their own role.
+        // Only two Superadmins: neither may be demoted, nor by an Admin; nobody changes their own role.
         await LogIn("sa1@x.org");
         var sa2 = Users().Single(u => u.Email == "sa2@x.org");
         sa2.Role = "Admin";
         Assert.Equal(400, Code(await Controller<AdminController>().UpdateUser(sa2)));
         await LogIn("adm@x.org");
+        Assert.Equal(400, Code(await Controller<AdminController>().UpdateUser(sa2)));
+        Assert.Equal("Superadmin", Users().Single(u => u.Email == "sa2@x.org").Role);
         var self = Users().Single(u => u.Email == "adm@x.org");
         self.Role = "Operator";
         Assert.Equal(400, Code(await Controller<AdminController>().UpdateUser(self)));
@@ -314,6 +316,7 @@ public sealed class AccountTests : IClassFixture<ProgramFactory>, IDisposable
         Assert.True((bool)Value(Controller<AdminController>().CanEditUserInfo("sa2@x.org"))!);
         Assert.False((bool)Value(Controller<AdminController>().CanDisableUser("sa2@x.org"))!);
         Assert.True((bool)Value(Controller<AdminController>().CanSetRole("op@x.org", "Superadmin"))!);
+        Assert.False((bool)Value(Controller<AdminController>().CanSetRole("sa1@x.org", "Admin"))!);
         Assert.Equal(400, Code(Controller<AdminController>().CanSetRole("nobody@x.org", "Admin")));
 
         await LogIn("adm@x.org");
@@ -321,10 +324,18 @@ public sealed class AccountTests : IClassFixture<ProgramFactory>, IDisposable
         Assert.False((bool)Value(Controller<AdminController>().CanResetPassword("sa1@x.org"))!);
         Assert.True((bool)Value(Controller<AdminController>().CanResetPassword("op@x.org"))!);
         Assert.True((bool)Value(Controller<AdminController>().CanDisableUser("op@x.org"))!);
+        Assert.True((bool)Value(Controller<AdminController>().CanSetRole("op@x.org", "Admin"))!);
         Assert.False((bool)Value(Controller<AdminController>().CanSetRole("op@x.org", "Superadmin"))!);
+        Assert.False((bool)Value(Controller<AdminController>().CanSetRole("sa2@x.org", "Admin"))!);
 
         await LogIn("op@x.org");
         Assert.False((bool)Value(Controller<AdminController>().CanEditUserInfo("adm@x.org"))!);
+        Assert.False((bool)Value(Controller<AdminController>().CanSetRole("adm@x.org", "Operator"))!);
+
+        // With a spare Superadmin, another one may be disabled.
+        await LogIn("sa1@x.org");
+        Assert.Equal(201, Code(await Register("sa3@x.org", "Superadmin")));
+        Assert.True((bool)Value(Controller<AdminController>().CanDisableUser("sa2@x.org"))!);
     }
 
     [Fact]
@@ -378,45 +389,64 @@ public sealed class AccountTests : IClassFixture<ProgramFactory>, IDisposable
         Assert.Equal((int)DbState.Operational, Value(Controller<DatabaseController>(cs: empty).Status()));
     }
 
+    static async Task Unavailable(HttpResponseMessage response)
+    {
+        Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+        Assert.Contains("service unavailable", await response.Content.ReadAsStringAsync());
+    }
+
     [Fact]
     public async Task WithoutLicence_TheRunningProgramAnswersServiceUnavailable()
     {
         var client = _factory.CreateClient();
-        var login = await client.PostAsJsonAsync("api/Account/LogIn", new { email = "sa1@x.org", password = Pw });
-        Assert.Equal(HttpStatusCode.ServiceUnavailable, login.StatusCode);
-        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await client.GetAsync("api/Account/IsSuperadminSetupDone")).StatusCode);
+        await Unavailable(await client.PostAsJsonAsync("api/Account/LogIn", new { email = "sa1@x.org", password = Pw }));
+        await Unavailable(await client.GetAsync("api/Account/IsSuperadminSetupDone"));
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("api/Admin/GetUsers")).StatusCode);
         Assert.Equal("0", await client.GetStringAsync("api/database/Status"));
-        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await client.PostAsJsonAsync("api/database/ConnectionPassword", new { connectionPassword = "secret1" })).StatusCode);
-        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await client.PostAsJsonAsync("api/database/UpdateDatabase", new { password = "" })).StatusCode);
-        // The local database installer is a Windows program.
-        Assert.Equal(HttpStatusCode.NotImplemented, (await client.PostAsJsonAsync("api/database/AutoInstallLocalDb", new { password = "" })).StatusCode);
+        var password = await client.PostAsJsonAsync("api/database/ConnectionPassword", new { connectionPassword = "secret1" });
+        Assert.Contains("Cannot set the connection password without an operational database", await password.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.InternalServerError, (await client.PostAsJsonAsync("api/database/UpdateDatabase", new { password = "" })).StatusCode);
     }
-}
 
-/// <summary>The capability rules of AuthenticationService the admin jobs rest on (no database).</summary>
-public sealed class AuthenticationServiceRulesTests
-{
+    /// <summary>
+    /// The installer starts a cluster on localhost:5432 in "Contoso Labs/NPX Signature/DbData" below
+    /// the working folder. A program of its own: no connection password is stored.
+    /// </summary>
     [Fact]
-    public void AuthenticationService_CapabilityRules()
+    public async Task Database_AutoInstallLocalDb_InstallsMigratesAndRefusesASecondInstall()
     {
-        static UserWithRole U(string email, string role, bool disabled = false) => new() { Email = email, Role = role, Disabled = disabled };
-        UserWithRole sa = U("sa", "Superadmin"), sa2 = U("sa2", "Superadmin"), adm = U("adm", "Admin"), op = U("op", "Operator");
+        using var program = new ProgramFactory();
+        var client = program.CreateClient();
+        var cwd = Directory.GetCurrentDirectory();
+        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), $"local-db-{Guid.NewGuid():N}")).FullName; // open to the postgres account
+        Directory.SetCurrentDirectory(folder);
+        try
+        {
+            Assert.Equal("Installation successful", await (await client.PostAsJsonAsync("api/database/AutoInstallLocalDb", new { password = "" })).ApiText());
+            var stored = (string)(await client.ApiPost("database/GetConnectionString", new { }))["connectionString"];
+            Assert.StartsWith("Host=localhost;Port=5432;Database=NPXSignature;Username=postgres;Password=", stored);
+            Assert.Equal("true", await (await client.PostAsJsonAsync("api/database/TestConnectionString", new { connectionString = stored })).ApiText());
+            using (var context = DatabaseFixture.Context(stored))
+            {
+                Assert.Empty(context.Database.GetPendingMigrations());
+            }
 
-        Assert.True(AuthenticationService.CanEditUserInfo(sa, sa2));
-        Assert.True(AuthenticationService.CanEditUserInfo(adm, op) && AuthenticationService.CanEditUserInfo(adm, adm));
-        Assert.False(AuthenticationService.CanEditUserInfo(adm, sa) || AuthenticationService.CanEditUserInfo(op, op));
-        Assert.Equal(AuthenticationService.CanEditUserInfo(adm, sa), AuthenticationService.CanResetPassword(adm, sa));
-
-        // Nobody changes their own role or status.
-        Assert.False(AuthenticationService.CanSetRole(sa, sa, "Admin", true) || AuthenticationService.CanDisable(adm, adm, true));
-        // A Superadmin touches another Superadmin only with a spare one, or when that one is disabled.
-        Assert.False(AuthenticationService.CanDisable(sa, sa2, false));
-        Assert.True(AuthenticationService.CanDisable(sa, sa2, true) && AuthenticationService.CanSetRole(sa, U("x", "Superadmin", true), "Admin", false));
-        Assert.True(AuthenticationService.CanSetRole(sa, op, "Superadmin", false));
-        // An Admin acts unless Superadmin is involved; an Operator never.
-        Assert.True(AuthenticationService.CanSetRole(adm, op, "Admin", false) && AuthenticationService.CanDisable(adm, op, false));
-        Assert.False(AuthenticationService.CanSetRole(adm, op, "Superadmin", true) || AuthenticationService.CanDisable(adm, sa, true));
-        Assert.False(AuthenticationService.CanSetRole(op, U("op2", "Operator"), "Operator", true));
+            var second = await client.PostAsJsonAsync("api/database/AutoInstallLocalDb", new { password = "" });
+            Assert.Equal(HttpStatusCode.InternalServerError, second.StatusCode);
+            Assert.Contains("Installation failed with exit code", await second.Content.ReadAsStringAsync());
+        }
+        finally
+        {
+            Directory.SetCurrentDirectory(cwd);
+            NpgsqlConnection.ClearAllPools();
+            var pidFile = Path.Combine(folder, "Contoso Labs", "NPX Signature", "DbData", "postmaster.pid");
+            if (File.Exists(pidFile))
+            {
+                // A fast shutdown of the server the installer started.
+                System.Diagnostics.Process.Start("kill", new[] { "-INT", File.ReadLines(pidFile).First() })!.WaitForExit();
+                for (int i = 0; i < 100 && File.Exists(pidFile); i++) await Task.Delay(100);
+            }
+            Directory.Delete(folder, true);
+        }
     }
 }

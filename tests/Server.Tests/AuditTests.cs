@@ -22,9 +22,8 @@ using Xunit;
 namespace Server.Tests;
 
 /// <summary>
-/// Audit trail, data integrity and meta-verify. The maker's approval over a customer key cannot be
-/// produced, so each test swaps the trusted maker key (a settable static) for a key of its own and
-/// puts it back afterwards; the production key stays as it is.
+/// Audit trail, data integrity and meta-verify. Each test swaps the trusted maker key (a settable
+/// static) for a key of its own and puts it back afterwards.
 /// </summary>
 public class AuditTests : IClassFixture<ProgramFactory>, IDisposable
 {
@@ -55,7 +54,7 @@ public class AuditTests : IClassFixture<ProgramFactory>, IDisposable
 
     private static T Value<T>(IActionResult result) => Assert.IsType<T>(Assert.IsType<OkObjectResult>(result).Value);
 
-    /// <summary>MetaVerify Submit on the running program (without a licence it validates with the static validators).</summary>
+    /// <summary>MetaVerify Submit on the running program (without a licence: the static validators).</summary>
     private async Task<string> Submit(string data)
     {
         var response = await _program.ClientFor("audit-tests").PostAsJsonAsync("api/metaverify/Submit", new { Data = data });

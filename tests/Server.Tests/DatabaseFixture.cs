@@ -10,8 +10,8 @@ using Xunit;
 namespace Server.Tests;
 
 /// <summary>
-/// Tests of what lies behind the licence gate begin behind it: no licence is stored, the test hands
-/// the context its connection string itself (DbContextOptions) and asks it to check its state.
+/// No licence is stored: the test hands the context its connection string itself
+/// (DbContextOptions) and asks it to check its state.
 /// Each call of <see cref="CreateDatabase"/> makes a fresh database on the PostgreSQL server that
 /// TEST_POSTGRES names (CI sets it after starting one), with the schema of the program's migrations.
 /// </summary>

@@ -14,7 +14,7 @@ namespace Server.Tests;
 /// Remote instruments (api/instrument) through the running program, against the stand-in for the
 /// instrument's web service (stubs/BMServiceStandIn) on 127.0.0.1:8085. The stand-in keeps one run:
 /// a .q100 (zip: result_all.csv, its integrity.dat checksum, runinfo.json) packed from
-/// Data/Run/run.csv under the barcode below, a 12 x 24 run for the system data's Focus panel DEMO.
+/// Data/Run/run.csv under the barcode below, a 12 x 24 run of the DEMO panel.
 /// </summary>
 public class InstrumentTests : IClassFixture<ProgramFactory>
 {

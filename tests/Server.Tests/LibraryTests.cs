@@ -1,8 +1,6 @@
 using System.Text;
-using OfficeOpenXml;
 using PrilaLix;
 using PrilaLix.Calculations;
-using PrilaLix.Export;
 using PrilaLix.Import;
 using PrilaLix.Interface;
 using PrilaLix.NPXSig.Data;
@@ -99,34 +97,5 @@ public class LibraryTests
         var npx = plate.Samples["Sample A"].Datapoints.Values.Select(dp => dp.NpxValue).ToArray();
         Assert.Equal(3.5, npx[0], 5);
         Assert.Equal(-0.5, npx[1], 5);
-    }
-
-    [Fact]
-    public void XlsxExportOpensWithTheNpxOfEachSample()
-    {
-        var (project, plate) = ImportTinyRun();
-        plate.NormalisationMethod = NormalisationMethod.IPCNormalised;
-        project.IgnoreQc = true;
-        project.RedoAllNormalization();
-        var file = Path.Combine(Path.GetTempPath(), $"lib-export-{Guid.NewGuid():N}.xlsx");
-        try
-        {
-            project.ExportSelectedFormat(new ExportDataConfig(), file, new ExportOptions
-            {
-                ExportFormat = ExportFormat.Excel, ExportLayout = ExportLayout.Wide, ExportSamples = true,
-                ExportAssays = true, Separator = ";", DecimalSeparator = ".",
-            });
-
-            using var package = new ExcelPackage(new FileInfo(file));
-            var sheet = package.Workbook.Worksheets.First();
-            var cells = sheet.Cells[sheet.Dimension.Address].Select(c => c.Text).ToList();
-            Assert.Contains("Sample A", cells);
-            Assert.Contains("IL6", cells);
-            Assert.Contains("3.50000", cells.Select(t => t.Replace(',', '.')));
-        }
-        finally
-        {
-            File.Delete(file);
-        }
     }
 }

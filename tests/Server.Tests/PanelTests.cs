@@ -74,15 +74,18 @@ public class PanelTests : IClassFixture<ProgramFactory>
         Assert.False((bool)panel["systemPanel"]);
         Assert.True(File.Exists(Path.Combine(factory.UserDataFolder, "Datafiles", "tst_panel.xml")));
 
-        // A new Focus study offers the panel; it can be looked up and selected.
-        await client.ApiPost("study/NewStudy", new { studyName = "Panels", panelType = PrilaLix.PanelType.Focus });
+        // The run on DEMO, a second plate on TST: the study holds both; the last import selected TST.
+        await client.NewStudy("Panels");
         string guid = (string)panel["guid"];
         var studyPanel = JsonNode.Parse(await client.GetStringAsync($"api/panel/GetStudyPanel?guid={guid}"));
         Assert.Equal("TST Panel", (string)studyPanel["name"]);
         Assert.Equal(24, studyPanel["assays"].AsArray().Count);
-        await client.ApiPost("panel/SelectPanel", new { guid });
-        await client.ApiGet("panel/GetSelectedPanels");
-        await client.ApiGet("panel/GetStudyPanels");
+        var demo = (string)(await client.RunResults(await client.ImportRun(Path.Combine(StudyApi.DataFolder, "run.csv"))))["panel"]["guid"];
+        await client.ApiPost("study/ImportDataFile", new { FilePath = StudyApi.SecondRun(inputFolder), PanelGUID = guid, SamplePlateIFCMappingGuid = StudyApi.SampleMapping, AssayPlateIFCMappingGuid = StudyApi.AssayMapping });
+        Assert.Equal(new[] { "Demo Focus Panel", "TST Panel" }, (await client.ApiGet("panel/GetStudyPanels")).AsArray().Select(p => (string)p["name"]).Order());
+        Assert.Equal("TST Panel", (string)Assert.Single((await client.ApiGet("panel/GetSelectedPanels")).AsArray())["name"]);
+        await client.ApiPost("panel/SelectPanel", new { guid = demo });
+        Assert.Equal(demo, (string)Assert.Single((await client.ApiGet("panel/GetSelectedPanels")).AsArray())["guid"]);
 
         await client.ApiPost("panel/RemovePanelDatafile", new { filePath = "tst_panel" });
         Assert.Null(Find(await client.ApiGet("panel/GetAllPanelInfos"), "shortName", "TST"));

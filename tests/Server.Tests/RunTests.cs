@@ -103,12 +103,11 @@ public class RunTests(ProgramFactory factory) : IClassFixture<ProgramFactory>
     }
 
     [Fact]
-    public async Task SelectedRunIsUpdated()
+    public async Task RunIsUpdated()
     {
         var (client, run, _) = await StudyWithRun("update-run");
         var panel = (string)(await client.RunResults(run))["panel"]["guid"];
 
-        await client.ApiPost("run/SelectRun", new { RunGUID = (string)run["guid"], PanelGUID = panel });
         var updated = await client.ApiPost("run/UpdateRun", new { RunGUID = (string)run["guid"], PanelGUID = panel, RunName = "Renamed", RunNotes = "checked", PanelLotID = "LOT1" });
 
         Assert.Equal("Renamed", (string)updated["name"]);

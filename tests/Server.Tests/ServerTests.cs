@@ -1,14 +1,11 @@
 using System.Net;
 using System.Net.Http.Json;
-using Microsoft.Extensions.DependencyInjection;
-using PrilaLix.Logger;
 using Xunit;
 
 namespace Server.Tests;
 
 /// <summary>
-/// The Server controller's jobs (api/app) through the running program, and the licence refusals:
-/// no key is made and nothing passes the check, so every licence added here is refused.
+/// The Server controller's jobs (api/app) through the running program, and the licence refusals.
 /// </summary>
 public class ServerTests : IClassFixture<ProgramFactory>
 {
@@ -27,15 +24,16 @@ public class ServerTests : IClassFixture<ProgramFactory>
         Assert.Equal("false", await (await client.GetAsync("api/app/SupportsRnD")).ApiText());
         Assert.Equal("10", await (await client.GetAsync("api/app/MaxPlatesToShowInHeatmap")).ApiText());
 
-        // FlushLog writes what the logger holds to the log file in the user data folder (entries reach its buffer from a task).
-        factory.Services.GetRequiredService<OLoggerBase>().Log(OLogLevel.Warning, "flush-log test entry");
+        // A failed request is logged; FlushLog writes the logger's buffer (filled from a task) to Logs/.
+        Assert.Equal(HttpStatusCode.InternalServerError, (await client.GetAsync($"api/run/GetRunResults?guid={Guid.NewGuid()}")).StatusCode);
         string logs = Path.Combine(factory.UserDataFolder, "Logs");
-        for (int i = 0; i < 50 && !(Directory.Exists(logs) && Directory.GetFiles(logs).Any(f => File.ReadAllText(f).Contains("flush-log test entry"))); i++)
+        bool Logged() => Directory.Exists(logs) && Directory.GetFiles(logs).Select(File.ReadAllText).Any(t => t.Contains("Request /api/run/GetRunResults failed") && t.Contains("No study opened"));
+        for (int i = 0; i < 50 && !Logged(); i++)
         {
             await Task.Delay(100);
             Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("api/app/FlushLog", null)).StatusCode);
         }
-        Assert.Contains(Directory.GetFiles(logs), f => File.ReadAllText(f).Contains("flush-log test entry"));
+        Assert.True(Logged());
     }
 
     [Fact]

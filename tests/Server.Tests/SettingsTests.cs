@@ -50,11 +50,12 @@ public class SettingsTests : IClassFixture<ProgramFactory>
         Assert.True(Listed(await client.ApiGet("template/GetSampleTemplates"), "Imported template"));
         await client.ApiPost("template/DeleteSampleTemplate", template);
 
-        Assert.NotEmpty((await client.ApiGet("template/GetSampleIFCMappings")).AsArray());
-        Assert.NotEmpty((await client.ApiGet("template/GetAssayIFCMappings")).AsArray());
-        var manifest = await client.PostAsJsonAsync("api/template/SaveSampleTemplateFile", new { });
-        Assert.True(manifest.IsSuccessStatusCode);
-        Assert.Equal("PK", System.Text.Encoding.ASCII.GetString((await manifest.Content.ReadAsByteArrayAsync())[..2]));
+        // The system folder's IFC mappings and sample manifest template.
+        Assert.Contains((await client.ApiGet("template/GetSampleIFCMappings")).AsArray(), m => (string)m["guid"] == StudyApi.SampleMapping);
+        Assert.Contains((await client.ApiGet("template/GetAssayIFCMappings")).AsArray(), m => (string)m["guid"] == StudyApi.AssayMapping);
+        var manifest = await client.ApiSend("template/SaveSampleTemplateFile", new { });
+        Assert.Equal(File.ReadAllBytes(Path.Combine(Pelmemex.Blackberry.Controllers.DefaultController.SystemDataFolder, "Templates", "sample_manifest.xlsx")),
+            await manifest.Content.ReadAsByteArrayAsync());
     }
 
     [Fact]

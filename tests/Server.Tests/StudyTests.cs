@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Net;
+using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using OfficeOpenXml;
 using Xunit;
@@ -113,60 +114,75 @@ public class StudyTests(ProgramFactory factory) : IClassFixture<ProgramFactory>
     }
 
     [Fact]
-    public async Task PanelVersionChangesToAnExistingVersionOnly()
+    public async Task PanelVersionChangeTakesThatVersionsFactorsAndAMissingVersionIsRefused()
     {
+        // A DEMO version 2 with Assay01's CfNoIPC (no calibrator) 1.5 higher; removed at the end.
         var client = factory.ClientFor("panel-version");
-        await client.NewStudy();
-        var run = await client.RunResults(await client.ImportRun(Data("run.csv")));
-        var panel = (string)run["panel"]["guid"];
+        var version2 = Path.Combine(folder, "demo_v2.xml");
+        File.WriteAllText(version2, File.ReadAllText(Path.Combine(Pelmemex.Blackberry.Controllers.DefaultController.SystemDataFolder, "Datafiles", "demo_focus_panel.xml"))
+            .Replace("<datafile version=\"1\">", "<datafile version=\"2\">").Replace("<assay sn=\"Assay01\"><FixSD>0</FixSD><CfNoIPC>0</CfNoIPC>", "<assay sn=\"Assay01\"><FixSD>0</FixSD><CfNoIPC>1.5</CfNoIPC>"));
+        await client.ApiPost("panel/ImportPanelDatafile", new { FilePath = version2 });
+        try
+        {
+            await client.NewStudy();
+            var run = await client.ImportRun(Data("run.csv"));
 
-        await client.ApiPost("study/ChangePanelVersion", new { PanelGUID = panel, NewVersion = 1 });
-        Assert.Equal(1, (int)(await client.RunResults(run))["panel"]["version"]);
-        await client.ApiPost("study/ChangePanelVersion", new { PanelGUID = panel, NewVersion = 2 }, HttpStatusCode.InternalServerError);
+            async Task<JsonNode> ChangeTo(int version)
+            {
+                await client.ApiPost("study/ChangePanelVersion", new { PanelGUID = (string)(await client.RunResults(run))["panel"]["guid"], NewVersion = version });
+                return await client.RunResults(run);
+            }
+            var first = await ChangeTo(1);
+            var second = await ChangeTo(2);
+            Assert.Equal(2, (int)second["panel"]["version"]);
+            Assert.Equal(first.Npx("S02") + 1.5, second.Npx("S02"), 3);
+            Assert.Equal((double)first.Sample("S02")["dataPoints"][1]["npxValue"], (double)second.Sample("S02")["dataPoints"][1]["npxValue"], 3);
+            Assert.Equal(first.Npx("S02"), (await ChangeTo(1)).Npx("S02"), 3);
+
+            var missing = await client.PostAsJsonAsync("api/study/ChangePanelVersion", new { PanelGUID = (string)first["panel"]["guid"], NewVersion = 3 });
+            Assert.Equal(HttpStatusCode.InternalServerError, missing.StatusCode);
+            Assert.Contains("Could not locate panel Demo Focus Panel v.3", await missing.Content.ReadAsStringAsync());
+        }
+        finally
+        {
+            await client.ApiPost("panel/RemovePanelDatafile", new { FilePath = "demo_v2" });
+        }
     }
 
     [Fact]
     public async Task ChangedQCControlIsTheRunsControl()
     {
-        // A Focus QC control is valid for a user panel: a copy of the DEMO panel under other
-        // names, which the run file's detectors don't identify (the run is imported into it by
-        // GUID). The control file holds name, short name, datafile version and control sample
-        // version in column B, then one row per assay with min, median and max for each of the
-        // four control samples.
+        // Two QC lots (column B: name, short name, datafile and control sample version; one row per
+        // assay with min, median, max of four controls) for a user copy of the DEMO panel; a new
+        // study selects the lot of the highest versions.
         var client = factory.ClientFor("qc-control");
         var panelFile = Path.Combine(folder, "qc_demo_panel.xml");
         File.WriteAllText(panelFile, File.ReadAllText(Path.Combine(Pelmemex.Blackberry.Controllers.DefaultController.SystemDataFolder, "Datafiles", "demo_focus_panel.xml"))
             .Replace("sn=\"DEMO\"", "sn=\"QCDEMO\"").Replace("Demo Focus Panel", "QC Demo Panel").Replace("DM000", "QC000"));
         await client.ApiPost("panel/ImportPanelDatafile", new { FilePath = panelFile });
-        var controlFile = Path.Combine(folder, "qc_demo_control.xlsx");
-        using (var package = new ExcelPackage())
+        foreach (var lot in new[] { "1.0", "2.0" })
         {
-            var sheet = package.Workbook.Worksheets.Add("QC Focus - NPX Signature");
-            sheet.Cells[1, 2].Value = "QC Demo Panel";
-            sheet.Cells[2, 2].Value = "QCDEMO";
-            sheet.Cells[3, 2].Value = 1;
-            sheet.Cells[4, 2].Value = "1.0";
-            var ids = Enumerable.Range(1, 21).Select(i => $"QC{i:00000}").Concat(new[] { "Inc Ctrl", "Ext Ctrl", "Det Ctrl" }).ToList();
-            for (int row = 0; row < ids.Count; row++)
+            var controlFile = Path.Combine(folder, $"qc_demo_control_{lot}.xlsx");
+            using (var package = new ExcelPackage())
             {
-                sheet.Cells[10 + row, 2].Value = ids[row];
-                for (int column = 3; column < 15; column++)
-                {
-                    sheet.Cells[10 + row, column].Value = column % 3 - 1;
-                }
+                var sheet = package.Workbook.Worksheets.Add("QC Focus - NPX Signature");
+                sheet.Cells["B1"].LoadFromArrays(new[] { new object[] { "QC Demo Panel" }, new object[] { "QCDEMO" }, new object[] { 1 }, new object[] { lot } });
+                var ids = Enumerable.Range(1, 21).Select(i => $"QC{i:00000}").Concat(new[] { "Inc Ctrl", "Ext Ctrl", "Det Ctrl" });
+                sheet.Cells["B10"].LoadFromArrays(ids.Select(id => new object[] { id }.Concat(Enumerable.Range(3, 12).Select(c => (object)(c % 3 - 1))).ToArray()));
+                package.SaveAs(new FileInfo(controlFile));
             }
-            package.SaveAs(new FileInfo(controlFile));
+            await client.ApiPost("qccontrol/ImportQCControlDatafile", new { FilePath = controlFile });
         }
-        await client.ApiPost("qccontrol/ImportQCControlDatafile", new { FilePath = controlFile });
 
         await client.NewStudy();
         var panel = (await client.ApiGet("panel/GetAllPanelInfos")).AsArray().First(p => (string)p["shortName"] == "QCDEMO");
         var run = await client.ApiPost("study/ImportDataFile", new { FilePath = Data("run.csv"), PanelGUID = (string)panel["guid"], SamplePlateIFCMappingGuid = StudyApi.SampleMapping, AssayPlateIFCMappingGuid = StudyApi.AssayMapping });
-        var control = (string)Assert.Single((await client.ApiGet("qccontrol/GetStudyQCControls")).AsArray())["guid"];
+        Assert.Equal("qc_demo_control_2.0.xlsx", (string)(await client.RunResults(run))["qcControl"]["fileName"]);
+        var older = (string)(await client.ApiGet("qccontrol/GetStudyQCControls")).AsArray().Single(c => (string)c["fileName"] == "qc_demo_control_1.0.xlsx")["guid"];
 
-        await client.ApiPost("study/ChangeQCControl", new { OldQCControlGUID = Guid.NewGuid(), NewQCControlGuid = control });
+        await client.ApiPost("study/ChangeQCControl", new { OldQCControlGUID = Guid.NewGuid(), NewQCControlGuid = older });
 
-        Assert.Equal(control, (string)(await client.RunResults(run))["qcControl"]["guid"]);
+        Assert.Equal(older, (string)(await client.RunResults(run))["qcControl"]["guid"]);
     }
 
     [Fact]

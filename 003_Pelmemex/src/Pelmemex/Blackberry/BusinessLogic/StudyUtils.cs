@@ -964,7 +964,7 @@ namespace Pelmemex.Blackberry.BusinessLogic
                 }
 
                 // AllPanels is indexed by short name, then by version number.
-                var newPanel = studyData.CurrentProject.AllPanels[oldPanel.ShortName][data.NewVersion];
+                var newPanel = studyData.CurrentProject.AllPanels[oldPanel.ShortName].GetValueOrDefault(data.NewVersion);
 
                 if (newPanel == null)
                 {

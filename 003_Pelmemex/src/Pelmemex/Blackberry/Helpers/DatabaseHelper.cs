@@ -158,12 +158,12 @@ namespace Pelmemex.Blackberry.Helpers
 
             using var installerProcess = new Process();
 
-            // UseShellExecute with the runas verb is what raises the elevation prompt; a refused
-            // prompt surfaces as a Win32Exception.
+            // UseShellExecute with the runas verb is what raises the elevation prompt on Windows
+            // (other systems take no verb); a refused prompt surfaces as a Win32Exception.
             installerProcess.StartInfo = new ProcessStartInfo
             {
                 FileName = dbConfigStore.Data.DbInstallerPath,
-                Verb = "runas",
+                Verb = OperatingSystem.IsWindows() ? "runas" : string.Empty,
                 UseShellExecute = true,
                 CreateNoWindow = false,
                 ErrorDialog = true,
@@ -193,8 +193,8 @@ namespace Pelmemex.Blackberry.Helpers
                 $"superpassword={password}",
                 "serviceaccount=npxs-postgres",
                 "create_shortcuts=0",
-                $"prefix={programFolder}\\Contoso Labs\\NPX Signature\\PostgreSQL",
-                $"datadir={programFolder}\\Contoso Labs\\NPX Signature\\DbData",
+                $"prefix={Path.Combine(programFolder, "Contoso Labs", "NPX Signature", "PostgreSQL")}",
+                $"datadir={Path.Combine(programFolder, "Contoso Labs", "NPX Signature", "DbData")}",
             };
             return options;
         }

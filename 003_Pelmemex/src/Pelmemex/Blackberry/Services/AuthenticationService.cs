@@ -83,7 +83,7 @@ public sealed class AuthenticationService
         bool redundantSuperadminExists)
         => currentUser.Email != otherUser.Email && (
             IsSuperadmin(currentUser) && (!IsSuperadmin(otherUser) || redundantSuperadminExists || otherUser.Disabled)
-            || IsAdmin(currentUser) && role != "Superadmin"
+            || IsAdmin(currentUser) && role != "Superadmin" && !IsSuperadmin(otherUser)
         );
 
     private static bool IsSuperadmin(UserWithRole user) => user.Role == "Superadmin";

@@ -7,6 +7,8 @@ namespace System.Runtime.CompilerServices
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.Event | AttributeTargets.Parameter | AttributeTargets.ReturnValue | AttributeTargets.GenericParameter, AllowMultiple = false, Inherited = false)]
     internal sealed partial class NullableAttribute : System.Attribute
     {
+        public readonly byte[] NullableFlags;
+
         /// <summary>
         /// A single flag applies to the whole type reference.
         /// </summary>
