@@ -683,9 +683,9 @@ namespace Pelmemex.Blackberry.BusinessLogic
                 // The new name is made unique within the plate by adding a replicate suffix.
                 // Replicate is reset to 1 and pre-incremented, so the first suffix is "-2". For
                 // example, if "S1" and "S1-2" are taken, the sample becomes "S1-3" with Replicate
-                // 3. The sample being renamed is still in the list under its current name, so that
-                // name also counts as taken.
-                while (plate.Samples.Values.Select(x => x.Name).Contains(newName))
+                // 3. The sample being renamed is left out, so its current name does not count as
+                // taken.
+                while (plate.Samples.Values.Where(x => x != sample).Select(x => x.Name).Contains(newName))
                 {
                     newName = $"{sample.OriginalName}-{++sample.Replicate}";
                 }
