@@ -94,7 +94,10 @@ public static class UserUtil
             // that name; the stored path points at the copy.
             var fileName2 = Path.GetFileName(fd.LogoFilePath);
             osucc.LogoFilePath = Path.Combine(settingsDataPath, fileName2);
-            File.Copy(fd.LogoFilePath, osucc.LogoFilePath, true);
+            if (!string.Equals(Path.GetFullPath(fd.LogoFilePath), Path.GetFullPath(osucc.LogoFilePath), System.StringComparison.Ordinal))
+            {
+                File.Copy(fd.LogoFilePath, osucc.LogoFilePath, true);
+            }
         }
         File.WriteAllText(filePath, JsonConvert.SerializeObject(osucc, Formatting.Indented));
         return osucc;
