@@ -223,7 +223,7 @@ namespace Pelmemex.Blackberry.Data
             // panel.
             int[] IC_indexes = { 6, 19, 29 };
             // make sure there are at least 3 inc for flex
-            int num_ics = IC_indexes.Count(pos => xmlPanel.Assays.Any(x => x.Index == pos && x.InternalControl));
+            int num_ics = IC_indexes.Count(pos => xmlPanel.Assays.Any(x => x != null && x.Index == pos && x.InternalControl));
             if (num_ics != 3)
             {
                 throw new BBInputException($"Flex panel is missing Internal Control(s)");
