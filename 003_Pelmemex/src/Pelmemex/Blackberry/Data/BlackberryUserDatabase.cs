@@ -41,8 +41,11 @@ namespace Pelmemex.Blackberry.Data
 
         public bool IsAnyStudyOpen()
         {
-            // Reads the dictionary without taking the lock used by GetUserStudyData.
-            return userStudyData.Values.Any(item => item.CurrentProject != null);
+            // Reads the dictionary under the lock used by GetUserStudyData.
+            lock (locker)
+            {
+                return userStudyData.Values.Any(item => item.CurrentProject != null);
+            }
         }
     }
 
