@@ -117,7 +117,7 @@ namespace Pelmemex.Blackberry.FileFormats
 
                 if (integrityEntries.ContainsKey(Path.GetFileName(filePath).ToLower()))
                 {
-                    using (var stream = new FileStream(filePath, FileMode.Open))
+                    using (var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
                     {
                         using (var memoryStream = new MemoryStream())
                         {
