@@ -20,16 +20,15 @@ namespace Pelmemex.Blackberry.FileFormats
         ///<param name="proj">project to save.</param>
         public void SaveProjectToFile(Project proj)
         {
-            if (File.Exists(this.FilePath))
+            if (!File.Exists(this.FilePath))
             {
-                File.Delete(this.FilePath);
+                this.CreateNPXFile();
             }
-
-            this.CreateNPXFile();
 
             using (ZipArchive archive = ZipFile.Open(this.FilePath, ZipArchiveMode.Update))
             {
 
+                archive.GetEntry("study.oaf")?.Delete();
                 var archiveFile = archive.GetEntry("study.oaf");
 
                 if (archiveFile == null)
@@ -39,6 +38,7 @@ namespace Pelmemex.Blackberry.FileFormats
 
                 proj.Save(archiveFile.Open());
 
+                archive.GetEntry("auxilary.dat")?.Delete();
                 var auxFile = archive.GetEntry("auxilary.dat");
 
                 if (auxFile == null)
