@@ -92,7 +92,7 @@ public static class AuditImportExport
 
         exportHeaderSb.Append("\"NumberOfEntries\";\"" + auditList.Count.ToString() + "\"\r\n");
         exportHeaderSb.Append("\"ExportDate\";\"" + Iso8601.ToIso8601ms(DateTime.Now) + "\"\r\n");
-        exportHeaderSb.Append("\"ExportDateBaseDiff\";\"" + TimeZoneInfo.Local.BaseUtcOffset.ToString(@"hh\:mm") + "\"\r\n");
+        exportHeaderSb.Append("\"ExportDateBaseDiff\";\"" + (TimeZoneInfo.Local.BaseUtcOffset < TimeSpan.Zero ? "-" : "") + TimeZoneInfo.Local.BaseUtcOffset.ToString(@"hh\:mm") + "\"\r\n");
 
         exportHeaderSb.Append("\"SHA256OfSHA256\";\"" + sha256Base58 + "\"\r\n");
         exportHeaderSb.Append("\"Secp256k1Signature\";\"" + signatureExportSha256 + "\"\r\n");
