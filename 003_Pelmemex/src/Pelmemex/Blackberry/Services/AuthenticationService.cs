@@ -74,7 +74,7 @@ public sealed class AuthenticationService
     /// <summary>
     /// Nobody may change their own role or status. A superadmin may change another superadmin only
     /// if a spare superadmin exists or the target is already disabled. An admin may act unless the
-    /// role involved is Superadmin.
+    /// role involved or the target's current role is Superadmin.
     /// </summary>
     private static bool CanSetRoleOrDisable(
         UserWithRole currentUser,
