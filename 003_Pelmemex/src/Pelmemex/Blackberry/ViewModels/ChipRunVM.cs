@@ -24,9 +24,8 @@ namespace Pelmemex.Blackberry.ViewModels
         public DateTime? RunDate
         {
             get { return _runDate; }
-            // DateTime.MinValue is stored as null; the 1/1/1600 value named above is not caught by
-            // this check.
-            set { _runDate = (value == DateTime.MinValue) ? null : value; }
+            // DateTime.MinValue and the 1/1/1600 value named above are stored as null.
+            set { _runDate = (value == DateTime.MinValue || (value.HasValue && value.Value.Date == new DateTime(1600, 1, 1))) ? null : value; }
         }
 
         public double RunTime { get; set; }
