@@ -135,9 +135,9 @@ namespace PrilaLix.Application
 
             var lodValues = new List<double>();
 
-            // For FlexFootprint panels the stored count is replaced by the panel's assay count,
-            // and assays with blank names have no stored value and are skipped.
-            if (plate.Panel.PanelType == PanelType.FlexFootprint)
+            // For FlexFootprint panels a positive stored count is replaced by the panel's assay
+            // count, and assays with blank names have no stored value and are skipped.
+            if (plate.Panel.PanelType == PanelType.FlexFootprint && lodCount > 0)
                 lodCount = plate.Panel.Assays.Count();
 
             for (var i = 0; i < lodCount; i++)
