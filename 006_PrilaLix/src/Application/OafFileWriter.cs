@@ -1,6 +1,7 @@
 using PrilaLix.Import;
 using System;
 using System.IO;
+using System.Linq;
 
 namespace PrilaLix.Application
 {
@@ -120,11 +121,14 @@ namespace PrilaLix.Application
             }
 
 
-            // Values of any type other than double, float, string or int are skipped after their
-            // key has been written, so the count and the stream no longer line up.
-            bw.Write(sample.CustomValues.Count);
+            // Values of any type other than double, float, string or int are skipped with their
+            // key and are not counted, so the count and the stream line up.
+            bw.Write(sample.CustomValues.Count(cv => IsWritableCustomValue(cv.Value)));
             foreach (var customValue in sample.CustomValues)
             {
+                if (!IsWritableCustomValue(customValue.Value))
+                    continue;
+
                 bw.Write(customValue.Key);
 
                 // type switch
@@ -157,6 +161,11 @@ namespace PrilaLix.Application
                 }
             }
 
+        }
+
+        private static bool IsWritableCustomValue(object value)
+        {
+            return value is double || value is float || value is string || value is int;
         }
 
         private static void WriteDatapoints(BinaryWriter bw, Sample sample)
