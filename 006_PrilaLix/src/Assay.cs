@@ -26,7 +26,7 @@ namespace PrilaLix
         public bool Obsolete { get; set; }
         public Block Block { get; }
         public AssayType Type { get; }
-        public int Row{ get { return Index; } }
+        public int Row{ get { return Index / 12; } }
         /// <summary>
         /// Index % 12 always gives 0 to 11 for non-negative indices.
         /// </summary>
