@@ -99,9 +99,10 @@ namespace PrilaLix.Export
             }
 
             // Adding a worksheet named "Manifest" to a workbook that already has one throws in
-            // EPPlus.
+            // EPPlus, so the sheet of an earlier export to this path is removed first.
             using (ExcelPackage Ep = new ExcelPackage(new FileInfo(path)))
             {
+                if (Ep.Workbook.Worksheets["Manifest"] != null) Ep.Workbook.Worksheets.Delete("Manifest");
                 _ = Ep.Workbook.Worksheets.Add("Manifest").Cells.LoadFromDataTable(dt, PrintHeaders: true, OfficeOpenXml.Table.TableStyles.Light8);
                 Ep.Save();
             }
@@ -152,6 +153,7 @@ namespace PrilaLix.Export
 
             using (ExcelPackage Ep = new ExcelPackage(new FileInfo(path)))
             {
+                if (Ep.Workbook.Worksheets["Manifest"] != null) Ep.Workbook.Worksheets.Delete("Manifest");
                 _ = Ep.Workbook.Worksheets.Add("Manifest").Cells.LoadFromDataTable(dt, PrintHeaders: true, OfficeOpenXml.Table.TableStyles.Light8);
                 Ep.Save();
             }
