@@ -326,9 +326,13 @@ namespace PrilaLix.Export
                 if (filename.EndsWith(".xlsx"))
                 {
                     excel = new FileInfo(filename);
-                    // If the .xlsx file already exists, EPPlus opens it. Adding a sheet named
-                    // "Quantified Data" then throws when that sheet already exists.
+                    // If the .xlsx file already exists, EPPlus opens it. A "Quantified Data"
+                    // sheet from an earlier export is removed before the new one is added.
                     excelPackage = new ExcelPackage(excel);
+                    if (excelPackage.Workbook.Worksheets["Quantified Data"] != null)
+                    {
+                        excelPackage.Workbook.Worksheets.Delete("Quantified Data");
+                    }
                     sheet = excelPackage.Workbook.Worksheets.Add("Quantified Data");
                 }
 
@@ -808,7 +812,6 @@ namespace PrilaLix.Export
 
                 #region Quantified data.
 
-                if (npxDataDisplayOption != DisplayType.Quantified)
                 {
 
                     for (int i = 0; i < panels.Count; i++)
@@ -1034,8 +1037,10 @@ namespace PrilaLix.Export
                             {
                                 if (assay.UseCalLow || assay.UseCalMedium || assay.UseCalHigh)
                                 {
-                                    csvWriter.Write(assay.Unit + separator);
+                                    csvWriter.Write(assay.Unit);
                                 }
+
+                                csvWriter.Write(separator);
                             }
                         }
 
@@ -1128,11 +1133,9 @@ namespace PrilaLix.Export
                             nrToExport += panel.Assays.Count(ass => ass.InternalControl);
                         }
 
-                        // The datapoints dictionary is always created during grouping, so the else
-                        // branch that pads missing columns is only reached when datapoints is
-                        // null. A sample with no entry for this panel writes no cells at all, and
-                        // its later columns shift left.
-                        if (datapoints != null)
+                        // The else branch pads the missing columns when datapoints is null or
+                        // when the sample has no entry for this panel.
+                        if (datapoints != null && datapoints.ContainsKey(panel.ShortName))
                         {
                             if (datapoints.ContainsKey(panel.ShortName))
                             {
