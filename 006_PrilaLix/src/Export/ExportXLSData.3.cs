@@ -158,6 +158,10 @@ namespace PrilaLix.Export
                     if (filename.EndsWith(".xlsx"))
                     {
                         fileinfo = new FileInfo(filename);
+                        if (fileinfo.Exists)
+                        {
+                            fileinfo.Delete();
+                        }
                         pck = new ExcelPackage(fileinfo);
                         if (displayType == DisplayType.CtValue)
                         {
@@ -188,17 +192,16 @@ namespace PrilaLix.Export
                     {
                         tw?.Write("QC_Warning" + separator);
 
-                        // FirstOrDefault returns null on an empty plate list, so at least one
-                        // valid plate is required before the header is written.
-                        if (validExportPlates.FirstOrDefault().Panel.PanelType == PanelType.Focus && !exportOptions.EnforceInsightsColumns)
+                        // The Assay_Warning column is present when any exported plate is a Focus
+                        // plate, and every data row then writes it.
+                        if (plateList.Any(p => p.Panel.PanelType == PanelType.Focus) && !exportOptions.EnforceInsightsColumns)
                         {
                             tw?.Write("Assay_Warning" + separator);
                         }
 
-                        // This header check reads the first plate of the whole project, while each
-                        // data row checks its own sample's plate, so a project that mixes panel
-                        // types can have the MaxLOD column present in some rows and not others.
-                        if (project.Plates[0].Panel.PanelType == PanelType.Target96)
+                        // The MaxLOD column is present when any exported plate is a Target96
+                        // plate, and every data row then writes it.
+                        if (plateList.Any(p => p.Panel.PanelType == PanelType.Target96))
                         {
                             tw?.Write("MaxLOD" + separator);
                         }
@@ -221,8 +224,8 @@ namespace PrilaLix.Export
                     else if (displayType == DisplayType.Quantified)
                     {
                         // In Quantified mode the CSV writes LLOQ, ULOQ, Quantified and Unit as
-                        // four headers, whereas each data row writes the two limits and then a
-                        // single value, so the header and row column counts differ.
+                        // four headers, and each data row writes the two limits, the value and a
+                        // Unit cell.
                         tw?.Write($"LLOQ{separator}ULOQ{separator}Quantified{separator}Unit");
                     }
 
@@ -257,13 +260,13 @@ namespace PrilaLix.Export
                         if (displayType != DisplayType.CtValue)
                         {
                             ws.Cells[row, temp++].Value = "QC_Warning";
-                            if (validExportPlates.FirstOrDefault().Panel.PanelType == PanelType.Focus && !exportOptions.EnforceInsightsColumns)
+                            if (plateList.Any(p => p.Panel.PanelType == PanelType.Focus) && !exportOptions.EnforceInsightsColumns)
                             {
                                 ws.Cells[row, temp++].Value = "Assay_Warning";
                             }
                             if (displayType != DisplayType.CtValue)
                             {
-                                if (project.Plates[0].Panel.PanelType == PanelType.Target96)
+                                if (plateList.Any(p => p.Panel.PanelType == PanelType.Target96))
                                 {
                                     ws.Cells[row, temp++].Value = "MaxLOD";
                                 }
@@ -399,7 +402,7 @@ namespace PrilaLix.Export
                                 }
 
                                 tw.Write(
-                                    $"{sample.Name}{separator}{sample.PlatePosition.Position}{separator}{dp.Assay.LorlemexID}{separator}{StringToCSVCell(dp.Assay.UniprotID, separator)}{separator}{dp.Assay.ShortName}{separator}");
+                                    $"{QS(separator, sample.Name)}{separator}{sample.PlatePosition.Position}{separator}{dp.Assay.LorlemexID}{separator}{StringToCSVCell(dp.Assay.UniprotID, separator)}{separator}{dp.Assay.ShortName}{separator}");
 
                                 if (displayType != DisplayType.CtValue)
                                 {
@@ -418,13 +421,13 @@ namespace PrilaLix.Export
                                 if (displayType != DisplayType.CtValue)
                                 {
                                     tw.Write(qc + separator);
-                                    if (sample.Plate.Panel.PanelType == PanelType.Focus && !exportOptions.EnforceInsightsColumns)
+                                    if (plateList.Any(p => p.Panel.PanelType == PanelType.Focus) && !exportOptions.EnforceInsightsColumns)
                                     {
                                         var aqc = dp.AssayFailed ? "Fail" : dp.AssayFlagged ? "Warning" : "Pass";
                                         tw.Write($"{aqc}{separator}");
                                     }
 
-                                    if (sample.Plate.Panel.PanelType == PanelType.Target96)
+                                    if (plateList.Any(p => p.Panel.PanelType == PanelType.Target96))
                                     {
                                         tw.Write(maxLod + separator);
                                     }
@@ -496,6 +499,11 @@ namespace PrilaLix.Export
                                     tw.Write(number.ToString("0.00000", number_format_info) ?? "");
                                 }
 
+                                if (displayType == DisplayType.Quantified)
+                                {
+                                    tw.Write(separator);
+                                }
+
                                 if (displayType != DisplayType.CtValue)
                                 {
                                     tw.Write(separator + desc);
@@ -560,13 +568,13 @@ namespace PrilaLix.Export
                                 if (displayType != DisplayType.CtValue)
                                 {
                                     ws.Cells[row, temp++].Value = project.IgnoreQc ? "N/A" : (sample.Flagged || sample.Failed) ? "Warning" : "Pass";
-                                    if (sample.Plate.Panel.PanelType == PanelType.Focus && !exportOptions.EnforceInsightsColumns)
+                                    if (plateList.Any(p => p.Panel.PanelType == PanelType.Focus) && !exportOptions.EnforceInsightsColumns)
                                     {
                                         var aqc = dp.AssayFailed ? "Fail" : dp.AssayFlagged ? "Warning" : "Pass";
                                         ws.Cells[row, temp++].Value = aqc;
                                     }
 
-                                    if (sample.Plate.Panel.PanelType == PanelType.Target96)
+                                    if (plateList.Any(p => p.Panel.PanelType == PanelType.Target96))
                                     {
                                         using (var r = ws.Cells[row, temp])
                                         {
