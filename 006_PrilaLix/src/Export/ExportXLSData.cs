@@ -288,10 +288,10 @@ namespace PrilaLix.Export
                 string separator = exportOptions.Separator;
                 if (filename.EndsWith(".xlsx"))
                 {
-                    // EPPlus opens the package over this FileInfo; the file on disk is deleted
-                    // just before saving (see below).
+                    // EPPlus starts an empty package that is saved to this FileInfo; the file on
+                    // disk is deleted just before saving (see below).
                     existingFile = new FileInfo(filename);
-                    package = new ExcelPackage(existingFile);
+                    package = new ExcelPackage();
                     worksheet = package.Workbook.Worksheets.Add(displayType == DisplayType.CtValue ? "Ct Data" : "Npx Data");
                 }
                 // Writes a UTF-8 byte order mark, which helps spreadsheet programs detect the
@@ -1191,7 +1191,7 @@ namespace PrilaLix.Export
 
                                         // For a failed sample the deviation cells stay empty, but
                                         // the worksheet cells still get the number format.
-                                        if (!sample.Failed)
+                                        if (!plateSample.Failed)
                                         {
                                             if (sWriter != null)
                                             {
@@ -1204,7 +1204,7 @@ namespace PrilaLix.Export
                                             sWriter.Write(separator);
                                         }
 
-                                        if (!sample.Failed)
+                                        if (!plateSample.Failed)
                                         {
                                             if (sWriter != null)
                                             {
@@ -1213,7 +1213,7 @@ namespace PrilaLix.Export
                                         }
                                         if (worksheet != null)
                                         {
-                                            if (!sample.Failed)
+                                            if (!plateSample.Failed)
                                             {
                                                 worksheet.Cells[rowIndex, columnIndex].Value = icdp.MedianCorrectedNPX;
                                             }
@@ -1225,7 +1225,7 @@ namespace PrilaLix.Export
 
                                             columnIndex++;
 
-                                            if (!sample.Failed)
+                                            if (!plateSample.Failed)
                                             {
                                                 worksheet.Cells[rowIndex, columnIndex].Value = dcdp.MedianCorrectedNPX;
                                             }
@@ -1388,7 +1388,7 @@ namespace PrilaLix.Export
                         /* if targetPanel write maxLOD row */
                         if (panels.FirstOrDefault()?.PanelType == PanelType.Target96)
                         {
-                            if (displayType == DisplayType.NPXValue)
+                            if (displayType == DisplayType.NPXValue || displayType == DisplayType.NPXLinear)
                             {
                                 if (sWriter != null)
                                 {
@@ -1735,9 +1735,9 @@ namespace PrilaLix.Export
                         foreach (var panel in panels)
                         {
                             // The method is taken from the first exported plate of each panel, so
-                            // all plates of a panel are assumed to share it. First throws when no
-                            // exported plate uses the panel.
-                            Plate selectedPlate = plates.First(q => q.Panel.GUID == panel.GUID);
+                            // all plates of a panel are assumed to share it. A panel that no
+                            // exported plate uses gets no normalization cells.
+                            Plate selectedPlate = plates.FirstOrDefault(q => q.Panel.GUID == panel.GUID);
                             if (selectedPlate != null)
                             {
                                 string normMethod = selectedPlate.NormalisationMethod.GetDisplayName();
@@ -1793,7 +1793,7 @@ namespace PrilaLix.Export
                     existingFile.Delete();
 
                     // save workbook and go
-                    package.Save();
+                    package.SaveAs(existingFile);
                 }
                 // Closing the FileStream again after the writer has closed it has no further
                 // effect.
