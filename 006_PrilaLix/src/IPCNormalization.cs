@@ -150,7 +150,7 @@ namespace PrilaLix
                     {
                         if (plate.Panel.Assays[(int)assayIdx].UseCalLow || plate.Panel.Assays[(int)assayIdx].UseCalMedium || plate.Panel.Assays[(int)assayIdx].UseCalHigh)
                         {
-                            medians[assayIdx] = assayIPC.Average();
+                            medians[assayIdx] = assayIPC.Count > 0 ? assayIPC.Average() : 0;
                         }
                         else
                         {
@@ -220,9 +220,9 @@ namespace PrilaLix
                 var idx = 0;
                 foreach (DataPoint dp in sample.Datapoints.Values)
                 {
-                    // Failed datapoints keep their earlier IPCNormalized. idx still advances so
-                    // that it stays aligned with the assay positions.
-                    if (!dp.Failed)
+                    // Failed datapoints without a background cap keep their earlier IPCNormalized.
+                    // idx still advances so that it stays aligned with the assay positions.
+                    if (!dp.Failed || dp.Assay.BackgroundCap > 0)
                     {
                         // When there are neither supply nor calibrator samples, medians is null.
                         // ExtNorm then passes through unchanged with the no-IPC correction factor.
