@@ -305,7 +305,7 @@ namespace PrilaLix.Import
 					if (line != null)
 					{
 						// get the indexes of the columns we care about
-						string[] columns = line.Split(';', StringSplitOptions.RemoveEmptyEntries);
+						string[] columns = line.Split(';', StringSplitOptions.None);
 						for(int i=0; i<columns.Length; i++)
 						{
 							if (Keys.TryGetValue(columns[i].ToLower(), out string Column))
@@ -325,7 +325,9 @@ namespace PrilaLix.Import
 						// now read the rest
 						while ((line = streamReader.ReadLine()) != null)
 						{
-							string[] dataColumns = line.Split(';', StringSplitOptions.RemoveEmptyEntries);
+							if (string.IsNullOrWhiteSpace(line))
+								continue;
+							string[] dataColumns = line.Split(';', StringSplitOptions.None);
 
 							var row = dataTable.NewRow();
 
@@ -511,11 +513,11 @@ namespace PrilaLix.Import
 					string well = dt.Rows[i][manifest.WellColumnIndex].ToString();
 					// variable number of letters, a-h as a control, then a number
 					Match m = Regex.Match(well, @"([abcdefghABCDEFGH]?)(\d+)");
-					if (m.Success && m.Groups[1].Success && m.Groups[2].Success)
+					if (m.Success && m.Groups[1].Length > 0 && m.Groups[2].Success)
 					{
 						sampleManifestAnnotation.Well = m.Groups[0].ToString().ToUpper();
-						// The row letter maps to a 1-based row: A gives 1, H gives 8. The letter
-						// group may match empty, and then indexing [0] throws.
+						// The row letter maps to a 1-based row: A gives 1, H gives 8. A well
+						// without a row letter is not parsed.
 						sampleManifestAnnotation.WellRow = m.Groups[1].ToString().ToUpper()[0] - 'A' + 1;
 						sampleManifestAnnotation.WellColumn = Convert.ToInt32(m.Groups[2].ToString());
 					}
