@@ -209,7 +209,7 @@ namespace PrilaLix
                   scale = 1;
                 }
 
-                if (yTop + measure.Height + (i.Height / scale) > pageBounds.Bottom) {
+                if (yTop > pageBounds.Top && yTop + measure.Height + (i.Height / scale) > pageBounds.Bottom) {
                   yTop = pageBounds.Bottom + 10;
                 }
               }
@@ -350,8 +350,8 @@ namespace PrilaLix
                 break;
               case PrintItems.BoxPlot:
                 // A box plot is drawn in one go and removed, with no check on remaining height,
-                // and yTop is not advanced from its return value.
-                DrawBoxPlot(g, yTop, pageBounds, nextItem);
+                // and yTop is advanced from its return value.
+                yTop = DrawBoxPlot(g, yTop, pageBounds, nextItem);
                 printItems.RemoveAt(0);
                 break;
               case PrintItems.Table:
@@ -759,8 +759,11 @@ namespace PrilaLix
         var item = data[0];
         xLeft = pageBounds.Left + 2;
 
-        // An entry with a null value is never drawn or removed.
-        if (item.Value != null) {
+        // An entry with a null value is removed without being drawn.
+        if (item.Value == null) {
+          data.RemoveAt(0);
+        }
+        else {
           // Multi-line values are split on '\n'. The whole entry moves to the next page if all its
           // lines do not fit, so one entry is never split across pages.
           var list = item.Value.Split('\n').ToList();
@@ -926,7 +929,7 @@ namespace PrilaLix
       }
 
       double sum = rightWidths.Sum();
-      double max = rightWidths.Max();
+      double max = rightWidths.Length > 0 ? rightWidths.Max() : 0;
 
       //If not too wide, cell width is max width required by cell wraptext for all right columns
       //So, cell width is not smaller than rightsize. Also, sum of cell widths is not greater than 
@@ -1377,9 +1380,8 @@ namespace PrilaLix
       while (s.Length > 0) {
         string t = s;
 
-        // If even one character is too wide, this shrinks t to empty, and the outer loop can then
-        // never advance.
-        while (System.Math.Round(g.MeasureString(t, tableBodyFont, sf).Width, 0) + spacing > width) {
+        // At least one character is always kept, so the outer loop always advances.
+        while (t.Length > 1 && System.Math.Round(g.MeasureString(t, tableBodyFont, sf).Width, 0) + spacing > width) {
           t = t.Substring(0, t.Length - 1);
         }
 
