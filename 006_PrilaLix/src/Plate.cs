@@ -1797,7 +1797,7 @@ namespace PrilaLix
 					Type = typeof(int),
 					Recommended = 1,
 					Result = flaggedCalibratorCount,
-					Failed = flaggedCalibratorCount > 2
+					Failed = flaggedCalibratorCount > 1
 				};
 				QCCriterias.Add(flaggedCalibratorsCriteria);
 			}
@@ -2192,7 +2192,11 @@ namespace PrilaLix
 		{
 			if (this.CurrentProject.IgnoreQc)
 			{
-				// QcResults must be non-null here, or indexing it throws.
+				if (this.QcResults == null)
+				{
+					this.QcResults = new Dictionary<Plate, Dictionary<string, Dictionary<Assay, Dictionary<string, double>>>>();
+				}
+
 				this.QcResults[this] = new Dictionary<string, Dictionary<Assay, Dictionary<string, double>>>();
 				this.PlateControlSampleQC = new Dictionary<ISampleType, Dictionary<string, ControlSampleQC>>();
 				ResetSampleFlags();
