@@ -148,9 +148,9 @@ public class PlatePosition
                 return chipPosition;
 
             case PlateType.WellPlate192:
-                // For WellPlate192 the column comes from a 24-wide grid but Position is recounted
-                // as if rows were 12 wide.
-                return (row - 1) * 12 + column;
+                // For WellPlate192 the column comes from a 24-wide grid and Position is counted
+                // with the same 24-wide rows.
+                return (row - 1) * 24 + column;
 
             case PlateType.WellPlate384:
                 return chipPosition;
