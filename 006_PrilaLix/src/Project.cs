@@ -1433,6 +1433,10 @@ namespace PrilaLix
             uniqueSampleNames = new Dictionary<string, List<string>>();
             Plates = new List<Plate>();
             projectPanels = new Dictionary<string, Panel>();
+            AuditItems = new List<AuditItem>();
+            this.RunMetrics = new Dictionary<object, Dictionary<DisplayType, List<RunMetrics>>>();
+            AllQCControls = new Dictionary<string, Dictionary<(int datafileVersion, double controlSampleDatafileVersion), IQCControl>>();
+            _selectedQCControls = new Dictionary<string, IQCControl>();
         }
 
 
@@ -2269,7 +2273,7 @@ namespace PrilaLix
                                 case "FAM-MGB Ct":
                                     if (plate1.PlateType == PlateType.WellPlate96 || plate1.PlateType == PlateType.WellPlate48)
                                     {
-                                        ReadCtValues(sr, plate1, PlateType.WellPlate48);
+                                        ReadCtValues(sr, plate1, plate1.PlateType);
                                     }
                                     else if (plate1.PlateType == PlateType.WellPlate192)
                                     {
@@ -2358,6 +2362,13 @@ namespace PrilaLix
                         }
                     }
                 }
+                if (!projectPanels.ContainsKey(plate1.Panel.Name))
+                { projectPanels.Add(plate1.Panel.Name, plate1.Panel); }
+                else if (projectPanels[plate1.Panel.Name].AssayNames != plate1.Panel.AssayNames && !this.IgnoreChipWarning)
+                {
+                    throw new LorlemexException("A different version of this panel has already been imported.", LorlemexExceptionType.IdentifyPanelError);
+                }
+
                 Plates.Add(plate1);
 
                 if (plate2 != null)
@@ -2381,13 +2392,6 @@ namespace PrilaLix
                     Plates.Add(plate2);
 
                     decodedPlates.Add(plate2);
-                }
-
-                if (!projectPanels.ContainsKey(plate1.Panel.Name))
-                { projectPanels.Add(plate1.Panel.Name, plate1.Panel); }
-                else if (projectPanels[plate1.Panel.Name].AssayNames != plate1.Panel.AssayNames && !this.IgnoreChipWarning)
-                {
-                    throw new LorlemexException("A different version of this panel has already been imported.", LorlemexExceptionType.IdentifyPanelError);
                 }
 
                 if (this.ProgressUpdate != null)
@@ -3061,6 +3065,10 @@ namespace PrilaLix
                 {
                     for (int i = 2; i < 194; i++)
                     {
+                        if (chipPos96Count[i].Length == 0)
+                        {
+                            continue;
+                        }
                         PlatePosition pos;
                         short chipPos = short.Parse(chipPos96Count[i]);
                         if (plateLayout == PlateLayout.LeftRight)
