@@ -211,9 +211,9 @@ namespace PrilaLix
             // when the assay has a nonzero LLOQ, e.g. 30 of 40 samples is 0.75 and counts.
             for (var count = 0; count < numberAssaysTotal.Length; count++)
             {
-                // This lookup filters only InternalControl while the counters also drop Obsolete
-                // assays, so count maps to the same assay only when none are obsolete.
-                if (panel.Assays.Where(assay => !assay.InternalControl).ElementAt(count).LLOQ != 0 &&
+                // This lookup drops the same InternalControl and Obsolete assays as the counters,
+                // so count maps to the same assay.
+                if (panel.Assays.Where(assay => !assay.InternalControl && !assay.Obsolete).ElementAt(count).LLOQ != 0 &&
                     dt == DisplayType.Quantified)
                 {
                     // With no samples the counter is zero and 0/0 gives NaN, which fails both
@@ -312,7 +312,7 @@ namespace PrilaLix
             var numberAssaysOut = 0;
             for (var count = 0; count < numberAssaysTotal.Length; count++)
             {
-                if (plate.Panel.Assays.Where(assay => !assay.InternalControl).ElementAt(count).LLOQ != 0 &&
+                if (plate.Panel.Assays.Where(assay => !assay.InternalControl && !assay.Obsolete).ElementAt(count).LLOQ != 0 &&
                     dt == DisplayType.Quantified)
                 {
                     if ((double)detectedAssays[count] / numberAssaysTotal[count] >= 0.5) { numberAssaysOut++; }
@@ -479,7 +479,7 @@ namespace PrilaLix
                 panel.RowAnovaNPX = rowAnovaRes;
                 panel.ColAnovaNPX = colAnovaRes;
             }
-            else
+            else if (dt == DisplayType.CtValue)
             {
                 panel.PlateAnovaCt = plateAnovaRes;
                 panel.RowAnovaCt = rowAnovaRes;
