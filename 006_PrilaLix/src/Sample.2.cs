@@ -198,7 +198,7 @@ namespace PrilaLix
 
             var type = GetSampleType(theNameToUse, panel.PanelType);
 
-            // Because && binds tighter than ||, the "Unknown Panel" test sits inside the
+            // The "Unknown Panel" test sits inside the
             // CalibratorC branch and only turns a CalibratorC into Sample.
             if (type == SampleType.Calibrator
                 && (!panel.Assays.Any(a => a.UseCalHigh))
@@ -207,8 +207,8 @@ namespace PrilaLix
                 || (type == SampleType.CalibratorB
                 && (!panel.Assays.Any(a => a.UseCalMedium)))
                 || (type == SampleType.CalibratorC
-                && (!panel.Assays.Any(a => a.UseCalLow))
-                || panel.Name.StartsWith("Unknown Panel"))))
+                && ((!panel.Assays.Any(a => a.UseCalLow))
+                || panel.Name.StartsWith("Unknown Panel")))))
             {
                 type = SampleType.Sample;
             }
