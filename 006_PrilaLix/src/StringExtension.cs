@@ -57,9 +57,18 @@ namespace PrilaLix
                     $"(?:{separator}|$)",
                     RegexOptions.IgnorePatternWhitespace | RegexOptions.Multiline);
 
+                Match previous = null;
                 for (Match m = csvSplit.Match(value); m.Success; m = m.NextMatch())
                 {
+                    // An empty match right after a field that consumed no separator is not a field
+                    if (m.Length == 0 && previous != null && previous.Index + previous.Length == m.Index
+                        && (previous.Length == 0 || previous.Value[previous.Length - 1] != separator))
+                    {
+                        continue;
+                    }
+
                     values.Add(m.Groups["val"].Value);
+                    previous = m;
                 }
 
                 return values.ToArray();
