@@ -147,9 +147,11 @@ namespace PrilaLix
             var between10And15 = intraCv.Count(cv => cv is >= 10 and < 15);
             var moreThan15 = intraCv.Count(cv => cv is >= 15);
             // Assays with fewer than two replicates on any plate add no CV value, so they fall
-            // into this remainder. Each assay-plate group counts once, so with several plates the
-            // sum of the buckets can exceed the assay count and this can go negative.
-            var notPossibleToCalculate = _totalNumberOfAssays.Count -
+            // into this remainder. Each assay-plate group counts once, so the remainder is taken
+            // over every assay on every plate of this panel.
+            var platesInPanel = Math.Max(1, _cvAssays.Where(a => a.PanelName == panelName)
+                .Select(a => a.PlateName).Distinct().Count());
+            var notPossibleToCalculate = _totalNumberOfAssays.Count * platesInPanel -
                                          lessThan5 - between5And10 - between10And15 - moreThan15;
 
             var intraDistribution = new IntraAssayPercentCVDistribution(panelName,
