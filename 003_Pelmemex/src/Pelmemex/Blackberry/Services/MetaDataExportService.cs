@@ -116,7 +116,7 @@ namespace Pelmemex.Blackberry.Services
             AppendRow(sb, "[UnsignedBigEndianByteOrderEncoding]", "true");
             AppendRow(sb, "[Base58Encoding]", "true");
             AppendRow(sb, "[ExportDate]", Iso8601.ToIso8601ms(DateTime.Now));
-            AppendRow(sb, "[ExportDateBaseDiff]", TimeZoneInfo.Local.BaseUtcOffset.ToString(@"hh\:mm"));
+            AppendRow(sb, "[ExportDateBaseDiff]", (TimeZoneInfo.Local.BaseUtcOffset < TimeSpan.Zero ? "-" : "") + TimeZoneInfo.Local.BaseUtcOffset.ToString(@"hh\:mm"));
             AppendRow(sb, "[NumberOfQ100Runs]", _q100Infos.Count.ToString());
 
             sb.Append("\"[ReportInfo]\"\r\n");
