@@ -119,7 +119,7 @@ namespace Pelmemex.Blackberry.BusinessLogic
             if (_parameters.Project.IsPart11 == true)
             {
                 fileCheckSum = P11UtilsLibrary.BaseEncoding.Base58.Encode(P11UtilsLibrary.EllipticCurve.Ecdsa.FileChecksum(_parameters.RunInfo.Filename));
-                using (FileStream fileStream = System.IO.File.Open(_parameters.RunInfo.Filename, FileMode.Open))
+                using (FileStream fileStream = System.IO.File.Open(_parameters.RunInfo.Filename, FileMode.Open, FileAccess.Read))
                 {
                     fileSize = fileStream.Length;
                 }
