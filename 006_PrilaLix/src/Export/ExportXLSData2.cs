@@ -105,7 +105,7 @@ namespace PrilaLix.Export {
                 var columnOffset = 1;
                 if (filename.EndsWith(".xlsx")) {
                     xlsxFile = new FileInfo(filename);
-                    xlsxFileCreator = new ExcelPackage(xlsxFile);
+                    xlsxFileCreator = new ExcelPackage();
                     foreach (var panel in panelList) {
                         foreach (var assay in panel.Assays) {
                             // The sheet is created only if some exported panel has an assay using
@@ -539,7 +539,7 @@ namespace PrilaLix.Export {
                     // The target file is deleted before saving, so an existing file at this path
                     // is replaced by the new workbook rather than kept.
                     xlsxFile.Delete();
-                    xlsxFileCreator.Save();
+                    xlsxFileCreator.SaveAs(xlsxFile);
                 }
                 xlsFile?.Close();
             } catch (Exception exc) {
