@@ -115,9 +115,10 @@ public class ExportTests(ProgramFactory factory) : IClassFixture<ProgramFactory>
         var client = await StudyWithRun("export-manifest", "ManifestStudy");
         await client.ApiPost("study/ImportSampleManifestFile", new { FilePath = Path.Combine(StudyApi.DataFolder, "PlateA.csv") });
 
-        var response = await client.ApiSend("export/ExportManifest", new { });
+        // A second export to the same file replaces the first.
         var file = Path.Combine(Directory.CreateTempSubdirectory("export-manifest-").FullName, "manifest.xlsx");
-        File.WriteAllBytes(file, await response.Content.ReadAsByteArrayAsync());
+        await client.ApiSend("export/ExportManifest", new { FilePath = file });
+        await client.ApiSend("export/ExportManifest", new { FilePath = file });
 
         var other = factory.ClientFor("export-manifest-2");
         await other.NewStudy("Reimport");

@@ -80,6 +80,8 @@ public class PanelTests : IClassFixture<ProgramFactory>
         var studyPanel = JsonNode.Parse(await client.GetStringAsync($"api/panel/GetStudyPanel?guid={guid}"));
         Assert.Equal("TST Panel", (string)studyPanel["name"]);
         Assert.Equal(24, studyPanel["assays"].AsArray().Count);
+        // Twelve assays a row: the fourteenth is on the second row.
+        Assert.Equal(1, (int)studyPanel["assays"][13]["plateRow"]);
         var demo = (string)(await client.RunResults(await client.ImportRun(Path.Combine(StudyApi.DataFolder, "run.csv"))))["panel"]["guid"];
         await client.ApiPost("study/ImportDataFile", new { FilePath = StudyApi.SecondRun(inputFolder), PanelGUID = guid, SamplePlateIFCMappingGuid = StudyApi.SampleMapping, AssayPlateIFCMappingGuid = StudyApi.AssayMapping });
         Assert.Equal(new[] { "Demo Focus Panel", "TST Panel" }, (await client.ApiGet("panel/GetStudyPanels")).AsArray().Select(p => (string)p["name"]).Order());

@@ -163,6 +163,10 @@ public class RunTests(ProgramFactory factory) : IClassFixture<ProgramFactory>
         var sample = (string)(await client.RunResults(run)).Sample("S01")["guid"];
 
         await client.ApiPost("run/UpdateSampleData", new { RunGUID = (string)run["guid"], Sample = new { Guid = sample, Name = "Renamed" } });
+        // Its own name again is no change, and no rename is logged.
+        var events = (await client.ApiGet("study/GetCurrentStudyEvents")).AsArray().Count;
+        await client.ApiPost("run/UpdateSampleData", new { RunGUID = (string)run["guid"], Sample = new { Guid = sample, Name = "Renamed" } });
+        Assert.Equal(events, (await client.ApiGet("study/GetCurrentStudyEvents")).AsArray().Count);
         await client.ApiPost("run/ChangeSampleType", new { RunGUID = (string)run["guid"], SampleGUIDs = new[] { sample }, SampleType = "Neg Ctrl" });
 
         Assert.Equal("NegCtrl", (string)(await client.RunResults(run)).Sample("Renamed")["sampleType"]);

@@ -88,5 +88,8 @@ public class SettingsTests : IClassFixture<ProgramFactory>
         Assert.Equal("Lab One", (string)certificate["labName"]);
         Assert.Equal(Path.Combine(factory.UserDataFolder, "Settings", "lab_logo.png"), (string)certificate["logoFilePath"]);
         Assert.True(File.Exists((string)certificate["logoFilePath"]));
+        // The stored logo given again stays as it is.
+        await client.ApiPost("user/SetUserCertificateLogo", new { logoFilePath = (string)certificate["logoFilePath"] });
+        Assert.Equal(4, new FileInfo((string)certificate["logoFilePath"]).Length);
     }
 }

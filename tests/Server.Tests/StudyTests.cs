@@ -105,6 +105,12 @@ public class StudyTests(ProgramFactory factory) : IClassFixture<ProgramFactory>
         var valid = await client.ApiPost("study/ValidateSampleManifestFile", new { FilePath = xlsx });
         Assert.Equal(12, valid["plateDefinitions"][0]["sampleDefinitions"].AsArray().Count);
         await client.ApiPost("study/ValidateSampleManifestFile", new { FilePath = Data("NoSampleType.csv") }, HttpStatusCode.InternalServerError);
+        // A blank line and an empty cell keep the other cells in their columns.
+        var blanks = Path.Combine(folder, "PlateB.csv");
+        File.WriteAllText(blanks, File.ReadAllText(Data("PlateA.csv")).Replace("A2;S02;Sample", "A2;;Sample") + "\n\n");
+        var read = (await client.ApiPost("study/ValidateSampleManifestFile", new { FilePath = blanks }))["plateDefinitions"][0]["sampleDefinitions"].AsArray();
+        Assert.Equal(12, read.Count);
+        Assert.Equal("Sample", (string)read[1]["sampleTypeAlias"]);
 
         await client.ApiPost("study/ImportSampleManifestFile", new { FilePath = Data("PlateA.csv") });
         Assert.Equal("PlateA", (string)Assert.Single((await client.ApiGet("study/GetSamplePlateManifests")).AsArray())["plateID"]);
