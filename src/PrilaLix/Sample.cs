@@ -198,8 +198,8 @@ namespace PrilaLix
 
             var type = GetSampleType(theNameToUse, panel.PanelType);
 
-            // The "Unknown Panel" test sits inside the
-            // CalibratorC branch and only turns a CalibratorC into Sample.
+            // The "Unknown Panel" test sits inside the CalibratorC branch and only turns a
+            // CalibratorC into Sample.
             if (type == SampleType.Calibrator
                 && (!panel.Assays.Any(a => a.UseCalHigh))
                 || (type == SampleType.CalibratorA

@@ -812,17 +812,14 @@ namespace PrilaLix.Export
 
                 #region Quantified data.
 
+                for (int i = 0; i < panels.Count; i++)
                 {
-
-                    for (int i = 0; i < panels.Count; i++)
+                    if (csvWriter != null)
                     {
-                        if (csvWriter != null)
-                        {
-                            csvWriter.Write(separator);
-                        }
-
-                        rowCount++;
+                        csvWriter.Write(separator);
                     }
+
+                    rowCount++;
                 }
                 #endregion
 
