@@ -284,10 +284,10 @@ namespace Pelmemex.Blackberry.Data
                         }
                     }
 
-                    Panel panel2 = LoadPanelXml(xmlDoc.DocumentElement, versionNode, sourceFileFullPath, user);
-                    if (panel2 != null)
+                    Panel mainPanel = LoadPanelXml(xmlDoc.DocumentElement, versionNode, sourceFileFullPath, user);
+                    if (mainPanel != null)
                     {
-                        retVal.Add(panel2);
+                        retVal.Add(mainPanel);
                     }
                 }
             }
@@ -298,10 +298,10 @@ namespace Pelmemex.Blackberry.Data
         /// Deep clone so editing the paneltype, name and sn leaves the source document untouched
         /// for the main panel load.
         /// </summary>
-        XmlNode CopyNodeAndChangeToPanelType(XmlNode datafileNode, PanelType flexFootprint)
+        XmlNode CopyNodeAndChangeToPanelType(XmlNode datafileNode, PanelType panelType)
         {
             XmlNode result = datafileNode.CloneNode(true);
-            result.SelectNodes("paneltype")[0].InnerText = flexFootprint.ToString();
+            result.SelectNodes("paneltype")[0].InnerText = panelType.ToString();
             return result;
         }
 

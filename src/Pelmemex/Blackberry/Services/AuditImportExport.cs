@@ -73,15 +73,15 @@ public static class AuditImportExport
         exportAuditMs.Read(auditHashchain, 0, auditHashchain.Length);
 
         // SHA256
-        var encryptedHashchain = System.Security.Cryptography.SHA256.Create().ComputeHash(auditHashchain);
-        if (encryptedHashchain.Length == 0)
+        var hashchainDigest = System.Security.Cryptography.SHA256.Create().ComputeHash(auditHashchain);
+        if (hashchainDigest.Length == 0)
         {
             return "";
         }
-        var sha256Base58 = Base58.Encode(encryptedHashchain);
+        var sha256Base58 = Base58.Encode(hashchainDigest);
 
         // Secp256k1 Signature
-        var signatureExportSha256 = signingService.Sign(encryptedHashchain);
+        var signatureExportSha256 = signingService.Sign(hashchainDigest);
 
         exportHeaderSb.Append("\"AuditexportVersion\";\"1\"\r\n");
         exportHeaderSb.Append("\"LorlemexTrustedPublicKey\";\"" + signingService.OlinkPublicKey + "\"\r\n");
