@@ -138,10 +138,9 @@ public class AuditRepository
     /// </summary>
     public Audit? GetPreviousAuditEntry()
     {
-        var entry = _context.Audits
+        return _context.Audits
             .OrderByDescending(aud => aud.AuditId)
             .FirstOrDefault();
-        return entry;
     }
 
     public int? GetSaveVersionForStudy(Guid studyGuid)

@@ -102,8 +102,7 @@ namespace Pelmemex.Blackberry.BusinessLogic
             // Plain HTTP on fixed port 8085 with the BMService path. The host string goes into the
             // URL as given.
             var addr = $"http://{host}:{8085}/BMService";
-            var client = new BMServiceClient(BMServiceClient.EndpointConfiguration.BasicHttpBinding_IBMService, addr);
-            return client;
+            return new BMServiceClient(BMServiceClient.EndpointConfiguration.BasicHttpBinding_IBMService, addr);
         }
 
         private static RemoteInstrumentConfig GetInstrumentStatus(MethodParameters mp)
@@ -147,8 +146,7 @@ namespace Pelmemex.Blackberry.BusinessLogic
         private static object GetInstrumentRunData(MethodParameters bm)
         {
             var client = ConnectToInstrument(bm.RemoteInstrumentConfig);
-            var logs = client.GetAllInstrumentLogs();            
-            return logs;
+            return client.GetAllInstrumentLogs();
         }
 
         private static object GetInstrumentScreenshot(MethodParameters bm)

@@ -112,8 +112,7 @@ namespace Pelmemex.Blackberry.Services
                 dbAudit.ChecksumVersion = checksumVersion;
 
                 dbAudit.SignatureBase58 = signature;
-                var signatureStartParam = _signingService.ChecksumAndSign(computedChecksumString + dbAudit.PreviousEntryChecksum).Item2;
-                dbAudit.SignatureDBProtectionBase58 = signatureStartParam;
+                dbAudit.SignatureDBProtectionBase58 = _signingService.ChecksumAndSign(computedChecksumString + dbAudit.PreviousEntryChecksum).Item2;
             }
             catch (Exception)
             {
