@@ -277,9 +277,9 @@ namespace PrilaLix.Application
                 for (var i = 0; i < numberOfCustomValues; i++)
                 {
                     var key = br.ReadString();
-                    var type2 = (CustomValue)br.ReadInt32();
+                    var customValueType = (CustomValue)br.ReadInt32();
 
-                    switch (type2)
+                    switch (customValueType)
                     {
                         case CustomValue.Double:
                             customValues[key] = br.ReadDouble();

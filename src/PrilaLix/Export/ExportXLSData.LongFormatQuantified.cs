@@ -21,7 +21,7 @@ namespace PrilaLix.Export {
         /// <param name="exportOptions">Export options.</param>
         /// <param name="validExportPlates">List of valid export plates.</param>
         public static void ExportLongFormatQuantified(this Project project, ExportDataConfig data, string filename, ExportOptions exportOptions, IEnumerable<Plate> validExportPlates) {
-            FileStream xlsFile = null;
+            FileStream csvFile = null;
             FileInfo xlsxFile = null;
             ExcelPackage xlsxFileCreator = null;
             ExcelWorksheet quantifiedWorksheet = null;
@@ -34,7 +34,7 @@ namespace PrilaLix.Export {
                 CurrencyDecimalSeparator = exportOptions.DecimalSeparator,
                 PercentDecimalSeparator = exportOptions.DecimalSeparator
             };
-            var sortedPlates = new List<Sample>();
+            var sortedSamples = new List<Sample>();
             var lltValueHighlighting = ColorExtension.UnderLODColor;
             var dataNormalizationByControlWarningValueHighlighting = ColorExtension.FailedDataBackgroundColor;
             var sampleTypes = new List<ISampleType>();
@@ -69,7 +69,7 @@ namespace PrilaLix.Export {
                     foreach (var plate in validExportPlates.Where(x => x.Panel.GUID == panel.GUID)) {
                         // Plates are taken panel by panel in the order of data.Panels. A plate
                         // listed under two matching panels would be added twice.
-                        sortedPlates.AddRange(plate.GetSortedSamples(project.SortSamplesByRow).Where(smpl => sampleTypes.Contains(smpl.Type)));
+                        sortedSamples.AddRange(plate.GetSortedSamples(project.SortSamplesByRow).Where(smpl => sampleTypes.Contains(smpl.Type)));
                         validExportPlates_sortedPlates.Add(plate);
                         if (!panelList.Contains(plate.Panel)) {
                             panelList.Add(plate.Panel);
@@ -78,7 +78,7 @@ namespace PrilaLix.Export {
                 }
             } else {
                 foreach (var plate in validExportPlates) {
-                    sortedPlates.AddRange(plate.GetSortedSamples(project.SortSamplesByRow).Where(smpl => sampleTypes.Contains(smpl.Type)));
+                    sortedSamples.AddRange(plate.GetSortedSamples(project.SortSamplesByRow).Where(smpl => sampleTypes.Contains(smpl.Type)));
                     validExportPlates_sortedPlates.Add(plate);
                     if (!panelList.Contains(plate.Panel)) {
                         panelList.Add(plate.Panel);
@@ -97,8 +97,8 @@ namespace PrilaLix.Export {
                 // ".xlsx" produces no output.
                 if (filename.EndsWith(".csv"))
                 {
-                    xlsFile = File.Create(filename);
-                    sw = new StreamWriter(xlsFile);
+                    csvFile = File.Create(filename);
+                    sw = new StreamWriter(csvFile);
                 }
                 var rows = 1;
                 var columns = 1;
@@ -211,10 +211,10 @@ namespace PrilaLix.Export {
                 rows++;
                 columnOffset = 1;
 
-                var assaysWithCalibration = new Dictionary<Assay, int>();
+                var missingCountPerAssay = new Dictionary<Assay, int>();
                 var allAssays = new Dictionary<Assay, int>();
 
-                foreach (var smp in sortedPlates) {
+                foreach (var smp in sortedSamples) {
                     // Only sample and control types feed the frequency. Calibrators and other
                     // types are skipped even when they are exported.
                     if (smp.Type != SampleType.Sample && !SampleType.AllControlTypes.Contains(smp.Type)) {
@@ -223,13 +223,13 @@ namespace PrilaLix.Export {
 
                     foreach (var dp in smp.Datapoints.Values) {
                         // Datapoints whose assay has no name take no part in the frequency, and
-                        // they have no entry in assayPercentDetected.
+                        // they have no entry in missingFrequency.
                         if (string.IsNullOrWhiteSpace(dp.Assay.Name)) {
                             continue;
                         }
 
-                        if (!assaysWithCalibration.ContainsKey(dp.Assay)) {
-                            assaysWithCalibration.Add(dp.Assay, 0);
+                        if (!missingCountPerAssay.ContainsKey(dp.Assay)) {
+                            missingCountPerAssay.Add(dp.Assay, 0);
                         }
 
                         if (!allAssays.ContainsKey(dp.Assay)) {
@@ -240,13 +240,13 @@ namespace PrilaLix.Export {
                         // one to the count. Failure comes first, then below the plate LOD, then
                         // above the ULOQ or below the LLOQ for calibrated assays.
                         if (dp.Failed || smp.Failed || dp.AssayFailed) {
-                            assaysWithCalibration[dp.Assay]++;
+                            missingCountPerAssay[dp.Assay]++;
                         } else if (dp.NpxValue < smp.Plate.LOD[dp.Assay.ShortName]) {
-                            assaysWithCalibration[dp.Assay]++;
+                            missingCountPerAssay[dp.Assay]++;
                         } else if ((dp.Assay.UseCalLow || dp.Assay.UseCalMedium || dp.Assay.UseCalHigh) && dp.NpxValue >= dp.Assay.ULOQ) {
-                            assaysWithCalibration[dp.Assay]++;
+                            missingCountPerAssay[dp.Assay]++;
                         } else if ((dp.Assay.UseCalLow || dp.Assay.UseCalMedium || dp.Assay.UseCalHigh) && dp.NpxValue < dp.Assay.LLOQ) {
-                            assaysWithCalibration[dp.Assay]++;
+                            missingCountPerAssay[dp.Assay]++;
                         }
 
                         allAssays[dp.Assay]++;
@@ -256,19 +256,19 @@ namespace PrilaLix.Export {
                 // The value is the share of a sample's datapoints for that assay counted as
                 // missing by the rules above. For example, 12 counted out of 88 gives 0.13636. The
                 // CSV shows this as "14%" or "0.13636", and the sheet uses the "0%" format.
-                var assayPercentDetected = new Dictionary<Assay, double>();
+                var missingFrequency = new Dictionary<Assay, double>();
                 foreach (var item in allAssays.Keys) {
-                    if (assaysWithCalibration.ContainsKey(item)) {
-                        assayPercentDetected[item] = (double)assaysWithCalibration[item] / allAssays[item];
+                    if (missingCountPerAssay.ContainsKey(item)) {
+                        missingFrequency[item] = (double)missingCountPerAssay[item] / allAssays[item];
                     }
                 }
 
-                foreach (var smp in sortedPlates) {
+                foreach (var smp in sortedSamples) {
                     var dps = new List<DataPoint>();
                     // An exact "inc ctrl 2" match is preferred, and otherwise the first assay
                     // containing "inc ctrl" is used. First throws if a sample has neither, which
                     // aborts the whole export.
-                    DataPoint exCtrl1 = smp.Datapoints.Values.Any(dp => dp.Assay.ShortName.ToLower() == "inc ctrl 2")
+                    DataPoint incCtrl = smp.Datapoints.Values.Any(dp => dp.Assay.ShortName.ToLower() == "inc ctrl 2")
                         ? smp.Datapoints.Values.First(dp => dp.Assay.ShortName.ToLower() == "inc ctrl 2")
                         : smp.Datapoints.Values.First(dp => dp.Assay.ShortName.ToLower().Contains("inc ctrl"));
 
@@ -278,7 +278,7 @@ namespace PrilaLix.Export {
                         throw new LorlemexException("Could not find Detection Control assay", LorlemexExceptionType.IdentifyAssayError);
                     }
 
-                    DataPoint exCtrl2 = smp.Datapoints.Values.First(dp => dp.Assay.ShortName.ToLower() == "det ctrl");
+                    DataPoint detCtrl = smp.Datapoints.Values.First(dp => dp.Assay.ShortName.ToLower() == "det ctrl");
                     string normalizationName = smp.Plate.NormalisationMethod.GetDisplayName();
                     if (exportOptions.ExportAssays) {
                         dps.AddRange(smp.Datapoints.Values.Where(dp => !dp.Assay.InternalControl));
@@ -329,7 +329,7 @@ namespace PrilaLix.Export {
                                 if (sw != null) {
                                     // The frequency is written either as a whole percentage or as
                                     // a five-decimal fraction, using the chosen decimal separator.
-                                    sw.Write($"{assayPercentDetected[dataPoint.Assay].ToString(data.ExportPercentages ? "0%" : "0.00000", numberFormatInfo)}{sep}");
+                                    sw.Write($"{missingFrequency[dataPoint.Assay].ToString(data.ExportPercentages ? "0%" : "0.00000", numberFormatInfo)}{sep}");
                                 }
                             } else if (sw != null) {
                                 sw.Write($"{sep}");
@@ -378,7 +378,7 @@ namespace PrilaLix.Export {
                                 if (project.IgnoreQc) {
                                     sw.Write($"{sep}N/A{sep}N/A");
                                 } else {
-                                    sw.Write($"{sep}{exCtrl1.MedianCorrectedNPX.ToString("0.00000", numberFormatInfo)}{sep}{exCtrl2.MedianCorrectedNPX.ToString("0.00000", numberFormatInfo)}");
+                                    sw.Write($"{sep}{incCtrl.MedianCorrectedNPX.ToString("0.00000", numberFormatInfo)}{sep}{detCtrl.MedianCorrectedNPX.ToString("0.00000", numberFormatInfo)}");
                                 }
                             }
                             sw.Write($"{sep}{data.Version}");
@@ -409,7 +409,7 @@ namespace PrilaLix.Export {
                         quantifiedWorksheet.Cells[rows, calumn++].Value = dataPoint.Assay.UniprotID;
                         quantifiedWorksheet.Cells[rows, calumn++].Value = dataPoint.Assay.ShortName;
                         if (!dataPoint.Assay.InternalControl && !string.IsNullOrWhiteSpace(dataPoint.Assay.Name)) {
-                            quantifiedWorksheet.Cells[rows, calumn].Value = assayPercentDetected[dataPoint.Assay];
+                            quantifiedWorksheet.Cells[rows, calumn].Value = missingFrequency[dataPoint.Assay];
                             using (var cellToFormat = quantifiedWorksheet.Cells[rows, calumn++]) {
                                 cellToFormat.Style.Numberformat.Format = "0%";
                             }
@@ -512,11 +512,11 @@ namespace PrilaLix.Export {
                             using (var cellToFormat = quantifiedWorksheet.Cells[rows, calumn]) {
                                 cellToFormat.Style.Numberformat.Format = "0.00000";
                             }
-                            quantifiedWorksheet.Cells[rows, calumn++].Value = exCtrl1.MedianCorrectedNPX;
+                            quantifiedWorksheet.Cells[rows, calumn++].Value = incCtrl.MedianCorrectedNPX;
                             using (var cellToFormat = quantifiedWorksheet.Cells[rows, calumn]) {
                                 cellToFormat.Style.Numberformat.Format = "0.00000";
                             }
-                            quantifiedWorksheet.Cells[rows, calumn++].Value = exCtrl2.MedianCorrectedNPX;
+                            quantifiedWorksheet.Cells[rows, calumn++].Value = detCtrl.MedianCorrectedNPX;
                         }
                         quantifiedWorksheet.Cells[rows, calumn].Value = data.Version;
                         rows++;
@@ -541,13 +541,13 @@ namespace PrilaLix.Export {
                     xlsxFile.Delete();
                     xlsxFileCreator.SaveAs(xlsxFile);
                 }
-                xlsFile?.Close();
+                csvFile?.Close();
             } catch (Exception exc) {
                 string msg = "An unknown error occured:\n\n" + exc.Message;
                 sw?.Close();
                 sw?.Dispose();
-                if (xlsFile != null) {
-                    xlsFile.Close();
+                if (csvFile != null) {
+                    csvFile.Close();
                 }
                 throw new Exception(msg);
             }

@@ -139,7 +139,7 @@ namespace PrilaLix.Export
                         {
                             // Samples keep their own name as key, so a sample that appears on
                             // several panels' plates becomes a single row spanning those panels.
-                            var plateName = s.Name;
+                            var rowKey = s.Name;
                             if (s.Type != SampleType.Sample)
                             {
                                 if (controlCounter.ContainsKey(s.Name))
@@ -150,23 +150,23 @@ namespace PrilaLix.Export
                                 {
                                     controlCounter.Add(s.Name, 1);
                                 }
-                                plateName = $"{s.Name} {controlCounter[s.Name]:d}";
+                                rowKey = $"{s.Name} {controlCounter[s.Name]:d}";
                             }
                             // On a duplicate key the first sample and the first plate seen are
                             // kept, and later ones are ignored.
-                            if (!samples.ContainsKey(plateName))
+                            if (!samples.ContainsKey(rowKey))
                             {
-                                samples.Add(plateName, s);
+                                samples.Add(rowKey, s);
                             }
                             Dictionary<Panel, Plate> plateDictEntry;
-                            if (!plateDict.ContainsKey(plateName))
+                            if (!plateDict.ContainsKey(rowKey))
                             {
                                 plateDictEntry = new Dictionary<Panel, Plate>();
-                                plateDict.Add(plateName, plateDictEntry);
+                                plateDict.Add(rowKey, plateDictEntry);
                             }
                             else
                             {
-                                plateDictEntry = plateDict[plateName];
+                                plateDictEntry = plateDict[rowKey];
                             }
                             if (!plateDictEntry.ContainsKey(pl.Panel))
                             {
@@ -174,14 +174,14 @@ namespace PrilaLix.Export
                             }
 
                             Dictionary<string, Sample> panelDictEntry;
-                            if (!sampleDict.ContainsKey(plateName))
+                            if (!sampleDict.ContainsKey(rowKey))
                             {
                                 panelDictEntry = new Dictionary<string, Sample>();
-                                sampleDict.Add(plateName, panelDictEntry);
+                                sampleDict.Add(rowKey, panelDictEntry);
                             }
                             else
                             {
-                                panelDictEntry = sampleDict[plateName];
+                                panelDictEntry = sampleDict[rowKey];
                             }
                             // Keyed by panel ShortName, so two panels that share a ShortName would
                             // share one entry.
@@ -222,7 +222,7 @@ namespace PrilaLix.Export
                         }
                         foreach (var s in selectedSamples)
                         {
-                            var plateName = s.Name;
+                            var rowKey = s.Name;
                             if (s.Type != SampleType.Sample)
                             {
                                 if (controlCounter.ContainsKey(s.Name))
@@ -233,21 +233,21 @@ namespace PrilaLix.Export
                                 {
                                     controlCounter.Add(s.Name, 1);
                                 }
-                                plateName = $"{s.Name} {controlCounter[s.Name]:d}";
+                                rowKey = $"{s.Name} {controlCounter[s.Name]:d}";
                             }
-                            if (!samples.ContainsKey(plateName))
+                            if (!samples.ContainsKey(rowKey))
                             {
-                                samples.Add(plateName, s);
+                                samples.Add(rowKey, s);
                             }
                             Dictionary<Panel, Plate> plateDictEntry;
-                            if (!plateDict.ContainsKey(plateName))
+                            if (!plateDict.ContainsKey(rowKey))
                             {
                                 plateDictEntry = new Dictionary<Panel, Plate>();
-                                plateDict.Add(plateName, plateDictEntry);
+                                plateDict.Add(rowKey, plateDictEntry);
                             }
                             else
                             {
-                                plateDictEntry = plateDict[plateName];
+                                plateDictEntry = plateDict[rowKey];
                             }
                             if (!plateDictEntry.ContainsKey(pl.Panel))
                             {
@@ -255,14 +255,14 @@ namespace PrilaLix.Export
                             }
 
                             Dictionary<string, Sample> panelDictEntry;
-                            if (!sampleDict.ContainsKey(plateName))
+                            if (!sampleDict.ContainsKey(rowKey))
                             {
                                 panelDictEntry = new Dictionary<string, Sample>();
-                                sampleDict.Add(plateName, panelDictEntry);
+                                sampleDict.Add(rowKey, panelDictEntry);
                             }
                             else
                             {
-                                panelDictEntry = sampleDict[plateName];
+                                panelDictEntry = sampleDict[rowKey];
                             }
                             if (!panelDictEntry.ContainsKey(pl.Panel.ShortName))
                             {
