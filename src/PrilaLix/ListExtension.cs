@@ -110,8 +110,7 @@ namespace PrilaLix
             var avg = LNPX_excludeLOD.Average();
             var sum = LNPX_excludeLOD.Sum(val => Math.Pow(val - avg, 2));
             var count = LNPX_excludeLOD.Count();
-            var result = Math.Sqrt(sum / (count - 1));
-            return result;
+            return Math.Sqrt(sum / (count - 1));
         }
 
         /// <summary>

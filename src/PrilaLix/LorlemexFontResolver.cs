@@ -36,8 +36,7 @@ namespace PrilaLix
         public FontResolverInfo ResolveTypeface(string familyName, bool isBold, bool isItalic)
         {
             // Bold and italic are ignored, so every style maps to the same face name.
-            var info = new FontResolverInfo(familyName);
-            return (info);
+            return new FontResolverInfo(familyName);
         }
     }
 }
