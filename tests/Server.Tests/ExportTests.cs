@@ -118,7 +118,8 @@ public class ExportTests(ProgramFactory factory) : IClassFixture<ProgramFactory>
         // A second export to the same file replaces the first.
         var file = Path.Combine(Directory.CreateTempSubdirectory("export-manifest-").FullName, "manifest.xlsx");
         await client.ApiSend("export/ExportManifest", new { FilePath = file });
-        await client.ApiSend("export/ExportManifest", new { FilePath = file });
+        var response = await client.ApiSend("export/ExportManifest", new { FilePath = file });
+        Assert.Equal(File.ReadAllBytes(file), await response.Content.ReadAsByteArrayAsync());
 
         var other = factory.ClientFor("export-manifest-2");
         await other.NewStudy("Reimport");
