@@ -137,6 +137,11 @@ namespace PrilaLix.Export
                     CheckNumberOfRows(validExportPlates, data);
                 }
 
+                // The Assay_Warning and MaxLOD columns are present when any exported plate is of
+                // their panel type, and then every header and data row writes them.
+                var hasAssayWarningColumn = plateList.Any(p => p.Panel.PanelType == PanelType.Focus) && !exportOptions.EnforceInsightsColumns;
+                var hasMaxLodColumn = plateList.Any(p => p.Panel.PanelType == PanelType.Target96);
+
                 try
                 {
                     // The format is decided by the file extension, not by the export format
@@ -192,16 +197,12 @@ namespace PrilaLix.Export
                     {
                         tw?.Write("QC_Warning" + separator);
 
-                        // The Assay_Warning column is present when any exported plate is a Focus
-                        // plate, and every data row then writes it.
-                        if (plateList.Any(p => p.Panel.PanelType == PanelType.Focus) && !exportOptions.EnforceInsightsColumns)
+                        if (hasAssayWarningColumn)
                         {
                             tw?.Write("Assay_Warning" + separator);
                         }
 
-                        // The MaxLOD column is present when any exported plate is a Target96
-                        // plate, and every data row then writes it.
-                        if (plateList.Any(p => p.Panel.PanelType == PanelType.Target96))
+                        if (hasMaxLodColumn)
                         {
                             tw?.Write("MaxLOD" + separator);
                         }
@@ -260,13 +261,13 @@ namespace PrilaLix.Export
                         if (displayType != DisplayType.CtValue)
                         {
                             ws.Cells[row, temp++].Value = "QC_Warning";
-                            if (plateList.Any(p => p.Panel.PanelType == PanelType.Focus) && !exportOptions.EnforceInsightsColumns)
+                            if (hasAssayWarningColumn)
                             {
                                 ws.Cells[row, temp++].Value = "Assay_Warning";
                             }
                             if (displayType != DisplayType.CtValue)
                             {
-                                if (plateList.Any(p => p.Panel.PanelType == PanelType.Target96))
+                                if (hasMaxLodColumn)
                                 {
                                     ws.Cells[row, temp++].Value = "MaxLOD";
                                 }
@@ -421,13 +422,13 @@ namespace PrilaLix.Export
                                 if (displayType != DisplayType.CtValue)
                                 {
                                     tw.Write(qc + separator);
-                                    if (plateList.Any(p => p.Panel.PanelType == PanelType.Focus) && !exportOptions.EnforceInsightsColumns)
+                                    if (hasAssayWarningColumn)
                                     {
                                         var aqc = dp.AssayFailed ? "Fail" : dp.AssayFlagged ? "Warning" : "Pass";
                                         tw.Write($"{aqc}{separator}");
                                     }
 
-                                    if (plateList.Any(p => p.Panel.PanelType == PanelType.Target96))
+                                    if (hasMaxLodColumn)
                                     {
                                         tw.Write(maxLod + separator);
                                     }
@@ -568,13 +569,13 @@ namespace PrilaLix.Export
                                 if (displayType != DisplayType.CtValue)
                                 {
                                     ws.Cells[row, temp++].Value = project.IgnoreQc ? "N/A" : (sample.Flagged || sample.Failed) ? "Warning" : "Pass";
-                                    if (plateList.Any(p => p.Panel.PanelType == PanelType.Focus) && !exportOptions.EnforceInsightsColumns)
+                                    if (hasAssayWarningColumn)
                                     {
                                         var aqc = dp.AssayFailed ? "Fail" : dp.AssayFlagged ? "Warning" : "Pass";
                                         ws.Cells[row, temp++].Value = aqc;
                                     }
 
-                                    if (plateList.Any(p => p.Panel.PanelType == PanelType.Target96))
+                                    if (hasMaxLodColumn)
                                     {
                                         using (var r = ws.Cells[row, temp])
                                         {
