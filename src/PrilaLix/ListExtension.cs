@@ -110,7 +110,8 @@ namespace PrilaLix
             var avg = LNPX_excludeLOD.Average();
             var sum = LNPX_excludeLOD.Sum(val => Math.Pow(val - avg, 2));
             var count = LNPX_excludeLOD.Count();
-            return Math.Sqrt(sum / (count - 1));
+            var result = Math.Sqrt(sum / (count - 1));
+            return result;
         }
 
         /// <summary>

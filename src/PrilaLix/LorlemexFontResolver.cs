@@ -36,7 +36,8 @@ namespace PrilaLix
         public FontResolverInfo ResolveTypeface(string familyName, bool isBold, bool isItalic)
         {
             // Bold and italic are ignored, so every style maps to the same face name.
-            return new FontResolverInfo(familyName);
+            var info = new FontResolverInfo(familyName);
+            return (info);
         }
     }
 }

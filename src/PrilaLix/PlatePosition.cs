@@ -86,7 +86,7 @@ public class PlatePosition
         if (column < 1) throw new ArgumentException($"Invalid column, {coordinates}", nameof(coordinates));
 
         // Position assumes a 12-column layout whatever the letter, so "B3" gives 3 + 12 * 1 = 15.
-        var chipPosition = column + 12 * (row - IndexIs1Based);
+        var chipPosition = column + 12 * (row - 1);
 
         return new PlatePosition(row, column, chipPosition);
     }
@@ -142,7 +142,7 @@ public class PlatePosition
         switch (plateType)
         {
             case PlateType.WellPlate48:
-                return (row - IndexIs1Based) * 6 + column;
+                return (row - 1) * 6 + column;
 
             case PlateType.WellPlate96:
                 return chipPosition;
@@ -150,7 +150,7 @@ public class PlatePosition
             case PlateType.WellPlate192:
                 // For WellPlate192 the column comes from a 24-wide grid and Position is counted
                 // with the same 24-wide rows.
-                return (row - IndexIs1Based) * 24 + column;
+                return (row - 1) * 24 + column;
 
             case PlateType.WellPlate384:
                 return chipPosition;

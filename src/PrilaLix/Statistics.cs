@@ -255,11 +255,12 @@ namespace PrilaLix
 			double sd = StdDev(replicates);
 			if (!double.IsNaN(sd))
 			{
+				double stddev = sd;
 				double repsAverage = replicates.Average();
 
 				// CV in percent. Example: sd 2 and mean 40 give 5. Fewer than two values give NaN,
 				// and a mean near zero inflates the result.
-				return 100.0 * sd / repsAverage;
+				return 100.0 * stddev / repsAverage;
 			}
 			return double.NaN;
 		}
