@@ -103,13 +103,13 @@ namespace PrilaLix
             {
                 throw new LorlemexException("No panel selected for plate " + plate.Name, LorlemexExceptionType.PanelMissingError);
             }
-            var assayCount = plate.Panel.Assays.Count;
+            var nbrAssaysList = plate.Panel.Assays.Count;
             if (cal_samples.Count() > 0)
             {
                 cal_vals = new List<List<List<double>>>();
                 // cal_vals is indexed [assay][calibrator type], with one list per type in
                 // cal_types order. The idx below follows that same order.
-                for (var assayIdx = 0; assayIdx < assayCount; assayIdx++)
+                for (var assayIdx = 0; assayIdx < nbrAssaysList; assayIdx++)
                 {
                     var assay_cal_vals = new List<List<double>>();
                     for (var i = 0; i < cal_types.Count; i++)
@@ -125,7 +125,7 @@ namespace PrilaLix
                 {
                     foreach (Sample sample in cal_samples.Where((cal) => cal.Type == calType))
                     {
-                        for (var assayIdx = 0; assayIdx < assayCount; assayIdx++)
+                        for (var assayIdx = 0; assayIdx < nbrAssaysList; assayIdx++)
                         {
                             // Assumes each sample's datapoints are in the same order as the
                             // panel's assays, so position assayIdx belongs to that assay.
@@ -164,8 +164,8 @@ namespace PrilaLix
                 // For each assay, takes the median of each calibrator type and then averages those
                 // medians. Example: type medians 2.0 and 3.0 give 2.5. An assay with no values
                 // gets NaN.
-                medians = new double[assayCount];
-                for (var assayIdx = 0; assayIdx < assayCount; assayIdx++)
+                medians = new double[nbrAssaysList];
+                for (var assayIdx = 0; assayIdx < nbrAssaysList; assayIdx++)
                 {
                     var assay_cal_vals = new List<double>();
                     for (var i = 0; i < cal_types.Count; i++)

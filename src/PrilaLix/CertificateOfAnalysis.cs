@@ -40,7 +40,7 @@ namespace PrilaLix
             // normalisation method.
             var allPanels = new Dictionary<Panel, List<Plate>>();
             var passedSamples = new Dictionary<string, Sample>();
-            var flaggedSamplesAllPanels = new List<Sample>();
+            var allSamples = new List<Sample>();
             var totalNumberOfSamples = new Dictionary<string, int>();
             var nrOfPlates = new Dictionary<string, int>();
             var normalizationMethods = new Dictionary<string, string>();
@@ -124,7 +124,7 @@ namespace PrilaLix
                 // entries.
                 foreach (var commonPanel in usedPlates.Select(x => x.Panel).Distinct())
                 {
-                    int sampleCount = 0;
+                    int add = 0;
                     var plates = new List<Plate>();
                     Panel panel = commonPanel;
                     foreach (var plate in usedPlates.Where(x => x.Panel == commonPanel))
@@ -155,7 +155,7 @@ namespace PrilaLix
 
                         // This is the per-panel sample total for section 1. Only SampleType.Sample
                         // entries are counted, not controls.
-                        sampleCount = sampleCount + samples.Count();
+                        add = add + samples.Count();
 
                         // failed samples
                         foreach (var fs in samples.Where(s => s.Failed))
@@ -166,7 +166,7 @@ namespace PrilaLix
                         }
 
                         // flagged samples
-                        flaggedSamplesAllPanels.AddRange(samples.Where(s => s.Flagged));
+                        allSamples.AddRange(samples.Where(s => s.Flagged));
 
                         // failed assays
                         var failedAssayDict = new Dictionary<Assay, List<DataPoint>>();
@@ -272,7 +272,7 @@ namespace PrilaLix
 
                     // Dictionary.Add throws if two panel objects share a name. This ends the
                     // report through the catch below.
-                    totalNumberOfSamples.Add(panel.Name, sampleCount);
+                    totalNumberOfSamples.Add(panel.Name, add);
                     // The count includes every used plate of the panel, matching plates by panel
                     // reference.
                     nrOfPlates[panel.Name] = usedPlates.Count(x => x.Panel == panel);
@@ -506,21 +506,21 @@ namespace PrilaLix
                 // show "N/A".
                 foreach (var panel in sortedPanels)
                 {
-                    var numberOfSamples = 0;
-                    var nrOfFailed = 0;
+                    var numberOfPassed = 0;
+                    var nrOfFlagged = 0;
                     var flaggedSamples = new List<Sample>();
                     qcSummaryTable[0].Add(panel.Name.Replace("Lorlemex ", ""));
                     foreach (var plate in allPanels[panel])
                     {
                         var flaggedSamplesInPlate = plate.FlaggedSamples.Where(s => s.Type == SampleType.Sample).ToList();
                         flaggedSamples.AddRange(flaggedSamplesInPlate);
-                        numberOfSamples = numberOfSamples + plate.Samples.Values.Count(s => s.Type == SampleType.Sample);
-                        nrOfFailed = nrOfFailed + plate.Samples.Values.Count(s => s.Type == SampleType.Sample && s.Failed);
+                        numberOfPassed = numberOfPassed + plate.Samples.Values.Count(s => s.Type == SampleType.Sample);
+                        nrOfFlagged = nrOfFlagged + plate.Samples.Values.Count(s => s.Type == SampleType.Sample && s.Failed);
                     }
 
-                    qcSummaryTable[1].Add(!project.IgnoreQc ? $"{numberOfSamples - flaggedSamples.Count - nrOfFailed} / {numberOfSamples}" : "N/A");
+                    qcSummaryTable[1].Add(!project.IgnoreQc ? $"{numberOfPassed - flaggedSamples.Count - nrOfFlagged} / {numberOfPassed}" : "N/A");
                     // With zero samples, the double division gives NaN, which prints as "NaN".
-                    qcSummaryTable[2].Add(!project.IgnoreQc ? $"{((double)(numberOfSamples - flaggedSamples.Count - nrOfFailed)) / ((double)numberOfSamples) * 100:0}" : "N/A");
+                    qcSummaryTable[2].Add(!project.IgnoreQc ? $"{((double)(numberOfPassed - flaggedSamples.Count - nrOfFlagged)) / ((double)numberOfPassed) * 100:0}" : "N/A");
                 }
 
                 // ASSAY QC SUMMARY CONVERSION
@@ -566,7 +566,7 @@ namespace PrilaLix
 
                 // Flagged samples are grouped by name. A name flagged on several panels gets one
                 // row with a mark under each of those panels.
-                foreach (var sample in flaggedSamplesAllPanels)
+                foreach (var sample in allSamples)
                 {
                     if (failedSamplesReason.ContainsKey(sample.Name))
                     {
@@ -895,7 +895,7 @@ namespace PrilaLix
 
             var allPanels = new Dictionary<Panel, List<Plate>>();
             var passedSamples = new Dictionary<string, Sample>();
-            var flaggedSamplesAllPanels = new List<Sample>();
+            var allSamples = new List<Sample>();
             var totalNumberOfSamples = new Dictionary<string, int>();
             var nrOfPlates = new Dictionary<string, int>();
             var normalizationMethods = new Dictionary<string, string>();
@@ -1001,7 +1001,7 @@ namespace PrilaLix
                         }
                     }
 
-                    int sampleCount = 0;
+                    int add = 0;
                     var plates = new List<Plate>();
                     Panel panel = commonPanel;
                     foreach (var plate in usedPlates.Where(x => x.Panel == commonPanel))
@@ -1025,7 +1025,7 @@ namespace PrilaLix
                         plate.CalculateCV();
                         plates.Add(plate);
 
-                        sampleCount = sampleCount + samples.Count();
+                        add = add + samples.Count();
 
                         // failed samples
                         foreach (var fs in samples.Where(s => s.Failed))
@@ -1036,7 +1036,7 @@ namespace PrilaLix
                         }
 
                         // flagged samples
-                        flaggedSamplesAllPanels.AddRange(samples.Where(s => s.Flagged));
+                        allSamples.AddRange(samples.Where(s => s.Flagged));
 
                         // failed assays
                         var failedAssayDict = new Dictionary<Assay, List<DataPoint>>();
@@ -1122,7 +1122,7 @@ namespace PrilaLix
 
                     // This uses indexers instead of Add, so a repeated panel name overwrites the
                     // earlier entry instead of throwing.
-                    totalNumberOfSamples[panel.Name] = sampleCount;
+                    totalNumberOfSamples[panel.Name] = add;
                     nrOfPlates[panel.Name] = usedPlates.Count(x => x.Panel == panel);
 
                     allPanels[panel] = plates;
@@ -1313,23 +1313,23 @@ namespace PrilaLix
                 qcSummaryTable.Add(tableRow);
                 foreach (var panel in sortedPanels)
                 {
-                    var numberOfSamples = 0;
-                    var nrOfFailed = 0;
+                    var numberOfPassed = 0;
+                    var nrOfFlagged = 0;
                     var flaggedSamples = new List<Sample>();
                     qcSummaryTable[0].Add(panel.Name.Replace("Lorlemex ", ""));
                     foreach (var plate in allPanels[panel])
                     {
                         var flaggedSamplesInPlate = plate.FlaggedSamples.Where(s => s.Type == SampleType.Sample).ToList();
                         flaggedSamples.AddRange(flaggedSamplesInPlate);
-                        numberOfSamples = numberOfSamples + plate.Samples.Values.Count(s => s.Type == SampleType.Sample);
-                        nrOfFailed = nrOfFailed + plate.Samples.Values.Count(s => s.Type == SampleType.Sample && s.Failed);
+                        numberOfPassed = numberOfPassed + plate.Samples.Values.Count(s => s.Type == SampleType.Sample);
+                        nrOfFlagged = nrOfFlagged + plate.Samples.Values.Count(s => s.Type == SampleType.Sample && s.Failed);
                     }
 
-                    qcSummaryTable[1].Add(!project.IgnoreQc ? $"{numberOfSamples - flaggedSamples.Count - nrOfFailed} / {numberOfSamples}" : "N/A");
-                    qcSummaryTable[2].Add(!project.IgnoreQc ? $"{((double)(numberOfSamples - flaggedSamples.Count - nrOfFailed)) / ((double)numberOfSamples) * 100:0}" : "N/A");
+                    qcSummaryTable[1].Add(!project.IgnoreQc ? $"{numberOfPassed - flaggedSamples.Count - nrOfFlagged} / {numberOfPassed}" : "N/A");
+                    qcSummaryTable[2].Add(!project.IgnoreQc ? $"{((double)(numberOfPassed - flaggedSamples.Count - nrOfFlagged)) / ((double)numberOfPassed) * 100:0}" : "N/A");
                 }
 
-                foreach (var sample in flaggedSamplesAllPanels)
+                foreach (var sample in allSamples)
                 {
                     if (failedSamplesReason.ContainsKey(sample.Name))
                     {
@@ -1598,7 +1598,7 @@ namespace PrilaLix
         {
             var allPanels = new Dictionary<Panel, List<Plate>>();
             var passedSamples = new Dictionary<string, Sample>();
-            var flaggedSamplesAllPanels = new List<Sample>();
+            var allSamples = new List<Sample>();
             var totalNumberOfSamples = new Dictionary<string, int>();
             var nrOfPlates = new Dictionary<string, int>();
             var normalizationMethods = new Dictionary<string, string>();
@@ -1662,7 +1662,7 @@ namespace PrilaLix
             {
                 foreach (var commonPanel in usedPlates.Select(x => x.Panel).Distinct())
                 {
-                    int sampleCount = 0;
+                    int add = 0;
                     var plates = new List<Plate>();
                     Panel panel = commonPanel;
                     foreach (var plate in usedPlates.Where(x => x.Panel == commonPanel))
@@ -1702,7 +1702,7 @@ namespace PrilaLix
                         plate.CalculateCV();
                         plates.Add(plate);
 
-                        sampleCount = sampleCount + samples.Count();
+                        add = add + samples.Count();
 
                         // failed samples
                         foreach (var fs in samples.Where(s => s.Failed))
@@ -1713,7 +1713,7 @@ namespace PrilaLix
                         }
 
                         // flagged samples
-                        flaggedSamplesAllPanels.AddRange(samples.Where(s => s.Flagged));
+                        allSamples.AddRange(samples.Where(s => s.Flagged));
 
                         // failed assays
                         var failedAssayDict = new Dictionary<Assay, List<DataPoint>>();
@@ -1797,7 +1797,7 @@ namespace PrilaLix
                         }
                     }
 
-                    totalNumberOfSamples.Add(panel.Name, sampleCount);
+                    totalNumberOfSamples.Add(panel.Name, add);
                     nrOfPlates[panel.Name] = usedPlates.Count(x => x.Panel == panel);
 
                     allPanels.Add(panel, plates);
@@ -2006,20 +2006,20 @@ namespace PrilaLix
                 qcSummaryTable.Add(tableRow);
                 foreach (var panel in sortedPanels)
                 {
-                    var numberOfSamples = 0;
-                    var nrOfFailed = 0;
+                    var numberOfPassed = 0;
+                    var nrOfFlagged = 0;
                     var flaggedSamples = new List<Sample>();
                     qcSummaryTable[0].Add(panel.Name.Replace("Lorlemex ", ""));
                     foreach (var plate in allPanels[panel])
                     {
                         var flaggedSamplesInPlate = plate.FlaggedSamples.Where(s => s.Type == SampleType.Sample).ToList();
                         flaggedSamples.AddRange(flaggedSamplesInPlate);
-                        numberOfSamples += plate.Samples.Values.Count(s => s.Type == SampleType.Sample);
-                        nrOfFailed += plate.Samples.Values.Count(s => s.Type == SampleType.Sample && s.Failed);
+                        numberOfPassed += plate.Samples.Values.Count(s => s.Type == SampleType.Sample);
+                        nrOfFlagged += plate.Samples.Values.Count(s => s.Type == SampleType.Sample && s.Failed);
                     }
 
-                    qcSummaryTable[1].Add(!project.IgnoreQc ? $"{numberOfSamples - flaggedSamples.Count - nrOfFailed} / {numberOfSamples}" : "N/A");
-                    qcSummaryTable[2].Add(!project.IgnoreQc ? $"{((double)(numberOfSamples - flaggedSamples.Count - nrOfFailed)) / ((double)numberOfSamples) * 100:0}" : "N/A");
+                    qcSummaryTable[1].Add(!project.IgnoreQc ? $"{numberOfPassed - flaggedSamples.Count - nrOfFlagged} / {numberOfPassed}" : "N/A");
+                    qcSummaryTable[2].Add(!project.IgnoreQc ? $"{((double)(numberOfPassed - flaggedSamples.Count - nrOfFlagged)) / ((double)numberOfPassed) * 100:0}" : "N/A");
                 }
 
                 // ASSAY QC SUMMARY CONVERSION
@@ -2060,7 +2060,7 @@ namespace PrilaLix
                     }
                 }
 
-                foreach (var sample in flaggedSamplesAllPanels)
+                foreach (var sample in allSamples)
                 {
                     if (failedSamplesReason.ContainsKey(sample.Name))
                     {

@@ -315,10 +315,10 @@ namespace PrilaLix
             Assays = new List<Assay>();
             // i advances for every assay node, including skipped ones, so kept assays can have
             // gaps in Index. Each assay node must have an sn attribute, or .Value throws.
-            foreach (XmlNode assayNode in assaysNode.SelectSingleNode("assays"))
+            foreach (XmlNode tmp2 in assaysNode.SelectSingleNode("assays"))
             {
-                XmlNode catNode = versionNode.SelectSingleNode("assay[@sn=" + GetXPathString(assayNode.SelectSingleNode("@sn").Value) + "]");
-                var curAssay = new Assay(assayNode, catNode)
+                XmlNode catNode = versionNode.SelectSingleNode("assay[@sn=" + GetXPathString(tmp2.SelectSingleNode("@sn").Value) + "]");
+                var curAssay = new Assay(tmp2, catNode)
                                    {Version = Version, Index = i++, Panel = this};
                 // An assay without a ShortName is kept only on FlexFootprint panels.
                 if (!string.IsNullOrEmpty(curAssay.ShortName))

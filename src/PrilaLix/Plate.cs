@@ -261,33 +261,33 @@ namespace PrilaLix
 				index++;
 			}
 			index = 0;
-			double[] lodValues = new double[assayArray.Length];
-			foreach (var controlValues in assayArray)
+			double[] sdValues = new double[assayArray.Length];
+			foreach (var assCount in assayArray)
 			{
 				if (useMedian)
 				{
-					lodValues[index] = ListExtension.Median(controlValues);
+					sdValues[index] = ListExtension.Median(assCount);
 				}
 				else
 				{
-					lodValues[index] = Statistics.Mean(controlValues);
+					sdValues[index] = Statistics.Mean(assCount);
 
 				}
-				if (!double.IsNaN(lodValues[index]) && !string.IsNullOrWhiteSpace(_panel.Assays[index].ShortName))
+				if (!double.IsNaN(sdValues[index]) && !string.IsNullOrWhiteSpace(_panel.Assays[index].ShortName))
 				{
 					// The LOD is the centre value plus three times the assay's fixed SD. For
 					// example, a mean of 2.0 with FixSD 0.15 gives an LOD of 2.45.
-					lodValues[index] = lodValues[index] + (3 * _panel.Assays[index].FixSD);
+					sdValues[index] = sdValues[index] + (3 * _panel.Assays[index].FixSD);
 					// NaN in MinLOD/MaxLOD means "not set yet", so the first computed value
 					// initialises both bounds.
-					if (lodValues[index] < _panel.Assays[index].MinLOD || double.IsNaN(_panel.Assays[index].MinLOD))
+					if (sdValues[index] < _panel.Assays[index].MinLOD || double.IsNaN(_panel.Assays[index].MinLOD))
 					{
-						_panel.Assays[index].MinLOD = lodValues[index];
+						_panel.Assays[index].MinLOD = sdValues[index];
 					}
 
-					if (lodValues[index] > _panel.Assays[index].MaxLOD || double.IsNaN(_panel.Assays[index].MaxLOD))
+					if (sdValues[index] > _panel.Assays[index].MaxLOD || double.IsNaN(_panel.Assays[index].MaxLOD))
 					{
-						_panel.Assays[index].MaxLOD = lodValues[index];
+						_panel.Assays[index].MaxLOD = sdValues[index];
 					}
 					
 				}
@@ -297,7 +297,7 @@ namespace PrilaLix
 					// Add throws if two assays share a ShortName. Assays with a blank ShortName
 					// are left out of LOD, so later LOD[assay.ShortName] lookups in QC fail with
 					// KeyNotFound for such assays.
-					LOD.Add(_panel.Assays[index].ShortName, lodValues[index]);
+					LOD.Add(_panel.Assays[index].ShortName, sdValues[index]);
 				}
 				index++;
 			}
@@ -1098,7 +1098,7 @@ namespace PrilaLix
 								// The valid count is the non-failed calibrator points minus the
 								// non-failed ones outside limits. Fewer than
 								// minNumOfCalibratorRepl fails the assay on every sample.
-								var validReplicateCount = datapoints.Count() -
+								var flaggedAssayCount = datapoints.Count() -
 								                        belowLimit.Where(sml => !sml.DataPointForAssay(assay).Failed)
 									                        .Count();
 
@@ -1107,7 +1107,7 @@ namespace PrilaLix
 									belowLimit.ForEach(qcr => qcr.DataPointForAssay(assay).Flagged = true);
 								}
 
-								if (validReplicateCount < minNumOfCalibratorRepl)
+								if (flaggedAssayCount < minNumOfCalibratorRepl)
 								{
 									Samples.Values.ToList().ForEach(smp =>
 									{
@@ -1125,7 +1125,7 @@ namespace PrilaLix
 										Name = assay.DisplayName,
 										Recommended = minNumOfCalibratorRepl,
 										PrefixRecommendedValue = "≥",
-										Result = validReplicateCount,
+										Result = flaggedAssayCount,
 										Failed = true,
 										DescriptionShort = "CAL " + key + " replicates within LOQ",
 										CriteriaDescription = "Too few " + calType.Name + " replicates within LOQ"
@@ -1137,12 +1137,12 @@ namespace PrilaLix
 								var belowLimit = cals
 									.Where(qcr => qcr.DataPointForAssay(assay).NpxValue < this.LOD[assay.ShortName])
 									.ToList();
-								var validReplicateCount = datapoints.Count() -
+								var flaggedAssayCount = datapoints.Count() -
 								                        belowLimit.Where(sml => !sml.DataPointForAssay(assay).Failed)
 									                        .Count();
 								belowLimit.ForEach(qcr => qcr.DataPointForAssay(assay).Flagged = true);
 
-								if (validReplicateCount < minNumOfCalibratorRepl)
+								if (flaggedAssayCount < minNumOfCalibratorRepl)
 								{
 									Samples.Values.ToList().ForEach(smp =>
 									{
@@ -1160,7 +1160,7 @@ namespace PrilaLix
 										Name = assay.DisplayName,
 										Recommended = minNumOfCalibratorRepl,
 										PrefixRecommendedValue = "≥",
-										Result = validReplicateCount,
+										Result = flaggedAssayCount,
 										Failed = true,
 										DescriptionShort = "CAL " + key + " replicates above LOD",
 										CriteriaDescription = "Too few " + calType.Name + " replicates above LOD"
@@ -1549,9 +1549,9 @@ namespace PrilaLix
 
 						// This counts the valid control replicates, those inside LQL..ULOQ. Fewer
 						// than 2 makes the assay count toward the calibrator-failure total.
-						var validReplicateCount = dataPointsControl.Count(dp => !dp.Flagged);
+						var flaggedAssayCount = dataPointsControl.Count(dp => !dp.Flagged);
 
-						if (validReplicateCount < 2)
+						if (flaggedAssayCount < 2)
 						{
 							assayWithLowControlSamples[assay] = true;
 							foreach (var smpl in this.Samples.Values)
@@ -1574,7 +1574,7 @@ namespace PrilaLix
 								DescriptionShort = $"Sample Control replicates",
 								Recommended = 2,
 								PrefixRecommendedValue = "≥",
-								Result = validReplicateCount,
+								Result = flaggedAssayCount,
 								Failed = true,
 								CriteriaDescription = $"Too few Sample Control replicates within LOQ"
 							});
@@ -2524,10 +2524,10 @@ namespace PrilaLix
 		{
 			using (MD5 md5 = MD5.Create())
 			{
-				string joinedSampleNames = string.Join("|", this.Samples.Values
+				string insectherString = string.Join("|", this.Samples.Values
 					.Where(x => x.Type == PrilaLix.SampleType.Sample)
 					.Select(x => x.OriginalName.ToUpper()).OrderBy(x => x));
-				return BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(joinedSampleNames))).Replace("-", string.Empty);
+				return BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(insectherString))).Replace("-", string.Empty);
 			}
 		}
 

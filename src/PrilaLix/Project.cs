@@ -1831,10 +1831,10 @@ namespace PrilaLix
                     //Get all IPC sample datapoints for this assay
                     foreach (DataPoint dp in plt.Samples.Values.First(smpl => PrilaLix.SampleType.AllControlTypes.Contains(smpl.Type)).Datapoints.Values.Where(dp => !dp.Assay.Obsolete && !dp.Assay.InternalControl))
                     {
-                        List<Double> interCVPlate = interCVDistributionAssay[x++];
+                        List<Double> intraCVPlate = interCVDistributionAssay[x++];
                         if (!Double.IsNaN(dp.InterCV))
                         {
-                            interCVPlate.Add(dp.InterCV);
+                            intraCVPlate.Add(dp.InterCV);
                         }
                     }
                 }
@@ -2807,21 +2807,21 @@ namespace PrilaLix
             line = sr.ReadLine();
             var components = line.Split(separator);
             Plate plate;
-            string[] assayLines = new string[24];
-            string[] assayHeaderNames = new string[24];
+            string[] huh = new string[24];
+            string[] huh2 = new string[24];
             List<Sample> allSamples = new List<Sample>();
             for (int i = 0; i < 24; i++)
             {
-                assayLines[i] = sr.ReadLine();
-                assayHeaderNames[i] = assayLines[i].Split(separator)[1];
+                huh[i] = sr.ReadLine();
+                huh2[i] = huh[i].Split(separator)[1];
             }
 
-            Panel panel = this.IdentifyPanel(assayHeaderNames);
+            Panel panel = this.IdentifyPanel(huh2);
             if (panel == null)
             {
                 if (this.IdentifyPanelFromNameDelegate != null)
                 {
-                    panel = this.IdentifyPanelFromNameDelegate(assayHeaderNames.Where(assay => assay.Length > 0).ToArray());
+                    panel = this.IdentifyPanelFromNameDelegate(huh2.Where(assay => assay.Length > 0).ToArray());
                 }
                 if (panel == null)
                 {
@@ -2843,20 +2843,20 @@ namespace PrilaLix
                     string fSampleName = sampleName;
                     if (plateLayout == PlateLayout.LeftRight)
                     {
-                        int zeroBasedColumn = (chipPos - 1) % 12;
-                        int zeroBasedRow = (chipPos - 1) / 12;
+                        int chipPosition = (chipPos - 1) % 12;
+                        int chipPosition120 = (chipPos - 1) / 12;
 
-                        pos = PlatePosition.FromChipPosition((((chipPos - 1) % 6) + 1) + zeroBasedRow * 6, PlateType.WellPlate96);
-                        plate = zeroBasedColumn < 6 ? plate1 : plate2;
+                        pos = PlatePosition.FromChipPosition((((chipPos - 1) % 6) + 1) + chipPosition120 * 6, PlateType.WellPlate96);
+                        plate = chipPosition < 6 ? plate1 : plate2;
                     }
 
                     else
                     {
-                        int zeroBasedColumn = (chipPos - 1) % 24;
-                        int zeroBasedRow = (chipPos - 1) / 24;
+                        int chipPosition = (chipPos - 1) % 24;
+                        int chipPosition120 = (chipPos - 1) / 24;
 
-                        pos = PlatePosition.FromChipPosition((((chipPos - 1) % 12) + 1) + zeroBasedRow * 12, PlateType.WellPlate96);
-                        plate = zeroBasedColumn < 12 ? plate1 : plate2;
+                        pos = PlatePosition.FromChipPosition((((chipPos - 1) % 12) + 1) + chipPosition120 * 12, PlateType.WellPlate96);
+                        plate = chipPosition < 12 ? plate1 : plate2;
                     }
 
                     Sample s = new Sample(sampleName, pos, panel);
@@ -2891,7 +2891,7 @@ namespace PrilaLix
             }
             for (int rows = 0; rows < 24; rows++)
             {
-                string[] assayComps = assayLines[rows].Split(separator);
+                string[] assayComps = huh[rows].Split(separator);
                 string assayNames = assayComps[1].Trim();
                 if (assayNames.Length > 0)
                 {
@@ -3032,21 +3032,21 @@ namespace PrilaLix
                     short chipPos = short.Parse(chipPos96Count[i]);
                     if (plateLayout == PlateLayout.LeftRight)
                     {
-                        int zeroBasedColumn = (chipPos - 1) % 12;
-                        int zeroBasedRow = (chipPos - 1) / 12;
+                        int chipPosition = (chipPos - 1) % 12;
+                        int chipPosition120 = (chipPos - 1) / 12;
 
-                        pos = PlatePosition.FromChipPosition((((chipPos - 1) % 6) + 1) + zeroBasedRow * 6, PlateType.WellPlate96);
-                        plate = zeroBasedColumn < 6 ? plate1 : plate2;
+                        pos = PlatePosition.FromChipPosition((((chipPos - 1) % 6) + 1) + chipPosition120 * 6, PlateType.WellPlate96);
+                        plate = chipPosition < 6 ? plate1 : plate2;
 
                     }
 
                     else
                     {
-                        int zeroBasedColumn = (chipPos - 1) % 24;
-                        int zeroBasedRow = (chipPos - 1) / 24;
+                        int chipPosition = (chipPos - 1) % 24;
+                        int chipPosition120 = (chipPos - 1) / 24;
 
-                        pos = PlatePosition.FromChipPosition((((chipPos - 1) % 12) + 1) + zeroBasedRow * 12, PlateType.WellPlate96);
-                        plate = zeroBasedColumn < 12 ? plate1 : plate2;
+                        pos = PlatePosition.FromChipPosition((((chipPos - 1) % 12) + 1) + chipPosition120 * 12, PlateType.WellPlate96);
+                        plate = chipPosition < 12 ? plate1 : plate2;
                     }
 
                     Sample s = plate.Samples.Values.First(smpl => smpl.PlatePosition.Position == pos.Position);
@@ -3073,21 +3073,21 @@ namespace PrilaLix
                         short chipPos = short.Parse(chipPos96Count[i]);
                         if (plateLayout == PlateLayout.LeftRight)
                         {
-                            int zeroBasedColumn = (chipPos - 1) % 12;
-                            int zeroBasedRow = (chipPos - 1) / 12;
+                            int chipPosition = (chipPos - 1) % 12;
+                            int chipPosition120 = (chipPos - 1) / 12;
 
-                            pos = PlatePosition.FromChipPosition((((chipPos - 1) % 6) + 1) + zeroBasedRow * 6, PlateType.WellPlate96);
-                            plate = zeroBasedColumn < 6 ? plate1 : plate2;
+                            pos = PlatePosition.FromChipPosition((((chipPos - 1) % 6) + 1) + chipPosition120 * 6, PlateType.WellPlate96);
+                            plate = chipPosition < 6 ? plate1 : plate2;
 
                         }
 
                         else
                         {
-                            int zeroBasedColumn = (chipPos - 1) % 24;
-                            int zeroBasedRow = (chipPos - 1) / 24;
+                            int chipPosition = (chipPos - 1) % 24;
+                            int chipPosition120 = (chipPos - 1) / 24;
 
-                            pos = PlatePosition.FromChipPosition((((chipPos - 1) % 12) + 1) + zeroBasedRow * 12, PlateType.WellPlate96);
-                            plate = zeroBasedColumn < 12 ? plate1 : plate2;
+                            pos = PlatePosition.FromChipPosition((((chipPos - 1) % 12) + 1) + chipPosition120 * 12, PlateType.WellPlate96);
+                            plate = chipPosition < 12 ? plate1 : plate2;
                         }
 
                         Sample s = allSamples.Where(s => s.PlatePosition.Position == pos.Position && s.Plate == plate).First();

@@ -108,7 +108,7 @@ namespace PrilaLix
                 return;
             }
 
-            List<double> assayInterCVs;
+            List<double> flagged;
             AnovaResult columnAnovaRes;
             AnovaResult rowAnovaRes;
             AnovaResult plateAnovaRes;
@@ -136,7 +136,7 @@ namespace PrilaLix
                         (double)plt.Samples.Values.Count(s => s.Flagged && SampleRule.ExceptNotUsed(s.Type)) /
                         plt.Samples.Values.Count(s => SampleRule.ExceptNotUsed(s.Type)) > 1.0 / 6);
 
-            runMetrics.InterCV = Statistics.InterPlateCV(plates, out assayInterCVs);
+            runMetrics.InterCV = Statistics.InterPlateCV(plates, out flagged);
             runMetrics.ColumnANOVA = columnAnovaRes;
             runMetrics.RowANOVA = rowAnovaRes;
             runMetrics.PlateANOVA = plateAnovaRes;

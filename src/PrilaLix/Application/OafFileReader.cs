@@ -277,9 +277,9 @@ namespace PrilaLix.Application
                 for (var i = 0; i < numberOfCustomValues; i++)
                 {
                     var key = br.ReadString();
-                    var customValueType = (CustomValue)br.ReadInt32();
+                    var type2 = (CustomValue)br.ReadInt32();
 
-                    switch (customValueType)
+                    switch (type2)
                     {
                         case CustomValue.Double:
                             customValues[key] = br.ReadDouble();

@@ -21,7 +21,7 @@ namespace PrilaLix.Export {
         /// <param name="exportOptions">Export options.</param>
         /// <param name="validExportPlates">List of valid export plates.</param>
         public static void ExportLongFormatQuantified(this Project project, ExportDataConfig data, string filename, ExportOptions exportOptions, IEnumerable<Plate> validExportPlates) {
-            FileStream csvFile = null;
+            FileStream xlsFile = null;
             FileInfo xlsxFile = null;
             ExcelPackage xlsxFileCreator = null;
             ExcelWorksheet quantifiedWorksheet = null;
@@ -34,7 +34,7 @@ namespace PrilaLix.Export {
                 CurrencyDecimalSeparator = exportOptions.DecimalSeparator,
                 PercentDecimalSeparator = exportOptions.DecimalSeparator
             };
-            var sortedSamples = new List<Sample>();
+            var sortedPlates = new List<Sample>();
             var lltValueHighlighting = ColorExtension.UnderLODColor;
             var dataNormalizationByControlWarningValueHighlighting = ColorExtension.FailedDataBackgroundColor;
             var sampleTypes = new List<ISampleType>();
@@ -69,7 +69,7 @@ namespace PrilaLix.Export {
                     foreach (var plate in validExportPlates.Where(x => x.Panel.GUID == panel.GUID)) {
                         // Plates are taken panel by panel in the order of data.Panels. A plate
                         // listed under two matching panels would be added twice.
-                        sortedSamples.AddRange(plate.GetSortedSamples(project.SortSamplesByRow).Where(smpl => sampleTypes.Contains(smpl.Type)));
+                        sortedPlates.AddRange(plate.GetSortedSamples(project.SortSamplesByRow).Where(smpl => sampleTypes.Contains(smpl.Type)));
                         validExportPlates_sortedPlates.Add(plate);
                         if (!panelList.Contains(plate.Panel)) {
                             panelList.Add(plate.Panel);
@@ -78,7 +78,7 @@ namespace PrilaLix.Export {
                 }
             } else {
                 foreach (var plate in validExportPlates) {
-                    sortedSamples.AddRange(plate.GetSortedSamples(project.SortSamplesByRow).Where(smpl => sampleTypes.Contains(smpl.Type)));
+                    sortedPlates.AddRange(plate.GetSortedSamples(project.SortSamplesByRow).Where(smpl => sampleTypes.Contains(smpl.Type)));
                     validExportPlates_sortedPlates.Add(plate);
                     if (!panelList.Contains(plate.Panel)) {
                         panelList.Add(plate.Panel);
@@ -97,8 +97,8 @@ namespace PrilaLix.Export {
                 // ".xlsx" produces no output.
                 if (filename.EndsWith(".csv"))
                 {
-                    csvFile = File.Create(filename);
-                    sw = new StreamWriter(csvFile);
+                    xlsFile = File.Create(filename);
+                    sw = new StreamWriter(xlsFile);
                 }
                 var rows = 1;
                 var columns = 1;
@@ -211,10 +211,10 @@ namespace PrilaLix.Export {
                 rows++;
                 columnOffset = 1;
 
-                var missingCountPerAssay = new Dictionary<Assay, int>();
+                var assaysWithCalibration = new Dictionary<Assay, int>();
                 var allAssays = new Dictionary<Assay, int>();
 
-                foreach (var smp in sortedSamples) {
+                foreach (var smp in sortedPlates) {
                     // Only sample and control types feed the frequency. Calibrators and other
                     // types are skipped even when they are exported.
                     if (smp.Type != SampleType.Sample && !SampleType.AllControlTypes.Contains(smp.Type)) {
@@ -223,13 +223,13 @@ namespace PrilaLix.Export {
 
                     foreach (var dp in smp.Datapoints.Values) {
                         // Datapoints whose assay has no name take no part in the frequency, and
-                        // they have no entry in missingFrequency.
+                        // they have no entry in assayPercentDetected.
                         if (string.IsNullOrWhiteSpace(dp.Assay.Name)) {
                             continue;
                         }
 
-                        if (!missingCountPerAssay.ContainsKey(dp.Assay)) {
-                            missingCountPerAssay.Add(dp.Assay, 0);
+                        if (!assaysWithCalibration.ContainsKey(dp.Assay)) {
+                            assaysWithCalibration.Add(dp.Assay, 0);
                         }
 
                         if (!allAssays.ContainsKey(dp.Assay)) {
@@ -240,13 +240,13 @@ namespace PrilaLix.Export {
                         // one to the count. Failure comes first, then below the plate LOD, then
                         // above the ULOQ or below the LLOQ for calibrated assays.
                         if (dp.Failed || smp.Failed || dp.AssayFailed) {
-                            missingCountPerAssay[dp.Assay]++;
+                            assaysWithCalibration[dp.Assay]++;
                         } else if (dp.NpxValue < smp.Plate.LOD[dp.Assay.ShortName]) {
-                            missingCountPerAssay[dp.Assay]++;
+                            assaysWithCalibration[dp.Assay]++;
                         } else if ((dp.Assay.UseCalLow || dp.Assay.UseCalMedium || dp.Assay.UseCalHigh) && dp.NpxValue >= dp.Assay.ULOQ) {
-                            missingCountPerAssay[dp.Assay]++;
+                            assaysWithCalibration[dp.Assay]++;
                         } else if ((dp.Assay.UseCalLow || dp.Assay.UseCalMedium || dp.Assay.UseCalHigh) && dp.NpxValue < dp.Assay.LLOQ) {
-                            missingCountPerAssay[dp.Assay]++;
+                            assaysWithCalibration[dp.Assay]++;
                         }
 
                         allAssays[dp.Assay]++;
@@ -256,19 +256,19 @@ namespace PrilaLix.Export {
                 // The value is the share of a sample's datapoints for that assay counted as
                 // missing by the rules above. For example, 12 counted out of 88 gives 0.13636. The
                 // CSV shows this as "14%" or "0.13636", and the sheet uses the "0%" format.
-                var missingFrequency = new Dictionary<Assay, double>();
+                var assayPercentDetected = new Dictionary<Assay, double>();
                 foreach (var item in allAssays.Keys) {
-                    if (missingCountPerAssay.ContainsKey(item)) {
-                        missingFrequency[item] = (double)missingCountPerAssay[item] / allAssays[item];
+                    if (assaysWithCalibration.ContainsKey(item)) {
+                        assayPercentDetected[item] = (double)assaysWithCalibration[item] / allAssays[item];
                     }
                 }
 
-                foreach (var smp in sortedSamples) {
+                foreach (var smp in sortedPlates) {
                     var dps = new List<DataPoint>();
                     // An exact "inc ctrl 2" match is preferred, and otherwise the first assay
                     // containing "inc ctrl" is used. First throws if a sample has neither, which
                     // aborts the whole export.
-                    DataPoint incCtrl = smp.Datapoints.Values.Any(dp => dp.Assay.ShortName.ToLower() == "inc ctrl 2")
+                    DataPoint exCtrl1 = smp.Datapoints.Values.Any(dp => dp.Assay.ShortName.ToLower() == "inc ctrl 2")
                         ? smp.Datapoints.Values.First(dp => dp.Assay.ShortName.ToLower() == "inc ctrl 2")
                         : smp.Datapoints.Values.First(dp => dp.Assay.ShortName.ToLower().Contains("inc ctrl"));
 
@@ -278,7 +278,7 @@ namespace PrilaLix.Export {
                         throw new LorlemexException("Could not find Detection Control assay", LorlemexExceptionType.IdentifyAssayError);
                     }
 
-                    DataPoint detCtrl = smp.Datapoints.Values.First(dp => dp.Assay.ShortName.ToLower() == "det ctrl");
+                    DataPoint exCtrl2 = smp.Datapoints.Values.First(dp => dp.Assay.ShortName.ToLower() == "det ctrl");
                     string normalizationName = smp.Plate.NormalisationMethod.GetDisplayName();
                     if (exportOptions.ExportAssays) {
                         dps.AddRange(smp.Datapoints.Values.Where(dp => !dp.Assay.InternalControl));
@@ -329,7 +329,7 @@ namespace PrilaLix.Export {
                                 if (sw != null) {
                                     // The frequency is written either as a whole percentage or as
                                     // a five-decimal fraction, using the chosen decimal separator.
-                                    sw.Write($"{missingFrequency[dataPoint.Assay].ToString(data.ExportPercentages ? "0%" : "0.00000", numberFormatInfo)}{sep}");
+                                    sw.Write($"{assayPercentDetected[dataPoint.Assay].ToString(data.ExportPercentages ? "0%" : "0.00000", numberFormatInfo)}{sep}");
                                 }
                             } else if (sw != null) {
                                 sw.Write($"{sep}");
@@ -378,7 +378,7 @@ namespace PrilaLix.Export {
                                 if (project.IgnoreQc) {
                                     sw.Write($"{sep}N/A{sep}N/A");
                                 } else {
-                                    sw.Write($"{sep}{incCtrl.MedianCorrectedNPX.ToString("0.00000", numberFormatInfo)}{sep}{detCtrl.MedianCorrectedNPX.ToString("0.00000", numberFormatInfo)}");
+                                    sw.Write($"{sep}{exCtrl1.MedianCorrectedNPX.ToString("0.00000", numberFormatInfo)}{sep}{exCtrl2.MedianCorrectedNPX.ToString("0.00000", numberFormatInfo)}");
                                 }
                             }
                             sw.Write($"{sep}{data.Version}");
@@ -409,7 +409,7 @@ namespace PrilaLix.Export {
                         quantifiedWorksheet.Cells[rows, calumn++].Value = dataPoint.Assay.UniprotID;
                         quantifiedWorksheet.Cells[rows, calumn++].Value = dataPoint.Assay.ShortName;
                         if (!dataPoint.Assay.InternalControl && !string.IsNullOrWhiteSpace(dataPoint.Assay.Name)) {
-                            quantifiedWorksheet.Cells[rows, calumn].Value = missingFrequency[dataPoint.Assay];
+                            quantifiedWorksheet.Cells[rows, calumn].Value = assayPercentDetected[dataPoint.Assay];
                             using (var cellToFormat = quantifiedWorksheet.Cells[rows, calumn++]) {
                                 cellToFormat.Style.Numberformat.Format = "0%";
                             }
@@ -512,11 +512,11 @@ namespace PrilaLix.Export {
                             using (var cellToFormat = quantifiedWorksheet.Cells[rows, calumn]) {
                                 cellToFormat.Style.Numberformat.Format = "0.00000";
                             }
-                            quantifiedWorksheet.Cells[rows, calumn++].Value = incCtrl.MedianCorrectedNPX;
+                            quantifiedWorksheet.Cells[rows, calumn++].Value = exCtrl1.MedianCorrectedNPX;
                             using (var cellToFormat = quantifiedWorksheet.Cells[rows, calumn]) {
                                 cellToFormat.Style.Numberformat.Format = "0.00000";
                             }
-                            quantifiedWorksheet.Cells[rows, calumn++].Value = detCtrl.MedianCorrectedNPX;
+                            quantifiedWorksheet.Cells[rows, calumn++].Value = exCtrl2.MedianCorrectedNPX;
                         }
                         quantifiedWorksheet.Cells[rows, calumn].Value = data.Version;
                         rows++;
@@ -541,13 +541,13 @@ namespace PrilaLix.Export {
                     xlsxFile.Delete();
                     xlsxFileCreator.SaveAs(xlsxFile);
                 }
-                csvFile?.Close();
+                xlsFile?.Close();
             } catch (Exception exc) {
                 string msg = "An unknown error occured:\n\n" + exc.Message;
                 sw?.Close();
                 sw?.Dispose();
-                if (csvFile != null) {
-                    csvFile.Close();
+                if (xlsFile != null) {
+                    xlsFile.Close();
                 }
                 throw new Exception(msg);
             }

@@ -19,7 +19,7 @@ namespace PrilaLix.Export
         /// </summary>
         public static void ExportShortFormatQuantified(this Project project, ExportDataConfig data, string filename, ExportOptions exportOptions, IEnumerable<Plate> validExportPlates)
         {
-            DisplayType displayType = data.DisplayType;
+            DisplayType npxDataDisplayOption = data.DisplayType;
 
             List<Panel> panels = new List<Panel>();
             Dictionary<string, Sample> exportSamples = new Dictionary<string, Sample>();
@@ -117,7 +117,7 @@ namespace PrilaLix.Export
                         // block per panel.
                         foreach (Sample sample in samplesToInclude)
                         {
-                            string rowKey = sample.Name;
+                            string OriginalSampleName = sample.Name;
 
                             if (sample.Type != SampleType.Sample)
                             {
@@ -130,29 +130,29 @@ namespace PrilaLix.Export
                                     NameCount.Add(sample.Name, 1);
                                 }
 
-                                rowKey = sample.Name + " " + NameCount[sample.Name];
+                                OriginalSampleName = sample.Name + " " + NameCount[sample.Name];
                             }
 
                             #region Populate Datapiont and plate count.
                             // The first occurrence wins. The row label, the Failed flag used for
                             // colouring and the LOD lookup all come from this first sample, even
                             // when later panels add datapoints to the row.
-                            if (!exportSamples.ContainsKey(rowKey))
+                            if (!exportSamples.ContainsKey(OriginalSampleName))
                             {
-                                exportSamples.Add(rowKey, sample);
+                                exportSamples.Add(OriginalSampleName, sample);
                             }
 
                             #region Add Plates Dictionary.
                             Dictionary<Panel, Plate> platesList;
                             {
-                                if (!PlateSamplePlate.ContainsKey(rowKey))
+                                if (!PlateSamplePlate.ContainsKey(OriginalSampleName))
                                 {
                                     platesList = new Dictionary<Panel, Plate>();
-                                    PlateSamplePlate.Add(rowKey, platesList);
+                                    PlateSamplePlate.Add(OriginalSampleName, platesList);
                                 }
                                 else
                                 {
-                                    platesList = PlateSamplePlate[rowKey];
+                                    platesList = PlateSamplePlate[OriginalSampleName];
                                 }
 
                                 // Only one plate per panel is kept for each row. A real sample
@@ -169,15 +169,15 @@ namespace PrilaLix.Export
                             #region Add Datapoints Dictionary.
                             Dictionary<string, Sample> datapoints;
                             {
-                                if (!PlateSampleDatapiont.ContainsKey(rowKey))
+                                if (!PlateSampleDatapiont.ContainsKey(OriginalSampleName))
                                 {
                                     datapoints = new Dictionary<string, Sample>();
 
-                                    PlateSampleDatapiont.Add(rowKey, datapoints);
+                                    PlateSampleDatapiont.Add(OriginalSampleName, datapoints);
                                 }
                                 else
                                 {
-                                    datapoints = PlateSampleDatapiont[rowKey];
+                                    datapoints = PlateSampleDatapiont[OriginalSampleName];
                                 }
 
                                 // Datapoints are keyed by panel ShortName while plates are keyed
@@ -231,7 +231,7 @@ namespace PrilaLix.Export
 
                         foreach (Sample sample in samplesToInclude)
                         {
-                            string rowKey = sample.Name;
+                            string OriginalSampleName = sample.Name;
 
                             if (sample.Type != SampleType.Sample)
                             {
@@ -244,26 +244,26 @@ namespace PrilaLix.Export
                                     NameCount.Add(sample.Name, 1);
                                 }
 
-                                rowKey = sample.Name + " " + NameCount[sample.Name];
+                                OriginalSampleName = sample.Name + " " + NameCount[sample.Name];
                             }
 
                             #region Populate Datapiont and plate count.
-                            if (!exportSamples.ContainsKey(rowKey))
+                            if (!exportSamples.ContainsKey(OriginalSampleName))
                             {
-                                exportSamples.Add(rowKey, sample);
+                                exportSamples.Add(OriginalSampleName, sample);
                             }
 
                             #region Add Plates Dictionary.
                             Dictionary<Panel, Plate> platesList;
                             {
-                                if (!PlateSamplePlate.ContainsKey(rowKey))
+                                if (!PlateSamplePlate.ContainsKey(OriginalSampleName))
                                 {
                                     platesList = new Dictionary<Panel, Plate>();
-                                    PlateSamplePlate.Add(rowKey, platesList);
+                                    PlateSamplePlate.Add(OriginalSampleName, platesList);
                                 }
                                 else
                                 {
-                                    platesList = PlateSamplePlate[rowKey];
+                                    platesList = PlateSamplePlate[OriginalSampleName];
                                 }
 
                                 if (!platesList.ContainsKey(plate.Panel))
@@ -276,15 +276,15 @@ namespace PrilaLix.Export
                             #region Add Datapoints Dictionary.
                             Dictionary<string, Sample> datapoints;
                             {
-                                if (!PlateSampleDatapiont.ContainsKey(rowKey))
+                                if (!PlateSampleDatapiont.ContainsKey(OriginalSampleName))
                                 {
                                     datapoints = new Dictionary<string, Sample>();
 
-                                    PlateSampleDatapiont.Add(rowKey, datapoints);
+                                    PlateSampleDatapiont.Add(OriginalSampleName, datapoints);
                                 }
                                 else
                                 {
-                                    datapoints = PlateSampleDatapiont[rowKey];
+                                    datapoints = PlateSampleDatapiont[OriginalSampleName];
                                 }
 
                                 if (!datapoints.ContainsKey(plate.Panel.ShortName))
@@ -302,7 +302,7 @@ namespace PrilaLix.Export
 
             // The raw stream is held separately so the catch block can close it even when the
             // StreamWriter was never created.
-            FileStream fileStream = null;
+            FileStream fileMode = null;
 
 
             try
@@ -311,15 +311,15 @@ namespace PrilaLix.Export
                 // branch.
                 if (filename.EndsWith(".csv"))
                 {
-                    fileStream = File.Create(filename);
-                    csvWriter = new StreamWriter(fileStream);
+                    fileMode = File.Create(filename);
+                    csvWriter = new StreamWriter(fileMode);
                 }
 
-                // columnIndex is the column passed to Cells[row, col], and rowIndex is the sheet row.
-                // columnCount is only incremented.
+                // rowCount is in fact the column index passed to Cells[row, col], and lineCount is
+                // the sheet row. columnCount is only incremented.
                 int columnCount = 1;
-                int rowIndex = 1;
-                int columnIndex = 1;
+                int lineCount = 1;
+                int rowCount = 1;
 
                 string separator = exportOptions.Separator;
 
@@ -355,8 +355,8 @@ namespace PrilaLix.Export
                 {
                     if (sheet != null)
                     {
-                        sheet.Cells[rowIndex, columnIndex].Value = project.Name;
-                        sheet.Cells[rowIndex, columnIndex].Style.Numberformat.Format = "@";
+                        sheet.Cells[lineCount, rowCount].Value = project.Name;
+                        sheet.Cells[lineCount, rowCount].Style.Numberformat.Format = "@";
                     }
                     else if (csvWriter != null)
                     {
@@ -366,12 +366,12 @@ namespace PrilaLix.Export
                     }
                 }
 
-                columnIndex++;
+                rowCount++;
 
                 if (sheet != null)
                 {
-                    sheet.Cells[rowIndex, columnIndex].Value = "Lorlemex NPX Signature " + data.Version;
-                    sheet.Cells[rowIndex, columnIndex].Style.Numberformat.Format = "@";
+                    sheet.Cells[lineCount, rowCount].Value = "Lorlemex NPX Signature " + data.Version;
+                    sheet.Cells[lineCount, rowCount].Style.Numberformat.Format = "@";
                 }
                 // In CSV the version text goes after one separator, so it lands in column 2,
                 // matching the Excel cell at (1,2).
@@ -384,9 +384,9 @@ namespace PrilaLix.Export
                     csvWriter.Write("Lorlemex NPX Signature " + data.Version);
                 }
 
-                columnIndex = 1;
+                rowCount = 1;
 
-                rowIndex++;
+                lineCount++;
                 columnCount++;
 
                 if (csvWriter != null)
@@ -396,8 +396,8 @@ namespace PrilaLix.Export
 
                 if (sheet != null)
                 {
-                    sheet.Cells[rowIndex, columnIndex].Value = "Quantified data";
-                    sheet.Cells[rowIndex, columnIndex].Style.Numberformat.Format = "@";
+                    sheet.Cells[lineCount, rowCount].Value = "Quantified data";
+                    sheet.Cells[lineCount, rowCount].Style.Numberformat.Format = "@";
                 }
                 if (csvWriter != null)
                 {
@@ -408,15 +408,15 @@ namespace PrilaLix.Export
                 #region Panel Header
 
 
-                rowIndex++;
+                lineCount++;
                 columnCount++;
-                columnIndex = 1;
+                rowCount = 1;
 
 
                 if (sheet != null)
                 {
-                    sheet.Cells[rowIndex, columnIndex].Value = "Panel";
-                    sheet.Cells[rowIndex, columnIndex].Style.Numberformat.Format = "@";
+                    sheet.Cells[lineCount, rowCount].Value = "Panel";
+                    sheet.Cells[lineCount, rowCount].Style.Numberformat.Format = "@";
                 }
                 if (csvWriter != null)
                 {
@@ -427,7 +427,7 @@ namespace PrilaLix.Export
                     csvWriter.Write(separator);
                 }
 
-                columnIndex++;
+                rowCount++;
 
                 #region Write Exported Assays headers.
 
@@ -463,11 +463,11 @@ namespace PrilaLix.Export
 
                             if (sheet != null)
                             {
-                                sheet.Cells[rowIndex, columnIndex].Value = panel.Name + "(v." + panel.Version + ")";
-                                sheet.Cells[rowIndex, columnIndex].Style.Numberformat.Format = "@";
+                                sheet.Cells[lineCount, rowCount].Value = panel.Name + "(v." + panel.Version + ")";
+                                sheet.Cells[lineCount, rowCount].Style.Numberformat.Format = "@";
                             }
 
-                            columnIndex++;
+                            rowCount++;
                         }
                     }
                 }
@@ -489,11 +489,11 @@ namespace PrilaLix.Export
 
                     if (sheet != null)
                     {
-                        sheet.Cells[rowIndex, columnIndex].Value = panel.Name + "(v." + panel.Version + ")";
-                        sheet.Cells[rowIndex, columnIndex].Style.Numberformat.Format = "@";
+                        sheet.Cells[lineCount, rowCount].Value = panel.Name + "(v." + panel.Version + ")";
+                        sheet.Cells[lineCount, rowCount].Style.Numberformat.Format = "@";
                     }
 
-                    columnIndex++;
+                    rowCount++;
                 }
 
                 #endregion
@@ -503,17 +503,17 @@ namespace PrilaLix.Export
                 // These labels sit above the QC Warning columns. They are written only for
                 // non-Quantified display types, but the "QC Warning" headers and values below are
                 // always written. The panel row can therefore have fewer labels than columns.
-                if (displayType != DisplayType.Quantified)
+                if (npxDataDisplayOption != DisplayType.Quantified)
                 {
                     foreach (Panel panel in panels)
                     {
                         if (sheet != null)
                         {
-                            sheet.Cells[rowIndex, columnIndex].Value = panel.Name + "(v." + panel.Version + ")";
-                            sheet.Cells[rowIndex, columnIndex].Style.Numberformat.Format = "@";
+                            sheet.Cells[lineCount, rowCount].Value = panel.Name + "(v." + panel.Version + ")";
+                            sheet.Cells[lineCount, rowCount].Style.Numberformat.Format = "@";
                         }
 
-                        columnIndex++;
+                        rowCount++;
 
                         if (csvWriter != null)
                         {
@@ -526,7 +526,7 @@ namespace PrilaLix.Export
                     }
 
                     // Two labels per panel, matching the two QC deviation columns (incubation and
-                    // detection control). In Excel columnIndex advances twice inside the sheet branch
+                    // detection control). In Excel rowCount advances twice inside the sheet branch
                     // and once outside, so the spreadsheet offset differs from the CSV one by one
                     // column per panel.
                     if (exportOptions.ExportQCDeviation)
@@ -535,16 +535,16 @@ namespace PrilaLix.Export
                         {
                             if (sheet != null)
                             {
-                                sheet.Cells[rowIndex, columnIndex].Value = panel.Name + "(v." + panel.Version + ")";
-                                sheet.Cells[rowIndex, columnIndex].Style.Numberformat.Format = "@";
+                                sheet.Cells[lineCount, rowCount].Value = panel.Name + "(v." + panel.Version + ")";
+                                sheet.Cells[lineCount, rowCount].Style.Numberformat.Format = "@";
 
-                                columnIndex++;
+                                rowCount++;
 
-                                sheet.Cells[rowIndex, columnIndex].Value = panel.Name + "(v." + panel.Version + ")";
-                                sheet.Cells[rowIndex, columnIndex].Style.Numberformat.Format = "@";
+                                sheet.Cells[lineCount, rowCount].Value = panel.Name + "(v." + panel.Version + ")";
+                                sheet.Cells[lineCount, rowCount].Style.Numberformat.Format = "@";
                             }
 
-                            columnIndex++;
+                            rowCount++;
 
                             if (csvWriter != null)
                             {
@@ -584,9 +584,9 @@ namespace PrilaLix.Export
                 #region Assay Header
 
 
-                columnIndex = 1;
+                rowCount = 1;
 
-                rowIndex++;
+                lineCount++;
                 columnCount++;
 
                 if (csvWriter != null)
@@ -600,11 +600,11 @@ namespace PrilaLix.Export
 
                 if (sheet != null)
                 {
-                    sheet.Cells[rowIndex, columnIndex].Value = "Assay";
-                    sheet.Cells[rowIndex, columnIndex].Style.Numberformat.Format = "@";
+                    sheet.Cells[lineCount, rowCount].Value = "Assay";
+                    sheet.Cells[lineCount, rowCount].Style.Numberformat.Format = "@";
                 }
 
-                columnIndex++;
+                rowCount++;
 
                 #region Write Exported Assays row.
 
@@ -628,11 +628,11 @@ namespace PrilaLix.Export
 
                             if (sheet != null)
                             {
-                                sheet.Cells[rowIndex, columnIndex].Style.Numberformat.Format = "@";
-                                sheet.Cells[rowIndex, columnIndex].Value = assay.ShortName;
+                                sheet.Cells[lineCount, rowCount].Style.Numberformat.Format = "@";
+                                sheet.Cells[lineCount, rowCount].Value = assay.ShortName;
                             }
 
-                            columnIndex++;
+                            rowCount++;
                         }
                     }
                 }
@@ -658,11 +658,11 @@ namespace PrilaLix.Export
 
                     if (sheet != null)
                     {
-                        sheet.Cells[rowIndex, columnIndex].Value = "Plate ID";
-                        sheet.Cells[rowIndex, columnIndex].Style.Numberformat.Format = "@";
+                        sheet.Cells[lineCount, rowCount].Value = "Plate ID";
+                        sheet.Cells[lineCount, rowCount].Style.Numberformat.Format = "@";
                     }
 
-                    columnIndex++;
+                    rowCount++;
                 }
 
                 for (int i = 0; i < panels.Count; i++)
@@ -679,11 +679,11 @@ namespace PrilaLix.Export
 
                     if (sheet != null)
                     {
-                        sheet.Cells[rowIndex, columnIndex].Value = "QC Warning";
-                        sheet.Cells[rowIndex, columnIndex].Style.Numberformat.Format = "@";
+                        sheet.Cells[lineCount, rowCount].Value = "QC Warning";
+                        sheet.Cells[lineCount, rowCount].Style.Numberformat.Format = "@";
                     }
 
-                    columnIndex++;
+                    rowCount++;
                 }
 
                 if (exportOptions.ExportQCDeviation)
@@ -712,16 +712,16 @@ namespace PrilaLix.Export
 
                         if (sheet != null)
                         {
-                            sheet.Cells[rowIndex, columnIndex].Value = "QC Deviation from median";
-                            sheet.Cells[rowIndex, columnIndex].Style.Numberformat.Format = "@";
+                            sheet.Cells[lineCount, rowCount].Value = "QC Deviation from median";
+                            sheet.Cells[lineCount, rowCount].Style.Numberformat.Format = "@";
 
-                            columnIndex++;
+                            rowCount++;
 
-                            sheet.Cells[rowIndex, columnIndex].Value = "QC Deviation from median";
-                            sheet.Cells[rowIndex, columnIndex].Style.Numberformat.Format = "@";
+                            sheet.Cells[lineCount, rowCount].Value = "QC Deviation from median";
+                            sheet.Cells[lineCount, rowCount].Style.Numberformat.Format = "@";
                         }
 
-                        columnIndex++;
+                        rowCount++;
                     }
                 }
 
@@ -730,9 +730,9 @@ namespace PrilaLix.Export
                 #region Uniprot ID.
 
 
-                columnIndex = 1;
+                rowCount = 1;
 
-                rowIndex++;
+                lineCount++;
                 columnCount++;
 
 
@@ -755,11 +755,11 @@ namespace PrilaLix.Export
 
                 if (sheet != null)
                 {
-                    sheet.Cells[rowIndex, columnIndex].Value = "Uniprot ID";
-                    sheet.Cells[rowIndex, columnIndex].Style.Numberformat.Format = "@";
+                    sheet.Cells[lineCount, rowCount].Value = "Uniprot ID";
+                    sheet.Cells[lineCount, rowCount].Style.Numberformat.Format = "@";
                 }
 
-                columnIndex++;
+                rowCount++;
 
                 #region Write Exported Assays assay Uniprot ID.
 
@@ -784,11 +784,11 @@ namespace PrilaLix.Export
 
                             if (sheet != null)
                             {
-                                sheet.Cells[rowIndex, columnIndex].Value = assay.UniprotID;
-                                sheet.Cells[rowIndex, columnIndex].Style.Numberformat.Format = "@";
+                                sheet.Cells[lineCount, rowCount].Value = assay.UniprotID;
+                                sheet.Cells[lineCount, rowCount].Style.Numberformat.Format = "@";
                             }
 
-                            columnIndex++;
+                            rowCount++;
                         }
                     }
                 }
@@ -807,7 +807,7 @@ namespace PrilaLix.Export
                         csvWriter.Write(separator);
                     }
 
-                    columnIndex++;
+                    rowCount++;
                 }
 
                 #region Quantified data.
@@ -819,7 +819,7 @@ namespace PrilaLix.Export
                         csvWriter.Write(separator);
                     }
 
-                    columnIndex++;
+                    rowCount++;
                 }
                 #endregion
 
@@ -892,16 +892,16 @@ namespace PrilaLix.Export
 
                         if (sheet != null)
                         {
-                            sheet.Cells[rowIndex, columnIndex].Value = incCtrl2.ShortName;
-                            sheet.Cells[rowIndex, columnIndex].Style.Numberformat.Format = "@";
+                            sheet.Cells[lineCount, rowCount].Value = incCtrl2.ShortName;
+                            sheet.Cells[lineCount, rowCount].Style.Numberformat.Format = "@";
 
-                            columnIndex++;
+                            rowCount++;
 
-                            sheet.Cells[rowIndex, columnIndex].Value = detCtrl.ShortName;
-                            sheet.Cells[rowIndex, columnIndex].Style.Numberformat.Format = "@";
+                            sheet.Cells[lineCount, rowCount].Value = detCtrl.ShortName;
+                            sheet.Cells[lineCount, rowCount].Style.Numberformat.Format = "@";
                         }
 
-                        columnIndex++;
+                        rowCount++;
                     }
                 }
                 #endregion
@@ -914,9 +914,9 @@ namespace PrilaLix.Export
 
                 #region Ols ID
 
-                columnIndex = 1;
+                rowCount = 1;
 
-                rowIndex++;
+                lineCount++;
                 columnCount++;
 
 
@@ -937,11 +937,11 @@ namespace PrilaLix.Export
 
                 if (sheet != null)
                 {
-                    sheet.Cells[rowIndex, columnIndex].Value = "LorlemexID";
-                    sheet.Cells[rowIndex, columnIndex].Style.Numberformat.Format = "@";
+                    sheet.Cells[lineCount, rowCount].Value = "LorlemexID";
+                    sheet.Cells[lineCount, rowCount].Style.Numberformat.Format = "@";
                 }
 
-                columnIndex++;
+                rowCount++;
 
                 #region Write Exported Assays assay ID.
 
@@ -963,11 +963,11 @@ namespace PrilaLix.Export
 
                             if (sheet != null)
                             {
-                                sheet.Cells[rowIndex, columnIndex].Value = assay.LorlemexID;
-                                sheet.Cells[rowIndex, columnIndex].Style.Numberformat.Format = "@";
+                                sheet.Cells[lineCount, rowCount].Value = assay.LorlemexID;
+                                sheet.Cells[lineCount, rowCount].Style.Numberformat.Format = "@";
                             }
 
-                            columnIndex++;
+                            rowCount++;
                         }
                     }
                 }
@@ -978,9 +978,9 @@ namespace PrilaLix.Export
 
                 #region Units
 
-                columnIndex = 1;
+                rowCount = 1;
 
-                rowIndex++;
+                lineCount++;
                 columnCount++;
 
                 if (csvWriter != null)
@@ -994,8 +994,8 @@ namespace PrilaLix.Export
                 {
                     if (exportOptions.ExportAssays || exportOptions.ExportControlAssays)
                     {
-                        sheet.Cells[rowIndex, columnIndex].Value = "Unit";
-                        columnIndex++;
+                        sheet.Cells[lineCount, rowCount].Value = "Unit";
+                        rowCount++;
 
                         foreach (Panel panel in panels)
                         {
@@ -1003,25 +1003,25 @@ namespace PrilaLix.Export
                             {
                                 if (assay.UseCalLow || assay.UseCalMedium || assay.UseCalHigh)
                                 {
-                                    sheet.Cells[rowIndex, columnIndex].Value = assay.Unit;
+                                    sheet.Cells[lineCount, rowCount].Value = assay.Unit;
 
-                                    using (ExcelRange range = sheet.Cells[rowIndex, columnIndex])
+                                    using (ExcelRange range = sheet.Cells[lineCount, rowCount])
                                     {
                                         range.Style.Numberformat.Format = "@";
                                     }
                                 }
 
-                                columnIndex++;
+                                rowCount++;
                             }
                         }
 
-                        // The Excel Unit row bumps rowIndex, and the datapoint block then
+                        // The Excel Unit row bumps lineCount, and the datapoint block then
                         // increments it again. This leaves an empty spreadsheet row between the
                         // units and the samples.
-                        rowIndex++;
+                        lineCount++;
                     }
                 }
-                else if (csvWriter != null && displayType == DisplayType.Quantified)
+                else if (csvWriter != null && npxDataDisplayOption == DisplayType.Quantified)
                 {
 
                     if (exportOptions.ExportAssays || exportOptions.ExportControlAssays)
@@ -1049,9 +1049,9 @@ namespace PrilaLix.Export
                 #region Datapoint
 
 
-                columnIndex = 1;
+                rowCount = 1;
 
-                rowIndex++;
+                lineCount++;
                 columnCount++;
 
                 if (csvWriter != null)
@@ -1078,8 +1078,8 @@ namespace PrilaLix.Export
 
                         if (sheet != null)
                         {
-                            sheet.Cells[rowIndex, columnIndex].Value = sample.OriginalName;
-                            sheet.Cells[rowIndex, columnIndex].Style.Numberformat.Format = "@";
+                            sheet.Cells[lineCount, rowCount].Value = sample.OriginalName;
+                            sheet.Cells[lineCount, rowCount].Style.Numberformat.Format = "@";
                         }
                     }
                     else
@@ -1091,8 +1091,8 @@ namespace PrilaLix.Export
 
                         if (sheet != null)
                         {
-                            sheet.Cells[rowIndex, columnIndex].Value = sample.Name;
-                            sheet.Cells[rowIndex, columnIndex].Style.Numberformat.Format = "@";
+                            sheet.Cells[lineCount, rowCount].Value = sample.Name;
+                            sheet.Cells[lineCount, rowCount].Style.Numberformat.Format = "@";
                         }
                     }
 
@@ -1101,7 +1101,7 @@ namespace PrilaLix.Export
                         csvWriter.Write(separator);
                     }
 
-                    columnIndex++;
+                    rowCount++;
 
                     #region Write Exported Assays datapoint.
 
@@ -1189,7 +1189,7 @@ namespace PrilaLix.Export
 
                                             value = dp.QuantifiedDisplayValue(displaySettings);
 
-                                            using (ExcelRange range = sheet.Cells[rowIndex, columnIndex])
+                                            using (ExcelRange range = sheet.Cells[lineCount, rowCount])
                                             {
                                                 // The colour rules are checked in priority order. QC
                                                 // failure beats below-LOD, below-LOD beats
@@ -1235,7 +1235,7 @@ namespace PrilaLix.Export
 
                                             // A NaN double is written as its string, so the cell
                                             // does not hold a numeric NaN.
-                                            sheet.Cells[rowIndex, columnIndex].Value = ((value.Value is double d2 && double.IsNaN(d2)) ? d2.ToString() : value.Value);
+                                            sheet.Cells[lineCount, rowCount].Value = ((value.Value is double d2 && double.IsNaN(d2)) ? d2.ToString() : value.Value);
                                         }
                                     }
                                     if (csvWriter != null)
@@ -1243,7 +1243,7 @@ namespace PrilaLix.Export
                                         csvWriter.Write(separator);
                                     }
 
-                                    columnIndex++;
+                                    rowCount++;
                                 }
                             }
                         }
@@ -1256,7 +1256,7 @@ namespace PrilaLix.Export
                                     csvWriter.Write(separator);
                                 }
 
-                                columnIndex++;
+                                rowCount++;
                             }
                         }
                     }
@@ -1281,7 +1281,7 @@ namespace PrilaLix.Export
 
                                 if (sheet != null)
                                 {
-                                    sheet.Cells[rowIndex, columnIndex].Value = plate.Name;
+                                    sheet.Cells[lineCount, rowCount].Value = plate.Name;
                                 }
                             }
                         }
@@ -1291,7 +1291,7 @@ namespace PrilaLix.Export
                             csvWriter.Write(separator);
                         }
 
-                        columnIndex++;
+                        rowCount++;
                     }
                     #endregion
 
@@ -1321,7 +1321,7 @@ namespace PrilaLix.Export
                                     }
                                     if (sheet != null)
                                     {
-                                        sheet.Cells[rowIndex, columnIndex].Value = "N/A";
+                                        sheet.Cells[lineCount, rowCount].Value = "N/A";
                                     }
                                 }
                                 else if (sample2.Flagged || sample2.Failed)
@@ -1333,7 +1333,7 @@ namespace PrilaLix.Export
 
                                     if (sheet != null)
                                     {
-                                        sheet.Cells[rowIndex, columnIndex].Value = "Warning";
+                                        sheet.Cells[lineCount, rowCount].Value = "Warning";
                                     }
                                 }
                                 else
@@ -1345,7 +1345,7 @@ namespace PrilaLix.Export
 
                                     if (sheet != null)
                                     {
-                                        sheet.Cells[rowIndex, columnIndex].Value = "Pass";
+                                        sheet.Cells[lineCount, rowCount].Value = "Pass";
                                     }
                                 }
                             }
@@ -1355,7 +1355,7 @@ namespace PrilaLix.Export
                         {
                             csvWriter.Write(separator);
                         }
-                        columnIndex++;
+                        rowCount++;
                     }
                     #endregion
 
@@ -1392,9 +1392,9 @@ namespace PrilaLix.Export
 
                                     if (sheet != null)
                                     {
-                                        sheet.Cells[rowIndex, columnIndex].Value = "N/A";
-                                        columnIndex++;
-                                        sheet.Cells[rowIndex, columnIndex].Value = "N/A";
+                                        sheet.Cells[lineCount, rowCount].Value = "N/A";
+                                        rowCount++;
+                                        sheet.Cells[lineCount, rowCount].Value = "N/A";
                                     }
                                 }
                                 else if (exportOptions.ExportQCDeviation)
@@ -1463,16 +1463,16 @@ namespace PrilaLix.Export
 
                                     if (sheet != null)
                                     {
-                                        sheet.Cells[rowIndex, columnIndex].Value = incCtrl2.MedianCorrectedNPX;
-                                        using (ExcelRange range = sheet.Cells[rowIndex, columnIndex])
+                                        sheet.Cells[lineCount, rowCount].Value = incCtrl2.MedianCorrectedNPX;
+                                        using (ExcelRange range = sheet.Cells[lineCount, rowCount])
                                         {
                                             range.Style.Numberformat.Format = "0.00000";
                                         }
 
-                                        columnIndex++;
+                                        rowCount++;
 
-                                        sheet.Cells[rowIndex, columnIndex].Value = detCtrl.MedianCorrectedNPX;
-                                        using (ExcelRange range = sheet.Cells[rowIndex, columnIndex])
+                                        sheet.Cells[lineCount, rowCount].Value = detCtrl.MedianCorrectedNPX;
+                                        using (ExcelRange range = sheet.Cells[lineCount, rowCount])
                                         {
                                             range.Style.Numberformat.Format = "0.00000";
                                         }
@@ -1483,7 +1483,7 @@ namespace PrilaLix.Export
                                 {
                                     csvWriter.Write(separator);
                                 }
-                                columnIndex++;
+                                rowCount++;
                             }
                             else if (exportOptions.ExportQCDeviation)
                             {
@@ -1499,8 +1499,8 @@ namespace PrilaLix.Export
 
                                 if (sheet != null)
                                 {
-                                    columnIndex++;
-                                    columnIndex++;
+                                    rowCount++;
+                                    rowCount++;
                                 }
                             }
                         }
@@ -1520,8 +1520,8 @@ namespace PrilaLix.Export
 
                                 if (sheet != null)
                                 {
-                                    columnIndex++;
-                                    columnIndex++;
+                                    rowCount++;
+                                    rowCount++;
                                 }
                             }
                         }
@@ -1533,9 +1533,9 @@ namespace PrilaLix.Export
                         csvWriter.WriteLine();
                     }
 
-                    rowIndex++;
+                    lineCount++;
                     columnCount++;
-                    columnIndex = 1;
+                    rowCount = 1;
                 }
                 #endregion
                 /*********************************   SECOND PART ASSAY INFORMATION *****************************************/
@@ -1552,9 +1552,9 @@ namespace PrilaLix.Export
                     // panel column blocks above.
                     foreach (Plate plate in AssayExportPlates)
                     {
-                        columnIndex = 1;
+                        rowCount = 1;
 
-                        rowIndex++;
+                        lineCount++;
                         columnCount++;
 
                         if (csvWriter != null)
@@ -1569,7 +1569,7 @@ namespace PrilaLix.Export
 
                         if (sheet != null)
                         {
-                            sheet.Cells[rowIndex, columnIndex++].Value = "Assay warning";
+                            sheet.Cells[lineCount, rowCount++].Value = "Assay warning";
 
                         }
 
@@ -1596,9 +1596,9 @@ namespace PrilaLix.Export
 
                                         if (sheet != null)
                                         {
-                                            sheet.Cells[rowIndex, columnIndex].Value = warning;
+                                            sheet.Cells[lineCount, rowCount].Value = warning;
 
-                                            using (ExcelRange range = sheet.Cells[rowIndex, columnIndex])
+                                            using (ExcelRange range = sheet.Cells[lineCount, rowCount])
                                             {
                                                 range.Style.Numberformat.Format = "@";
                                             }
@@ -1607,7 +1607,7 @@ namespace PrilaLix.Export
                                 }
                             }
 
-                            columnIndex++;
+                            rowCount++;
 
                             if (csvWriter != null)
                             {
@@ -1625,10 +1625,10 @@ namespace PrilaLix.Export
                             // The post-increment here plus the increment that follows move Excel
                             // two columns, but CSV moves one. The offset only affects cells
                             // written after the plate name.
-                            sheet.Cells[rowIndex, columnIndex++].Value = plate.Name;
+                            sheet.Cells[lineCount, rowCount++].Value = plate.Name;
                         }
 
-                        columnIndex++;
+                        rowCount++;
 
                         if (csvWriter != null)
                         {
@@ -1645,9 +1645,9 @@ namespace PrilaLix.Export
                         // Focus panels get no lowest quantifiable level row.
                         if (plate.Panel.PanelType != PanelType.Focus)
                         {
-                            columnIndex = 1;
+                            rowCount = 1;
 
-                            rowIndex++;
+                            lineCount++;
                             columnCount++;
 
                             if (csvWriter != null)
@@ -1662,7 +1662,7 @@ namespace PrilaLix.Export
 
                             if (sheet != null)
                             {
-                                sheet.Cells[rowIndex, columnIndex++].Value = "Lowest quantifiable level";
+                                sheet.Cells[lineCount, rowCount++].Value = "Lowest quantifiable level";
 
                             }
 
@@ -1691,9 +1691,9 @@ namespace PrilaLix.Export
 
                                         if (sheet != null)
                                         {
-                                            sheet.Cells[rowIndex, columnIndex].Value = lowestQuantifiableLevel;
+                                            sheet.Cells[lineCount, rowCount].Value = lowestQuantifiableLevel;
 
-                                            using (ExcelRange range = sheet.Cells[rowIndex, columnIndex])
+                                            using (ExcelRange range = sheet.Cells[lineCount, rowCount])
                                             {
                                                 range.Style.Numberformat.Format = "0.00000";
                                             }
@@ -1701,7 +1701,7 @@ namespace PrilaLix.Export
                                     }
                                 }
 
-                                columnIndex++;
+                                rowCount++;
 
                                 if (csvWriter != null)
                                 {
@@ -1716,10 +1716,10 @@ namespace PrilaLix.Export
 
                             if (sheet != null)
                             {
-                                sheet.Cells[rowIndex, columnIndex++].Value = plate.Name;
+                                sheet.Cells[lineCount, rowCount++].Value = plate.Name;
                             }
 
-                            columnIndex++;
+                            rowCount++;
 
                             if (csvWriter != null)
                             {
@@ -1733,9 +1733,9 @@ namespace PrilaLix.Export
 
                     foreach (Plate plate in AssayExportPlates)
                     {
-                        columnIndex = 1;
+                        rowCount = 1;
 
-                        rowIndex++;
+                        lineCount++;
                         columnCount++;
 
                         if (csvWriter != null)
@@ -1750,7 +1750,7 @@ namespace PrilaLix.Export
 
                         if (sheet != null)
                         {
-                            sheet.Cells[rowIndex, columnIndex++].Value = "PlateLOD";
+                            sheet.Cells[lineCount, rowCount++].Value = "PlateLOD";
 
                         }
 
@@ -1780,22 +1780,22 @@ namespace PrilaLix.Export
                                     {
                                         if (!double.IsNaN(plateLOD))
                                         {
-                                            sheet.Cells[rowIndex, columnIndex].Value = plateLOD;
+                                            sheet.Cells[lineCount, rowCount].Value = plateLOD;
 
-                                            using (ExcelRange range = sheet.Cells[rowIndex, columnIndex])
+                                            using (ExcelRange range = sheet.Cells[lineCount, rowCount])
                                             {
                                                 range.Style.Numberformat.Format = "0.00000";
                                             }
                                         }
                                         else
                                         {
-                                            sheet.Cells[rowIndex, columnIndex].Value = "NaN";
+                                            sheet.Cells[lineCount, rowCount].Value = "NaN";
                                         }
                                     }
                                 }
                             }
 
-                            columnIndex++;
+                            rowCount++;
 
                             if (csvWriter != null)
                             {
@@ -1815,18 +1815,18 @@ namespace PrilaLix.Export
 
                         if (sheet != null)
                         {
-                            sheet.Cells[rowIndex, columnIndex++].Value = plate.Name;
+                            sheet.Cells[lineCount, rowCount++].Value = plate.Name;
                         }
 
-                        columnIndex++;
+                        rowCount++;
                     }
                     #endregion
 
                     #region LLOQ/ULOQ
 
-                    columnIndex = 1;
+                    rowCount = 1;
 
-                    rowIndex++;
+                    lineCount++;
                     columnCount++;
 
                     #region LLOQ/ULOQ
@@ -1854,9 +1854,9 @@ namespace PrilaLix.Export
                             }
                         }
 
-                        columnIndex = 1;
+                        rowCount = 1;
 
-                        rowIndex++;
+                        lineCount++;
                         columnCount++;
 
                         csvWriter.WriteLine();
@@ -1884,9 +1884,9 @@ namespace PrilaLix.Export
 
                     if (sheet != null)
                     {
-                        sheet.Cells[rowIndex, columnIndex].Value = "LLOQ";
+                        sheet.Cells[lineCount, rowCount].Value = "LLOQ";
 
-                        columnIndex++;
+                        rowCount++;
 
                         foreach (Panel panel in panels)
                         {
@@ -1898,25 +1898,25 @@ namespace PrilaLix.Export
                                     {
                                         double lloq = assay.QuantifiedLLOQ;
 
-                                        sheet.Cells[rowIndex, columnIndex].Value = lloq;
+                                        sheet.Cells[lineCount, rowCount].Value = lloq;
 
-                                        using (ExcelRange range = sheet.Cells[rowIndex, columnIndex])
+                                        using (ExcelRange range = sheet.Cells[lineCount, rowCount])
                                         {
                                             range.Style.Numberformat.Format = "0.00000";
                                         }
                                     }
                                 }
 
-                                columnIndex++;
+                                rowCount++;
                             }
                         }
 
-                        columnIndex = 1;
-                        rowIndex++;
+                        rowCount = 1;
+                        lineCount++;
 
-                        sheet.Cells[rowIndex, columnIndex].Value = "ULOQ";
+                        sheet.Cells[lineCount, rowCount].Value = "ULOQ";
 
-                        columnIndex++;
+                        rowCount++;
 
                         foreach (Panel panel in panels)
                         {
@@ -1928,16 +1928,16 @@ namespace PrilaLix.Export
                                     {
                                         double uloq = assay.QuantifiedULOQ;
 
-                                        sheet.Cells[rowIndex, columnIndex].Value = uloq;
+                                        sheet.Cells[lineCount, rowCount].Value = uloq;
 
-                                        using (ExcelRange range = sheet.Cells[rowIndex, columnIndex])
+                                        using (ExcelRange range = sheet.Cells[lineCount, rowCount])
                                         {
                                             range.Style.Numberformat.Format = "0.00000";
                                         }
                                     }
                                 }
 
-                                columnIndex++;
+                                rowCount++;
                             }
                         }
                     }
@@ -1945,9 +1945,9 @@ namespace PrilaLix.Export
                     #endregion
 
                     #region Detectionfreq.
-                    columnIndex = 1;
+                    rowCount = 1;
 
-                    rowIndex++;
+                    lineCount++;
                     columnCount++;
 
                     if (csvWriter != null)
@@ -1966,10 +1966,10 @@ namespace PrilaLix.Export
 
                     if (sheet != null)
                     {
-                        sheet.Cells[rowIndex, columnIndex].Value = "Missing Data freq.";
+                        sheet.Cells[lineCount, rowCount].Value = "Missing Data freq.";
                     }
 
-                    columnIndex++;
+                    rowCount++;
 
                     // countPerAssay counts missing results and countPerAssayTotal counts all
                     // results. Only real samples and control types count; calibrators, IPC and QC
@@ -2067,9 +2067,9 @@ namespace PrilaLix.Export
                                 {
                                     if (!assay.InternalControl)
                                     {
-                                        sheet.Cells[rowIndex, columnIndex].Value = Math.Round(frequency, 5);
+                                        sheet.Cells[lineCount, rowCount].Value = Math.Round(frequency, 5);
 
-                                        using (ExcelRange range = sheet.Cells[rowIndex, columnIndex])
+                                        using (ExcelRange range = sheet.Cells[lineCount, rowCount])
                                         {
                                             range.Style.Numberformat.Format = "0%";
                                         }
@@ -2077,16 +2077,16 @@ namespace PrilaLix.Export
                                 }
                                 else if (!assay.InternalControl)
                                 {
-                                    sheet.Cells[rowIndex, columnIndex].Value = 1d;
+                                    sheet.Cells[lineCount, rowCount].Value = 1d;
 
-                                    using (ExcelRange range = sheet.Cells[rowIndex, columnIndex])
+                                    using (ExcelRange range = sheet.Cells[lineCount, rowCount])
                                     {
                                         range.Style.Numberformat.Format = "0%";
                                     }
                                 }
                             }
 
-                            columnIndex++;
+                            rowCount++;
                         }
                     }
 
@@ -2096,9 +2096,9 @@ namespace PrilaLix.Export
                         csvWriter.WriteLine();
                     }
 
-                    rowIndex++;
+                    lineCount++;
                     columnCount++;
-                    columnIndex = 1;
+                    rowCount = 1;
 
                     #endregion
 
@@ -2111,12 +2111,12 @@ namespace PrilaLix.Export
 
                     if (sheet != null)
                     {
-                        sheet.Cells[rowIndex, columnIndex].Value = "Normalization";
+                        sheet.Cells[lineCount, rowCount].Value = "Normalization";
 
                     }
 
 
-                    columnIndex++;
+                    rowCount++;
 
                     foreach (Panel panel in panels)
                     {
@@ -2150,10 +2150,10 @@ namespace PrilaLix.Export
 
                                 if (sheet != null)
                                 {
-                                    sheet.Cells[rowIndex, columnIndex].Value = rowToExport;
+                                    sheet.Cells[lineCount, rowCount].Value = rowToExport;
                                 }
 
-                                columnIndex++;
+                                rowCount++;
                             }
                         }
                     }
@@ -2166,7 +2166,7 @@ namespace PrilaLix.Export
                 if (csvWriter != null)
                 {
                     // Closing the writer also closes the FileStream underneath it. The later
-                    // fileStream.Close is then a harmless repeat.
+                    // fileMode.Close is then a harmless repeat.
                     csvWriter.Close();
                     csvWriter.Dispose();
                 }
@@ -2192,9 +2192,9 @@ namespace PrilaLix.Export
                     excelPackage.Save();
                 }
 
-                if (fileStream != null)
+                if (fileMode != null)
                 {
-                    fileStream.Close();
+                    fileMode.Close();
                 }
             }
             catch (IOException io)
@@ -2208,9 +2208,9 @@ namespace PrilaLix.Export
                     csvWriter.Close();
                     csvWriter.Dispose();
                 }
-                if (fileStream != null)
+                if (fileMode != null)
                 {
-                    fileStream.Close();
+                    fileMode.Close();
                 }
                 throw new Exception(message);
             }

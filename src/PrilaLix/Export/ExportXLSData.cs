@@ -139,7 +139,7 @@ namespace PrilaLix.Export
                         {
                             // Samples keep their own name as key, so a sample that appears on
                             // several panels' plates becomes a single row spanning those panels.
-                            var rowKey = s.Name;
+                            var plateName = s.Name;
                             if (s.Type != SampleType.Sample)
                             {
                                 if (controlCounter.ContainsKey(s.Name))
@@ -150,23 +150,23 @@ namespace PrilaLix.Export
                                 {
                                     controlCounter.Add(s.Name, 1);
                                 }
-                                rowKey = $"{s.Name} {controlCounter[s.Name]:d}";
+                                plateName = $"{s.Name} {controlCounter[s.Name]:d}";
                             }
                             // On a duplicate key the first sample and the first plate seen are
                             // kept, and later ones are ignored.
-                            if (!samples.ContainsKey(rowKey))
+                            if (!samples.ContainsKey(plateName))
                             {
-                                samples.Add(rowKey, s);
+                                samples.Add(plateName, s);
                             }
                             Dictionary<Panel, Plate> plateDictEntry;
-                            if (!plateDict.ContainsKey(rowKey))
+                            if (!plateDict.ContainsKey(plateName))
                             {
                                 plateDictEntry = new Dictionary<Panel, Plate>();
-                                plateDict.Add(rowKey, plateDictEntry);
+                                plateDict.Add(plateName, plateDictEntry);
                             }
                             else
                             {
-                                plateDictEntry = plateDict[rowKey];
+                                plateDictEntry = plateDict[plateName];
                             }
                             if (!plateDictEntry.ContainsKey(pl.Panel))
                             {
@@ -174,14 +174,14 @@ namespace PrilaLix.Export
                             }
 
                             Dictionary<string, Sample> panelDictEntry;
-                            if (!sampleDict.ContainsKey(rowKey))
+                            if (!sampleDict.ContainsKey(plateName))
                             {
                                 panelDictEntry = new Dictionary<string, Sample>();
-                                sampleDict.Add(rowKey, panelDictEntry);
+                                sampleDict.Add(plateName, panelDictEntry);
                             }
                             else
                             {
-                                panelDictEntry = sampleDict[rowKey];
+                                panelDictEntry = sampleDict[plateName];
                             }
                             // Keyed by panel ShortName, so two panels that share a ShortName would
                             // share one entry.
@@ -222,7 +222,7 @@ namespace PrilaLix.Export
                         }
                         foreach (var s in selectedSamples)
                         {
-                            var rowKey = s.Name;
+                            var plateName = s.Name;
                             if (s.Type != SampleType.Sample)
                             {
                                 if (controlCounter.ContainsKey(s.Name))
@@ -233,21 +233,21 @@ namespace PrilaLix.Export
                                 {
                                     controlCounter.Add(s.Name, 1);
                                 }
-                                rowKey = $"{s.Name} {controlCounter[s.Name]:d}";
+                                plateName = $"{s.Name} {controlCounter[s.Name]:d}";
                             }
-                            if (!samples.ContainsKey(rowKey))
+                            if (!samples.ContainsKey(plateName))
                             {
-                                samples.Add(rowKey, s);
+                                samples.Add(plateName, s);
                             }
                             Dictionary<Panel, Plate> plateDictEntry;
-                            if (!plateDict.ContainsKey(rowKey))
+                            if (!plateDict.ContainsKey(plateName))
                             {
                                 plateDictEntry = new Dictionary<Panel, Plate>();
-                                plateDict.Add(rowKey, plateDictEntry);
+                                plateDict.Add(plateName, plateDictEntry);
                             }
                             else
                             {
-                                plateDictEntry = plateDict[rowKey];
+                                plateDictEntry = plateDict[plateName];
                             }
                             if (!plateDictEntry.ContainsKey(pl.Panel))
                             {
@@ -255,14 +255,14 @@ namespace PrilaLix.Export
                             }
 
                             Dictionary<string, Sample> panelDictEntry;
-                            if (!sampleDict.ContainsKey(rowKey))
+                            if (!sampleDict.ContainsKey(plateName))
                             {
                                 panelDictEntry = new Dictionary<string, Sample>();
-                                sampleDict.Add(rowKey, panelDictEntry);
+                                sampleDict.Add(plateName, panelDictEntry);
                             }
                             else
                             {
-                                panelDictEntry = sampleDict[rowKey];
+                                panelDictEntry = sampleDict[plateName];
                             }
                             if (!panelDictEntry.ContainsKey(pl.Panel.ShortName))
                             {
