@@ -339,21 +339,21 @@ namespace PrilaLix
         /// <returns>XPath safe string, wraps it in quotes.</returns>
         private static string GetXPathString(string attributeValue)
         {
-            // These flags are true when the quote is present. For example, ab gives 'ab', a'b gives
-            // "a'b", and a'b"c gives concat("a'",'b"','c').
-            var containsSingleQuote = attributeValue.Contains("'");
-            var containsDoubleQuote = attributeValue.Contains("\"");
+            // Despite their names, these flags are true when the quote is present. For example, ab
+            // gives 'ab', a'b gives "a'b", and a'b"c gives concat("a'",'b"','c').
+            var containsNoSingleQuote = attributeValue.Contains("'");
+            var containsNoDoubleQuote = attributeValue.Contains("\"");
 
             // It wasn't obvious from the XPath spec, but you can use either
             // single quote or double quote wrappers around your string. But
             // if your string contains one of the two, you'll have to use
             // the opposite quote to wrap it. If it contains both, you will
             // have to concatenate them using XPath's concat() function.
-            if (!containsSingleQuote)
+            if (!containsNoSingleQuote)
             {
                 return "'" + attributeValue + "'";
             }
-            else if (!containsDoubleQuote)
+            else if (!containsNoDoubleQuote)
             {
                 return "\"" + attributeValue + "\"";
             }

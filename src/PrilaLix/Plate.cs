@@ -784,16 +784,16 @@ namespace PrilaLix
 							//Limit of Quantitation and Limit of detection
 							if (assay.ParameterA != 0 && ctrlAlreadyFailed)
 							{
-								// withinLimits holds the replicates that lie
+								// Despite the name, belowLimit holds the replicates that lie
 								// inside [LLOQ, ULOQ], at or above the LOD, and are not failed.
-								var withinLimits = ctrls
+								var belowLimit = ctrls
 									.Where(qcr => qcr.DataPointForAssay(assay).NpxValue >= assay.LLOQ &&
 									              qcr.DataPointForAssay(assay).NpxValue >= this.LOD[assay.ShortName] &&
 									              qcr.DataPointForAssay(assay).NpxValue <= assay.ULOQ &&
 									              !qcr.DataPointForAssay(assay).Failed).ToList();
 
 								//loq
-								if (withinLimits != null && withinLimits.Count < minNumOfSamplesControlsRepl)
+								if (belowLimit != null && belowLimit.Count < minNumOfSamplesControlsRepl)
 								{
 									Samples.Values.ToList().ForEach(smpl =>
 									{
@@ -803,7 +803,7 @@ namespace PrilaLix
 									{
 										Name = assay.DisplayName ?? "",
 										Recommended = minNumOfSamplesControlsRepl,
-										Result = withinLimits.Count,
+										Result = belowLimit.Count,
 										PrefixRecommendedValue = "≥",
 										AssayRelated = true,
 										CriteriaDescription =

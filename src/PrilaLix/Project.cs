@@ -1635,7 +1635,7 @@ namespace PrilaLix
                     missingFrequency[asy] = 0;
                 else
                 {
-                    missingFrequency[asy] = fails[asy] / (double)controlsUsed[asy];
+                    missingFrequency[asy] = (int)fails[asy] / (double)controlsUsed[asy];
                 }
 
             }
@@ -1684,7 +1684,7 @@ namespace PrilaLix
                     missingFrequency[asy] = 0;
                 else
                 {
-                    missingFrequency[asy] = fails[asy] / (double)controlsUsed[asy];
+                    missingFrequency[asy] = (int)fails[asy] / (double)controlsUsed[asy];
                 }
 
             }

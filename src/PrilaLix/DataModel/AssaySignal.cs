@@ -30,7 +30,9 @@ namespace PrilaLix.DataModel
             // Loop through all calibrators and control samples to get there CT values
             foreach (var s in samples.Values.Where(smpl => (smpl.Type == SampleType.Calibrator | smpl.Type == SampleType.Control) & !smpl.Failed & !smpl.Flagged & !smpl.UserFailed).ToList())
             {
-                var dp = s.DataPointForAssay(assay);
+                // The cast assumes every qualifying sample returns a DataPoint for this assay; any
+                // other type throws InvalidCastException.
+                var dp = (DataPoint)s.DataPointForAssay(assay);
 
                 if (!dp.Failed && !dp.Flagged)
                 {

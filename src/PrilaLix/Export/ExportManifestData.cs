@@ -39,7 +39,7 @@ namespace PrilaLix.Export
 
             // Plates with an empty manifest GUID are dropped so they add no annotation columns;
             // Distinct stops a manifest shared by several plates from being looked up twice.
-            IEnumerable<Guid> plateManifestGuids = selectedPlates.Where(x => x.SamplePlateManifestGUID != Guid.Empty).Select(x => x.SamplePlateManifestGUID).Distinct();
+            IEnumerable<Guid> plateManifestGuids = selectedPlates.Where(x => x.SamplePlateManifestGUID != Guid.Empty).Select(x => (Guid)x.SamplePlateManifestGUID!).Distinct();
 
             // Annotation columns are the sorted union of keys across the used manifests, so every
             // row has the same columns even when a plate lacks some keys.
