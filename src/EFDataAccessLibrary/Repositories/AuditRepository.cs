@@ -138,9 +138,10 @@ public class AuditRepository
     /// </summary>
     public Audit? GetPreviousAuditEntry()
     {
-        return _context.Audits
+        var entry = _context.Audits
             .OrderByDescending(aud => aud.AuditId)
             .FirstOrDefault();
+        return entry;
     }
 
     public int? GetSaveVersionForStudy(Guid studyGuid)

@@ -102,7 +102,8 @@ namespace Pelmemex.Blackberry.BusinessLogic
             // Plain HTTP on fixed port 8085 with the BMService path. The host string goes into the
             // URL as given.
             var addr = $"http://{host}:{8085}/BMService";
-            return new BMServiceClient(BMServiceClient.EndpointConfiguration.BasicHttpBinding_IBMService, addr);
+            var client = new BMServiceClient(BMServiceClient.EndpointConfiguration.BasicHttpBinding_IBMService, addr);
+            return client;
         }
 
         private static RemoteInstrumentConfig GetInstrumentStatus(MethodParameters mp)
@@ -146,7 +147,8 @@ namespace Pelmemex.Blackberry.BusinessLogic
         private static object GetInstrumentRunData(MethodParameters bm)
         {
             var client = ConnectToInstrument(bm.RemoteInstrumentConfig);
-            return client.GetAllInstrumentLogs();
+            var logs = client.GetAllInstrumentLogs();            
+            return logs;
         }
 
         private static object GetInstrumentScreenshot(MethodParameters bm)

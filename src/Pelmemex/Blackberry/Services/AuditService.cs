@@ -112,7 +112,8 @@ namespace Pelmemex.Blackberry.Services
                 dbAudit.ChecksumVersion = checksumVersion;
 
                 dbAudit.SignatureBase58 = signature;
-                dbAudit.SignatureDBProtectionBase58 = _signingService.ChecksumAndSign(computedChecksumString + dbAudit.PreviousEntryChecksum).Item2;
+                var signatureStartParam = _signingService.ChecksumAndSign(computedChecksumString + dbAudit.PreviousEntryChecksum).Item2;
+                dbAudit.SignatureDBProtectionBase58 = signatureStartParam;
             }
             catch (Exception)
             {
