@@ -393,8 +393,8 @@ public static class AccountLogicUtils
 			return returnFunction;
 		}
 		
-		var existingUser = await userManager.FindByEmailAsync(userForRegistration.Email!);
-		if (existingUser != null)
+		var userExists = await userManager.FindByEmailAsync(userForRegistration.Email!);
+		if (userExists != null)
 		{
 			returnFunction.ReturnValueIsBadrequest = true;
 			returnFunction.ReturnValue = new AccountLogicUtils.RegistrationResponseDto

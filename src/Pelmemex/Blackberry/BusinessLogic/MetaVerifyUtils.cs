@@ -185,8 +185,8 @@ namespace Pelmemex.Blackberry.BusinessLogic
             var MyTestDateStop = DateTime.UtcNow;
             // The timing covers key generation through the fixed-key check, but not the Base58
             // round trip above.
-            var elapsedMilliseconds = (MyTestDateStop - MyTestDateStart).TotalMilliseconds;
-            ret += $@"Calculation time total {"\t"}:{elapsedMilliseconds:0.00}ms{"\r\n"}";
+            var tid = (MyTestDateStop - MyTestDateStart).TotalMilliseconds;
+            ret += $@"Calculation time total {"\t"}:{tid:0.00}ms{"\r\n"}";
             ret += $@"--------------------{"\r\n"}";
             ret += Ecdsa.SelfTest();
 

@@ -947,7 +947,7 @@ namespace Pelmemex.Blackberry.BusinessLogic
                 {
                     // For plain CSV, a failed checksum does not stop loading. The result is only
                     // recorded on each preload info for the UI to show.
-                    bool validChecksums = Q100File.ValidateUncompressedFileChecksums(filePath, integrityPassword);
+                    bool fd = Q100File.ValidateUncompressedFileChecksums(filePath, integrityPassword);
                     using (var fsCsv = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     using (var srCsv = new StreamReader(fsCsv, System.Text.Encoding.GetEncoding("ISO-8859-1")))
                     {
@@ -955,7 +955,7 @@ namespace Pelmemex.Blackberry.BusinessLogic
                         foreach (BiomarkCSVFilePreloadInfo partial in returnClassPreLoadInfos.PreLoadInfos)
                         {
                             if (partial != null)
-                                partial.FileDataIntegrityVerified = validChecksums;
+                                partial.FileDataIntegrityVerified = fd;
                         }
                         return returnClassPreLoadInfos;
                     }
@@ -963,7 +963,7 @@ namespace Pelmemex.Blackberry.BusinessLogic
                 else if (Path.GetExtension(filePath).ToLower() == ".csvx")
                 {
                     // Checksums are checked on the encrypted file as stored, before decryption.
-                    bool validChecksums = Q100File.ValidateUncompressedFileChecksums(filePath, integrityPassword);
+                    bool fd = Q100File.ValidateUncompressedFileChecksums(filePath, integrityPassword);
                     using (var fsCsv = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     using (var msDecrypted = new MemoryStream())
                     {
@@ -979,7 +979,7 @@ namespace Pelmemex.Blackberry.BusinessLogic
                             foreach (BiomarkCSVFilePreloadInfo partial in returnClassPreLoadInfos.PreLoadInfos)
                             {
                                 if (partial != null)
-                                    partial.FileDataIntegrityVerified = validChecksums;
+                                    partial.FileDataIntegrityVerified = fd;
                             }
                             return returnClassPreLoadInfos;
                         }

@@ -164,7 +164,7 @@ namespace Pelmemex.Blackberry.Controllers
         [HttpPost]
         public ActionResult<StudyVM> LoadStudy(ImportFileData fd, [FromHeader] string userToken)
         {
-            var result = StudyUtils.LoadStudy(fd.FilePath, GetUserStudyData(userToken), appData, _auditService, _auditHelper, _repo, _userManager);
+            var result = StudyUtils.LoadStudy(fd.FilePath, GetUserStudyData(userToken), appData, (IAuditService)_auditService, _auditHelper, _repo, _userManager);
             return (string.IsNullOrEmpty(result.Problem)) ? Ok(result.StudyVM) : Problem(result.Problem, null, 400);
         }
 

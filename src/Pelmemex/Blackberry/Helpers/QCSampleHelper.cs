@@ -162,10 +162,10 @@ namespace Pelmemex.Blackberry.Helpers
 
             LoadColumnDics(worksheet, numberOfAssays, colomnOne, colomnTwo, colomnThree, colomnFour);
 
-            var controlTypeIndex = 0;
+            var num = 0;
             foreach (ISampleType sampleType in PrilaLix.SampleType.FocusControlTypes)
             {
-                var idx = 3 + 3 * (controlTypeIndex++);
+                var idx = 3 + 3 * (num++);
 
                 controlQCSamples[sampleType] = new Dictionary<string, ControlSampleQC>();
 
@@ -240,7 +240,7 @@ namespace Pelmemex.Blackberry.Helpers
             const int columnOneIndex = 3;
             for (int idx = 0; idx < 4; idx++)
             {
-                var columnIndex = columnOneIndex + 3 * idx;
+                var columnIndex = 3 + 3 * idx;
                 for (int j = 0; j < numberOfAssays; j++)
                 {
                     var row = startRow + j;
