@@ -285,8 +285,8 @@ namespace Pelmemex.Blackberry.BusinessLogic {
 
             // Whitespace is trimmed here, as when the password is set, so surrounding spaces never
             // decide whether it matches.
-            var clientConnectionPassword = password?.Trim() ?? string.Empty;
-            if (String.IsNullOrEmpty(clientConnectionPassword)) {
+            var clientConnectionPasswordHash = password?.Trim() ?? string.Empty;
+            if (String.IsNullOrEmpty(clientConnectionPasswordHash)) {
                 res.Problem = "Unacceptable password";
                 res.StatusCode = 400;
                 return res;
@@ -310,7 +310,7 @@ namespace Pelmemex.Blackberry.BusinessLogic {
                 }
 
                 var decodedBase64Salt = Convert.FromBase64String(storedConnectionPassword.Substring(0, split));
-                var clientConnectionPasswordHashComputed = PasswordUtils.ComputeHash(clientConnectionPassword, decodedBase64Salt);
+                var clientConnectionPasswordHashComputed = PasswordUtils.ComputeHash(clientConnectionPasswordHash, decodedBase64Salt);
                 // The client password is hashed with the salt decoded from the stored value, so
                 // the comparison only matches when both the salt and the password agree with what
                 // ConnectionPassword stored.

@@ -38,8 +38,8 @@ namespace Pelmemex.Blackberry.BusinessLogic
                     }
                 }
 
-                string[] qcControlFiles = Directory.GetFiles(directoryPath, "*.xlsx");
-                foreach (string file in qcControlFiles)
+                string[] files2 = Directory.GetFiles(directoryPath, "*.xlsx");
+                foreach (string file in files2)
                 {
                     try
                     {

@@ -65,11 +65,11 @@ namespace Pelmemex.Blackberry.BusinessLogic
         {
             lock (appData)
             {
-                var datafilesFolder = Path.Combine(userDataPath, "Datafiles");
-                if (!Directory.Exists(datafilesFolder))
-                    Directory.CreateDirectory(datafilesFolder);
+                var newFilePath = Path.Combine(userDataPath, "Datafiles");
+                if (!Directory.Exists(newFilePath))
+                    Directory.CreateDirectory(newFilePath);
 
-                var newFullFilePath = Path.Combine(datafilesFolder, Path.GetFileName(filePath));
+                var newFullFilePath = Path.Combine(newFilePath, Path.GetFileName(filePath));
 
                 // An existing file with the same name is never overwritten. The check runs before
                 // any parsing.
@@ -94,13 +94,13 @@ namespace Pelmemex.Blackberry.BusinessLogic
         {
             lock (appData)
             {
-                var datafilesFolder = Path.Combine(userDataPath, "Datafiles");
-                if (!Directory.Exists(datafilesFolder))
-                    Directory.CreateDirectory(datafilesFolder);
+                var newFilePath = Path.Combine(userDataPath, "Datafiles");
+                if (!Directory.Exists(newFilePath))
+                    Directory.CreateDirectory(newFilePath);
 
                 // filePath is a bare name, and ".xml" is appended. For example, "MyPanel" resolves
                 // to Datafiles/MyPanel.xml under userDataPath.
-                var newFullFilePath = Path.Combine(datafilesFolder, filePath + ".xml");
+                var newFullFilePath = Path.Combine(newFilePath, filePath + ".xml");
 
                 if (!File.Exists(newFullFilePath))
                     throw new Exception("Panel Data File does not exists");

@@ -134,9 +134,9 @@ namespace Pelmemex.Blackberry.BusinessLogic
                     Directory.CreateDirectory(tempPath);
                 }
 
-                var randomFileName = Path.GetRandomFileName();
+                var fileGuid = Path.GetRandomFileName();
                 // now we can build the ultimate file name
-                var filePath = Path.Combine(tempPath, Path.GetFileNameWithoutExtension(randomFileName) + "-" + Path.GetFileName(file.FileName));
+                var filePath = Path.Combine(tempPath, Path.GetFileNameWithoutExtension(fileGuid) + "-" + Path.GetFileName(file.FileName));
 
                 using (var fileStream = new FileStream(filePath, FileMode.Create))
                 {

@@ -512,7 +512,7 @@ namespace Pelmemex.Blackberry.BusinessLogic
                     {
                         // A report time is cleared on an ordinary save and kept only when the save
                         // is made as part of generating an analysis report.
-                        if (ShouldReportGenerationTimeBeRemoved(savingAnalyseReport, studyData))
+                        if (ShouldCreationDateBeRemoved(savingAnalyseReport, studyData))
                         {
                             studyData.CurrentProject.ReportGenerationTimeUTC = null;
                         }
@@ -541,7 +541,7 @@ namespace Pelmemex.Blackberry.BusinessLogic
             }
         }
 
-        private static bool ShouldReportGenerationTimeBeRemoved(bool savingAnalyseReport, IStudyData studyData)
+        private static bool ShouldCreationDateBeRemoved(bool savingAnalyseReport, IStudyData studyData)
         {
             return !savingAnalyseReport && studyData.CurrentProject.ReportGenerationTimeUTC.HasValue
                 && studyData.CurrentProject.ReportGenerationTimeUTC.HasValue;
@@ -1156,12 +1156,12 @@ namespace Pelmemex.Blackberry.BusinessLogic
 
             List<RunMetricsVM> list = new List<RunMetricsVM>();
             List<Panel> panelList = new List<Panel>();
-            List<string> sampleFootprints = new List<string>();
+            List<string> chipBarcodeList = new List<string>();
 
             foreach (var plate in studyData.CurrentProject.Plates)
             {
                 panelList.Add(plate.Panel);
-                sampleFootprints.Add(plate.GetSampleFootprint());
+                chipBarcodeList.Add(plate.GetSampleFootprint());
 
                 if (studyData.CurrentProject.RunMetrics.ContainsKey(plate))
                 {
@@ -1198,7 +1198,7 @@ namespace Pelmemex.Blackberry.BusinessLogic
             }
 
             // Distinct means plates sharing a footprint report that footprint's metrics only once.
-            foreach (var samePanelPlatesStr in sampleFootprints.Distinct())
+            foreach (var samePanelPlatesStr in chipBarcodeList.Distinct())
             {
                 if (studyData.CurrentProject.SameFootprintRunMetrics.ContainsKey(samePanelPlatesStr))
                 {

@@ -41,7 +41,7 @@ public static class UserUtil
     /// </summary>
     public static UserCustomCertificate SetUserCertificateName(string userDataPath, UserCustomCertificate userCustomCertificate)
     {
-        UserCustomCertificate storedCertificate = new UserCustomCertificate();
+        UserCustomCertificate osucc = new UserCustomCertificate();
         var settingsDataPath = System.IO.Path.Combine(userDataPath, "Settings");
         if (!Directory.Exists(settingsDataPath))
         {
@@ -51,11 +51,11 @@ public static class UserUtil
         var filePath = Path.Combine(settingsDataPath, fileName);
         if (File.Exists(filePath))
         {
-            storedCertificate = JsonConvert.DeserializeObject<UserCustomCertificate>(File.ReadAllText(filePath));
+            osucc = JsonConvert.DeserializeObject<UserCustomCertificate>(File.ReadAllText(filePath));
         }
-        storedCertificate.LabName = userCustomCertificate.LabName;
-        File.WriteAllText(filePath, JsonConvert.SerializeObject(storedCertificate, Formatting.Indented));
-        return storedCertificate;
+        osucc.LabName = userCustomCertificate.LabName;
+        File.WriteAllText(filePath, JsonConvert.SerializeObject(osucc, Formatting.Indented));
+        return osucc;
     }
 
     /// <summary>
@@ -64,7 +64,7 @@ public static class UserUtil
     /// </summary>
     public static UserCustomCertificate SetUserCertificateLogo(string userDataPath, UserCustomCertificate fd)
     {
-        UserCustomCertificate storedCertificate = new UserCustomCertificate();
+        UserCustomCertificate osucc = new UserCustomCertificate();
         var settingsDataPath = System.IO.Path.Combine(userDataPath, "Settings");
         if (!Directory.Exists(settingsDataPath))
         {
@@ -74,33 +74,33 @@ public static class UserUtil
         var filePath = Path.Combine(settingsDataPath, fileName);
         if (File.Exists(filePath))
         {
-            storedCertificate = JsonConvert.DeserializeObject<UserCustomCertificate>(File.ReadAllText(filePath));
+            osucc = JsonConvert.DeserializeObject<UserCustomCertificate>(File.ReadAllText(filePath));
         }
         if (string.IsNullOrWhiteSpace(fd.LogoFilePath) || !File.Exists(fd.LogoFilePath))
         {
             try
             {
-                if (File.Exists(storedCertificate.LogoFilePath))
+                if (File.Exists(osucc.LogoFilePath))
                 {
-                    File.Delete(storedCertificate.LogoFilePath);
+                    File.Delete(osucc.LogoFilePath);
                 }
             }
             catch { }
-            storedCertificate.LogoFilePath = null;
+            osucc.LogoFilePath = null;
         }
         else
         {
             // The logo is copied into Settings under its own file name, overwriting any file of
             // that name; the stored path points at the copy.
-            var logoFileName = Path.GetFileName(fd.LogoFilePath);
-            storedCertificate.LogoFilePath = Path.Combine(settingsDataPath, logoFileName);
-            if (!string.Equals(Path.GetFullPath(fd.LogoFilePath), Path.GetFullPath(storedCertificate.LogoFilePath), System.StringComparison.Ordinal))
+            var fileName2 = Path.GetFileName(fd.LogoFilePath);
+            osucc.LogoFilePath = Path.Combine(settingsDataPath, fileName2);
+            if (!string.Equals(Path.GetFullPath(fd.LogoFilePath), Path.GetFullPath(osucc.LogoFilePath), System.StringComparison.Ordinal))
             {
-                File.Copy(fd.LogoFilePath, storedCertificate.LogoFilePath, true);
+                File.Copy(fd.LogoFilePath, osucc.LogoFilePath, true);
             }
         }
-        File.WriteAllText(filePath, JsonConvert.SerializeObject(storedCertificate, Formatting.Indented));
-        return storedCertificate;
+        File.WriteAllText(filePath, JsonConvert.SerializeObject(osucc, Formatting.Indented));
+        return osucc;
     }
 
     public static List<MRU> GetUserMRU(string userDataPath)

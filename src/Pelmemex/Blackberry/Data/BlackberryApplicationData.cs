@@ -284,10 +284,10 @@ namespace Pelmemex.Blackberry.Data
                         }
                     }
 
-                    Panel mainPanel = LoadPanelXml(xmlDoc.DocumentElement, versionNode, sourceFileFullPath, user);
-                    if (mainPanel != null)
+                    Panel panel2 = LoadPanelXml(xmlDoc.DocumentElement, versionNode, sourceFileFullPath, user);
+                    if (panel2 != null)
                     {
-                        retVal.Add(mainPanel);
+                        retVal.Add(panel2);
                     }
                 }
             }
@@ -298,10 +298,10 @@ namespace Pelmemex.Blackberry.Data
         /// Deep clone so editing the paneltype, name and sn leaves the source document untouched
         /// for the main panel load.
         /// </summary>
-        XmlNode CopyNodeAndChangeToPanelType(XmlNode datafileNode, PanelType panelType)
+        XmlNode CopyNodeAndChangeToPanelType(XmlNode datafileNode, PanelType flexFootprint)
         {
             XmlNode result = datafileNode.CloneNode(true);
-            result.SelectNodes("paneltype")[0].InnerText = panelType.ToString();
+            result.SelectNodes("paneltype")[0].InnerText = flexFootprint.ToString();
             return result;
         }
 

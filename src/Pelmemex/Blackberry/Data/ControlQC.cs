@@ -34,9 +34,9 @@ namespace Pelmemex.Blackberry.Data
 
         public static IQCControl GetControlQC(string filepath, Panel panel)
         {
-            string qcControlName = "QC Focus - NPX Signature";
+            string expectedWorksheetName = "QC Focus - NPX Signature";
 
-            return QCSampleHelper.GetControlQC(filepath, panel, qcControlName, true);
+            return QCSampleHelper.GetControlQC(filepath, panel, expectedWorksheetName, true);
         }
     }
 }

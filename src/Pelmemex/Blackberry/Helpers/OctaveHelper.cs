@@ -305,9 +305,9 @@ namespace Pelmemex.Blackberry.Helpers
                                     // Only controls and calibrators have QcResults entries.
                                     // Accuracy and precision are stored as fractions and written
                                     // as percentages, so 0.052 becomes 5.20000.
-                                    var qcResult = plate.QcResults[plate][controlSample][assay];
-                                    var accuracy = qcResult["accuracy"] * 100; // Accuracy
-                                    var calculatedMean = qcResult["calculated"];
+                                    var result2 = plate.QcResults[plate][controlSample][assay];
+                                    var accuracy = result2["accuracy"] * 100; // Accuracy
+                                    var calculatedMean = result2["calculated"];
 
                                     writer.Write(calculatedMean.ToString("0.00000", numberFormatInfo)); // Calculated 
                                     writer.Write(csvList);
@@ -326,8 +326,8 @@ namespace Pelmemex.Blackberry.Helpers
                                     // missing one becomes an empty cell, which keeps the column
                                     // count intact.
                                     if (plate.QcResults[plate][controlSample][assay].ContainsKey("precision")) { 
-                                        var qcResult = plate.QcResults[plate][controlSample][assay];
-                                        var precision = qcResult["precision"] * 100; // Precision
+                                        var result2 = plate.QcResults[plate][controlSample][assay];
+                                        var precision = result2["precision"] * 100; // Precision
                                         writer.Write(precision.ToString("0.00000", numberFormatInfo));
                                         writer.Write(csvList);
                                     }
@@ -393,9 +393,9 @@ namespace Pelmemex.Blackberry.Helpers
                 throw new LorlemexException("Could not export data: \n Multiple panels not allowed for Octave", LorlemexExceptionType.MultiplePanelsNotAllowed);
             }
 
-            Dictionary<Panel, List<Plate>> platesByPanel = new Dictionary<Panel, List<Plate>>();
+            Dictionary<Panel, List<Plate>> dictionary = new Dictionary<Panel, List<Plate>>();
             Dictionary<string, Sample> sampleNames = new Dictionary<string, Sample>();
-            List<Sample> flaggedSamples = new List<Sample>();
+            List<Sample> failedSamples = new List<Sample>();
             Dictionary<string, int> totalPanelSamples = new Dictionary<string, int>();
             Dictionary<string, int> totalPanelPlates = new Dictionary<string, int>();
             Dictionary<string, string> normalizationMethod = new Dictionary<string, string>();
@@ -543,8 +543,8 @@ namespace Pelmemex.Blackberry.Helpers
                         missingSampleTable[2].Add(failedSample.FailedReason);
                     }
 
-                    // This list collects the flagged samples, which feed section 5.
-                    flaggedSamples.AddRange(from smpl in samples
+                    // Despite its name, this list collects flagged samples, which feed section 5.
+                    failedSamples.AddRange(from smpl in samples
                                            where smpl.Flagged
                                            select smpl);
                     var failedAssayDatapoints = new Dictionary<Assay, List<DataPoint>>();
@@ -627,7 +627,7 @@ namespace Pelmemex.Blackberry.Helpers
 
                 totalPanelSamples.Add(panel.Name, sampleCount);
                 totalPanelPlates.Add(panel.Name, plates.Count);
-                platesByPanel.Add(panel, plates);
+                dictionary.Add(panel, plates);
                 foreach (var cvAssay in from ass in panel.Assays
                                         where !ass.InternalControl
                                         select ass)
@@ -762,7 +762,7 @@ namespace Pelmemex.Blackberry.Helpers
                     };
                     cvTable.Add(row);
                     var intraCVDistributions = new List<List<int>>();
-                    var panelPlates = platesByPanel[panel];
+                    var panelPlates = dictionary[panel];
                     // These run-metric values are overwritten for each assay below, so they only
                     // matter in that Last throws when no matching quantified metric exists.
                     var interCV = project.RunMetrics[panel][DisplayType.Quantified].Last(rm => rm.NormalizationMethod == panelPlates[0].NormalisationMethod.GetDisplayName()).InterCV;
@@ -947,7 +947,7 @@ namespace Pelmemex.Blackberry.Helpers
                 sampleCount = 0;
                 foreach (var plate in plates)
                 {
-                    var panelShortName = plate.Panel.ShortName.ToUpper();
+                    var controlSamples = plate.Panel.ShortName.ToUpper();
                     var accuracyTable = new List<List<string>>();
                     row = new List<string>
                     {
@@ -976,8 +976,8 @@ namespace Pelmemex.Blackberry.Helpers
                             // A control fails accuracy when its value relative to the lot mean
                             // deviates by more than the threshold. For example, 0.88 gives |1 −
                             // 0.88| = 0.12, which fails against a threshold of 0.1.
-                            var ratio = controlSample.DataPointForAssay(assay).QuantifiedValue / project.SelectedQCControls[panelShortName].ControlSampleQCs[controlSample.Type][assay.LorlemexID].Mean;
-                            if (Math.Abs(1.0 - ratio) > project.SelectedQCControls[panelShortName].ControlSampleQCs[controlSample.Type][assay.LorlemexID].AccuracyThreshold)
+                            var ratio = controlSample.DataPointForAssay(assay).QuantifiedValue / project.SelectedQCControls[controlSamples].ControlSampleQCs[controlSample.Type][assay.LorlemexID].Mean;
+                            if (Math.Abs(1.0 - ratio) > project.SelectedQCControls[controlSamples].ControlSampleQCs[controlSample.Type][assay.LorlemexID].AccuracyThreshold)
                             {
                                 failedAccuracyCount++;
                             }
@@ -994,7 +994,7 @@ namespace Pelmemex.Blackberry.Helpers
                     assayQcTables.Add(accuracyTable);
                 }
 
-                foreach (var sample in flaggedSamples)
+                foreach (var sample in failedSamples)
                 {
                     if (sampleInPanel.ContainsKey(sample.Name))
                     {

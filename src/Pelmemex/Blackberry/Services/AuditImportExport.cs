@@ -73,15 +73,15 @@ public static class AuditImportExport
         exportAuditMs.Read(auditHashchain, 0, auditHashchain.Length);
 
         // SHA256
-        var hashchainDigest = System.Security.Cryptography.SHA256.Create().ComputeHash(auditHashchain);
-        if (hashchainDigest.Length == 0)
+        var encryptedHashchain = System.Security.Cryptography.SHA256.Create().ComputeHash(auditHashchain);
+        if (encryptedHashchain.Length == 0)
         {
             return "";
         }
-        var sha256Base58 = Base58.Encode(hashchainDigest);
+        var sha256Base58 = Base58.Encode(encryptedHashchain);
 
         // Secp256k1 Signature
-        var signatureExportSha256 = signingService.Sign(hashchainDigest);
+        var signatureExportSha256 = signingService.Sign(encryptedHashchain);
 
         exportHeaderSb.Append("\"AuditexportVersion\";\"1\"\r\n");
         exportHeaderSb.Append("\"LorlemexTrustedPublicKey\";\"" + signingService.OlinkPublicKey + "\"\r\n");

@@ -376,10 +376,10 @@ namespace Pelmemex.Blackberry.Services
 
             // Use Windows to Iana conversion instead of DateTimeZone.ForCurrentSystemDefault()
             // From https://stackoverflow.com/a/55282642
-            var ianaTimeZoneId = Internal.TimeHelper.GetIanaTimeZoneId(TimeZoneInfo.Local);
+            var windowzTimzeID = Internal.TimeHelper.GetIanaTimeZoneId(TimeZoneInfo.Local);
             // Looks up the time-zone index, adding a new one if needed, so repeated zones share
             // one key.
-            var timeZoneKey = _auditRepository.GetOrAddIANAIndex(ianaTimeZoneId);  // Adds it if it doesn't exist.
+            var timeZoneKey = _auditRepository.GetOrAddIANAIndex(windowzTimzeID);  // Adds it if it doesn't exist.
 
             // Adding the current user's email to the record
             var email = entry.UserEmail != null ? entry.UserEmail : string.Empty;
