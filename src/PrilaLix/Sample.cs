@@ -484,9 +484,8 @@ namespace PrilaLix
             // Target48 has no lettered calibrators, so CalibratorA falls back to Calibrator.
             if (ret.Plate.Panel.PanelType == PanelType.Target48 && ret.Type == SampleType.CalibratorA)
                 ret.Type = SampleType.Calibrator;
-            // OriginalName was already set to copy.Name above; this keeps Name when the template's
-            // OriginalName is blank.
-            ret.OriginalName = string.IsNullOrWhiteSpace(copy.OriginalName) ? ret.Name : ret.OriginalName;
+            // The template's OriginalName is kept; Name stands in when it is blank.
+            ret.OriginalName = string.IsNullOrWhiteSpace(copy.OriginalName) ? ret.Name : copy.OriginalName;
             HandelControltype(qcIndex, ret);
             return ret;
         }

@@ -60,6 +60,16 @@ public class ExportTests(ProgramFactory factory) : IClassFixture<ProgramFactory>
             Assert.Equal(Samples * Assays, rows.Select(r => (r[0], r[1], r[4])).Distinct().Count());
         }
 
+        // Plate controls alone: no sample feeds the quantified missing frequency, and its cells stay empty.
+        var controls = await (await client.ApiSend("export/ExportData", new
+        {
+            DisplayType = "Quantified", ExportFormat = 1, ExportFileType = 1, ExportSeperator = ";", ExportDecimal = ".",
+            ExportPlateControls = true, ExportAssays = true, ExportControlAssays = true
+        })).Content.ReadAsStringAsync();
+        var controlRows = controls.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(l => l.Split(';')).ToList();
+        Assert.Equal(3 * Assays, controlRows.Count);
+        Assert.All(controlRows, r => Assert.Equal("", r[5]));
+
         var ct = await ExportData(client, "CtValue", 0, 1);
         Assert.Equal("text/plain", ct.Content.Headers.ContentType?.MediaType);
         var wide = (await ct.Content.ReadAsStringAsync()).Split('\n').Select(l => l.TrimEnd('\r')).ToList();

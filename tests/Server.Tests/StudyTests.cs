@@ -46,6 +46,8 @@ public class StudyTests(ProgramFactory factory) : IClassFixture<ProgramFactory>
         Assert.Equal((string)study["guid"], (string)loaded["guid"]);
         Assert.Equal("Saved", (string)loaded["studyName"]);
         Assert.Equal(before.Npx("S02"), (await client.RunResults(run)).Npx("S02"));
+        // A replicate keeps the name it was imported under.
+        Assert.Equal("Neg Ctrl", (string)(await client.RunResults(run)).Sample("Neg Ctrl-2")["originalName"]);
 
         var oaf = Path.Combine(folder, "saved.oaf");
         using (var zip = ZipFile.OpenRead(npx))

@@ -502,7 +502,7 @@ namespace PrilaLix.Export
 
                                 if (displayType == DisplayType.Quantified)
                                 {
-                                    tw.Write(separator);
+                                    tw.Write(separator + dp.Assay.Unit);
                                 }
 
                                 if (displayType != DisplayType.CtValue)

@@ -134,9 +134,9 @@ namespace PrilaLix.Export {
                     sw.Write($"SampleID{sep}Index{sep}LorlemexID{sep}UniProt{sep}Assay{sep}");
                 }
 
-                // The CSV leaves out the MissingFreq header for NPX display, while the sheet
-                // header always includes it.
-                if (displayType != DisplayType.NPXValue && sw != null) {
+                // Like the sheet header, the CSV header always includes MissingFreq, since every
+                // data row writes that cell.
+                if (sw != null) {
                     sw.Write($"MissingFreq{sep}");
                 }
 
@@ -216,7 +216,8 @@ namespace PrilaLix.Export {
 
                 foreach (var smp in sortedPlates) {
                     // Only sample and control types feed the frequency. Calibrators and other
-                    // types are skipped even when they are exported.
+                    // types are skipped even when they are exported; an assay that none of them
+                    // counts gets an empty MissingFreq cell.
                     if (smp.Type != SampleType.Sample && !SampleType.AllControlTypes.Contains(smp.Type)) {
                         continue;
                     }
@@ -325,7 +326,7 @@ namespace PrilaLix.Export {
                             }
                             sw.Write($"{smp.Name}{sep}{smp.PlatePosition.Position}{sep}{dataPoint.Assay.LorlemexID}{sep}{StringToCSVCell(dataPoint.Assay.UniprotID, sep)}{sep}{dataPoint.Assay.ShortName}{sep}");
 
-                            if (!dataPoint.Assay.InternalControl) {
+                            if (!dataPoint.Assay.InternalControl && assayPercentDetected.ContainsKey(dataPoint.Assay)) {
                                 if (sw != null) {
                                     // The frequency is written either as a whole percentage or as
                                     // a five-decimal fraction, using the chosen decimal separator.
@@ -408,7 +409,7 @@ namespace PrilaLix.Export {
                         quantifiedWorksheet.Cells[rows, calumn++].Value = dataPoint.Assay.LorlemexID;
                         quantifiedWorksheet.Cells[rows, calumn++].Value = dataPoint.Assay.UniprotID;
                         quantifiedWorksheet.Cells[rows, calumn++].Value = dataPoint.Assay.ShortName;
-                        if (!dataPoint.Assay.InternalControl && !string.IsNullOrWhiteSpace(dataPoint.Assay.Name)) {
+                        if (!dataPoint.Assay.InternalControl && !string.IsNullOrWhiteSpace(dataPoint.Assay.Name) && assayPercentDetected.ContainsKey(dataPoint.Assay)) {
                             quantifiedWorksheet.Cells[rows, calumn].Value = assayPercentDetected[dataPoint.Assay];
                             using (var cellToFormat = quantifiedWorksheet.Cells[rows, calumn++]) {
                                 cellToFormat.Style.Numberformat.Format = "0%";
@@ -477,7 +478,7 @@ namespace PrilaLix.Export {
                                     } else if (dataPoint.NpxValue < dataPoint.Assay.ParameterA) {
                                         cellToFormat.Style.Fill.PatternType = ExcelFillStyle.Solid;
                                         cellToFormat.Style.Fill.BackgroundColor.SetColor(lltValueHighlighting);
-                                    } else if (dataPoint.LODStatus().HasFlag(LODStatus.AboveLOD)) {
+                                    } else if (dataPoint.LODStatus().HasFlag(LODStatus.BelowLOD)) {
                                         cellToFormat.Style.Fill.PatternType = ExcelFillStyle.Solid;
                                         cellToFormat.Style.Fill.BackgroundColor.SetColor(lltValueHighlighting);
                                     } else if (dataPoint.QuantifiedValue < dataPoint.Assay.QuantifiedLLOQ) {

@@ -477,8 +477,9 @@ protected void ReadExperimentInformationTable(string line, StreamReader sr, char
             DetectorData dd = Detectors.FirstOrDefault(x => x.IFCInlet == detectorInlet);
             if (dd == null)
             {
-                // One DetectorData is built per key in lookup, but dd keeps only the last one.
-                // When lookup is empty, dd stays null and the chambers below get a null Detector.
+                // One DetectorData is built per inlet, from the first key in lookup, so the rows
+                // after this one find the same detector. When lookup is empty, dd stays null and
+                // the chambers below get a null Detector.
                 foreach (string str in lookup.Keys)
                 {
                     dd = new DetectorData
@@ -497,6 +498,7 @@ protected void ReadExperimentInformationTable(string line, StreamReader sr, char
                         AssayMappingInletBased(assayPlateMapping, detectorInlet, dd);
                     else if (assayPlateMapping == null)
                         Detectors.Add(dd);
+                    break;
                 }
             }
 
@@ -563,9 +565,8 @@ protected void ReadExperimentInformationTable(string line, StreamReader sr, char
 
 
         /// <summary>
-        /// Builds a sample and, when a mapping is given, copies its plate position from the first
-        /// source plate that lists the inlet. IFCInlet is set only when there is a mapping, so
-        /// without one it stays 0.
+        /// Builds a sample with its inlet and, when a mapping is given, copies its plate position
+        /// from the first source plate that lists the inlet.
         /// </summary>
         SampleData CreateSampleDataFromInlet(int dataIndex, int sampleInlet, string sampleName, IFCMapping samplePlateMapping)
         {
@@ -574,11 +575,10 @@ protected void ReadExperimentInformationTable(string line, StreamReader sr, char
                 Index = dataIndex,
                 Name = sampleName,
             };
+            sample.IFCInlet = sampleInlet;
 
             if (samplePlateMapping != null)
             {
-                sample.IFCInlet = sampleInlet;
-
                 for (int i = 0; i < samplePlateMapping.SourcePlates.Count; i++)
                 {
                     int samplePlateIndex = samplePlateMapping.SourcePlates[i].IFCInlets.IndexOf(sample.IFCInlet);
@@ -677,11 +677,11 @@ protected void ReadExperimentInformationTable(string line, StreamReader sr, char
                      dd = new DetectorData();
                      dd.Index = assayLineIndex;
                      dd.Name = Assayname;
+                     dd.IFCInlet = AssayInlet;
 
                     //add the plate design data, if available
                     if (assayPlateMapping != null)
                     {
-                            dd.IFCInlet = AssayInlet;
                             dd.IFCInletIndex = assayPlateMapping.SourcePlates[0].IFCInlets.IndexOf(dd.IFCInlet);
                             // This throws when the inlet is not on the first source plate, because
                             // IndexOf gives -1. Chip order, well and well name all use the found index.
@@ -770,6 +770,7 @@ protected void ReadExperimentInformationTable(string line, StreamReader sr, char
                     else
                     {
                         //add detector data
+                        dd.IFCInlet = SampleInlet;
                         Detectors.Add(dd);
                     }
                 }
@@ -836,6 +837,7 @@ protected void ReadExperimentInformationTable(string line, StreamReader sr, char
                     }
                     else
                     {
+                        sd.IFCInlet = SampleInlet;
                         Samples.Add(sd);
                     }
                 }

@@ -11,4 +11,9 @@ public class OLogEntry
     
     public string Source { get; set; }
     public string Exception { get; set; }
+
+    public override string ToString()
+    {
+        return $"{Timestamp:O} [{Level}] {Source}: {Message}{(Exception == null ? "" : " " + Exception)}";
+    }
 }

@@ -242,10 +242,8 @@ namespace Pelmemex.Blackberry.Helpers
         /// </summary>
         public AuditEntryBuilder LogUserChangedPassword(IP11User user)
         {
-            // Arguments are passed in the order GetFullName(), then "", to the constructor's third
-            // and fourth parameters.
             var entry = new AuditEntry(AuditEntryEventType.UserEdited, "User " + user.Email + " changed password",
-                    user.GetFullName(), "");
+                    user.Email, user.GetFullName());
             return new AuditEntryBuilder(entry, _auditService);
         }
         public AuditEntryBuilder LogUserResetPassword(IP11User currentUser, IP11User user)
