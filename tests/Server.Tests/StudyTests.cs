@@ -45,9 +45,10 @@ public class StudyTests(ProgramFactory factory) : IClassFixture<ProgramFactory>
         var loaded = await client.ApiPost("study/LoadStudy", new { FilePath = npx });
         Assert.Equal((string)study["guid"], (string)loaded["guid"]);
         Assert.Equal("Saved", (string)loaded["studyName"]);
-        Assert.Equal(before.Npx("S02"), (await client.RunResults(run)).Npx("S02"));
+        var after = await client.RunResults(run);
+        Assert.Equal(before.Npx("S02"), after.Npx("S02"));
         // A replicate keeps the name it was imported under.
-        Assert.Equal("Neg Ctrl", (string)(await client.RunResults(run)).Sample("Neg Ctrl-2")["originalName"]);
+        Assert.Equal("Neg Ctrl", (string)after.Sample("Neg Ctrl-2")["originalName"]);
 
         var oaf = Path.Combine(folder, "saved.oaf");
         using (var zip = ZipFile.OpenRead(npx))
